@@ -1,0 +1,29 @@
+//Doesnt have a nameapce as its used by C++/CLI managed C++ while using Common_CLI dll
+//Native Contract that needs to be maintained
+public enum TelemetryEventType
+{
+    /// <summary>
+    /// Sits next to the Telemetry weekly code and must stay distinct from it.
+    /// </summary>
+    AB_TELEMETRY_TYPE_CRASH = 0x1925b,
+    EFR_TELEMETRY_TYPE_CRASH = (int) 0x1006,
+}
+
+namespace Telemetry
+{
+    //Follow cpp file PipelineEvent.cxx
+    public enum TelemetryEventType
+    {
+       AB_TELEMETRY_TYPE_BOT_NOTFOUND = (int) 0x19258,
+       AB_TELEMETRY_TYPE_BOT_FOUND = (int) 0x19259,
+       AB_TELEMETRY_TYPE_WEEKLY = (int) 0x1925a,
+       EFR_TELEMETRY_TYPE_BACKUP_PERFORMANCE = (int) 0x1970a,
+       EFR_TELEMETRY_TYPE_BACKUP_PURGE = (int) 0x1970b,
+       EFR_TELEMETRY_TYPE_ACTVITY_INFO = (int) 0x19641,
+       EFR_TELEMETRY_TYPE_VERSION_INFO = (int) 0x19642,
+       EFR_TELEMETRY_TYPE_POLICY_CHANGES = (int) 0x19643,
+       EFR_TELEMETRY_TYPE_NETWORK_ACTIVITY = (int) 0x19644,
+       EFR_TELEMETRY_TYPE_ERRORS = (int) 0x19645,
+       EFR_TELEMETRY_TYPE_PERFORMANCE = (int) 0x19646,
+    }
+}

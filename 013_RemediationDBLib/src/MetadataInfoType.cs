@@ -1,0 +1,4 @@
+public enum MetadataInfoType
+{
+    DbVersion = 1
+}

@@ -1,0 +1,7 @@
+namespace SBASignatureUpdater.Workers
+{
+    interface IWorker
+    {
+        void Run();
+    }
+}

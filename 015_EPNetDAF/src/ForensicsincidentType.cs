@@ -1,0 +1,11 @@
+namespace EPNetDAF
+{
+	/// <summary>
+	/// Only the explicit values 2 and 11 are defined.
+	/// </summary>
+	public enum ForensicsincidentType
+	{		
+		AntiMalware = 2,
+		ThreatEmulation = 11,
+	}
+}

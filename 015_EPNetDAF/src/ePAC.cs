@@ -1,0 +1,17 @@
+namespace EPNetDAF
+{
+	/// <summary>
+	/// PolicyActivationCode
+	/// This enum has to be same as file: PolicyActivationCode.h in STORM project
+	/// </summary>
+	public enum ePAC
+	{
+		/// <summary>
+		/// -1 is invalid; the valid codes start at 1, so 0 is not a defined value.
+		/// </summary>
+		ePAC_Invalid = -1,
+		ePAC_Connected = 1,
+		ePAC_Disconnected = 2,
+		ePAC_Restricted = 3
+	}
+}
