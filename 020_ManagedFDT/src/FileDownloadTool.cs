@@ -105,6 +105,7 @@ namespace ManagedFDT
             CPSignature,
             SHA1,
             DownloadURL,
+            URL,
         }
 
         /// <summary>
