@@ -216,7 +216,7 @@ namespace ValteTra.Helper
             return str;
         }
 
-        public static string GetEnumStringAttribute(Enum value)
+        public static string GetEnumStringAttribute(this Enum value)
         {
             string str = value.ToString();
             FieldInfo field = value.GetType().GetField(value.ToString());
@@ -244,7 +244,7 @@ namespace ValteTra.Helper
             return result;
         }
 
-        public static U GetEnumAttributeValue<T, U>(Enum value) where T : ICustomAttribute<U>
+        public static U GetEnumAttributeValue<T, U>(this Enum value) where T : ICustomAttribute<U>
         {
             U result = default(U);
             var list = GetEnumMultiAttributeValue<T, U>(value);
@@ -300,7 +300,7 @@ namespace ValteTra.Helper
         /// <summary>
         /// Returns the default value if no enum matches the string
         /// </summary>
-        public static U GetEnumFromString<U>(string value)
+        public static U GetEnumFromString<U>(this string value)
         {
             U result = default(U);
 

@@ -11,6 +11,14 @@ namespace ValteTra.Helper
     /// </summary>
     public static class EnumerableExtension
     {
+        /// <summary>
+        /// False for a null or empty sequence.
+        /// </summary>
+        public static bool SafeAny<T>(this IEnumerable<T> list)
+        {
+            return list != null && list.Any();
+        }
+
         public static void EachParallel<T>(this IEnumerable<T> list, Action<T> action)
         {
             if (list == null) {

@@ -19,7 +19,7 @@ namespace ValteTra.Helper
         const char ruleEntrySeparator_ = '#';
 
         // Stringify the file security descriptor.
-        public static FileSecurityInfo ToFileSecurityInfo(this FileSecurity fileSecurity)
+        public static FileSecurityInfo ToFileSecurityInfo(this System.Security.AccessControl.FileSecurity fileSecurity)
         {
             if (fileSecurity == null)
             {
@@ -64,7 +64,7 @@ namespace ValteTra.Helper
         // Stringify the file security descriptor.
         public static FileSecurityInfo ToFileSecurityInfo(string sddl)
         {
-            FileSecurity fs = new FileSecurity();
+            System.Security.AccessControl.FileSecurity fs = new System.Security.AccessControl.FileSecurity();
             fs.SetSecurityDescriptorSddlForm(sddl);
             return fs.ToFileSecurityInfo();
         }
@@ -75,16 +75,16 @@ namespace ValteTra.Helper
         public const string AdminFullAccessSDDL = "O:BAD:";
 
         // Dumb method to make a Windows file security structure (FileSecurity) owned by the built-in Administrators group.
-        public static FileSecurity MakeAdministratorFileSecurity()
+        public static System.Security.AccessControl.FileSecurity MakeAdministratorFileSecurity()
         {
             // O:BA --> Owner is built-in Administrator group
             return MakeFileSecurity(AdminFullAccessSDDL);
         }
 
         // Make a file security structure from its different components.
-        public static FileSecurity MakeFileSecurity(string dacl, bool inheritsAccess, string sacl, bool inheritsAudit, string owner)
+        public static System.Security.AccessControl.FileSecurity MakeFileSecurity(string dacl, bool inheritsAccess, string sacl, bool inheritsAudit, string owner)
         {
-            FileSecurity fileSecurity = new FileSecurity();
+            System.Security.AccessControl.FileSecurity fileSecurity = new System.Security.AccessControl.FileSecurity();
             // If the owner cannot be resolved, the returned FileSecurity is empty: no owner, no
             // ACEs and no protection flags.
             IdentityReference ownerRef = GetIdentity(owner);
@@ -116,15 +116,15 @@ namespace ValteTra.Helper
         }
 
         // Make a file security structure from its different components.
-        public static FileSecurity MakeFileSecurity(FileSecurityInfo fsi)
+        public static System.Security.AccessControl.FileSecurity MakeFileSecurity(FileSecurityInfo fsi)
         {
             return MakeFileSecurity(fsi.DACL, fsi.InheritDACL, fsi.SACL, fsi.InheritSACL, fsi.Owner);
         }
 
         // Make a "Win32 security descriptor definition language" (SDDL) file security structure from its different components.
-        public static FileSecurity MakeFileSecurity(string sddl)
+        public static System.Security.AccessControl.FileSecurity MakeFileSecurity(string sddl)
         {
-            FileSecurity fs = new FileSecurity();
+            System.Security.AccessControl.FileSecurity fs = new System.Security.AccessControl.FileSecurity();
             try
             {
                 fs.SetSecurityDescriptorSddlForm(sddl);
@@ -141,14 +141,14 @@ namespace ValteTra.Helper
         // Make a "Win32 security descriptor definition language" (SDDL) string from its different components.
         public static string MakeSddl(string dacl, bool inheritsAccess, string sacl, bool inheritsAudit, string owner)
         {
-            FileSecurity fs = MakeFileSecurity(dacl, inheritsAccess, sacl, inheritsAudit, owner);
+            System.Security.AccessControl.FileSecurity fs = MakeFileSecurity(dacl, inheritsAccess, sacl, inheritsAudit, owner);
             // Writing the SACL section needs SeSecurityPrivilege; without it this can throw.
             return (fs.GetSecurityDescriptorSddlForm(AccessControlSections.All));
         }
 
         public static string GetOwnerFromSddl(string sddl)
         {
-            FileSecurity fs = MakeFileSecurity(sddl);
+            System.Security.AccessControl.FileSecurity fs = MakeFileSecurity(sddl);
             // Throws NullReferenceException when the SDDL cannot be parsed, because
             // MakeFileSecurity returned null.
             return fs.GetOwner(typeof(SecurityIdentifier)).Value;
@@ -156,7 +156,7 @@ namespace ValteTra.Helper
 
         #region Private methods
 
-        static void SetDACL(string[] entries, FileSecurity fileSecurity)
+        static void SetDACL(string[] entries, System.Security.AccessControl.FileSecurity fileSecurity)
         {
             // Steps by 3 fields per rule. SplitEntries guarantees the count is a multiple of 3.
             for (int i = 0; i != entries.Length; i += 3)
@@ -176,7 +176,7 @@ namespace ValteTra.Helper
             }
         }
 
-        static void SetSACL(string[] entries, FileSecurity fileSecurity)
+        static void SetSACL(string[] entries, System.Security.AccessControl.FileSecurity fileSecurity)
         {
 
             for (int i = 0; i != entries.Length; i += 3)

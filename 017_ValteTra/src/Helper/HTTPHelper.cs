@@ -265,7 +265,7 @@ namespace ValteTra.Helper
             return Get(uri, null, proxy);
         }
 
-        public static Uri AppendWithQuestionMark(Uri uri)
+        public static Uri AppendWithQuestionMark(this Uri uri)
         {
             if (uri != null && !uri.AbsoluteUri.EndsWith("?")) {
                 uri = new Uri(uri.AbsoluteUri.TrimEnd('/') + "?");

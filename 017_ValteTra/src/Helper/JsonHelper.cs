@@ -1,5 +1,5 @@
 using System;
-using EvbeVexAssemblyResolver;
+using EPNetAssemblyResolver;
 using ValteTra.Helper;
 using ValteTra.Helper.Log;
 using Newtonsoft.Json;

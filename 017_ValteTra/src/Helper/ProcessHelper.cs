@@ -123,7 +123,7 @@ namespace ValteTra.Helper
         /// Get processes with the specified executable file name
         /// </summary>
         /// <param name="executable">The executable file name or full path</param>
-        public static IEnumerable<Process> GetProcessByPath(string executable)
+        public static IEnumerable<Process> GetProcessByPath(this string executable)
         {
             string processName = Path.GetFileNameWithoutExtension(executable);
             bool isFullPath = PathHelper.IsPathRooted(executable);

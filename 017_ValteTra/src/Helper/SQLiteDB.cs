@@ -1,7 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Data.SQLite;
+using System.Globalization;
+using SQLiteConnection = Mono.Data.Sqlite.SqliteConnection;
+using SQLiteTransaction = Mono.Data.Sqlite.SqliteTransaction;
+using SQLiteCommand = Mono.Data.Sqlite.SqliteCommand;
+using SQLiteParameter = Mono.Data.Sqlite.SqliteParameter;
+using SQLiteDataReader = Mono.Data.Sqlite.SqliteDataReader;
 using ValteTra.Helper.Log;
 
 namespace ValteTra.Helper
@@ -113,7 +118,7 @@ namespace ValteTra.Helper
                     cmd.CommandText = executeQuery;
                     using (SQLiteDataReader Reader = cmd.ExecuteReader()) {
                         while (Reader.Read()) {
-                            ValueList.Add(Reader.GetValues());
+                            ValueList.Add(GetValues(Reader));
                         }
                     }
                 }
@@ -131,7 +136,7 @@ namespace ValteTra.Helper
                     cmd.Parameters.AddRange(parameters);
                     using (SQLiteDataReader Reader = cmd.ExecuteReader()) {
                         while (Reader.Read()) {
-                            ValueList.Add(Reader.GetValues());
+                            ValueList.Add(GetValues(Reader));
                         }
                     }
                 }
@@ -140,6 +145,18 @@ namespace ValteTra.Helper
             }
         }
 
+
+        /// <summary>
+        /// The text of each column of the current row, as System.Data.SQLite's GetValues gave it.
+        /// </summary>
+        private static NameValueCollection GetValues(SQLiteDataReader reader) {
+            var values = new NameValueCollection(reader.FieldCount);
+            for (int i = 0; i < reader.FieldCount; i++) {
+                object value = reader.GetValue(i);
+                values.Add(reader.GetName(i), value is DBNull ? null : value is bool b ? (b ? "1" : "0") : Convert.ToString(value, CultureInfo.InvariantCulture));
+            }
+            return values;
+        }
 
         /// <summary>
         /// Generates a parameter-filled query.

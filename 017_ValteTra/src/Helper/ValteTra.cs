@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Xml.Schema;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using ICSharpCode.SharpZipLib.Zip;
 using ValteTra.NativeCode;
 using System.Runtime.InteropServices;

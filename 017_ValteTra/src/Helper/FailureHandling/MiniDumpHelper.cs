@@ -4,6 +4,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using ValteTra.Helper.Log;
 using Microsoft.Win32.SafeHandles;
+using ValteTra.NativeCode;
 
 namespace ValteTra.Helper.FailureHandling
 {
@@ -48,11 +49,11 @@ namespace ValteTra.Helper.FailureHandling
                 // first time it is needed.
                 if (exp.ExceptionPointers == IntPtr.Zero && _miniDumpWriteDumpDelegate == null)
                 {
-                    _miniDumpWriteDumpDelegate = MarshalHelper.LoadFunction<MiniDumpWriteDumpDeletegate>(_DbgcoreLibrary, MiniDumpHelperDllFunction);
+                    _miniDumpWriteDumpDelegate = (MiniDumpWriteDumpDeletegate)MarshalHelper.LoadFunction<MiniDumpWriteDumpDeletegate>(_DbgcoreLibrary, MiniDumpHelperDllFunction);
                 }
                 else if (exp.ExceptionPointers != IntPtr.Zero && _miniDumpWriteDumpExceptionDelegate == null)
                 {
-                    _miniDumpWriteDumpExceptionDelegate = MarshalHelper.LoadFunction<MiniDumpWriteDumpExceptionDeletegate>(_DbgcoreLibrary, MiniDumpHelperDllFunction);
+                    _miniDumpWriteDumpExceptionDelegate = (MiniDumpWriteDumpExceptionDeletegate)MarshalHelper.LoadFunction<MiniDumpWriteDumpExceptionDeletegate>(_DbgcoreLibrary, MiniDumpHelperDllFunction);
                 }
             }
 
