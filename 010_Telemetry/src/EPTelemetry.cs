@@ -277,17 +277,17 @@ namespace Telemetry
         /// </summary>
         private void TelemetryThread()
         {
-            TelemetryData data = new TelemetryData(null);
-            try
+            TelemetryData data;
+            while (_telemetryQueue.TryDequeue(out data))
             {
-                while (_telemetryQueue.TryDequeue(ref data))
+                try
                 {
                     InternalPostTelemetry(data);
                 }
-            }
-            catch (Exception ex)
-            {
-                logger.WriteLog(source, LogLevel.Fatal, "Unhandled exception occurred in the telemetry thread", ex);
+                catch (Exception ex)
+                {
+                    logger.WriteLog(source, LogLevel.Fatal, (object)"Unhandled exception occurred in the telemetry thread", ex);
+                }
             }
         }
 
@@ -352,6 +352,11 @@ namespace Telemetry
         {
             logger.Error(source, comment, ex);
             EPTelemetry.Instance.PostException(ex, telemetryType, comment.ToString());
+        }
+
+        public static void Error(this Type source, object comment, Exception ex, Enum telemetryType)
+        {
+            CallbackLogManager.Instance.Error(source, comment, ex, telemetryType);
         }
 
         public static void ErrorUnhandled(this ILog logger, Type source, object comment, UnhandledExceptionEventArgs ex, Enum telemetryType)

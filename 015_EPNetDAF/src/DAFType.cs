@@ -7,7 +7,10 @@ namespace EPNetDAF
 	{
 		Dummy = 0,
 		Real,
-        Cipolla
+        Cipolla,
+		// The names that RemediationCommon uses.
+		DAF = Real,
+		DAF_SBA = Cipolla
 
 	}
 }

@@ -11,7 +11,7 @@ namespace EPNetDAF
     /// </summary>
     public class MarshalHelper : IDisposable
     {
-        private static readonly ILog m_Log = EPNetLogger.GetLog(typeof(MarshalHelper));
+        private static readonly ILog m_Log = ValteTra.Helper.Log.CallbackLogManager.Instance;
 
         public MarshalHelper()
         {

@@ -101,9 +101,9 @@ namespace EPNetDAF
 			var providerInfo = new ProviderInfo();
 			using (var helper = new MarshalHelper())
 			{
-				providerInfo.numOfProperties = helper.MarshalStringMap(Properties, out providerInfo.propertiesNames, out providerInfo.propertiesValues);
-				providerInfo.numOfXmlChunks = helper.MarshalStringMap(XMLChunks, out providerInfo.xmlChunkNames, out providerInfo.xmlChunkData);
-				providerInfo.numOfNotifications = helper.MarshalStringList(NotificationMsgs, out providerInfo.notificationMsgs);
+				providerInfo.numOfProperties = helper.MarshalStringMap(Properties, ref providerInfo.propertiesNames, ref providerInfo.propertiesValues);
+				providerInfo.numOfXmlChunks = helper.MarshalStringMap(XMLChunks, ref providerInfo.xmlChunkNames, ref providerInfo.xmlChunkData);
+				providerInfo.numOfNotifications = helper.MarshalStringList(NotificationMsgs, ref providerInfo.notificationMsgs);
 				providerInfo.providerName = ProviderName;
 				var err = (eDafStubRetCode)_collectProviderInfoDelegate(providerInfo);
 				if (err == eDafStubRetCode.e_DafStub_ERROR_DAF_ADAPTOR_SUCCESS)

@@ -41,6 +41,7 @@ namespace EPNetDAF
         e_BladeType_DLP = 12,
         [Description("EFR")]
         e_BladeType_EFR = 13,
+        efr = e_BladeType_EFR,
         [Description("Threat Emulation")]
         e_BladeType_ThreatEmulation = 14,
         [Description("Remediation")]

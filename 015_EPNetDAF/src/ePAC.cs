@@ -11,6 +11,7 @@ namespace EPNetDAF
 		/// </summary>
 		ePAC_Invalid = -1,
 		ePAC_Connected = 1,
+		dataVault = ePAC_Connected,
 		ePAC_Disconnected = 2,
 		ePAC_Restricted = 3
 	}

@@ -77,6 +77,7 @@ namespace EPNetDAF
 		ePolicyType_DLP_A = 110,
 		[Description("EFR_A")]
 		ePolicyType_EFR_A = 120,
+		EFR = ePolicyType_EFR_A,
 		[Description("Threat Emulation")]
 		ePolicyType_ThreatEmulation = 130,
 	}

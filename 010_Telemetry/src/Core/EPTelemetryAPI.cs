@@ -57,7 +57,7 @@ namespace Telemetry.Core
             {
                 bool timeout;
                 var response = HTTPHelperV40.ReadAsStringSync(
-                        HTTPHelperV40.PostSync(RequestUri, xml, out timeout, null, null, headers, contentType: contentType, content_encoding: Encoding.UTF8)
+                        HTTPHelperV40.PostSync(RequestUri, xml, out timeout, null, null, headers, requestContentType: contentType, encoding: Encoding.UTF8)
                         .Content);
                 bool postSuccess = HandleResponse(response, xml);
                 return postSuccess ? TelemetryResult.Success : TelemetryResult.ServerReject;

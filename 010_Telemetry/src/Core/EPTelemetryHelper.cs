@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Web;
-using Telemetry.Core.Storage;
 using ValteTra.Core;
 using Telemetry.Core.Tasks;
 using ValteTra.Helper;

@@ -39,7 +39,7 @@ namespace Telemetry.OfflineTelemetry
 
         /// <summary>
         /// If construction fails, _db stays null and every method logs and returns without work.
-        /// _task may also be null, and RemoveAndCancel would then be handed null.
+        /// _task may also be null, and RemoveAndCancel then has nothing to remove.
         /// </summary>
         public PersistentTelemetry()
         {
@@ -111,7 +111,10 @@ namespace Telemetry.OfflineTelemetry
 
         public void RemoveAndCancel()
         {
-            Scheduler.instance.RemoveTask(_task, true);
+            if (_task != null)
+            {
+                Scheduler.instance.RemoveTask(_task, true);
+            }
         }
 
         private void PurgeTelemetry()

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
+using SQLiteParameter = Mono.Data.Sqlite.SqliteParameter;
 using System.IO;
 using System.Linq;
 using EPNetAssemblyResolver;
@@ -23,7 +23,7 @@ namespace Telemetry.OfflineTelemetry
 
         static TelemetryDB()
         {
-            _directory = Environment.ExpandEnvironmentVariables(@"%ProgramData%\CheckPoint\TPCommon");
+            _directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"CheckPoint\TPCommon");
             AssemblyResolver.AddDirectory(Paths.SQLiteLibraryPath);
         }
 
