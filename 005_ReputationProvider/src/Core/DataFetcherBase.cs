@@ -62,7 +62,7 @@ namespace ReputationProvider.Core
                     var configurationGet = (IHttpConfigurationGet)configuration;
 
                     var redirected = false;
-                    response = HTTPHelperV40.GetSync(configurationGet.Uri, configurationGet.QueryParms, configurationGet.Proxy, ref redirected, configurationGet.Headers, configurationGet.Timeout);
+                    response = HTTPHelperV40.GetSync(configurationGet.Uri, configurationGet.QueryParms, configurationGet.Proxy, out redirected, configurationGet.Headers, configurationGet.Timeout);
                     // Blocks on the async read; a cancelled read surfaces as AggregateException,
                     // handled below as a timeout.
                     stream = response.Content.ReadAsStreamAsync().Result;
@@ -74,7 +74,7 @@ namespace ReputationProvider.Core
                     data = configurationPost.Data;
 
                     var redirected = false;
-                    response = HTTPHelperV40.PostSync(configurationPost.Uri, configurationPost.Data, ref redirected, configurationPost.QueryParms, configurationPost.Proxy, configurationPost.Headers, configurationPost.Timeout, null, null, null);
+                    response = HTTPHelperV40.PostSync(configurationPost.Uri, configurationPost.Data, out redirected, configurationPost.QueryParms, configurationPost.Proxy, configurationPost.Headers, configurationPost.Timeout, null, null, null);
                     stream = response.Content.ReadAsStreamAsync().Result;
                 }
 

@@ -10,14 +10,14 @@ namespace ReputationProvider.Core
         /// <summary>
         /// Data.Add throws on a duplicate key, so each exception can be enriched only once.
         /// </summary>
-        public static void AddHttpExceptionData(HttpException ex, IHttpConfiguration config, string requestData)
+        public static void AddHttpExceptionData(HttpException ex, IHttpConfiguration config, string requestData = null)
         {
             AddExceptionData(ex, config, requestData);
             ex.Data.Add("HttpCode", ex.GetHttpCode());
             ex.Data.Add("HttpStatus", ex.GetStatusCode());
         }
 
-        public static void AddExceptionData(Exception ex, IHttpConfiguration config, string requestData)
+        public static void AddExceptionData(Exception ex, IHttpConfiguration config, string requestData = null)
         {
             ex.Data.Add("Provider", config.Provider);
             // Evaluates config.Uri, which throws for a configuration that does not override it.

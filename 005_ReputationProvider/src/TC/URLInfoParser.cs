@@ -40,7 +40,7 @@ namespace ReputationProvider.TC
                     var code = ResponseCodeTC.None;
                     // The parsed code is kept in a local only; when parsing fails it stays
                     // ResponseCodeTC.None.
-                    EnumHelper.TryParse(((JToken)obj).SelectToken("response[0].status.code").ToSafeString(), ref code);
+                    EnumHelper.TryParse(((JToken)obj).SelectToken("response[0].status.code").ToSafeString(), out code);
                     info.ResourceName = ((JToken)obj).SelectToken("response[0].resource").ToSafeString();
                     var classification = EnumHelper.GetEnumFromString<URLClassification>(((JToken)obj).SelectToken("response[0].reputation.classification").ToSafeString());
                     var severity = EnumHelper.GetEnumFromString<Severity>(((JToken)obj).SelectToken("response[0].reputation.severity").ToSafeString());

@@ -11,6 +11,14 @@ namespace FR.Entities.Telemetry
         ReputationServerException,
         ReputationCrash,
         UpdatedCertificates,
+        CertificateError,
+
+        // The names that the reputation parts use.
+        ExceptionCaught = ReputationException,
+        ExceptionUnhandled = ReputationCrash,
+        Misc = ReputationServerException,
+        ReputationStartupError = ReputationServerException,
+        CertificateLoaded = UpdatedCertificates,
 
         //--------------- telemetry number limit
         LastSavedNumber = 23999

@@ -14,7 +14,7 @@ using ReputationProvider.Common.Helper;
 using FR.Entities.DTOs;
 using Telemetry;
 using ValteTra.NativeCode;
-using RepContext = FR.Entities.Context;
+using RepContext = Entities.Context;
 using ValteTra.Helper.Log;
 using FR.Entities.RequestData;
 using EPNetAssemblyResolver;
@@ -569,7 +569,7 @@ namespace FRService.Library
 
     private static Tuple<FR.Entities.Enum.CertificateProcessFlags, FR.Entities.Enum.CertificateCategory> GetCertificateDBInfo(string file, string subjectCommonName, string thumbprint)
     {
-      return FR.DAL.DTOs.ElteTecCertificateRepository.FindCertificates(subjectCommonName, thumbprint, file);
+      return FR.DAL.DTOs.ElteTecCertificateRepository.FindCertificates(subjectCommonName, file, thumbprint);
     }
 
     /// <summary>

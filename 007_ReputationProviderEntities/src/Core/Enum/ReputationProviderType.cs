@@ -20,6 +20,11 @@ namespace ReputationProvider.Entities.Core.Enum
         [Description("Threat Cloud Northwind provider")]
         TreatCloud = 4,
 
+        TC = TreatCloud,
+
+        [Description("WildFire provider")]
+        WF = 8,
+
         /// <summary>
         /// Bit9 + TreatCloud = 6, the same as Bit9 | TreatCloud; VirusTotal is not part of All.
         /// </summary>

@@ -55,7 +55,10 @@ namespace ReputationProvider.Entities.TC.Enum
         Spam = 13,
 
         [StringAttribute("Compromised Host")]
-        CompromisedHost = 14
+        CompromisedHost = 14,
+
+        [StringAttribute("Bad")]
+        Bad = -1
 
     }
 }

@@ -16,6 +16,10 @@ namespace ReputationProvider.Entities.TC.Enum
 
         public double Risk { get; set; }
 
+        public JReputationDataDTO()
+        {
+        }
+
         public JReputationDataDTO(FileClassification classification, Severity severity, Confidence confidence, double risk)
         {
             this.Classification = classification;

@@ -9,6 +9,12 @@ namespace ReputationProvider.Entities.TC.Enum
     /// </summary>
     public enum ResponseCodeTC
     {
+        /// <summary>
+        /// No status code could be read from the reply.
+        /// </summary>
+        None = 0,
+        NODATA = None,
+
         [Description("Succeeded to generate reputation")]
         [StringAttribute("SUCCESS")]
         Success = 2001,

@@ -41,6 +41,9 @@ namespace ReputationProvider.Entities.TC.Enum
         Hosting = 10,
 
         [StringAttribute("Parked")]
-        Parked = 11
+        Parked = 11,
+
+        [StringAttribute("Bad")]
+        Bad = -1
     }
 }
