@@ -8,7 +8,6 @@ using ValteTra.NativeCode;
 using RemediationCommon;
 using RemediationCommon.Entities;
 using RemediationCommon.Helper;
-using RemediationCommon.Services;
 using Telemetry;
 using RemediationCommon.Misc;
 

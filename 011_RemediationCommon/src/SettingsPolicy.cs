@@ -628,7 +628,7 @@ namespace RemediationCommon
 
                         CallbackLogManager.Instance.Info(_source, String.Format("Update policy to version '{0}', Name: {1}", this._currentEFRPolicyVersion, SettingsPolicyProvider._currentEFRPolicyName));
                         CallbackLogManager.Instance.Debug(_source, String.Format("New Server Remediation policy received '{0}'", this.SettingsPolicies.EFRPolicy.RemediationPolicy.ToString()));
-                        RegistryHelper.UpdateHiddenButtonsUIConfiguration(
+                        RemediationCommon.Helper.RegistryHelper.UpdateHiddenButtonsUIConfiguration(
                             Instance.SettingsPolicies.EFRPolicy.RemediationPolicy.QuarantinePolicy.AllowUsersToDelete,
                             Instance.SettingsPolicies.EFRPolicy.RemediationPolicy.QuarantinePolicy.AllowUsersToRestore);
 

@@ -1,4 +1,7 @@
-public enum MetadataInfoType
+namespace RemediationCommon.Types
 {
-    DbVersion = 1
+    public enum MetadataInfoType
+    {
+        DbVersion = 1
+    }
 }

@@ -9,7 +9,6 @@ using RemediationCommon.Misc;
 using ValteTra.Core;
 using ValteTra.Helper;
 using ValteTra.Helper.Log;
-using ValteTra.Helper.TelemetryModel.Event;
 using RemediationServiceContractLib;
 using Telemetry;
 using RemediationCommon;

@@ -18,7 +18,7 @@ namespace RemediationCommon.Helper
     /// </summary>
     public static bool IsSignedByCP(string path = null)
     {
-      var skipSignatureCheckValue = RegistryHelper.GetValueByPath(RegistryHelper.OpenKey_Software_x86(false), "WeldeVel\\Endpoint Security\\Remediation", "SkipSignatureCheck");
+      var skipSignatureCheckValue = ValteTra.Helper.RegistryHelper.GetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false), "WeldeVel\\Endpoint Security\\Remediation", "SkipSignatureCheck");
       if (skipSignatureCheckValue == null)
       {
         if (path == null)

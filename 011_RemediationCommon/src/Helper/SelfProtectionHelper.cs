@@ -6,6 +6,7 @@ using EPNetDAF;
 using ValteTra.Helper;
 using ValteTra.Core;
 using ValteTra.Helper.Log;
+using EPNetDAF.ComServices;
 
 namespace RemediationCommon.Helper
 {
