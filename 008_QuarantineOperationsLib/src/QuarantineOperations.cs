@@ -220,11 +220,11 @@ namespace QuarantineOperationsLib
         {
             if (_isFileStream)
             {
-                HashDetailsHelper.GetHashDetails(_fileContent, out _hashDetails);
+                HashDetailsHelper.GetHashDetails(_fileContent, ref _hashDetails);
             }
             else
             {
-                HashDetailsHelper.GetHashDetails(_filePath, out _hashDetails);
+                HashDetailsHelper.GetHashDetails(_filePath, ref _hashDetails);
             }
         }
 
@@ -311,7 +311,7 @@ namespace QuarantineOperationsLib
         internal void ReleaseFileLocks(string filePath)
         {
             Rstrtmgr.REBOOT_REASON rebootReason = Rstrtmgr.REBOOT_REASON.RmRebootReasonNone;
-            var processes = FileHelper.GetProcessesUsingFile(filePath, ref rebootReason);
+            var processes = FileHelper.GetProcessesUsingFile(filePath, out rebootReason);
             foreach (var p in processes)
             {
                 try

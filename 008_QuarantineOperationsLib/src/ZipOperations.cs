@@ -4,6 +4,7 @@ using ValteTra.Helper;
 using ValteTra.Core;
 using ValteTra.Entities;
 using ValteTra.Helper.Log;
+using ValteTra.Helper.FileSecurity;
 using ValteTra.NativeCode;
 using RemediationCommon;
 using RemediationCommon.Entities;
