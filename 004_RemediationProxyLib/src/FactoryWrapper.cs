@@ -85,16 +85,19 @@ namespace RemediationProxyLib
                         // All service notifications for channels from this factory are dispatched
                         // to this single callback object.
                         InstanceContext instanceCtx = new InstanceContext(callback_);
-                        // ReceiveTimeout set to the maximum keeps an idle duplex channel from
-                        // timing out while it waits for notifications; message size is raised to
-                        // the largest Int32 value so large replies are not rejected.
-                        NetNamedPipeBinding binding = new NetNamedPipeBinding() { ReceiveTimeout = TimeSpan.MaxValue, MaxReceivedMessageSize = Int32.MaxValue };
-                        EndpointAddress address = new EndpointAddress(RemediationServiceContrac.RemediationPipeUri);
+                        // The binding has no receive timeout, so an idle duplex channel does
+                        // not time out while it waits for notifications, and takes messages of
+                        // any size, so large replies are not rejected.
+                        Binding binding = RemediationServiceContrac.CreateBinding();
+                        EndpointAddress address = new EndpointAddress(RemediationServiceContrac.RemediationServiceUri);
                         factory_ = new DuplexChannelFactory<IRemediationService>(instanceCtx, binding, address);
                         // Lets the service impersonate the calling Windows identity when it
                         // handles a request.
                         factory_.Credentials.Windows.AllowedImpersonationLevel = TokenImpersonationLevel.Impersonation;
                         factory_.Endpoint.Behaviors.Add(new AddMessageHeadersBehavior());
+                        // Opened at once: two threads that create channels on an unopened
+                        // factory at the same time make it throw.
+                        factory_.Open();
                     }
 
                     return factory_;

@@ -24,6 +24,8 @@ namespace QuarantineOperationsLib
     {
         None = 0,
         LockFile = 1,
+        // A file on disk: it is locked, and its hashes are computed from it.
+        RecalcHashes = LockFile,
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ using ValteTra.Helper.Log;
 using RemediationCommon.Entities;
 using RemediationCommon.Helper;
 using RemediationCommon.Misc;
-using RemediationCommon.WMI;
+
 using RemediationDBLib;
 using RemediationServiceContractLib;
 using RemediationServiceLib.Helper;
@@ -160,7 +160,7 @@ namespace RemediationServiceLib
 
         private void HandleUnfinishedRequest()
         {
-            Request request;
+            RemediationDBLib.Request request;
             _db.GetRequest(_unfinishedRequestId, out request);
 
             QuarantineRequest quarantineRequest = new QuarantineRequest();
@@ -198,14 +198,14 @@ namespace RemediationServiceLib
         /// Archive size is read from the archive file on disk, so the backup must have written it
         /// already. Attributes default to 0 because content-based backups carry none.
         /// </summary>
-        public Quarantine MetadataToQuarantine(FileMetadata metadata)
+        public RemediationDBLib.Quarantine MetadataToQuarantine(FileMetadata metadata)
         {
             FileSecurityInfo fileSecurityInfo = null;
             fileSecurityInfo = FileSecurityConverter.ToFileSecurityInfo(metadata.Sddl);
             FileInfo info = new FileInfo(metadata.QuarantinePath);
             UInt64 quarantineFileSize = (UInt64)info.Length;
 
-            Quarantine quarantine = new Quarantine
+            RemediationDBLib.Quarantine quarantine = new RemediationDBLib.Quarantine
             {
                 RequestId = _requestInfo.RequestId,
                 ArchivePath = metadata.QuarantinePath,
@@ -223,7 +223,7 @@ namespace RemediationServiceLib
 
         public void SaveMetadata(FileMetadata metadata)
         {
-            Quarantine quarantine = MetadataToQuarantine(metadata);
+            RemediationDBLib.Quarantine quarantine = MetadataToQuarantine(metadata);
             _db.AddRequest(quarantine);
         }
 

@@ -85,7 +85,7 @@ namespace RemediationServiceLib
             try
             {
                 // Add the request to the request table before handle it.
-                var request = new Request
+                var request = new RemediationDBLib.Request
                 {
                     Id = _requestInfo.RequestId,
                     Type = _requestType,

@@ -35,7 +35,7 @@ namespace RemediationServiceLib
         {
             // The fetched request is not used. The flags are not stored with the request, so a
             // resumed restore runs with no flags set: no overwrite and no delete from the store.
-            Request request;
+            RemediationDBLib.Request request;
             _db.GetRequest(unfinishedRequestId, out request);
 
             RestorationRequest restorationRequest = new RestorationRequest();
@@ -98,9 +98,9 @@ namespace RemediationServiceLib
                 /* Note:
                 * For restore operation, we do not want to terminate the process or recalc hashes
                 */
-                using (var quarantineOperation = new QuarantineOperations(_filePath, null, _hashDetails))
+                using (var quarantineOperation = new QuarantineOperations(_filePath, null, _hashDetails, QuarantineOperationsFlags.None))
                 {
-                    Quarantine quarantine;
+                    RemediationDBLib.Quarantine quarantine;
                     _db.GetQuarantine(_requestInfo.QuarantineId, out quarantine);
 
                     // With the flag off, RestoreFile is passed false for overwrite, so it is asked
@@ -135,7 +135,7 @@ namespace RemediationServiceLib
         /// zero attributes and administrator-only security under the file-stream folder, not with
         /// their recorded security descriptor.
         /// </summary>
-        private static FileMetadata GetFileMetadataForRestore(Quarantine quarantine)
+        private static FileMetadata GetFileMetadataForRestore(RemediationDBLib.Quarantine quarantine)
         {
             var quarantineRequest = new QuarantineRequest();
             quarantineRequest.GetRequestById(quarantine.RequestId);

@@ -162,6 +162,12 @@ namespace RemediationDBLib
         {
             var updated = false;
 
+            // Unix has no Windows ACLs: the file keeps the permissions it was created with.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                return;
+            }
+
             if (path == null)
             {
                 path = Path.Combine(_dbDirectory, "RemediationDB.db");
@@ -262,7 +268,7 @@ namespace RemediationDBLib
 
         public static void Initialize(string dbDirectory, string dbBackupDirectory, string dbCorruptedBackupDirectory)
         {
-            _connection = String.Format("default isolationlevel=ReadCommitted;Data Source = {0}\\{1};Version=3;Pooling=True;Max Pool Size=100; journal mode=WAL;", dbDirectory, "RemediationDB.db");
+            _connection = String.Format("default isolationlevel=ReadCommitted;Data Source = {0};Version=3;Pooling=True;Max Pool Size=100; journal mode=WAL;", Path.Combine(dbDirectory, "RemediationDB.db"));
             RemediationDBContext.SetConnectionString(_connection);
 
             _dbDirectory = dbDirectory;
@@ -315,11 +321,11 @@ namespace RemediationDBLib
             request.UpdateRequest();
         }
 
-        public void UpdateRequestStatus(long RequestId)
+        public void UpdateRequestStatus(long RequestId, RequestStatus status)
         {
             using (var context = new RemediationDBContext())
             {
-                context.Execute(SQLCommands.UpdateRequestStatus, RequestId);
+                context.Execute(SQLCommands.UpdateRequestStatus, (int)status, RequestId);
             }
         }
 
@@ -493,7 +499,7 @@ namespace RemediationDBLib
             using (var context = new RemediationDBContext())
             {
                 var pastDate = DateTime.Now.AddDays(-1 * daysExpirationNumber);
-                var entries = context.ExecuteReader(SQLCommands.GetQuarantineExpiredIds, pastDate);
+                var entries = context.ExecuteReader(SQLCommands.GetQuarantineExpiredIds, pastDate.ToUnixTime());
                 var quarantines = new List<Int64>(entries.Select(e => Int64.Parse(e["RequestId"])).ToArray());
                 return quarantines;
             }
