@@ -234,6 +234,11 @@ namespace ValteTra.Helper
 
     private static IEnumerable<string> GetWMIStringValue(string wmiClass, string name)
     {
+      // Unix has no WMI classes to read.
+      if (Environment.OSVersion.Platform == PlatformID.Unix)
+      {
+        yield break;
+      }
       var managementClass = new ManagementClass(wmiClass);
       foreach (ManagementObject mo in managementClass.GetInstances())
       {

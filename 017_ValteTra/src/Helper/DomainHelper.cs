@@ -14,6 +14,11 @@ namespace ValteTra.Helper
     {
       // The buffer holds 260 chars. If the DNS domain is longer, or empty on a machine outside a
       // domain, the default is returned.
+      if (System.Environment.OSVersion.Platform == System.PlatformID.Unix)
+      {
+        string domain = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
+        return string.IsNullOrEmpty(domain) ? defaultValue : domain;
+      }
       var sb = new StringBuilder(260); // limit
       var size = (uint)sb.Capacity;
 

@@ -89,6 +89,11 @@ namespace ValteTra.Helper
         /// </summary>
         public static bool DeleteFile(SafeFileHandle handle)
         {
+            // Unix: the open file's name is unlinked; the data goes when the last handle closes.
+            if (IsUnix)
+            {
+                return Mono.Unix.Native.Syscall.unlink(Mono.Unix.UnixPath.ReadLink("/proc/self/fd/" + handle.DangerousGetHandle())) == 0;
+            }
             Kernel32.FileInformation fileDeleteInformation = new Kernel32.FileInformation();
             fileDeleteInformation.FILE_DISPOSITION_INFO.DeleteFile = true;
             // The size passed is that of the disposition struct alone, not of the whole
@@ -151,6 +156,12 @@ namespace ValteTra.Helper
 
         public static void MarkToDeleteAfterReboot(string file)
         {
+            // Unix deletes files that are in use, so there is nothing to wait for a reboot for.
+            if (IsUnix)
+            {
+                TryDeleteFile(file);
+                return;
+            }
             if (File.Exists(file))
             {
                 // A null target with the delay flag queues a delete in
@@ -294,6 +305,11 @@ namespace ValteTra.Helper
         private static bool GetFileInformation(string filepath, out Kernel32.BY_HANDLE_FILE_INFORMATION fileInfo)
         {
             fileInfo = new Kernel32.BY_HANDLE_FILE_INFORMATION();
+            if (IsUnix)
+            {
+                Mono.Unix.Native.Stat stat;
+                return Mono.Unix.Native.Syscall.stat(filepath, out stat) == 0 && ToFileInformation(stat, out fileInfo);
+            }
 
             // BackupSemantics lets directories be opened too; the wide share mode avoids failing
             // on files others hold open.
@@ -313,7 +329,34 @@ namespace ValteTra.Helper
 
         private static bool GetFileInformation(SafeFileHandle handle, out Kernel32.BY_HANDLE_FILE_INFORMATION fileInfo)
         {
+            if (IsUnix)
+            {
+                Mono.Unix.Native.Stat stat;
+                fileInfo = new Kernel32.BY_HANDLE_FILE_INFORMATION();
+                return Mono.Unix.Native.Syscall.fstat((int)handle.DangerousGetHandle(), out stat) == 0 && ToFileInformation(stat, out fileInfo);
+            }
             return Kernel32.GetFileInformationByHandle(handle, out fileInfo);
+        }
+
+        /// <summary>
+        /// Unix: the device, inode and link count that stat gives stand for the volume, file index
+        /// and number of links.
+        /// </summary>
+        private static bool ToFileInformation(Mono.Unix.Native.Stat stat, out Kernel32.BY_HANDLE_FILE_INFORMATION fileInfo)
+        {
+            fileInfo = new Kernel32.BY_HANDLE_FILE_INFORMATION
+            {
+                VolumeSerialNumber = (uint)stat.st_dev,
+                FileIndexHigh = (uint)(stat.st_ino >> 32),
+                FileIndexLow = (uint)stat.st_ino,
+                NumberOfLinks = (uint)stat.st_nlink
+            };
+            return true;
+        }
+
+        private static bool IsUnix
+        {
+            get { return Environment.OSVersion.Platform == PlatformID.Unix; }
         }
 
         /// <summary>
@@ -322,6 +365,12 @@ namespace ValteTra.Helper
         /// </summary>
         public static SafeFileHandle LockFile(string filePath)
         {
+            // Unix has no share modes: the file is opened for reading and writing, and an invalid
+            // handle is returned when that fails.
+            if (IsUnix)
+            {
+                return new SafeFileHandle((IntPtr)Mono.Unix.Native.Syscall.open(filePath, Mono.Unix.Native.OpenFlags.O_RDWR), true);
+            }
             SafeFileHandle fileHandle = new SafeFileHandle(Kernel32.CreateFile(filePath, EFileAccess.GenericRead | EFileAccess.GenericWrite | EFileAccess.Delete, EFileShare.None, IntPtr.Zero, ECreationDisposition.OpenExisting, EFileAttributes.Normal, IntPtr.Zero), true);
 
             return fileHandle;
@@ -330,6 +379,11 @@ namespace ValteTra.Helper
         public static IEnumerable<string> GetFileLinks(string filepath)
         {
             var links = new List<string>();
+            // Unix cannot list the other names of a file.
+            if (IsUnix)
+            {
+                return links;
+            }
 
             uint stringLength = 0;
             int errorCode = 0;

@@ -65,8 +65,21 @@ namespace ValteTra.Helper
         public static FileSecurityInfo ToFileSecurityInfo(string sddl)
         {
             System.Security.AccessControl.FileSecurity fs = new System.Security.AccessControl.FileSecurity();
-            fs.SetSecurityDescriptorSddlForm(sddl);
+            SetSddl(fs, sddl);
             return fs.ToFileSecurityInfo();
+        }
+
+        /// <summary>
+        /// Mono reads no SDDL with an empty DACL ("D:"). Unix applies no descriptor anyway, so
+        /// there the empty DACL is left out.
+        /// </summary>
+        private static void SetSddl(System.Security.AccessControl.FileSecurity fs, string sddl)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix && sddl.EndsWith("D:"))
+            {
+                sddl = sddl.Substring(0, sddl.Length - 2);
+            }
+            fs.SetSecurityDescriptorSddlForm(sddl);
         }
 
         /// <summary>
@@ -127,7 +140,7 @@ namespace ValteTra.Helper
             System.Security.AccessControl.FileSecurity fs = new System.Security.AccessControl.FileSecurity();
             try
             {
-                fs.SetSecurityDescriptorSddlForm(sddl);
+                SetSddl(fs, sddl);
             }
             catch (Exception ex)
             {

@@ -22,7 +22,10 @@ namespace ValteTra.Helper
         {
             if (p.HasExited)
                 return true;
-            if (!ValteTra.NativeCode.Kernel32.TerminateProcess(p.Handle, uExitCode))
+            // Unix: the process is killed; it cannot be given an exit code.
+            if (IsUnix)
+                p.Kill();
+            else if (!ValteTra.NativeCode.Kernel32.TerminateProcess(p.Handle, uExitCode))
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             if (!milliseconds.HasValue)
                 p.WaitForExit();
@@ -53,6 +56,10 @@ namespace ValteTra.Helper
         /// <exception cref="Exception">Thrown if the file path of the process cannot be retrieved</exception>
         public static string GetFullPath(this Process p)
         {
+            if (IsUnix)
+            {
+                return GetUnixImagePath(p);
+            }
             // Paths longer than 1024 characters make the call fail, which throws a Win32Exception.
             var fileNameBuilder = new StringBuilder(1024);
             uint bufferSize = (uint)fileNameBuilder.Capacity;
@@ -128,6 +135,27 @@ namespace ValteTra.Helper
             string processName = Path.GetFileNameWithoutExtension(executable);
             bool isFullPath = PathHelper.IsPathRooted(executable);
 
+            // Unix: programs run under mono are all named after mono, so every process is matched
+            // by its image path.
+            if (IsUnix)
+            {
+                foreach (var p in Process.GetProcesses())
+                {
+                    string path;
+                    try
+                    {
+                        path = GetUnixImagePath(p);
+                    }
+                    catch (Exception)
+                    {
+                        continue;
+                    }
+                    if ((isFullPath && string.Compare(path, executable, true) == 0) || (!isFullPath && string.Compare(Path.GetFileNameWithoutExtension(path), processName, true) == 0))
+                        yield return p;
+                }
+                yield break;
+            }
+
             // Matching is by process name first; for a full path, each candidate's image path is
             // then compared ignoring case, and processes whose path cannot be read are skipped.
             foreach (var p in Process.GetProcessesByName(processName))
@@ -139,6 +167,30 @@ namespace ValteTra.Helper
                 if ((isFullPath && string.Compare(path, executable, true) == 0) || (!isFullPath && string.Compare(p.ProcessName, processName, true) == 0))
                     yield return p;
             }
+        }
+
+        private static bool IsUnix
+        {
+            get { return Environment.OSVersion.Platform == PlatformID.Unix; }
+        }
+
+        /// <summary>
+        /// The file that the process runs; for a program run under mono, the assembly that mono
+        /// runs.
+        /// </summary>
+        private static string GetUnixImagePath(Process p)
+        {
+            string proc = "/proc/" + p.Id + "/";
+            string image = Mono.Unix.UnixPath.ReadLink(proc + "exe");
+            if (Path.GetFileName(image).StartsWith("mono", StringComparison.Ordinal))
+            {
+                string assembly = File.ReadAllText(proc + "cmdline").Split('\0').Skip(1).FirstOrDefault(a => !a.StartsWith("-") && (a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || a.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)));
+                if (assembly != null)
+                {
+                    image = Path.Combine(Mono.Unix.UnixPath.ReadLink(proc + "cwd"), assembly);
+                }
+            }
+            return image;
         }
 
         public static int RunProcess(string processPath, string processArguments = "")

@@ -207,6 +207,11 @@ namespace ValteTra.Helper
         public static IEnumerable<SessionInfo> GetSessionsInfo()
         {
             var retVal = new List<SessionInfo>();
+            // Unix has no terminal services sessions to take a user from.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                return retVal;
+            }
             // Get the list of all terminal services sessions
             IntPtr pSessionInfo = IntPtr.Zero;
             int sessionCount = 0;

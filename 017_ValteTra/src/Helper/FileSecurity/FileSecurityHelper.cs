@@ -8,7 +8,8 @@ namespace ValteTra.Helper.FileSecurity
 {
     /// <summary>
     /// Owner and access control lists of files and folders. Unix has no Windows ACLs: there the
-    /// owner is left as it is and no security descriptor is read or written.
+    /// owner is left as it is, a file's descriptor is read as owned by Administrators, and none is
+    /// written.
     /// </summary>
     public static class FileSecurityHelper
     {
@@ -53,13 +54,13 @@ namespace ValteTra.Helper.FileSecurity
         }
 
         /// <summary>
-        /// The file's owner, group and access rules; null where there are none to read.
+        /// The file's owner, group and access rules.
         /// </summary>
         public static System.Security.AccessControl.FileSecurity GetFileSecurity(string path)
         {
             if (IsUnix)
             {
-                return null;
+                return FileSecurityConverter.MakeFileSecurity("O:BA");
             }
             return File.GetAccessControl(path, AccessControlSections.Owner | AccessControlSections.Group | AccessControlSections.Access);
         }

@@ -55,6 +55,11 @@ namespace ValteTra.Helper.FileSecurity
             {
                 return false;
             }
+            // Unix: the reparse points there are symbolic links.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                return new Mono.Unix.UnixSymbolicLinkInfo(path).IsSymbolicLink;
+            }
             using (new AdjustPrivilegeHelper(TokenSource.CurrentThread, Privilege.SE_BACKUP_NAME))
             {
                 using (SafeFileHandle fileHandle = ReparsePoint.OpenReparsePoint(path, EFileAccess.GenericRead))
@@ -130,6 +135,10 @@ namespace ValteTra.Helper.FileSecurity
                     throw new ArgumentException("path '{0}' specified is not a symbolic link.", path);
                 }
                 return null;
+            }
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                return new Mono.Unix.UnixSymbolicLinkInfo(path).ContentsPath;
             }
             using (new AdjustPrivilegeHelper(TokenSource.CurrentThread, Privilege.SE_BACKUP_NAME))
             {

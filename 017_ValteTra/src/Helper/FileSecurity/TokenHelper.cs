@@ -15,6 +15,12 @@ namespace ValteTra.Helper.FileSecurity
         /// </summary>
         public static IntPtr GetProcessToken(uint desiredAccess, out IntPtr handle)
         {
+            // Unix has no access tokens: no token, so privilege changes do nothing.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                handle = IntPtr.Zero;
+                return IntPtr.Zero;
+            }
             CallbackLogManager.Instance.DebugFormat(_source, string.Format("GetProcessToken begins - pid={0}", Kernel32.GetCurrentProcessId()));
             IntPtr token = IntPtr.Zero;
             handle = Kernel32.GetCurrentProcess();
@@ -37,6 +43,13 @@ namespace ValteTra.Helper.FileSecurity
         /// </summary>
         public static IntPtr GetThreadToken(uint desiredAccess, out IntPtr handle)
         {
+
+            // Unix has no access tokens: no token, so privilege changes do nothing.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                handle = IntPtr.Zero;
+                return IntPtr.Zero;
+            }
             CallbackLogManager.Instance.DebugFormat(_source, string.Format("GetThreadToken begins - tid={0}", Kernel32.GetCurrentThreadId()));
             IntPtr token = IntPtr.Zero;
             handle = Kernel32.GetCurrentThread();
