@@ -74,7 +74,7 @@ namespace RemediationServiceLib
 
         /// <summary>
         /// Content-based request: with file content set, the backup is taken from the bytes and
-        /// hashes are not recalculated. The remediation type stays at its default.
+        /// hashes are not recalculated. It is a quarantine only: there is no file on disk to delete.
         /// </summary>
         public QuarantineHandler(string fileName, byte[] fileContent, 
             string incidentId, Int64 requestId, bool isFileStream = false, TargetInfo targetInfo = null)
@@ -83,6 +83,7 @@ namespace RemediationServiceLib
             _fileContent = fileContent;
             _requestInfo.QuarantineId = requestId;
             _filePath = fileName;
+            _remediationType = RemediationType.Quarantine;
             _isFileStream = isFileStream;
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -33,11 +34,12 @@ namespace RemediationServiceLib.Helper
 
         /// <summary>
         /// Terminates the processes; with a creation time (Unix milliseconds, UTC) only those that
-        /// started then. False when no process is left to terminate.
+        /// started then, to the second, as Mono reads start times to a few milliseconds. False when
+        /// no process is left to terminate.
         /// </summary>
         public static bool TerminateProcessHelper(IEnumerable<Process> processes, bool ignoreReputation, ref HashDetails hashDetails, long creationTime = 0)
         {
-            var targets = processes.Where(p => creationTime == 0 || p.StartTime.ToUnixTimeInMilliseconds(isUtc: true) == creationTime).ToList();
+            var targets = processes.Where(p => creationTime == 0 || Math.Abs(p.StartTime.ToUnixTimeInMilliseconds(isUtc: true) - creationTime) < 1000).ToList();
             if (targets.Count == 0)
             {
                 return false;

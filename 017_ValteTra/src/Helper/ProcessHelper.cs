@@ -22,10 +22,17 @@ namespace ValteTra.Helper
         {
             if (p.HasExited)
                 return true;
-            // Unix: the process is killed; it cannot be given an exit code.
+            // Unix: the process is killed, without an exit code of its own, and is watched until it
+            // is gone, as another process's child cannot be waited for.
             if (IsUnix)
+            {
                 p.Kill();
-            else if (!ValteTra.NativeCode.Kernel32.TerminateProcess(p.Handle, uExitCode))
+                var watch = Stopwatch.StartNew();
+                while (!p.HasExited && (!milliseconds.HasValue || watch.ElapsedMilliseconds < milliseconds.Value))
+                    System.Threading.Thread.Sleep(50);
+                return p.HasExited;
+            }
+            if (!ValteTra.NativeCode.Kernel32.TerminateProcess(p.Handle, uExitCode))
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             if (!milliseconds.HasValue)
                 p.WaitForExit();

@@ -1,0 +1,272 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using RemediationProxyLib;
+using RemediationServiceContractLib;
+using ValteTra.Helper;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The remediation service's jobs, asked through the real proxy of a running service.
+    /// </summary>
+    [Collection("service")]
+    [Trait("Category", "Service")]
+    public class RemediationServiceTests
+    {
+        private readonly ServiceFixture _service;
+        private RemediationProxy _proxy;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "fr-files-" + Guid.NewGuid().ToString("N"));
+
+        public RemediationServiceTests(ServiceFixture service)
+        {
+            _service = service;
+            _proxy = service.Proxy;
+            Directory.CreateDirectory(_dir);
+        }
+
+        private string MakeFile(string name, string text)
+        {
+            string path = Path.Combine(_dir, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        private Quarantine GetQuarantine(long id)
+        {
+            Quarantine quarantine;
+            _proxy.GetQuarantineById(id, out quarantine);
+            return quarantine;
+        }
+
+        private RequestInfo Remediate(string path, RemediationType type, string incident = null)
+        {
+            return ServiceFixture.Run(cb => _proxy.RemediateFile(path, type, incident, true, null, cb));
+        }
+
+        [Fact]
+        public void Subscribe_SubscribedClientIsToldOfRequestsWithoutTheirOwnCallback()
+        {
+            Assert.True(RemediationProxy.IsServiceAlive());
+            long id = _proxy.RemediateFile(Path.Combine(_dir, "none"), RemediationType.Delete);
+
+            for (int i = 0; i < 100 && !_service.Notifications.Any(n => n.RequestId == id && n.Status == RequestStatus.FileNotExist); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Contains(_service.Notifications, n => n.RequestId == id && n.Status == RequestStatus.FileNotExist);
+        }
+
+        [Fact]
+        public void Quarantine_ArchivesTheFileEncryptedAndEveryQueryFindsIt()
+        {
+            string incident = Guid.NewGuid().ToString();
+            string path = MakeFile("q.txt", "quarantine me please");
+            RequestInfo info = Remediate(path, RemediationType.Quarantine, incident);
+
+            Assert.Equal(RequestStatus.Success, info.Status);
+            Assert.True(File.Exists(path));
+            Quarantine quarantine = GetQuarantine(info.QuarantineId);
+            Assert.Equal(path, quarantine.OriginalPath);
+            Assert.Equal(incident, quarantine.IncidentId);
+            Assert.Equal((ulong)20, quarantine.Size);
+            Assert.Null(quarantine.DeleteId);
+            byte[] archive = File.ReadAllBytes(quarantine.ArchivePath);
+            Assert.Equal(0, Encoding.ASCII.GetString(archive).IndexOf("quarantine me", StringComparison.Ordinal) + 1);
+
+            long[] ids;
+            _proxy.GetQuarantineList(out ids);
+            Assert.Contains(info.RequestId, ids);
+            _proxy.GetQuarantineListByIncidentId(incident, out ids);
+            Assert.Equal(new[] { info.RequestId }, ids);
+            _proxy.GetQuarantineListByPath(path, out ids);
+            Assert.Contains(info.RequestId, ids);
+            _proxy.GetQuarantineListByMD5("quarantine me please".StringToMD5(), out ids);
+            Assert.Contains(info.RequestId, ids);
+            _proxy.GetRequestsList(out ids);
+            Assert.Contains(info.RequestId, ids);
+            _proxy.GetListFromDBByIncidentIDClientIDAndType(incident, ClientIdentifier.UI, RequestType.Quarantine, out ids);
+            Assert.Equal(new[] { info.RequestId }, ids);
+            long count;
+            _proxy.GetNumberOfNotDeletedQuarantineFiles(out count);
+            Assert.True(count >= 1);
+            Request request;
+            _proxy.GetRequestById(info.RequestId, out request);
+            Assert.Equal(RequestType.Quarantine, request.Type);
+            Assert.Equal(RequestStatus.Success, request.Status);
+            Assert.Equal(ClientIdentifier.UI, request.ClientID);
+        }
+
+        [Fact]
+        public void Queries_OnIdsThatDoNotExistAnswerEmpty()
+        {
+            Request request;
+            _proxy.GetRequestById(12345, out request);
+            Assert.Null(request);
+            Assert.Null(GetQuarantine(12345));
+            TerminatedProcess[] processes;
+            _proxy.GetTerminatedProcessesById(12345, out processes);
+            Assert.Empty(processes);
+            long[] ids;
+            _proxy.GetQuarantineListByIncidentId("no such incident", out ids);
+            Assert.Empty(ids);
+        }
+
+        [Fact]
+        public void DeleteAndBackup_ArchiveTheFileAndDeleteIt()
+        {
+            foreach (var type in new[] { RemediationType.Delete, RemediationType.Backup })
+            {
+                string path = MakeFile(type + ".txt", "to delete");
+                RequestInfo info = Remediate(path, type);
+
+                Assert.Equal(RequestStatus.Success, info.Status);
+                Assert.False(File.Exists(path));
+                Assert.True(File.Exists(GetQuarantine(info.QuarantineId).ArchivePath));
+            }
+        }
+
+        [Fact]
+        public void RemediateFileStream_ArchivesTheContent()
+        {
+            RequestInfo info = ServiceFixture.Run(cb => _proxy.RemediateFileStream("stream.bin", Encoding.ASCII.GetBytes("streamed bytes"), "stream-incident", null, cb));
+
+            Assert.Equal(RequestStatus.Success, info.Status);
+            Quarantine quarantine = GetQuarantine(info.QuarantineId);
+            Assert.Equal((ulong)14, quarantine.Size);
+            Assert.True(File.Exists(quarantine.ArchivePath));
+        }
+
+        [Fact]
+        public void RestoreAndDeleteById_PutTheFileBackAndRemoveTheArchive()
+        {
+            string path = MakeFile("r.txt", "restore me");
+            long quarantineId = Remediate(path, RemediationType.Delete).QuarantineId;
+
+            Assert.Equal(RequestStatus.Success, ServiceFixture.Run(cb => _proxy.RestoreFileFromQuarantine(quarantineId, FileRestoreFlags.None, cb)).Status);
+            Assert.Equal("restore me", File.ReadAllText(path));
+
+            Assert.Equal(RequestStatus.Failure, ServiceFixture.Run(cb => _proxy.RestoreFileFromQuarantine(quarantineId, FileRestoreFlags.None, cb)).Status);
+            File.WriteAllText(path, "changed");
+            Assert.Equal(RequestStatus.Success, ServiceFixture.Run(cb => _proxy.RestoreFileFromQuarantine(quarantineId, FileRestoreFlags.OverwriteIfExists, cb)).Status);
+            Assert.Equal("restore me", File.ReadAllText(path));
+
+            string other = Path.Combine(_dir, "elsewhere.txt");
+            RequestInfo moved = ServiceFixture.Run(cb => _proxy.RestoreFileFromQuarantineToPath(quarantineId, other, FileRestoreFlags.DeleteQuarantinedFile, cb));
+            Assert.Equal(RequestStatus.Success, moved.Status);
+            Assert.Equal("restore me", File.ReadAllText(other));
+            Quarantine quarantine = GetQuarantine(quarantineId);
+            Assert.Equal(moved.RequestId, quarantine.DeleteId);
+            Assert.Equal(moved.RequestId, quarantine.RestoreId);
+            Assert.False(File.Exists(quarantine.ArchivePath));
+
+            long secondId = Remediate(MakeFile("d.txt", "drop me"), RemediationType.Quarantine).QuarantineId;
+            RequestInfo deleted = ServiceFixture.Run(cb => _proxy.DeleteQuarantinedFileById(secondId, cb));
+            Assert.Equal(RequestStatus.Success, deleted.Status);
+            Assert.Equal(deleted.RequestId, GetQuarantine(secondId).DeleteId);
+            Assert.False(File.Exists(GetQuarantine(secondId).ArchivePath));
+        }
+
+        [Fact]
+        public void DeleteAll_RemovesEveryArchive()
+        {
+            long id = Remediate(MakeFile("all.txt", "one of all"), RemediationType.Quarantine).QuarantineId;
+
+            Assert.Equal(RequestStatus.Success, ServiceFixture.Run(cb => _proxy.DeleteAllQuarantinedFiles(cb)).Status);
+
+            long count;
+            _proxy.GetNumberOfNotDeletedQuarantineFiles(out count);
+            Assert.Equal(0, count);
+            Assert.False(File.Exists(GetQuarantine(id).ArchivePath));
+        }
+
+        [Fact]
+        public void Import_TakesAnArchiveIntoTheQuarantine()
+        {
+            string path = MakeFile("i.txt", "imported");
+            Quarantine original = GetQuarantine(Remediate(path, RemediationType.Quarantine).QuarantineId);
+            string archive = Path.Combine(_dir, "export.zip");
+            File.Copy(original.ArchivePath, archive);
+            ServiceFixture.Run(cb => _proxy.DeleteQuarantinedFileById(original.Id, cb));
+
+            long id = _proxy.QuarantineImport(archive);
+
+            Quarantine imported = GetQuarantine(id);
+            Assert.Equal(original.Size, imported.Size);
+            Assert.Equal(original.MD5, imported.MD5);
+            Assert.True(File.Exists(imported.ArchivePath));
+            Assert.Contains(Environment.MachineName, imported.OriginalPath);
+        }
+
+        [Fact]
+        public void TerminateProcess_ByPidWithAndWithoutCreationTime()
+        {
+            Process sleeper = Process.Start("sleep", "300");
+            long creationTime = sleeper.StartTime.ToUnixTimeInMilliseconds(isUtc: true);
+
+            Assert.Equal(RequestStatus.ProcessNotExists, ServiceFixture.Run(cb => _proxy.TerminateProcess(sleeper.Id, creationTime + 60000, null, true, cb)).Status);
+            Assert.False(sleeper.HasExited);
+
+            RequestInfo info = ServiceFixture.Run(cb => _proxy.TerminateProcess(sleeper.Id, creationTime, "term-incident", true, cb));
+            Assert.Equal(RequestStatus.Success, info.Status);
+            Assert.True(sleeper.WaitForExit(5000));
+
+            Process other = Process.Start("sleep", "300");
+            Assert.Equal(RequestStatus.Success, ServiceFixture.Run(cb => _proxy.TerminateProcess(other.Id, 0, null, true, cb)).Status);
+            Assert.True(other.WaitForExit(5000));
+
+            TerminatedProcess[] processes;
+            _proxy.GetTerminatedProcessesById(info.RequestId, out processes);
+            Assert.Equal(sleeper.Id, processes.Single().ProcessId);
+            Assert.Equal("/usr/bin/sleep", processes.Single().Path);
+        }
+
+        [Fact]
+        public void TerminateProcess_ByPathEndsEveryProcessOfThatFile()
+        {
+            string copy = Path.Combine(_dir, "sleeper");
+            File.Copy("/usr/bin/sleep", copy);
+            Mono.Unix.Native.Syscall.chmod(copy, Mono.Unix.Native.FilePermissions.ALLPERMS);
+            Process first = Process.Start(copy, "300");
+            Process second = Process.Start(copy, "300");
+
+            Assert.Equal(RequestStatus.Success, ServiceFixture.Run(cb => _proxy.TerminateProcess(copy, 0, null, true, null, cb)).Status);
+            Assert.True(first.WaitForExit(5000) && second.WaitForExit(5000));
+        }
+
+        [Fact]
+        public void Restart_KeepsWhatTheDatabaseHoldsAndResumesCutOffRequests()
+        {
+            long kept = Remediate(MakeFile("kept.txt", "kept"), RemediationType.Quarantine).QuarantineId;
+            string cutOff = MakeFile("cut.txt", "cut off");
+            long cutOffId = kept + 1;
+
+            _service.Stop();
+            RemediationDBLib.RemediationDB.Initialize(_service.DataFolder, Path.Combine(_service.DataFolder, "Working"), Path.Combine(_service.DataFolder, "CorruptedBackup"));
+            var db = new RemediationDBLib.RemediationDB();
+            db.AddRequest(new RemediationDBLib.Request { Id = cutOffId, Type = RequestType.Quarantine, Status = RequestStatus.InProgress, DateTime = DateTime.UtcNow, ClientID = ClientIdentifier.UI });
+            db.AddRequest(new RemediationDBLib.QuarantineRequest { RequestId = cutOffId, FilePath = cutOff });
+            _service.Start();
+            _service.WaitForSubscription();
+            _service.Proxy = _proxy = new RemediationProxy();
+
+            Assert.Equal(kept, GetQuarantine(kept).Id);
+            Request request;
+            _proxy.GetRequestById(cutOffId, out request);
+            Assert.Equal(RequestStatus.Success, request.Status);
+            Assert.False(File.Exists(cutOff));
+            Assert.True(File.Exists(GetQuarantine(cutOffId).ArchivePath));
+        }
+
+        [Fact]
+        public void HarmlessMistakes_MissingFileAndProcessAreReported()
+        {
+            Assert.Equal(RequestStatus.FileNotExist, Remediate(Path.Combine(_dir, "missing.txt"), RemediationType.Delete).Status);
+            Assert.Equal(RequestStatus.ProcessNotExists, ServiceFixture.Run(cb => _proxy.TerminateProcess(int.MaxValue - 1, 0, null, true, cb)).Status);
+        }
+    }
+}

@@ -1,0 +1,121 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using RemediationProxyLib;
+using RemediationServiceContractLib;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The remediation service started as the README starts it (mono-service from its folder), with
+    /// its own ProgramData, and the test process connected to it through the real proxy.
+    /// </summary>
+    public sealed class ServiceFixture : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "fr-tests-" + Guid.NewGuid().ToString("N"));
+        private Process _service;
+
+        public string ProgramData { get { return Path.Combine(Root, "programdata"); } }
+
+
+        public ServiceFixture()
+        {
+            Directory.CreateDirectory(ProgramData);
+            Start();
+            RemediationProxy.Initialize(ClientIdentifier.UI, info => Notifications.Add(info));
+            Proxy = new RemediationProxy();
+            WaitForSubscription();
+        }
+
+        /// <summary>
+        /// The proxy subscribes from a thread of its own; notifications reach it only after that.
+        /// </summary>
+        public void WaitForSubscription()
+        {
+            for (int i = 0; i < 20 && !RemediationProxy.IsServiceAlive(); i++)
+            {
+            }
+        }
+
+        public string DataFolder { get { return Path.Combine(ProgramData, "CheckPoint", "Endpoint Security", "Remediation"); } }
+
+        /// <summary>
+        /// One proxy for all the tests, as a client keeps one.
+        /// </summary>
+        public RemediationProxy Proxy;
+
+        public readonly System.Collections.Concurrent.ConcurrentBag<RequestInfo> Notifications = new System.Collections.Concurrent.ConcurrentBag<RequestInfo>();
+
+        public void Start()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            var info = new ProcessStartInfo("mono-service", string.Format("--no-daemon -l:\"{0}\" RemediationService.exe", Path.Combine(Root, "service.lock")))
+            {
+                WorkingDirectory = dir,
+                UseShellExecute = false
+            };
+            info.EnvironmentVariables["ProgramData"] = ProgramData;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            _service = Process.Start(info);
+            for (int i = 0; i < 300; i++)
+            {
+                try
+                {
+                    using (new TcpClient("localhost", 8731))
+                    {
+                        return;
+                    }
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            throw new TimeoutException("The remediation service did not start listening");
+        }
+
+        /// <summary>
+        /// Ends the service by its pid, as it cannot be stopped.
+        /// </summary>
+        public void Stop()
+        {
+            _service.Kill();
+            _service.WaitForExit();
+            File.Delete(Path.Combine(Root, "service.lock"));
+        }
+
+        public void Dispose()
+        {
+            Proxy.Dispose();
+            RemediationProxy.Deinitialize();
+            Stop();
+        }
+
+        /// <summary>
+        /// Makes a request through the proxy and waits for its final notification.
+        /// </summary>
+        public static RequestInfo Run(Func<RemediationCallback, long> request)
+        {
+            RequestInfo last = null;
+            var done = new ManualResetEventSlim();
+            request(info =>
+            {
+                last = info;
+                if (info.Status != RequestStatus.InProgress && info.Status != RequestStatus.Pending)
+                {
+                    done.Set();
+                }
+            });
+            Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "no final notification");
+            return last;
+        }
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+    }
+}
