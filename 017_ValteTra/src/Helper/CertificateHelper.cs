@@ -118,7 +118,7 @@ namespace ValteTra.Helper
         /// </summary>
         public static WinVerifyTrustResult VerifyEmbeddedSignature(string file)
         {
-            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            if (EnvironmentHelper.IsUnix)
             {
                 var authenticode = new Mono.Security.Authenticode.AuthenticodeDeformatter(file);
                 if (authenticode.SigningCertificate == null)

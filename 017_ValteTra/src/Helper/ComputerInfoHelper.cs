@@ -235,7 +235,7 @@ namespace ValteTra.Helper
     private static IEnumerable<string> GetWMIStringValue(string wmiClass, string name)
     {
       // Unix has no WMI classes to read.
-      if (Environment.OSVersion.Platform == PlatformID.Unix)
+      if (EnvironmentHelper.IsUnix)
       {
         yield break;
       }

@@ -14,7 +14,7 @@ namespace ValteTra.Helper
     {
       // The buffer holds 260 chars. If the DNS domain is longer, or empty on a machine outside a
       // domain, the default is returned.
-      if (System.Environment.OSVersion.Platform == System.PlatformID.Unix)
+      if (EnvironmentHelper.IsUnix)
       {
         string domain = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
         return string.IsNullOrEmpty(domain) ? defaultValue : domain;

@@ -11,6 +11,14 @@ namespace ValteTra.Helper
     /// </summary>
     public class EnvironmentHelper
     {
+        /// <summary>
+        /// True where the Windows API is missing: the helpers that wrap it then do the Unix equivalent.
+        /// </summary>
+        public static bool IsUnix
+        {
+            get { return Environment.OSVersion.Platform == PlatformID.Unix; }
+        }
+
         public static bool TryGetSystem64Folder(out string folder)
         {
             folder = null;

@@ -90,7 +90,7 @@ namespace ValteTra.Helper
         public static bool DeleteFile(SafeFileHandle handle)
         {
             // Unix: the open file's name is unlinked; the data goes when the last handle closes.
-            if (IsUnix)
+            if (EnvironmentHelper.IsUnix)
             {
                 return Mono.Unix.Native.Syscall.unlink(Mono.Unix.UnixPath.ReadLink("/proc/self/fd/" + handle.DangerousGetHandle())) == 0;
             }
@@ -157,7 +157,7 @@ namespace ValteTra.Helper
         public static void MarkToDeleteAfterReboot(string file)
         {
             // Unix deletes files that are in use, so there is nothing to wait for a reboot for.
-            if (IsUnix)
+            if (EnvironmentHelper.IsUnix)
             {
                 TryDeleteFile(file);
                 return;
@@ -305,7 +305,7 @@ namespace ValteTra.Helper
         private static bool GetFileInformation(string filepath, out Kernel32.BY_HANDLE_FILE_INFORMATION fileInfo)
         {
             fileInfo = new Kernel32.BY_HANDLE_FILE_INFORMATION();
-            if (IsUnix)
+            if (EnvironmentHelper.IsUnix)
             {
                 Mono.Unix.Native.Stat stat;
                 return Mono.Unix.Native.Syscall.stat(filepath, out stat) == 0 && ToFileInformation(stat, out fileInfo);
@@ -329,7 +329,7 @@ namespace ValteTra.Helper
 
         private static bool GetFileInformation(SafeFileHandle handle, out Kernel32.BY_HANDLE_FILE_INFORMATION fileInfo)
         {
-            if (IsUnix)
+            if (EnvironmentHelper.IsUnix)
             {
                 Mono.Unix.Native.Stat stat;
                 fileInfo = new Kernel32.BY_HANDLE_FILE_INFORMATION();
@@ -354,10 +354,6 @@ namespace ValteTra.Helper
             return true;
         }
 
-        private static bool IsUnix
-        {
-            get { return Environment.OSVersion.Platform == PlatformID.Unix; }
-        }
 
         /// <summary>
         /// Exclusive open with delete access; the caller owns the handle and must check IsInvalid
@@ -367,7 +363,7 @@ namespace ValteTra.Helper
         {
             // Unix has no share modes: the file is opened for reading and writing, and an invalid
             // handle is returned when that fails.
-            if (IsUnix)
+            if (EnvironmentHelper.IsUnix)
             {
                 return new SafeFileHandle((IntPtr)Mono.Unix.Native.Syscall.open(filePath, Mono.Unix.Native.OpenFlags.O_RDWR), true);
             }
@@ -380,7 +376,7 @@ namespace ValteTra.Helper
         {
             var links = new List<string>();
             // Unix cannot list the other names of a file.
-            if (IsUnix)
+            if (EnvironmentHelper.IsUnix)
             {
                 return links;
             }

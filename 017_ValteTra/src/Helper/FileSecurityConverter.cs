@@ -75,7 +75,7 @@ namespace ValteTra.Helper
         /// </summary>
         private static void SetSddl(System.Security.AccessControl.FileSecurity fs, string sddl)
         {
-            if (Environment.OSVersion.Platform == PlatformID.Unix && sddl.EndsWith("D:"))
+            if (EnvironmentHelper.IsUnix && sddl.EndsWith("D:"))
             {
                 sddl = sddl.Substring(0, sddl.Length - 2);
             }

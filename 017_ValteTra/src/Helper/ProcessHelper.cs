@@ -24,7 +24,7 @@ namespace ValteTra.Helper
                 return true;
             // Unix: the process is killed, without an exit code of its own, and is watched until it
             // is gone, as another process's child cannot be waited for.
-            if (IsUnix)
+            if (EnvironmentHelper.IsUnix)
             {
                 p.Kill();
                 var watch = Stopwatch.StartNew();
@@ -63,7 +63,7 @@ namespace ValteTra.Helper
         /// <exception cref="Exception">Thrown if the file path of the process cannot be retrieved</exception>
         public static string GetFullPath(this Process p)
         {
-            if (IsUnix)
+            if (EnvironmentHelper.IsUnix)
             {
                 return GetUnixImagePath(p);
             }
@@ -144,7 +144,7 @@ namespace ValteTra.Helper
 
             // Unix: programs run under mono are all named after mono, so every process is matched
             // by its image path.
-            if (IsUnix)
+            if (EnvironmentHelper.IsUnix)
             {
                 foreach (var p in Process.GetProcesses())
                 {
@@ -176,10 +176,6 @@ namespace ValteTra.Helper
             }
         }
 
-        private static bool IsUnix
-        {
-            get { return Environment.OSVersion.Platform == PlatformID.Unix; }
-        }
 
         /// <summary>
         /// The file that the process runs; for a program run under mono, the assembly that mono

@@ -208,7 +208,7 @@ namespace ValteTra.Helper
         {
             var retVal = new List<SessionInfo>();
             // Unix has no terminal services sessions to take a user from.
-            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            if (EnvironmentHelper.IsUnix)
             {
                 return retVal;
             }

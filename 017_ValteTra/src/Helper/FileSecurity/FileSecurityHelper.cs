@@ -15,17 +15,13 @@ namespace ValteTra.Helper.FileSecurity
     {
         private static readonly Type _source = typeof(FileSecurityHelper);
 
-        private static bool IsUnix
-        {
-            get { return Environment.OSVersion.Platform == PlatformID.Unix; }
-        }
 
         /// <summary>
         /// Makes the Administrators group the owner of the file or folder; false when that fails.
         /// </summary>
         public static bool TakeOwnership(string path)
         {
-            if (IsUnix)
+            if (EnvironmentHelper.IsUnix)
             {
                 return true;
             }
@@ -58,7 +54,7 @@ namespace ValteTra.Helper.FileSecurity
         /// </summary>
         public static System.Security.AccessControl.FileSecurity GetFileSecurity(string path)
         {
-            if (IsUnix)
+            if (EnvironmentHelper.IsUnix)
             {
                 return FileSecurityConverter.MakeFileSecurity("O:BA");
             }
@@ -70,7 +66,7 @@ namespace ValteTra.Helper.FileSecurity
         /// </summary>
         public static void TrySetAccessControl(string path, System.Security.AccessControl.FileSecurity security)
         {
-            if (IsUnix)
+            if (EnvironmentHelper.IsUnix)
             {
                 return;
             }

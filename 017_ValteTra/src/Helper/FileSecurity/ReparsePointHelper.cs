@@ -56,7 +56,7 @@ namespace ValteTra.Helper.FileSecurity
                 return false;
             }
             // Unix: the reparse points there are symbolic links.
-            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            if (EnvironmentHelper.IsUnix)
             {
                 return new Mono.Unix.UnixSymbolicLinkInfo(path).IsSymbolicLink;
             }
@@ -136,7 +136,7 @@ namespace ValteTra.Helper.FileSecurity
                 }
                 return null;
             }
-            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            if (EnvironmentHelper.IsUnix)
             {
                 return new Mono.Unix.UnixSymbolicLinkInfo(path).ContentsPath;
             }

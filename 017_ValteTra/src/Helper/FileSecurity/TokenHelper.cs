@@ -16,7 +16,7 @@ namespace ValteTra.Helper.FileSecurity
         public static IntPtr GetProcessToken(uint desiredAccess, out IntPtr handle)
         {
             // Unix has no access tokens: no token, so privilege changes do nothing.
-            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            if (EnvironmentHelper.IsUnix)
             {
                 handle = IntPtr.Zero;
                 return IntPtr.Zero;
@@ -45,7 +45,7 @@ namespace ValteTra.Helper.FileSecurity
         {
 
             // Unix has no access tokens: no token, so privilege changes do nothing.
-            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            if (EnvironmentHelper.IsUnix)
             {
                 handle = IntPtr.Zero;
                 return IntPtr.Zero;
