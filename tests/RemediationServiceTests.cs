@@ -8,6 +8,9 @@ using RemediationProxyLib;
 using RemediationServiceContractLib;
 using ValteTra.Helper;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+using System.Collections.Generic;
 
 namespace Tests
 {
@@ -15,7 +18,7 @@ namespace Tests
     /// The remediation service's jobs, asked through the real proxy of a running service.
     /// </summary>
     [Collection("service")]
-    [Trait("Category", "Service")]
+    [TestCaseOrderer("Tests.RestartLastOrderer", "Tests")]
     public class RemediationServiceTests
     {
         private readonly ServiceFixture _service;
@@ -248,8 +251,12 @@ namespace Tests
             _service.Stop();
             RemediationDBLib.RemediationDB.Initialize(_service.DataFolder, Path.Combine(_service.DataFolder, "Working"), Path.Combine(_service.DataFolder, "CorruptedBackup"));
             var db = new RemediationDBLib.RemediationDB();
-            db.AddRequest(new RemediationDBLib.Request { Id = cutOffId, Type = RequestType.Quarantine, Status = RequestStatus.InProgress, DateTime = DateTime.UtcNow, ClientID = ClientIdentifier.UI });
-            db.AddRequest(new RemediationDBLib.QuarantineRequest { RequestId = cutOffId, FilePath = cutOff });
+            // Mono's WCF client leaves an ambient transaction on this thread, which SQLite would enlist in.
+            using (new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Suppress))
+            {
+                db.AddRequest(new RemediationDBLib.Request { Id = cutOffId, Type = RequestType.Quarantine, Status = RequestStatus.InProgress, DateTime = DateTime.UtcNow, ClientID = ClientIdentifier.UI });
+                db.AddRequest(new RemediationDBLib.QuarantineRequest { RequestId = cutOffId, FilePath = cutOff });
+            }
             _service.Start();
             _service.WaitForSubscription();
             _service.Proxy = _proxy = new RemediationProxy();
@@ -267,6 +274,18 @@ namespace Tests
         {
             Assert.Equal(RequestStatus.FileNotExist, Remediate(Path.Combine(_dir, "missing.txt"), RemediationType.Delete).Status);
             Assert.Equal(RequestStatus.ProcessNotExists, ServiceFixture.Run(cb => _proxy.TerminateProcess(int.MaxValue - 1, 0, null, true, cb)).Status);
+        }
+    }
+
+    /// <summary>
+    /// Under Mono a killed service does not fault the client's callback channel, so the client never subscribes
+    /// again: the restart runs after the tests that wait for notifications.
+    /// </summary>
+    public class RestartLastOrderer : ITestCaseOrderer
+    {
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+        {
+            return testCases.OrderBy(t => t.TestMethod.Method.Name.StartsWith("Restart_"));
         }
     }
 }

@@ -77,7 +77,7 @@ namespace QuarantineOperationsLib
             // a sibling such as "C:\qx\file".
             if (string.IsNullOrEmpty(folder) || folder.EndsWith("\\") || folder.EndsWith("/"))
             {
-                folderFull = folderFull.TrimEnd('\\', '/') + "\\";
+                folderFull = folderFull.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             }
             return Path.GetFullPath(path).StartsWith(folderFull, StringComparison.OrdinalIgnoreCase);
         }

@@ -48,6 +48,9 @@ namespace RemediationServiceLib.Engine
                 _host = new ServiceHost(typeof(RemediationService));
                 _host.AddServiceEndpoint(typeof(IRemediationService), RemediationServiceContrac.CreateBinding(), RemediationServiceContrac.RemediationServiceUri);
                 _host.Open();
+                // Mono's ServiceHost.Open leaves an ambient transaction on this thread; SQLite connections opened here
+                // would enlist in it and hold their locks for good.
+                System.Transactions.Transaction.Current = null;
                 _source.InfoFormat("Listening on {0}", RemediationServiceContrac.RemediationServiceUri);
 
                 ResumeUnfinishedRequests();
