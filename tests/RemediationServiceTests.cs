@@ -270,6 +270,22 @@ namespace Tests
         }
 
         [Fact]
+        public void Delete_RefusesAFileThatTheReputationServiceKnowsAsBenign()
+        {
+            string benign = MakeFile("empty.txt", "");
+            Process server = ReputationTests.StartServer(8732);
+            try
+            {
+                Assert.Equal(RequestStatus.FalsePositive, ServiceFixture.Run(cb => _proxy.RemediateFile(benign, RemediationType.Delete, null, false, null, cb)).Status);
+            }
+            finally
+            {
+                server.Kill();
+            }
+            Assert.True(File.Exists(benign));
+        }
+
+        [Fact]
         public void HarmlessMistakes_MissingFileAndProcessAreReported()
         {
             Assert.Equal(RequestStatus.FileNotExist, Remediate(Path.Combine(_dir, "missing.txt"), RemediationType.Delete).Status);

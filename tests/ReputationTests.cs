@@ -12,8 +12,10 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// FRService (002) through 023 and 005's TC provider, against the reputation stand-in in stubs/.
+    /// FRService (002) through 023 and 005's TC provider, against the reputation stand-in in stubs/. In the service's
+    /// collection, as the service's own tests start the same stand-in on the same port.
     /// </summary>
+    [Collection("service")]
     public class ReputationTests : IDisposable
     {
         private Process _server;
@@ -26,15 +28,23 @@ namespace Tests
 
         private void StartServer()
         {
+            _server = StartServer(8732);
+        }
+
+        /// <summary>
+        /// Starts stubs/reputation-server.py, which the shipped settings name, and waits until it listens.
+        /// </summary>
+        public static Process StartServer(int port)
+        {
             string stub = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "reputation-server.py"));
-            _server = Process.Start(new ProcessStartInfo("python3", "\"" + stub + "\" 8732") { UseShellExecute = false });
+            var server = Process.Start(new ProcessStartInfo("python3", "\"" + stub + "\" " + port) { UseShellExecute = false });
             for (int i = 0; i < 100; i++)
             {
                 try
                 {
-                    using (new TcpClient("localhost", 8732))
+                    using (new TcpClient("localhost", port))
                     {
-                        return;
+                        return server;
                     }
                 }
                 catch (SocketException)
@@ -42,6 +52,7 @@ namespace Tests
                     Thread.Sleep(100);
                 }
             }
+            return server;
         }
 
         public void Dispose()
