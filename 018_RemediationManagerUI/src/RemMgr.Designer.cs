@@ -230,6 +230,7 @@ namespace RemediationManagerUI
       this.grdQuarantineFiles.ShowRowErrors = false;
       this.grdQuarantineFiles.Size = new System.Drawing.Size(1003, 356);
       this.grdQuarantineFiles.TabIndex = 11;
+      this.grdQuarantineFiles.ContextMenuStrip = this.mnuGridContext;
       this.grdQuarantineFiles.ColumnHeaderMouseClick += new System.Windows.Forms.DataGridViewCellMouseEventHandler(this.grdQuarantineFiles_ColumnHeaderMouseClick);
       this.grdQuarantineFiles.SelectionChanged += new System.EventHandler(this.grdQuarantineFiles_SelectionChanged);
       // 

@@ -443,7 +443,7 @@ namespace RemediationManagerUI
                 long id = _proxy.QuarantineImport(file);
 
                 Quarantine q = new Quarantine();
-                _proxy.GetQuarantineById(id, ref q);
+                _proxy.GetQuarantineById(id, out q);
                 // Imported items are registered as Restore requests, so their callbacks show the
                 // original file name.
                 _requests.Add(id, new InternalRequest(q.OriginalPath, RequestType.Restore));
@@ -782,7 +782,7 @@ namespace RemediationManagerUI
           {
             try
             {
-              _proxy.GetQuarantineById(id, ref q);
+              _proxy.GetQuarantineById(id, out q);
 
               // The count is pre-incremented, so the percentage counts fetched items. For example,
               // 1 of 3 shows 33.

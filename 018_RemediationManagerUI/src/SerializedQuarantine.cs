@@ -1,7 +1,6 @@
 using System;
 using RemediationServiceContractLib;
 using ValteTra;
-using ValteTra.Trans;
 using System.Windows.Forms;
 
 namespace RemediationManagerUI

@@ -26,7 +26,7 @@ namespace SBASignatureUpdater.Workers
         /// </summary>
         private const string _updateFinishedRegex = @"(?<=Updater Exiting with error code: )([^-]*)";
         
-        private const string _updaterLogPath = @"C:\ProgramData\WeldeVel\Logs\Updater.log";
+        private const string _updaterLogPath = @"%ProgramData%\CheckPoint\Logs\Updater.log";
 
         private const string _TEServiceName = "TESvc";
 
@@ -61,7 +61,7 @@ namespace SBASignatureUpdater.Workers
         public UpdaterWorker()
         {
             _consoleHelper = new ConsoleHelper();
-            _logHelper = new LogHelper(_updaterLogPath);
+            _logHelper = new LogHelper(Environment.ExpandEnvironmentVariables(_updaterLogPath));
         }
 
         #endregion

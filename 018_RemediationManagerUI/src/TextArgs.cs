@@ -1,0 +1,14 @@
+using System;
+
+namespace RemediationManagerUI
+{
+  public class TextArgs : EventArgs
+  {
+    public TextArgs(string text)
+    {
+      Text = text;
+    }
+
+    public string Text { get; private set; }
+  }
+}
