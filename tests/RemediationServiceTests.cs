@@ -263,7 +263,13 @@ namespace Tests
 
             Assert.Equal(kept, GetQuarantine(kept).Id);
             Request request;
+            // The service resumes the request once it listens: wait for it to finish.
             _proxy.GetRequestById(cutOffId, out request);
+            for (int i = 0; i < 100 && request.Status == RequestStatus.InProgress; i++)
+            {
+                Thread.Sleep(100);
+                _proxy.GetRequestById(cutOffId, out request);
+            }
             Assert.Equal(RequestStatus.Success, request.Status);
             Assert.False(File.Exists(cutOff));
             Assert.True(File.Exists(GetQuarantine(cutOffId).ArchivePath));
