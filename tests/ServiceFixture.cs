@@ -7,6 +7,9 @@ using RemediationProxyLib;
 using RemediationServiceContractLib;
 using Xunit;
 
+// The tests share process-wide state (Mono's in-process registry, ProgramData, Console.Out, the stand-ins' ports): one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>
