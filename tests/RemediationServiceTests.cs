@@ -252,11 +252,9 @@ namespace Tests
             RemediationDBLib.RemediationDB.Initialize(_service.DataFolder, Path.Combine(_service.DataFolder, "Working"), Path.Combine(_service.DataFolder, "CorruptedBackup"));
             var db = new RemediationDBLib.RemediationDB();
             // Mono's WCF client leaves an ambient transaction on this thread, which SQLite would enlist in.
-            using (new System.Transactions.TransactionScope(System.Transactions.TransactionScopeOption.Suppress))
-            {
-                db.AddRequest(new RemediationDBLib.Request { Id = cutOffId, Type = RequestType.Quarantine, Status = RequestStatus.InProgress, DateTime = DateTime.UtcNow, ClientID = ClientIdentifier.UI });
-                db.AddRequest(new RemediationDBLib.QuarantineRequest { RequestId = cutOffId, FilePath = cutOff });
-            }
+            System.Transactions.Transaction.Current = null;
+            db.AddRequest(new RemediationDBLib.Request { Id = cutOffId, Type = RequestType.Quarantine, Status = RequestStatus.InProgress, DateTime = DateTime.UtcNow, ClientID = ClientIdentifier.UI });
+            db.AddRequest(new RemediationDBLib.QuarantineRequest { RequestId = cutOffId, FilePath = cutOff });
             _service.Start();
             _service.WaitForSubscription();
             _service.Proxy = _proxy = new RemediationProxy();
