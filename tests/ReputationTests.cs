@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
-using System.Threading;
 using FR.Entities.Enum;
 using ReputationProvider.Entities.Core;
 using Xunit;
@@ -38,20 +36,7 @@ namespace Tests
         {
             string stub = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "stubs", "reputation-server.py"));
             var server = Process.Start(new ProcessStartInfo("python3", "\"" + stub + "\" " + port) { UseShellExecute = false });
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using (new TcpClient("localhost", port))
-                    {
-                        return server;
-                    }
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
+            ServiceFixture.WaitForListener(port, 10, "The reputation stand-in");
             return server;
         }
 

@@ -63,11 +63,19 @@ namespace Tests
             info.EnvironmentVariables["ProgramData"] = ProgramData;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             _service = Process.Start(info);
-            for (int i = 0; i < 300; i++)
+            WaitForListener(8731, 30, "The remediation service");
+        }
+
+        /// <summary>
+        /// Waits until a program started by a test accepts connections on the local port.
+        /// </summary>
+        public static void WaitForListener(int port, int seconds, string program)
+        {
+            for (int i = 0; i < seconds * 10; i++)
             {
                 try
                 {
-                    using (new TcpClient("localhost", 8731))
+                    using (new TcpClient("localhost", port))
                     {
                         return;
                     }
@@ -77,7 +85,7 @@ namespace Tests
                     Thread.Sleep(100);
                 }
             }
-            throw new TimeoutException("The remediation service did not start listening");
+            throw new TimeoutException(program + " did not start listening");
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
@@ -37,21 +36,7 @@ namespace Tests
             };
             _collector = Process.Start(info);
             _collector.BeginErrorReadLine();
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using (new TcpClient("localhost", Port))
-                    {
-                        return;
-                    }
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-            throw new TimeoutException("The telemetry collector did not start listening");
+            ServiceFixture.WaitForListener(Port, 10, "The telemetry collector");
         }
 
         public void Dispose()
