@@ -9,9 +9,10 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// SBASignatureUpdater (014): its UpdaterWorker's three jobs. The registry copy's UpdaterExecutePath is pointed at a
-    /// folder of the test's own; the updater run there is mono's csharp.exe copied as EPNetUpdater.exe, a real program
-    /// under mono that runs until its standard input is closed.
+    /// SBASignatureUpdater (014): its UpdaterWorker's jobs (the update in progress with the real updater is in
+    /// EPNetUpdaterTests). The registry copy's UpdaterExecutePath is pointed at a folder of the test's own; the updater
+    /// run there is mono's csharp.exe copied as EPNetUpdater.exe, a program under mono that runs until its standard
+    /// input is closed: the real one can't be started by TESvc here.
     /// </summary>
     public class SBASignatureUpdaterTests : IDisposable
     {
@@ -87,17 +88,6 @@ namespace Tests
 
             Assert.Contains("Could not start the updater process, please make sure the ThreatEmulation blade is up and running.", output);
             Assert.DoesNotContain("in progress", output);
-        }
-
-        [Fact]
-        public void RunningUpdaterMeansUpdateInProgress()
-        {
-            StartUpdater();
-
-            var output = RunWorker(worker => Call(worker, "Run"));
-
-            Assert.Contains("SBA update is currently in progress. Please retry in several minutes.", output);
-            Assert.DoesNotContain("Could not start", output);
         }
 
         [Fact]

@@ -31,7 +31,7 @@ namespace QuarantineOperationsLib
         {
             // The archive password is not used to read metadata, so the metadata entry is read
             // without one.
-            var xmlString = ZipHelper.GetEntryString(archivePath, metadata_entry, null);
+            var xmlString = RemediationCommon.Helper.ZipHelper.GetEntryString(archivePath, metadata_entry, null);
             return XMLHelper.XMLDeserializeObject<FileMetadata>(xmlString);
         }
 

@@ -5,7 +5,6 @@ namespace EPNetUpdater
     using EPNetUpdater.Engine;
     using ValteTra.Helper;
     using ValteTra.Helper.Log;
-    using EPNetUpdater.Helper.Startup;
     using EpNetUpdater.Entities;
     using CommandLine;
     using System;
@@ -13,7 +12,6 @@ namespace EPNetUpdater
     using System.Threading;
     using System.Web;
     using EPNetUpdater.Helper;
-    using EPNetTelemetry.TelemetryManager;
     using System.Management;
 
     /// <summary>

@@ -54,7 +54,8 @@ namespace Microsoft.Deployment.Compression.Cab
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            info.Arguments = string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\""));
+            // cabextract is not under MONO_IOMAP: Windows separators in the paths become the platform's.
+            info.Arguments = string.Join(" ", Array.ConvertAll(args, a => "\"" + a.Replace('\\', Path.DirectorySeparatorChar) + "\""));
             using (Process process = Process.Start(info))
             {
                 string output = process.StandardOutput.ReadToEnd();

@@ -19,6 +19,7 @@ namespace EPNetUpdater.Config
             UpdaterDirectory = Environment.ExpandEnvironmentVariables(UpdaterPath);
             ReplaceUpdaterDirectory = Environment.ExpandEnvironmentVariables(ReplaceUpdaterPath);
             LogDirectory = Environment.ExpandEnvironmentVariables(LogDataPath);
+            DCUri = _confManager.GetAppSetting("DC_Uri", Constants.DC_Uri);
             // Must come after DataDirectory is set, since every product folder is combined from
             // it. It also runs before the loop, so the WorkingDirectory and BackupDirectory keys
             // are already in EnvVariables. An app setting named %WorkingDirectory% or
@@ -191,5 +192,10 @@ namespace EPNetUpdater.Config
         public string ResetReplaceUpdaterArchiveFullName { get; private set; }
 
         public string PredefinedVersion { get; private set; } = null;
+
+        /// <summary>
+        /// The download server's metadata service (appSetting DC_Uri).
+        /// </summary>
+        public string DCUri { get; private set; }
     }
 }

@@ -10,23 +10,21 @@ using EPNetUpdater.Parser;
 using EPNetUpdater.ServicesManager;
 using EPNetUpdater.WAL;
 using EPNetUpdater.Entities;
-using EPNetUpdater.ExternalUpdates;
 using EPNetUpdater.Config;
+using EPNetUpdater.ExternalUpdates;
 using EPNetUpdater.Helper;
-using EPNetUpdater.Telemetry;
 using System.Threading;
 using System.Diagnostics;
-using EPNetUpdater.Log;
 using ValteTra.Helper;
-using ValteTra.Helper.Xml;
 using ValteTra.Helper.Service;
 using EPNetAssemblyResolver;
+using Telemetry;
+using RegistryHelper = EPNetUpdater.Helper.RegistryHelper;
+using XMLHelper = EPNetUpdater.Helper.XMLHelper;
+using CertificateHelper = EPNetUpdater.Helper.CertificateHelper;
 using ValteTra.Helper.Log;
 using System.Management;
-using ValteTra.Helper.Log.Appenders;
-using EPNetUpdater.EPWatch;
 using ValteTra.Helper.FailureHandling;
-using ValteTra.Helper.Xml.WAL;
 
 
 namespace EPNetUpdater.Engine
@@ -509,9 +507,9 @@ namespace EPNetUpdater.Engine
 		private void InitTelemetry()
 		{
 			// Only used for creating the instance to give TE chance to subscribe to static events
-			var instance = EPNetUpdater.Telemetry.EPTelemetry.Instance;
+			var instance = Telemetry.EPTelemetry.Instance;
 
-			EPNetUpdater.Telemetry.EPTelemetry.Instance.JobsFinished += new EventHandler<EventArgs>(OnTelemetryJobsFinished);
+			Telemetry.EPTelemetry.Instance.JobsFinished += new EventHandler<EventArgs>(OnTelemetryJobsFinished);
 		}
 
 		private void HandleInstanceAlreadyRunning()
@@ -565,6 +563,13 @@ namespace EPNetUpdater.Engine
 			{
 				throw new Exception("epwd not running");
 			}
+			if (Environment.OSVersion.Platform == PlatformID.Unix)
+			{
+				// No WMI under Mono: the process's own exit event gives the same notification.
+				targetProcess[0].EnableRaisingEvents = true;
+				targetProcess[0].Exited += (sender, e) => OnEpwdStopped("EPWD");
+				return;
+			}
 			_epwdWatcher = new ManagementEventWatcher(
 				new WqlEventQuery(string.Format("SELECT * FROM Win32_ProcessStopTrace WHERE ProcessID = {0}", targetProcess[0].Id)));
 
@@ -577,7 +582,11 @@ namespace EPNetUpdater.Engine
 
 		private void stopWatch_EventArrived(object sender, EventArrivedEventArgs e)
 		{
-			string processName = e.NewEvent.Properties["ProcessName"].Name.ToString();
+			OnEpwdStopped(e.NewEvent.Properties["ProcessName"].Value.ToString());
+		}
+
+		private void OnEpwdStopped(string processName)
+		{
 			Loghelper.Instance.Info(_source, "Installer is about to start (" + processName + " terminated)");
 			// The setter calls CheckShutdown, so this may stop the updater at once if no critical
 			// phase is running.
@@ -1012,7 +1021,7 @@ namespace EPNetUpdater.Engine
 			if (JsonHelper.TrySerialize(_telemetryStatus, out json, false))
 			{
 				CallbackLogManager.Instance.Info(_source, json);
-				EPNetUpdater.Telemetry.EPTelemetry.Instance.PostSplitStringTelemetry(json, TelemetryInformation.ExecutionStatusNew);
+				Telemetry.EPTelemetry.Instance.PostSplitStringTelemetry(json, TelemetryInformation.ExecutionStatusNew);
 			}
 			else
 			{
@@ -1034,7 +1043,7 @@ namespace EPNetUpdater.Engine
 			if (JsonHelper.TrySerialize(ut, out json, false))
 			{
 				CallbackLogManager.Instance.Info(_source, json);
-				EPNetUpdater.Telemetry.EPTelemetry.Instance.PostSplitStringTelemetry(json, TelemetryInformation.ExecutionStatusNew);
+				Telemetry.EPTelemetry.Instance.PostSplitStringTelemetry(json, TelemetryInformation.ExecutionStatusNew);
 			}
 		}
 

@@ -3,13 +3,11 @@ using ValteTra.Core;
 using ValteTra.Helper;
 using ValteTra.Helper.Log;
 using EPNetUpdater.Config;
-using ValteTra.WalProperties;
 using Microsoft.Win32;
 using EPNetUpdater.Engine;
 using System.Collections.Generic;
 using System.IO;
 using Constants = EPNetUpdater.Config.Constants;
-using ValteTra.Helper.WMI;
 
 namespace EPNetUpdater.Helper
 {

@@ -13,17 +13,13 @@ namespace EPNetUpdater.Parser
         [Option('t', "telemetry", Required = false, HelpText = "Send telemetry.")]
         public bool SendTelemetry { get; set; }
 
-        /// <summary>
-        /// A name-only option passed as a string; the other options use a short letter plus a long
-        /// name.
-        /// </summary>
-        [Option("k", Required = false, MetaValue = "STRING", HelpText = "Weldevel certificate Key.")]
+        [Option('k', Required = false, MetaValue = "STRING", HelpText = "Weldevel certificate Key.")]
         public string CertificateKey { get; set; }
 
         /// <summary>
         /// Empty by default; ParseCmdArgs then replaces it with the registry default version.
         /// </summary>
-        [Option('v', "product version", MetaValue = "STRING", Required = false, DefaultValue = "",
+        [Option('v', "product version", MetaValue = "STRING", Required = false, Default = "",
             HelpText = "Specific version to run.")]
         public string ProductVersion { get; set; }
 		
@@ -50,10 +46,9 @@ namespace EPNetUpdater.Parser
         public bool IsE2 { get; set; }
 
         /// <summary>
-        /// Used by the parser to print help when "?" is given.
+        /// Printed by ParserHelper when "?" is given.
         /// </summary>
-        [HelpOption("?", HelpText = "Display this help screen")]
-        public string GetUsage()
+        public string GetUsage(ParserResult<EngineSettings> result)
         {
 
             var help = new HelpText
@@ -70,7 +65,7 @@ namespace EPNetUpdater.Parser
             help.AddPreOptionsLine(
                 "EPNetUpdater.exe -r                                             - Run EPNetUpdater reset factory (rollback all updates executed by EPNetUpdater)");
             help.AddPreOptionsLine("EPNetUpdater.exe ?                                              - EPNetUpdater help");
-            help.AddOptions(this);
+            help.AddOptions(result);
             return help;
         }
 

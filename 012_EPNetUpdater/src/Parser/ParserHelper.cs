@@ -1,5 +1,6 @@
 #region Imports
 
+using System.Linq;
 using CommandLine;
 using EPNetUpdater.Helper;
 
@@ -15,9 +16,13 @@ namespace EPNetUpdater.Parser
         /// </summary>
         internal static bool ParseCmdArgs(string[] args, out EngineSettings options)
         {
-            options = new EngineSettings();
-            var parser = new CommandLine.Parser();
-            bool result = parser.ParseArguments(args, options);
+            var parsed = new CommandLine.Parser(settings => settings.HelpWriter = null).ParseArguments<EngineSettings>(args);
+            options = (parsed as Parsed<EngineSettings>)?.Value ?? new EngineSettings();
+            bool result = parsed.Tag == ParserResultType.Parsed && !args.Contains("?");
+            if (args.Contains("?"))
+            {
+                System.Console.WriteLine(options.GetUsage(parsed));
+            }
             if (string.IsNullOrEmpty(options.ProductVersion))
             {
                options.ProductVersion = RegistryHelper.GetDefaultProductVersion();

@@ -7,6 +7,7 @@ using ValteTra.Helper.Log;
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace EPNetUpdater.WAL
 {
@@ -187,7 +188,7 @@ namespace EPNetUpdater.WAL
                 return false;
             }
 
-            string currentProductVersion = RegistryHelper.GetProductVersion();
+            string currentProductVersion = EPNetUpdater.Helper.RegistryHelper.GetProductVersion();
 
             // The installed product version must equal productVersion, ignoring case.
             // RegistryHelper returning null would throw here.
@@ -202,10 +203,9 @@ namespace EPNetUpdater.WAL
             // build the new update version
             string newVersion = "UpdateDefinition_" + version + ".cab";
 
-            // This is a case-insensitive string comparison of file names, not a numeric one. For
-            // example, "UpdateDefinition_10.cab" sorts below "UpdateDefinition_9.cab", so it would
-            // be reported as not up to date. An equal or greater name counts as up to date.
-            int compResult = String.Compare(newVersion, currentVersion, true);
+            // Compared by definition number, so 10 comes after 9. An equal or greater number counts
+            // as up to date.
+            int compResult = DefinitionNumber(newVersion).CompareTo(DefinitionNumber(currentVersion));
 
             if (compResult < 0)
             {
@@ -217,6 +217,15 @@ namespace EPNetUpdater.WAL
             return true;
         }
         #endregion
+
+        /// <summary>
+        /// The N of an "UpdateDefinition_N" file name, or -1 for another name.
+        /// </summary>
+        protected static long DefinitionNumber(string fileName)
+        {
+            Match match = Regex.Match(fileName, @"UpdateDefinition_(\d+)", RegexOptions.IgnoreCase);
+            return match.Success ? long.Parse(match.Groups[1].Value) : -1;
+        }
 
         #region abstract methods
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Web;
-using CP.IS.Sic;
 using EPNetUpdater.Config;
 using EPNetUpdater.Entities;
 using EPNetUpdater.Helper;
@@ -11,7 +10,6 @@ using EPNetUpdater.Misc;
 using ValteTra.Helper;
 using ValteTra.Helper.Log;
 using ManagedFDT;
-using EPNetTelemetry;
 using System.IO;
 using ValteTra.Core;
 using Telemetry;
@@ -49,7 +47,7 @@ namespace EPNetUpdater.WAL
 
             CallbackLogManager.Instance.Debug(_source, "Wal manager DC Init");
 
-            _dcUri = new Uri("https://updates.vendor.example//WebService/services/DownloadMetaDataService");
+            _dcUri = new Uri(ConfigurationManager.Instance.DCUri);
 
             string soap = string.Format(@"<?xml version=""1.0"" encoding=""UTF-8""?><soapenv:Envelope xmlns:soapenv=""http://schemas.xmlsoap.org/soap/envelope/"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""><soapenv:Body><ns1:getMetaData userID=""{0}"" userPassword=""{1}"" client=""{2}"" stn=""0"" xmlns:ns1=""urn:downloadcenter""><ns1:MetaData><ns1:Product>{3}</ns1:Product><ns1:Version>{4}</ns1:Version><ns1:OS>Windows</ns1:OS><ns1:FileType></ns1:FileType><ns1:CertificateKey>{5}</ns1:CertificateKey></ns1:MetaData></ns1:getMetaData></soapenv:Body></soapenv:Envelope>", "", CryptoHelper.CalculateHMACMD5("YOUR_HMAC_KEY", CK), "YOUR_CLIENT_ID", product, policyVersion, CK);
 
@@ -66,7 +64,7 @@ namespace EPNetUpdater.WAL
             {
                 string response = HTTPHelperV40.ReadAsStringSync(HTTPHelperV40.PostSync(_dcUri, soap, out byPassed, null, _proxy, optionalHeader, null, bypassUpdaterProxy).Content);
 
-                _fileMetadata = XMLHelper.XMLDeserializeObject<FileMetadata.SOAPEnvelope>(response);
+                _fileMetadata = ValteTra.Helper.XMLHelper.XMLDeserializeObject<FileMetadata.SOAPEnvelope>(response);
 
                 if (_fileMetadata.body.getMetaData == null)
                 {
@@ -134,7 +132,7 @@ namespace EPNetUpdater.WAL
         {
             CallbackLogManager.Instance.DebugFormat(_source, "Filling update definition metadata");
 
-            var definitionFileMetadata = _fileMetadata.body.getMetaData.MetaData.Where(i => i.FileName.StartsWith("UpdateDefinition_", StringComparison.OrdinalIgnoreCase)).OrderBy(i => i.FileName).ToList().LastOrDefault();
+            var definitionFileMetadata = _fileMetadata.body.getMetaData.MetaData.Where(i => i.FileName.StartsWith("UpdateDefinition_", StringComparison.OrdinalIgnoreCase)).OrderBy(i => DefinitionNumber(i.FileName)).ToList().LastOrDefault();
 
             if (definitionFileMetadata == null)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using CP.IS.Sic;
 using EPNetUpdater.Config;
 using EPNetUpdater.Entities;
 using EPNetUpdater.Helper;
@@ -41,8 +40,6 @@ namespace EPNetUpdater.WAL
 
             CallbackLogManager.Instance.Debug(_source, "Wal manager FDT Init");
 
-            TderrorNativeCaller.initTdError(ConfigurationManager.Instance.LogDirectory);
-            TderrorNativeCaller.enableTdError();
 
             UpdaterContentMetadata = new List<FileDownloadTool.DCFileMetadata>();
             _downloadDirUri = new Uri(_WalDirectory);
@@ -158,7 +155,7 @@ namespace EPNetUpdater.WAL
             CallbackLogManager.Instance.DebugFormat(_source, "Filling update definition metadata");
 
 
-            UpdaterDefinitionMetadata = _filesMetadata.Where(Metadata => Metadata[FileDownloadTool.DCFileProperties.URL].StartsWith(@"UpdateDefinition_", StringComparison.OrdinalIgnoreCase)).OrderBy(Metadata => Metadata[FileDownloadTool.DCFileProperties.URL]).ToList().LastOrDefault();
+            UpdaterDefinitionMetadata = _filesMetadata.Where(Metadata => Metadata[FileDownloadTool.DCFileProperties.URL].StartsWith(@"UpdateDefinition_", StringComparison.OrdinalIgnoreCase)).OrderBy(Metadata => DefinitionNumber(Metadata[FileDownloadTool.DCFileProperties.URL])).ToList().LastOrDefault();
 
             if (UpdaterDefinitionMetadata == null)
             {

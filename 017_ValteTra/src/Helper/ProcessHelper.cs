@@ -143,9 +143,10 @@ namespace ValteTra.Helper
             bool isFullPath = PathHelper.IsPathRooted(executable);
 
             // Unix: programs run under mono are all named after mono, so every process is matched
-            // by its image path.
+            // by its image path; a Windows path's separators become the platform's.
             if (EnvironmentHelper.IsUnix)
             {
+                executable = executable.Replace('\\', Path.DirectorySeparatorChar);
                 foreach (var p in Process.GetProcesses())
                 {
                     string path;

@@ -1,5 +1,4 @@
 using System;
-using EPNetUpdater.Entities.Exceptions;
 using ValteTra.Helper;
 using ValteTra.Helper.Log;
 

@@ -1,4 +1,3 @@
-using EPNetUpdater.Entities.Exceptions;
 using EPNetUpdater.Entities.Task.Dir;
 using EPNetUpdater.Entities.Task.Registry;
 

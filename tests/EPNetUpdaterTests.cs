@@ -1,0 +1,300 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Xml.Linq;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// EPNetUpdater (012) run as the README starts it (mono EPNetUpdater.exe from its build folder), with the update
+    /// stand-in (stubs/update-server.py) serving this test's files for the SBA product at a version of its own, the EPWD
+    /// stand-in running, and its own registry copy and ProgramData.
+    /// </summary>
+    public class EPNetUpdaterTests : IDisposable
+    {
+        private static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", ".."));
+        private const string UpdaterKey = "weldevel/endpoint security/tpcommon/updater";
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "fr-upd-" + Guid.NewGuid().ToString("N"));
+        private readonly string _version = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        private readonly Process _server, _epwd;
+        private Process _updater;
+
+        public EPNetUpdaterTests()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "target"));
+            CopyAll(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"), Path.Combine(_root, "reg"));
+            File.WriteAllText(RegistryFile("weldevel/endpoint security"), "<values><value name=\"ReleaseName\" type=\"string\">" + _version + "</value></values>");
+            File.WriteAllText(Target("b.txt"), "old b");
+            File.WriteAllText(Target("c.txt"), "doomed");
+            _server = Process.Start("python3", string.Format("\"{0}\" 8734 \"{1}\"", Path.Combine(Repo, "stubs", "update-server.py"), Path.Combine(_root, "files")));
+            _epwd = Process.Start(Path.Combine(Repo, "stubs", "epwd.sh"), _root);
+            ServiceFixture.WaitForListener(8734, 10, "The update server");
+        }
+
+        public void Dispose()
+        {
+            foreach (var process in new[] { _updater, _epwd, _server }.Where(p => p != null && !p.HasExited))
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+            Directory.Delete(_root, true);
+        }
+
+        private string Target(string name) { return Path.Combine(_root, "target", name); }
+
+        private string RegistryFile(string key) { return Path.Combine(_root, "reg", "LocalMachine", "software", "wow6432node", key, "values.xml"); }
+
+        private string Log
+        {
+            get
+            {
+                string log = Path.Combine(_root, "pd", "CheckPoint", "Logs", "Updater.log");
+                return File.Exists(log) ? File.ReadAllText(log) : "";
+            }
+        }
+
+        private string RegistryValue(string key, string name)
+        {
+            var value = File.Exists(RegistryFile(key)) ? XDocument.Load(RegistryFile(key)).Root.Elements("value").FirstOrDefault(v => (string)v.Attribute("name") == name) : null;
+            return value == null ? null : value.Value;
+        }
+
+        private static void CopyAll(string source, string destination)
+        {
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                string copy = destination + file.Substring(source.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+        }
+
+        private static string Sha1(string file)
+        {
+            using (var sha1 = SHA1.Create())
+            {
+                return BitConverter.ToString(sha1.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLower();
+            }
+        }
+
+        /// <summary>
+        /// Puts UpdateDefinition_N.cab (made with gcab) on the server, with payload.zip (a.txt, b.txt): add a.txt, update
+        /// b.txt, delete c.txt, set a registry value, plus the extra tasks given.
+        /// </summary>
+        private void Publish(int n, string archiveSha1 = null, string extraTasks = "")
+        {
+            string folder = Path.Combine(_root, "files", "SBA", _version), zip = Path.Combine(folder, "payload.zip");
+            Directory.CreateDirectory(folder);
+            if (!File.Exists(zip))
+            {
+                using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+                {
+                    foreach (var name in new[] { "a.txt", "b.txt" })
+                    {
+                        using (var writer = new StreamWriter(archive.CreateEntry(name).Open()))
+                        {
+                            writer.Write("new " + name[0]);
+                        }
+                    }
+                }
+            }
+            string xml = "UpdateDefinition_" + n + ".xml";
+            File.WriteAllText(Path.Combine(_root, xml), string.Format(
+                "<UpdateDefinition><Archives><Archive Name=\"payload.zip\" SHA1=\"{0}\"><Tasks>" +
+                "<File SrcPath=\"a.txt\" DestPath=\"{1}\" TaskAction=\"Add\" /><File SrcPath=\"b.txt\" DestPath=\"{2}\" TaskAction=\"Update\" />" +
+                "<File DestPath=\"{3}\" TaskAction=\"Delete\" />{4}</Tasks></Archive></Archives><Registries>" +
+                "<Registry Key=\"WeldeVel\\Endpoint Security\\Sample\" Value=\"Setting\" Data=\"on\" TaskAction=\"Add\" /></Registries></UpdateDefinition>",
+                archiveSha1 ?? Sha1(zip), Target("a.txt"), Target("b.txt"), Target("c.txt"), extraTasks));
+            var gcab = Process.Start(new ProcessStartInfo("gcab", string.Format("-c \"{0}\" {1}", Path.Combine(folder, Path.ChangeExtension(xml, ".cab")), xml)) { WorkingDirectory = _root, UseShellExecute = false });
+            gcab.WaitForExit();
+            Assert.Equal(0, gcab.ExitCode);
+        }
+
+        private ProcessStartInfo Program(string folder, string program, string arguments)
+        {
+            var info = new ProcessStartInfo("mono", program + " " + arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(_root, "reg");
+            info.EnvironmentVariables["ProgramData"] = Path.Combine(_root, "pd");
+            info.EnvironmentVariables["ProgramFiles"] = Path.Combine(_root, "pf");
+            return info;
+        }
+
+        /// <summary>
+        /// Runs the updater to its end and returns its exit code and what it printed.
+        /// </summary>
+        private Tuple<int, string> Run(string arguments)
+        {
+            using (var updater = Process.Start(Program(Path.Combine(Repo, "012_EPNetUpdater", "bin", "Debug"), "EPNetUpdater.exe", arguments)))
+            {
+                string output = updater.StandardOutput.ReadToEnd();
+                Assert.True(updater.WaitForExit(120000), "the updater did not end");
+                return Tuple.Create(updater.ExitCode, output);
+            }
+        }
+
+        private void AssertUpdated()
+        {
+            Assert.Equal("new a", File.ReadAllText(Target("a.txt")));
+            Assert.Equal("new b", File.ReadAllText(Target("b.txt")));
+            Assert.False(File.Exists(Target("c.txt")));
+            Assert.Equal("on", RegistryValue("weldevel/endpoint security/sample", "Setting"));
+        }
+
+        private void AssertAsBefore()
+        {
+            Assert.False(File.Exists(Target("a.txt")));
+            Assert.Equal("old b", File.ReadAllText(Target("b.txt")));
+            Assert.Equal("doomed", File.ReadAllText(Target("c.txt")));
+            Assert.Null(RegistryValue("weldevel/endpoint security/sample", "Setting"));
+        }
+
+        [Fact]
+        public void Update_AppliesTheDefinitionAndSavesTheStatus_ThenASecondRunIsUpToDate()
+        {
+            Publish(1);
+
+            Assert.Equal(0, Run("-k KEY").Item1);
+
+            AssertUpdated();
+            Assert.Equal("Succeeded", RegistryValue(UpdaterKey, "Status"));
+            Assert.Equal("1", RegistryValue(UpdaterKey, "UpdateVersion"));
+            Assert.Equal(_version, RegistryValue(UpdaterKey, "ProductVersion"));
+            File.WriteAllText(Target("b.txt"), "changed since");
+
+            Assert.Equal(0, Run("-k KEY").Item1);
+
+            Assert.Contains("Current version: 1 is up to date", Log);
+            Assert.Equal("changed since", File.ReadAllText(Target("b.txt")));
+        }
+
+        [Fact]
+        public void Definition10IsNewerThan9()
+        {
+            Publish(9);
+            Publish(10);
+
+            Run("-k KEY");
+
+            Assert.Equal("10", RegistryValue(UpdaterKey, "UpdateVersion"));
+            Assert.Equal(0, Run("-k KEY").Item1);
+            Assert.Contains("Current version: 10 is up to date", Log);
+        }
+
+        [Fact]
+        public void Reset_PutsBackWhatTheUpdateChanged()
+        {
+            Publish(1);
+            Run("-k KEY");
+            AssertUpdated();
+
+            Assert.Equal(0, Run("-r -x IE,ATPS,CST,STA").Item1);
+
+            AssertAsBefore();
+            Assert.Equal("0", RegistryValue(UpdaterKey, "UpdateVersion"));
+        }
+
+        [Fact]
+        public void Rollback_AProductLeftFailedIsRolledBackOnTheNextRun()
+        {
+            Publish(1);
+            Run("-k KEY");
+            File.WriteAllText(RegistryFile(UpdaterKey), File.ReadAllText(RegistryFile(UpdaterKey)).Replace(">Succeeded<", ">Failed<"));
+
+            Run("-k KEY");
+
+            AssertAsBefore();
+            Assert.Contains("<--- Finalizing ---> Rollback", Log);
+            Assert.Equal("Succeeded", RegistryValue(UpdaterKey, "Status"));
+        }
+
+        [Fact]
+        public void IgnoreList_SkipsTheListedProducts()
+        {
+            Publish(1);
+
+            Run("-k KEY -x SBA,sta");
+
+            Assert.DoesNotContain("Starting update for product: SBA Core", Log);
+            Assert.DoesNotContain("Starting update for product: Static Analysis", Log);
+            Assert.Contains("Starting update for product: Browser Extension", Log);
+            Assert.Equal("old b", File.ReadAllText(Target("b.txt")));
+        }
+
+        [Fact]
+        public void Telemetry_TheReportReachesTheCollector()
+        {
+            string received = Path.Combine(_root, "telemetry.jsonl");
+            var collector = Process.Start("python3", string.Format("\"{0}\" 8733 \"{1}\"", Path.Combine(Repo, "stubs", "telemetry-collector.py"), received));
+            try
+            {
+                ServiceFixture.WaitForListener(8733, 10, "The telemetry collector");
+                Publish(1);
+
+                Run("-k KEY -t");
+
+                Assert.Contains("\\\"IsTelemetryOn\\\":true", File.ReadAllText(received));
+                Assert.Contains("\\\"UpdaterTag\\\":\\\"" + _version + "\\\"", File.ReadAllText(received));
+            }
+            finally
+            {
+                collector.Kill();
+            }
+        }
+
+        [Fact]
+        public void QuestionMark_PrintsTheHelp()
+        {
+            var result = Run("?");
+
+            Assert.Contains("EPNetUpdater.exe -k [CertificateKey]", result.Item2);
+            Assert.Contains("EPNetUpdater.exe ?", result.Item2);
+        }
+
+        [Fact]
+        public void HarmlessMistakes_NoKeyOrABadArchiveHashChangeNothing()
+        {
+            Publish(1, archiveSha1: new string('0', 40));
+
+            Assert.Equal(1, Run("-t").Item1);
+            Assert.Contains("Bad arguments", Log);
+
+            Run("-k KEY");
+            Assert.Contains("archive payload.zip not found in the cloud", Log);
+            AssertAsBefore();
+            Assert.Null(RegistryValue(UpdaterKey, "UpdateVersion"));
+        }
+
+        /// <summary>
+        /// SBASignatureUpdater (014) started as the README says while the real updater runs from its installed place
+        /// (%ProgramFiles%, which it records in the registry as UpdaterExecutePath). A folder task that can never succeed
+        /// keeps the updater in its one-minute retry wait.
+        /// </summary>
+        [Fact]
+        public void SBASignatureUpdater_ReportsTheRunningUpdateInProgress()
+        {
+            string installed = Path.Combine(_root, "pf", "WeldeVel", "Endpoint Security", "TPCommon", "Updater", "Updater");
+            CopyAll(Path.Combine(Repo, "012_EPNetUpdater", "bin", "Debug"), installed);
+            Directory.CreateDirectory(Target("folder"));
+            Publish(1, extraTasks: "<Dir SrcPath=\"folder\" DestPath=\"" + Target("folder") + "\" TaskAction=\"Replace\" />");
+            _updater = Process.Start(Program(installed, "EPNetUpdater.exe", "-k KEY"));
+            for (int i = 0; i < 600 && !Log.Contains("Run upgrade - 1/3"); i++)
+            {
+                Thread.Sleep(100);
+            }
+
+            using (var sba = Process.Start(Program(Path.Combine(Repo, "014_SBASignatureUpdater", "bin", "Debug"), "SBASignatureUpdater.exe", "")))
+            {
+                string output = sba.StandardOutput.ReadToEnd();
+                Assert.True(sba.WaitForExit(60000));
+                Assert.Contains("SBA update is currently in progress. Please retry in several minutes.", output);
+            }
+        }
+    }
+}
