@@ -5,30 +5,17 @@ using ValteTra.Helper.Log;
 namespace EPNetUpdater.Entities.Task.Files
 {
     /// <summary>
-    /// Adds a file from its source; rollback deletes it, or restores the backup when a file was there before.
+    /// Adds a file from its source as an update does; rollback deletes it, or restores the backup
+    /// when a file was there before.
     /// </summary>
-    public class AddFileTask : TaskBase
+    public class AddFileTask : UpdateFileTask
     {
         private readonly Type _source = typeof(AddFileTask);
         FileTaskXML _file;
 
-        public AddFileTask(FileTaskXML fileTask)
+        public AddFileTask(FileTaskXML fileTask) : base(fileTask)
         {
             _file = fileTask;
-        }
-
-        protected override bool RunInternal()
-        {
-            try
-            {
-                _file.Copy();
-            }
-            catch (Exception e)
-            {
-                CallbackLogManager.Instance.ErrorFormat(_source, "An exception occurred during task execution, SrcPath:{0} DestPath:{1}, {2}", _file.SrcPath, _file.DestPath, e.ToString());
-                return false;
-            }
-            return true;
         }
 
         protected override bool RollBackInternal()
