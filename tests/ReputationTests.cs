@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using FR.Entities.Enum;
+using Mono.Security.X509;
 using ReputationProvider.Entities.Core;
 using Xunit;
 
@@ -92,6 +95,128 @@ namespace Tests
             Assert.False(_service.HasTrustedCertificate(file));
             Assert.False(_service.HasECCSpoofedCertificate(file));
             Assert.Equal(CertificateCategory.None, _service.GetSignerCategory("Unknown Signer"));
+        }
+
+        [Fact]
+        public void Certificates_AFileSignedByACertificateTheListNamesGoodIsTrusted()
+        {
+            string dir = TempDir();
+            Run(dir, "openssl", "req -x509 -newkey rsa:2048 -nodes -keyout signer.key -out signer.crt -days 2 -subj \"/CN=FR Test Signer\"");
+            string file = Sign(dir, "signer");
+            var cert = new X509Certificate2(Path.Combine(dir, "signer.crt"));
+            // 003 reads pa_certs.xml beside its assembly as loaded (the test host's shadow copy, where none ships): on first
+            // use, or again through its watcher (after 1 to 5 s).
+            string list = Path.Combine(Path.GetDirectoryName(typeof(FR.DAL.DTOs.ElteTecCertificateRepository).Assembly.Location), "pa_certs.xml");
+            string original = File.Exists(list) ? File.ReadAllText(list) : null;
+            string shipped = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pa_certs.xml"));
+            File.WriteAllText(list, shipped.Replace("<good_certificates />", "<good_certificates><certificate name=\"FR Test Signer\" publicKeyHash=\"" + cert.Thumbprint + "\" /></good_certificates>")
+                .Replace("<bad_certificates />", "<bad_certificates><certificate name=\"FR Bad Signer\" publicKeyHash=\"00\" /></bad_certificates>"));
+            // Self-signed, so its signature is valid only while the user's root store holds it.
+            UserStore(X509StoreManager.CurrentUser.TrustedRoot, cert, true);
+            try
+            {
+                for (int i = 0; i < 150 && _service.GetSignerCategory("FR Test Signer") != CertificateCategory.GoodSigner; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.Equal(CertificateCategory.GoodSigner, _service.GetSignerCategory("FR Test Signer"));
+                Assert.Equal(CertificateCategory.BadSigner, _service.GetSignerCategory("FR Bad Signer"));
+                string info = _service.GetCertificateInfoToString(file);
+                Assert.Contains("<Category>Good</Category>", info);
+                Assert.Contains("<ProcessFlag>CheckThumbPrint</ProcessFlag>", info);
+                Assert.Contains("<SubjectCommonName>FR Test Signer</SubjectCommonName>", info);
+                Assert.True(_service.HasTrustedCertificate(file));
+            }
+            finally
+            {
+                UserStore(X509StoreManager.CurrentUser.TrustedRoot, cert, false);
+                if (original == null)
+                {
+                    File.Delete(list);
+                }
+                else
+                {
+                    File.WriteAllText(list, original);
+                }
+            }
+            Assert.False(_service.HasTrustedCertificate(file));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void Certificates_ARootWithTheKeyOfAStoredEccRootButOtherCurveParametersIsSpoofed()
+        {
+            string dir = TempDir();
+            // The stored root has a P-256 key on the named curve; the spoof has the same public key with explicit curve parameters.
+            Run(dir, "openssl", "ecparam -name prime256v1 -genkey -noout -out root.key");
+            Run(dir, "openssl", "ec -in root.key -param_enc explicit -out spoof.key");
+            Run(dir, "openssl", "req -x509 -key root.key -out root.crt -days 2 -subj \"/CN=FR Test ECC Root\"");
+            Run(dir, "openssl", "req -x509 -key spoof.key -out spoof.crt -days 2 -subj \"/CN=FR Test ECC Spoof\"");
+            Run(dir, "openssl", "req -new -newkey rsa:2048 -nodes -keyout signer.key -out signer.csr -subj \"/CN=FR Test ECC Signer\"");
+            Run(dir, "openssl", "x509 -req -in signer.csr -CA spoof.crt -CAkey spoof.key -set_serial 1 -days 2 -out signer.crt");
+            Run(dir, "openssl", "x509 -req -in signer.csr -CA root.crt -CAkey root.key -set_serial 2 -days 2 -out genuine.crt");
+            File.Copy(Path.Combine(dir, "signer.key"), Path.Combine(dir, "genuine.key"));
+            string spoofed = Sign(dir, "signer"), genuine = Sign(dir, "genuine");
+            var root = new X509Certificate2(Path.Combine(dir, "root.crt"));
+            var spoof = new X509Certificate2(Path.Combine(dir, "spoof.crt"));
+            // With the spoof nowhere to be found, the chain ends at the RSA signer.
+            Assert.False(_service.HasECCSpoofedCertificate(spoofed));
+            UserStore(X509StoreManager.CurrentUser.TrustedRoot, root, true);
+            UserStore(X509StoreManager.CurrentUser.IntermediateCA, spoof, true);
+            try
+            {
+                Assert.False(_service.HasECCSpoofedCertificate(genuine));
+                Assert.True(_service.HasECCSpoofedCertificate(spoofed));
+            }
+            finally
+            {
+                UserStore(X509StoreManager.CurrentUser.TrustedRoot, root, false);
+                UserStore(X509StoreManager.CurrentUser.IntermediateCA, spoof, false);
+            }
+            Directory.Delete(dir, true);
+        }
+
+        private static string TempDir()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "fr-cert-" + Guid.NewGuid().ToString("N"))).FullName;
+        }
+
+        private static void Run(string dir, string program, string arguments)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(program, arguments) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true }))
+            {
+                string error = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, program + " " + arguments + ": " + error);
+            }
+        }
+
+        /// <summary>
+        /// A copy of a small PE of the build, signed with Debian's osslsigncode by &lt;name&gt;.crt and &lt;name&gt;.key.
+        /// </summary>
+        private static string Sign(string dir, string name)
+        {
+            string pe = typeof(EPNetAssemblyResolver.AssemblyResolver).Assembly.Location;
+            Run(dir, "osslsigncode", string.Format("sign -certs {0}.crt -key {0}.key -in \"{1}\" -out {0}.dll", name, pe));
+            return Path.Combine(dir, name + ".dll");
+        }
+
+        /// <summary>
+        /// Adds the certificate to, or removes it from, one of the user's stores (~/.config/.mono/certs) through Mono.Security's
+        /// store manager, as Mono's certmgr does: Mono's Authenticode check keeps the stores as that manager first read them,
+        /// and only its own changes refresh them.
+        /// </summary>
+        private static void UserStore(Mono.Security.X509.X509Store store, X509Certificate2 cert, bool add)
+        {
+            var monoCert = new Mono.Security.X509.X509Certificate(cert.RawData);
+            if (add)
+            {
+                store.Import(monoCert);
+            }
+            else
+            {
+                store.Remove(monoCert);
+            }
         }
     }
 }

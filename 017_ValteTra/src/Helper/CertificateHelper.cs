@@ -49,7 +49,14 @@ namespace ValteTra.Helper
             }
             using (X509Chain chain = CreateChain())
             {
-                chain.Build(cert);
+                try
+                {
+                    chain.Build(cert);
+                }
+                catch (Exception ex) when (EnvironmentHelper.IsUnix && (ex is NotSupportedException || ex is ArgumentException))
+                {
+                    // Mono finds the chain's certificates, then cannot check an ECC key or an ECDSA signature.
+                }
                 return chain.ChainElements.Count > 0 ? chain.ChainElements[chain.ChainElements.Count - 1].Certificate : cert;
             }
         }
