@@ -90,6 +90,19 @@ namespace Tests
             Assert.DoesNotContain("in progress", output);
         }
 
+        private static bool TryAppend(string file, string text)
+        {
+            try
+            {
+                File.AppendAllText(file, text);
+                return true;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        }
+
         [Fact]
         public void UpdaterLogIsFollowedUntilUpdaterExits()
         {
@@ -105,12 +118,16 @@ namespace Tests
                 Assert.True((bool)Call(worker, "IsUpdaterRunning", TimeSpan.FromSeconds(15)));
                 var parsing = Task.Run(() => Call(worker, "ParseUpdaterLog"));
                 Task.Delay(2000).Wait();
-                File.AppendAllText(log,
+                // The worker reads the log with FileShare.Read, which Mono enforces within this process: retry a write that meets a read.
+                for (int i = 0; !TryAppend(log,
                     prefix + "----------------------------- Starting update for product: Antibot Signatures -------------------------------------\n" +
                     prefix + "Product update finished with status: Success\n" +
                     prefix + "----------------------------- Starting update for product: Static Analysis -------------------------------------\n" +
                     prefix + "Product update finished with status: Error\n" +
-                    prefix + "-------------- Updater Exiting with error code: ERROR --------------\n");
+                    prefix + "-------------- Updater Exiting with error code: ERROR --------------\n") && i < 100; i++)
+                {
+                    Task.Delay(10).Wait();
+                }
                 Task.Delay(2000).Wait();
                 _updater.StandardInput.Close();
                 Assert.True(parsing.Wait(TimeSpan.FromSeconds(30)), "the worker kept following the log after the updater exited");
