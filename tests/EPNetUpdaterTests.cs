@@ -3,9 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Xml.Linq;
+using ValteTra.Helper;
 using Xunit;
 
 namespace Tests
@@ -27,7 +27,7 @@ namespace Tests
         public EPNetUpdaterTests()
         {
             Directory.CreateDirectory(Path.Combine(_root, "target"));
-            CopyAll(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"), Path.Combine(_root, "reg"));
+            DirectoryHelper.CopyAll(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"), Path.Combine(_root, "reg"), false);
             File.WriteAllText(RegistryFile("weldevel/endpoint security"), "<values><value name=\"ReleaseName\" type=\"string\">" + _version + "</value></values>");
             File.WriteAllText(Target("b.txt"), "old b");
             File.WriteAllText(Target("c.txt"), "doomed");
@@ -65,24 +65,6 @@ namespace Tests
             return value == null ? null : value.Value;
         }
 
-        private static void CopyAll(string source, string destination)
-        {
-            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-            {
-                string copy = destination + file.Substring(source.Length);
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
-            }
-        }
-
-        private static string Sha1(string file)
-        {
-            using (var sha1 = SHA1.Create())
-            {
-                return BitConverter.ToString(sha1.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLower();
-            }
-        }
-
         /// <summary>
         /// Puts UpdateDefinition_N.cab (made with gcab) on the server, with payload.zip (a.txt, b.txt): add a.txt, update
         /// b.txt, delete c.txt, set a registry value, plus the extra tasks given.
@@ -110,7 +92,7 @@ namespace Tests
                 "<File SrcPath=\"a.txt\" DestPath=\"{1}\" TaskAction=\"Add\" /><File SrcPath=\"b.txt\" DestPath=\"{2}\" TaskAction=\"Update\" />" +
                 "<File DestPath=\"{3}\" TaskAction=\"Delete\" />{4}</Tasks></Archive></Archives><Registries>" +
                 "<Registry Key=\"WeldeVel\\Endpoint Security\\Sample\" Value=\"Setting\" Data=\"on\" TaskAction=\"Add\" /></Registries></UpdateDefinition>",
-                archiveSha1 ?? Sha1(zip), Target("a.txt"), Target("b.txt"), Target("c.txt"), extraTasks));
+                archiveSha1 ?? HashHelper.ComputeSHA1(zip), Target("a.txt"), Target("b.txt"), Target("c.txt"), extraTasks));
             var gcab = Process.Start(new ProcessStartInfo("gcab", string.Format("-c \"{0}\" {1}", Path.Combine(folder, Path.ChangeExtension(xml, ".cab")), xml)) { WorkingDirectory = _root, UseShellExecute = false });
             gcab.WaitForExit();
             Assert.Equal(0, gcab.ExitCode);
@@ -280,7 +262,7 @@ namespace Tests
         public void SBASignatureUpdater_ReportsTheRunningUpdateInProgress()
         {
             string installed = Path.Combine(_root, "pf", "WeldeVel", "Endpoint Security", "TPCommon", "Updater", "Updater");
-            CopyAll(Path.Combine(Repo, "012_EPNetUpdater", "bin", "Debug"), installed);
+            DirectoryHelper.CopyAll(Path.Combine(Repo, "012_EPNetUpdater", "bin", "Debug"), installed, false);
             Directory.CreateDirectory(Target("folder"));
             Publish(1, extraTasks: "<Dir SrcPath=\"folder\" DestPath=\"" + Target("folder") + "\" TaskAction=\"Replace\" />");
             _updater = Process.Start(Program(installed, "EPNetUpdater.exe", "-k KEY"));
