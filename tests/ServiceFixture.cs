@@ -28,9 +28,20 @@ namespace Tests
         {
             Directory.CreateDirectory(ProgramData);
             Start();
+            Connect();
+        }
+
+        /// <summary>
+        /// Initializes the proxy with this fixture's callback (again, after a client in this process, such as the
+        /// Management UI, initialized it with its own) and makes a new Proxy.
+        /// </summary>
+        public void Connect()
+        {
             RemediationProxy.Initialize(ClientIdentifier.UI, info => Notifications.Add(info));
             Proxy = new RemediationProxy();
             WaitForSubscription();
+            // Mono's WCF leaves an ambient transaction on this thread, which SQLite in later tests would enlist in.
+            System.Transactions.Transaction.Current = null;
         }
 
         /// <summary>

@@ -429,7 +429,8 @@ namespace RemediationManagerUI
           // thread.
           Application.DoEvents();
 
-          lock (_locker)
+          // Not under _locker: the service notifies while it imports, RemCallbackHandler waits for
+          // _locker, and under Mono the import's reply waits for that notification (a hang).
           {
             int numOfFiles = 1;
             foreach (string file in remAction.Files)
@@ -446,7 +447,8 @@ namespace RemediationManagerUI
                 _proxy.GetQuarantineById(id, out q);
                 // Imported items are registered as Restore requests, so their callbacks show the
                 // original file name.
-                _requests.Add(id, new InternalRequest(q.OriginalPath, RequestType.Restore));
+                lock (_locker)
+                  _requests.Add(id, new InternalRequest(q.OriginalPath, RequestType.Restore));
               }
               catch (Exception ex)
               {
@@ -458,8 +460,7 @@ namespace RemediationManagerUI
           UseWaitCursor = false;
           Application.DoEvents();
 
-          // The refresh runs after the lock is released, so the table shows the newly imported
-          // items.
+          // The refresh runs after the imports, so the table shows the newly imported items.
           btnRefresh_Click(btnRefresh, EventArgs.Empty);
 
 
@@ -765,6 +766,9 @@ namespace RemediationManagerUI
 
         isListLoading = true;
         UpdateStatus("Fetching");
+        // The grid is unbound while this thread fills the table, so that only the UI thread changes
+        // the grid (a bound grid follows the table's changes on the thread that makes them).
+        try { this.Invoke(_dlgUpdateDS, new object[] { null }); } catch (InvalidOperationException) { }
         // The table is cleared only after ids were fetched. Rows are reloaded one id at a time.
         _quarantineDB.Clear();
 
