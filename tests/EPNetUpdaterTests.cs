@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Threading;
 using System.Xml.Linq;
 using ValteTra.Helper;
 using Xunit;
@@ -266,10 +265,7 @@ namespace Tests
             Directory.CreateDirectory(Target("folder"));
             Publish(1, extraTasks: "<Dir SrcPath=\"folder\" DestPath=\"" + Target("folder") + "\" TaskAction=\"Replace\" />");
             _updater = Process.Start(Program(installed, "EPNetUpdater.exe", "-k KEY"));
-            for (int i = 0; i < 600 && !Log.Contains("Run upgrade - 1/3"); i++)
-            {
-                Thread.Sleep(100);
-            }
+            ServiceFixture.WaitFor(() => Log.Contains("Run upgrade - 1/3"), 60);
 
             using (var sba = Process.Start(Program(Path.Combine(Repo, "014_SBASignatureUpdater", "bin", "Debug"), "SBASignatureUpdater.exe", "")))
             {

@@ -406,11 +406,11 @@ namespace Tests
         /// <summary>Polls until actual() gives expected, also while it throws; after Timeout fails with the last value.</summary>
         public static void Until<T>(T expected, Func<T> actual)
         {
-            for (var watch = Stopwatch.StartNew(); watch.Elapsed < Timeout; Thread.Sleep(100))
+            ServiceFixture.WaitFor(() =>
             {
-                try { if (Equals(actual(), expected)) return; }
-                catch (Exception) { }
-            }
+                try { return Equals(actual(), expected); }
+                catch (Exception) { return false; }
+            }, Timeout.TotalSeconds);
             Assert.Equal(expected, actual());
         }
 

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using RemediationProxyLib;
 using RemediationServiceContractLib;
 using ValteTra.Helper;
@@ -57,10 +56,7 @@ namespace Tests
             Assert.True(RemediationProxy.IsServiceAlive());
             long id = _proxy.RemediateFile(Path.Combine(_dir, "none"), RemediationType.Delete);
 
-            for (int i = 0; i < 100 && !_service.Notifications.Any(n => n.RequestId == id && n.Status == RequestStatus.FileNotExist); i++)
-            {
-                Thread.Sleep(100);
-            }
+            ServiceFixture.WaitFor(() => _service.Notifications.Any(n => n.RequestId == id && n.Status == RequestStatus.FileNotExist), 10);
             Assert.Contains(_service.Notifications, n => n.RequestId == id && n.Status == RequestStatus.FileNotExist);
         }
 
@@ -260,14 +256,13 @@ namespace Tests
             _service.Proxy = _proxy = new RemediationProxy();
 
             Assert.Equal(kept, GetQuarantine(kept).Id);
-            Request request;
+            Request request = null;
             // The service resumes the request once it listens: wait for it to finish.
-            _proxy.GetRequestById(cutOffId, out request);
-            for (int i = 0; i < 100 && request.Status == RequestStatus.InProgress; i++)
+            ServiceFixture.WaitFor(() =>
             {
-                Thread.Sleep(100);
                 _proxy.GetRequestById(cutOffId, out request);
-            }
+                return request.Status != RequestStatus.InProgress;
+            }, 10);
             Assert.Equal(RequestStatus.Success, request.Status);
             Assert.False(File.Exists(cutOff));
             Assert.True(File.Exists(GetQuarantine(cutOffId).ArchivePath));

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
-using System.Threading;
 using FR.Entities.Enum;
 using Mono.Security.X509;
 using ReputationProvider.Entities.Core;
@@ -115,10 +114,7 @@ namespace Tests
             UserStore(X509StoreManager.CurrentUser.TrustedRoot, cert, true);
             try
             {
-                for (int i = 0; i < 150 && _service.GetSignerCategory("FR Test Signer") != CertificateCategory.GoodSigner; i++)
-                {
-                    Thread.Sleep(100);
-                }
+                ServiceFixture.WaitFor(() => _service.GetSignerCategory("FR Test Signer") == CertificateCategory.GoodSigner, 15);
                 Assert.Equal(CertificateCategory.GoodSigner, _service.GetSignerCategory("FR Test Signer"));
                 Assert.Equal(CertificateCategory.BadSigner, _service.GetSignerCategory("FR Bad Signer"));
                 string info = _service.GetCertificateInfoToString(file);

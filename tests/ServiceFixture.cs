@@ -82,21 +82,34 @@ namespace Tests
         /// </summary>
         public static void WaitForListener(int port, int seconds, string program)
         {
-            for (int i = 0; i < seconds * 10; i++)
+            bool listening = WaitFor(() =>
             {
                 try
                 {
                     using (new TcpClient("localhost", port))
                     {
-                        return;
+                        return true;
                     }
                 }
                 catch (SocketException)
                 {
-                    Thread.Sleep(100);
+                    return false;
                 }
+            }, seconds);
+            if (!listening)
+                throw new TimeoutException(program + " did not start listening");
+        }
+
+        /// <summary>
+        /// Checks the condition every 100 ms until it holds or the seconds have passed, and gives its last answer.
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition, double seconds)
+        {
+            for (var watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < seconds && !condition(); )
+            {
+                Thread.Sleep(100);
             }
-            throw new TimeoutException(program + " did not start listening");
+            return condition();
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Xml.Linq;
 using Mono.Data.Sqlite;
 using Newtonsoft.Json.Linq;
@@ -82,22 +81,13 @@ namespace Tests
             }
         }
 
-        private static bool WaitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 300 && !condition(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            return condition();
-        }
-
         [Fact]
         public void Report_ReachesTheCollectorWithTheBuiltFields()
         {
             StartCollector();
             string marker = Post();
 
-            Assert.True(WaitFor(() => Received(marker) != null), "the collector did not receive the report");
+            Assert.True(ServiceFixture.WaitFor(() => Received(marker) != null, 30), "the collector did not receive the report");
             XElement request = Received(marker);
             Assert.Equal("request", request.Name.LocalName);
             Assert.Equal(((int)TelemetryStability.Remediation_DatabaseRepairSucceeded).ToString(), (string)request.Element("type"));
@@ -113,7 +103,7 @@ namespace Tests
         public void Report_SentWhileTheCollectorIsDown_IsStoredAndResent()
         {
             string marker = Post();
-            Assert.True(WaitFor(() => Stored(marker) == 1), "the report did not reach the offline store");
+            Assert.True(ServiceFixture.WaitFor(() => Stored(marker) == 1, 30), "the report did not reach the offline store");
 
             StartCollector();
             // The offline store's hourly task, run as the Scheduler runs it; it sends up to ten
