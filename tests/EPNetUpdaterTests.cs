@@ -65,7 +65,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// Puts UpdateDefinition_N.cab (made with gcab) on the server, with payload.zip (a.txt, b.txt): add a.txt, update
+        /// Puts UpdateDefinition_N.cab (made with gcab) on the server, with payload.zip (a.txt, b.txt, kept/x.txt): add a.txt, update
         /// b.txt, delete c.txt, set a registry value, plus the extra tasks given.
         /// </summary>
         private void Publish(int n, string archiveSha1 = null, string extraTasks = "")
@@ -76,7 +76,7 @@ namespace Tests
             {
                 using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
                 {
-                    foreach (var name in new[] { "a.txt", "b.txt" })
+                    foreach (var name in new[] { "a.txt", "b.txt", "kept/x.txt" })
                     {
                         using (var writer = new StreamWriter(archive.CreateEntry(name).Open()))
                         {
@@ -171,13 +171,22 @@ namespace Tests
         [Fact]
         public void Reset_PutsBackWhatTheUpdateChanged()
         {
-            Publish(1);
+            string kept = Path.Combine(Target("kept"), "x.txt"), gone = Path.Combine(Target("gone"), "y.txt");
+            Directory.CreateDirectory(Target("kept"));
+            Directory.CreateDirectory(Target("gone"));
+            File.WriteAllText(kept, "old x");
+            File.WriteAllText(gone, "y");
+            Publish(1, null, string.Format("<Dir SrcPath=\"kept\" DestPath=\"{0}\" TaskAction=\"Replace\" /><Dir SrcPath=\"gone\" DestPath=\"{1}\" TaskAction=\"Delete\" />", Target("kept"), Target("gone")));
             Run("-k KEY");
             AssertUpdated();
+            Assert.Equal("new k", File.ReadAllText(kept));
+            Assert.False(Directory.Exists(Target("gone")));
 
             Assert.Equal(0, Run("-r -x IE,ATPS,CST,STA").Item1);
 
             AssertAsBefore();
+            Assert.Equal("old x", File.ReadAllText(kept));
+            Assert.Equal("y", File.ReadAllText(gone));
             Assert.Equal("0", RegistryValue(UpdaterKey, "UpdateVersion"));
         }
 

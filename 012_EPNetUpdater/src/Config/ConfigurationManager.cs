@@ -15,10 +15,10 @@ namespace EPNetUpdater.Config
     {
         private ConfigurationManager() : base(AssemblyHelper.GetCallingAssemblyPath())
         {
-            DataDirectory = Environment.ExpandEnvironmentVariables(UpdaterDataPath);
-            UpdaterDirectory = Environment.ExpandEnvironmentVariables(UpdaterPath);
-            ReplaceUpdaterDirectory = Environment.ExpandEnvironmentVariables(ReplaceUpdaterPath);
-            LogDirectory = Environment.ExpandEnvironmentVariables(LogDataPath);
+            DataDirectory = ExpandPath(UpdaterDataPath);
+            UpdaterDirectory = ExpandPath(UpdaterPath);
+            ReplaceUpdaterDirectory = ExpandPath(ReplaceUpdaterPath);
+            LogDirectory = ExpandPath(LogDataPath);
             DCUri = _confManager.GetAppSetting("DC_Uri", Constants.DC_Uri);
             // Must come after DataDirectory is set, since every product folder is combined from
             // it. It also runs before the loop, so the WorkingDirectory and BackupDirectory keys
@@ -70,6 +70,14 @@ namespace EPNetUpdater.Config
         private const string LogDataPath = @"%ProgramData%\CheckPoint\Logs\";
         private const string UpdaterPath = @"%ProgramFiles%\CheckPoint\Endpoint Security\TPCommon\Updater\Updater\";
         private const string ReplaceUpdaterPath = @"%ProgramFiles%\CheckPoint\Endpoint Security\TPCommon\Updater\Replace\";
+        /// <summary>
+        /// Expands the path's variables and gives it the platform's separator.
+        /// </summary>
+        private static string ExpandPath(string path)
+        {
+            return Environment.ExpandEnvironmentVariables(path).Replace('\\', Path.DirectorySeparatorChar);
+        }
+
         /// <summary>
         /// Built during type initialization, so app settings are read on first use of the class.
         /// </summary>
@@ -123,7 +131,7 @@ namespace EPNetUpdater.Config
             WorkingDirectory = Path.Combine(DataDirectory, GetProductRoot(product), "Working");
             BackupDirectory = Path.Combine(DataDirectory, GetProductRoot(product), "Backup");
             HistoryDirectory = Path.Combine(DataDirectory, GetProductRoot(product), "History");
-            TempDirectory = Path.Combine(Environment.ExpandEnvironmentVariables(UpdaterTempPath), GetProductRoot(product), "Temp");
+            TempDirectory = Path.Combine(ExpandPath(UpdaterTempPath), GetProductRoot(product), "Temp");
 
             RelDefinitionFullName = Path.Combine(WorkingDirectory, "relevant.xml");
             ResetDefinitionFullName = Path.Combine(HistoryDirectory, "UpdateDefinition_Reset.xml");

@@ -43,11 +43,13 @@ namespace EPNetUpdater.Entities.Task.Files
 
         private static ITask CreateDirTask(DirTaskXML taskXML)
         {
-            // Folders support only Delete and Replace; Add and Update return null.
+            // Folders support Delete and Replace; Add (a reset bringing back a deleted folder)
+            // copies the folder as Replace does, and Update returns null.
             switch (taskXML.TaskAction)
             {
                 case TaskActionXml.Delete:
                     return new DeleteDirTask(taskXML);
+                case TaskActionXml.Add:
                 case TaskActionXml.Replace:
                     return new ReplaceDirTask(taskXML);
                 default:
