@@ -52,11 +52,11 @@ namespace Tests
         public void FileReputation_KnownHashesAreClassifiedAndOnlyConfidentBenignIsWhite()
         {
             var malicious = _service.GetFileReputation("44d88612fea8a8f36de82e1278abb02f");
-            Assert.Equal(ResponseCode.Success, malicious.ResponseCode);
+            Assert.Equal(ResponseCode.Present, malicious.ResponseCode);
             Assert.Equal(ReputationProvider.Entities.TC.Enum.FileClassification.Malware, malicious.Classification);
             Assert.False(_service.IsWhite(malicious));
             Assert.True(_service.IsWhite("D41D8CD98F00B204E9800998ECF8427E"));
-            Assert.Equal(ResponseCode.ResourceNotFound, _service.GetFileReputation("00000000000000000000000000000000").ResponseCode);
+            Assert.Equal(ResponseCode.NotPresent, _service.GetFileReputation("00000000000000000000000000000000").ResponseCode);
             Assert.False(_service.IsWhite("00000000000000000000000000000000"));
             Assert.Contains("<Classification>Malware</Classification>", _service.GetFileReputationToString("44d88612fea8a8f36de82e1278abb02f"));
         }
@@ -68,8 +68,8 @@ namespace Tests
             Assert.Contains("<Classification>CnC Server</Classification>", _service.GetIPReputationToString("192.0.2.66"));
 
             var urls = _service.GetURLReputationList(new[] { "http://benign.example/", "not a url" }, 10000).ToDictionary(r => r.Resource);
-            Assert.Equal(ResponseCode.Success, urls["http://benign.example/"].ResponseCode);
-            Assert.Equal(ResponseCode.InvalidParameters, urls["not a url"].ResponseCode);
+            Assert.Equal(ResponseCode.Present, urls["http://benign.example/"].ResponseCode);
+            Assert.Equal(ResponseCode.InvalidInput, urls["not a url"].ResponseCode);
             var ips = _service.GetIPReputationToString(new List<string> { "198.51.100.7", "192.0.2.66", "10.1" }, 10000);
             Assert.Equal(3, ips.Count);
             Assert.Single(ips, x => x.Contains("<Classification>Benign</Classification>"));
@@ -79,10 +79,10 @@ namespace Tests
         [Fact]
         public void FileReputation_RenewsTheTokenWhenTheServerForgetsIt()
         {
-            Assert.Equal(ResponseCode.Success, _service.GetFileReputation("44d88612fea8a8f36de82e1278abb02f").ResponseCode);
+            Assert.Equal(ResponseCode.Present, _service.GetFileReputation("44d88612fea8a8f36de82e1278abb02f").ResponseCode);
             Dispose();
             StartServer();
-            Assert.Equal(ResponseCode.Success, _service.GetFileReputation("d41d8cd98f00b204e9800998ecf8427e").ResponseCode);
+            Assert.Equal(ResponseCode.Present, _service.GetFileReputation("d41d8cd98f00b204e9800998ecf8427e").ResponseCode);
         }
 
         [Fact]
@@ -93,7 +93,7 @@ namespace Tests
             Assert.Contains(CertificateProcessFlags.NotSigned.ToString(), _service.GetCertificateInfoToString(file));
             Assert.False(_service.HasTrustedCertificate(file));
             Assert.False(_service.HasECCSpoofedCertificate(file));
-            Assert.Equal(CertificateCategory.None, _service.GetSignerCategory("Unknown Signer"));
+            Assert.Equal(CertificateCategory.Unknown, _service.GetSignerCategory("Unknown Signer"));
         }
 
         [Fact]
@@ -114,12 +114,12 @@ namespace Tests
             UserStore(X509StoreManager.CurrentUser.TrustedRoot, cert, true);
             try
             {
-                ServiceFixture.WaitFor(() => _service.GetSignerCategory("FR Test Signer") == CertificateCategory.GoodSigner, 15);
-                Assert.Equal(CertificateCategory.GoodSigner, _service.GetSignerCategory("FR Test Signer"));
-                Assert.Equal(CertificateCategory.BadSigner, _service.GetSignerCategory("FR Bad Signer"));
+                ServiceFixture.WaitFor(() => _service.GetSignerCategory("FR Test Signer") == CertificateCategory.Good, 15);
+                Assert.Equal(CertificateCategory.Good, _service.GetSignerCategory("FR Test Signer"));
+                Assert.Equal(CertificateCategory.Bad, _service.GetSignerCategory("FR Bad Signer"));
                 string info = _service.GetCertificateInfoToString(file);
                 Assert.Contains("<Category>Good</Category>", info);
-                Assert.Contains("<ProcessFlag>CheckThumbPrint</ProcessFlag>", info);
+                Assert.Contains("<ProcessFlag>ThumbprintFoundLocalData</ProcessFlag>", info);
                 Assert.Contains("<SubjectCommonName>FR Test Signer</SubjectCommonName>", info);
                 Assert.True(_service.HasTrustedCertificate(file));
             }

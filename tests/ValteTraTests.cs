@@ -31,7 +31,6 @@ namespace Tests
         {
             Assert.True(new Exclusion("*").MatchAll());
             Assert.False(new Exclusion(@"C:\*").MatchAll());
-            Assert.Equal(ExclusionType.Hash, ExclusionType.Md5);
         }
 
         [Fact]

@@ -127,7 +127,7 @@ namespace FR.DAL.DTOs
             try
             {
                 // A missing file yields an empty index, which makes every lookup report
-                // UnableToFindCertificateInDatabase.
+                // SubjectNameNotFoundLocalData.
                 if (!File.Exists(_certificatePath))
                 {
                     CallbackLogManager.Instance.Error(_source, "Could not find certificate file");
@@ -168,28 +168,28 @@ namespace FR.DAL.DTOs
             {
                 foreach (Certificate item in _zaSettings.Bad_root_certificates.Certificate)
                 {
-                    AddDictionaryItem(container, item, CertificateCategory.BadRootCA);
+                    AddDictionaryItem(container, item, CertificateCategory.BadRoot);
                 }
             }
             if (_zaSettings.Good_root_certificates != null)
             {
                 foreach (Certificate item in _zaSettings.Good_root_certificates.Certificate)
                 {
-                    AddDictionaryItem(container, item, CertificateCategory.GoodRootCA);
+                    AddDictionaryItem(container, item, CertificateCategory.GoodRoot);
                 }
             }
             if (_zaSettings.Good_certificates != null)
             {
                 foreach (Certificate item in _zaSettings.Good_certificates.Certificate)
                 {
-                    AddDictionaryItem(container, item, CertificateCategory.GoodSigner);
+                    AddDictionaryItem(container, item, CertificateCategory.Good);
                 }
             }
             if (_zaSettings.Bad_certificates != null)
             {
                 foreach (Certificate item in _zaSettings.Bad_certificates.Certificate)
                 {
-                    AddDictionaryItem(container, item, CertificateCategory.BadSigner);
+                    AddDictionaryItem(container, item, CertificateCategory.Bad);
                 }
             }
         }
@@ -215,12 +215,12 @@ namespace FR.DAL.DTOs
             // A duplicate name and key hash keeps the category added first, and a good/bad
             // conflict is only logged. Because FillCertificateDictionary adds bad roots, then good
             // roots, good signers and bad signers, a key listed as both bad root and good signer
-            // stays BadRootCA. A key listed as both good signer and bad signer stays GoodSigner.
-            if (((signerThumbprintCatagory == CertificateCategory.BadSigner || signerThumbprintCatagory == CertificateCategory.BadRootCA) &&
-                (catagory == CertificateCategory.GoodSigner || catagory == CertificateCategory.GoodRootCA))
+            // stays BadRoot. A key listed as both good signer and bad signer stays Good.
+            if (((signerThumbprintCatagory == CertificateCategory.Bad || signerThumbprintCatagory == CertificateCategory.BadRoot) &&
+                (catagory == CertificateCategory.Good || catagory == CertificateCategory.GoodRoot))
                    ||
-                ((catagory == CertificateCategory.BadSigner || catagory == CertificateCategory.BadRootCA) &&
-                (signerThumbprintCatagory == CertificateCategory.GoodSigner || signerThumbprintCatagory == CertificateCategory.GoodRootCA)))
+                ((catagory == CertificateCategory.Bad || catagory == CertificateCategory.BadRoot) &&
+                (signerThumbprintCatagory == CertificateCategory.Good || signerThumbprintCatagory == CertificateCategory.GoodRoot)))
             {
                 CallbackLogManager.Instance.Error(_source, String.Format("{0} appears also in Good and also in Bad certificates", item.PublicKeyHash));
             }
@@ -236,24 +236,24 @@ namespace FR.DAL.DTOs
             if (!zaCertificatesContainer.TryGetValue(signerName, out foundSigners))
             {
                 CallbackLogManager.Instance.Debug(_source, String.Format("GetCerticateInfo {0}| Unable to find the certificate in the database ", fileText));
-                return new Tuple<CertificateProcessFlags, CertificateCategory>(CertificateProcessFlags.UnableToFindCertificateInDatabase, CertificateCategory.None);
+                return new Tuple<CertificateProcessFlags, CertificateCategory>(CertificateProcessFlags.SubjectNameNotFoundLocalData, CertificateCategory.Unknown);
             }
 
             CertificateCategory signerCatagory;
 
             // A known signer with a missing or unmatched thumbprint still returns a category: that
-            // of the first entry in the signer's inner dictionary. It is reported as NotFound,
-            // without the CheckThumbPrint flag.
+            // of the first entry in the signer's inner dictionary. It is reported as SubjectNameFoundLocalData,
+            // without the ThumbprintFoundLocalData flag.
             if (String.IsNullOrEmpty(thumbprint) || !foundSigners.TryGetValue(thumbprint, out signerCatagory))
             {
-                CallbackLogManager.Instance.Debug(_source, String.Format("GetCerticateInfo {0}| Found {1} certificate(s) where {2}", fileText, zaCertificatesContainer.Count(), CertificateProcessFlags.NotFound.GetEnumDescription()));
-                return new Tuple<CertificateProcessFlags, CertificateCategory>(CertificateProcessFlags.NotFound, foundSigners.FirstOrDefault().Value);
+                CallbackLogManager.Instance.Debug(_source, String.Format("GetCerticateInfo {0}| Found {1} certificate(s) where {2}", fileText, zaCertificatesContainer.Count(), CertificateProcessFlags.SubjectNameFoundLocalData.GetEnumDescription()));
+                return new Tuple<CertificateProcessFlags, CertificateCategory>(CertificateProcessFlags.SubjectNameFoundLocalData, foundSigners.FirstOrDefault().Value);
             }
 
-            // Only an exact signer name plus key hash match sets Found together with
-            // CheckThumbPrint.
-            CallbackLogManager.Instance.DebugFormat(_source, String.Format("GetCerticateInfo {0}| Found {1} certificate(s) where {2}", fileText, zaCertificatesContainer.Count(), CertificateProcessFlags.Found.GetEnumDescription()));
-            return new Tuple<CertificateProcessFlags, CertificateCategory>(CertificateProcessFlags.Found | CertificateProcessFlags.CheckThumbPrint, signerCatagory);
+            // Only an exact signer name plus key hash match sets SubjectNameFoundLocalData together with
+            // ThumbprintFoundLocalData.
+            CallbackLogManager.Instance.DebugFormat(_source, String.Format("GetCerticateInfo {0}| Found {1} certificate(s) where {2}", fileText, zaCertificatesContainer.Count(), CertificateProcessFlags.SubjectNameFoundLocalData.GetEnumDescription()));
+            return new Tuple<CertificateProcessFlags, CertificateCategory>(CertificateProcessFlags.SubjectNameFoundLocalData | CertificateProcessFlags.ThumbprintFoundLocalData, signerCatagory);
         }
 
         private static FileSystemWatcher _watcher;
@@ -312,7 +312,7 @@ namespace FR.DAL.DTOs
                 int? numOfNewCertificatesReadFromFile = newContainer?.Good_certificates?.Certificate?.Count;
                 int? diffBetweenOldAndNewNumberOfCertificates = numOfNewCertificatesReadFromFile - _zaSettings?.Good_certificates?.Certificate?.Count;
 
-                EPTelemetry.Instance.PostTelemetry(TelemetryTypes.CertificateLoaded, "", "", "Success", "", 
+                EPTelemetry.Instance.PostTelemetry(TelemetryTypes.UpdatedCertificates, "", "", "Success", "", 
                     "", "", "", 0, 0, 0, 0, 0, numOfNewCertificatesReadFromFile ?? 0, 
                     diffBetweenOldAndNewNumberOfCertificates ?? 0, 0, 0, "");
 

@@ -128,15 +128,7 @@ namespace RemediationServiceContractLib
         [System.ComponentModel.Description("Forensics")]
         EFR = 5,
         [System.ComponentModel.Description("Anti Malware")]
-        AM = 6,
-
-        // The names that the UI uses.
-        ANY = Master,
-        UIClient = UI,
-        ABClient = AB,
-        TEClient = TE,
-        FRClient = EFR,
-        AMClient = AM
+        AM = 6
     }
     /// <summary>
     /// Values are powers of two so they can be combined, for example 3 means overwrite and also
@@ -148,11 +140,7 @@ namespace RemediationServiceContractLib
         None = 0,
         OverwriteIfExists = 1,
         DeleteQuarantinedFile = 2,
-        CreateNewFileIfOriginalUnavailable = 4,
-
-        // The names that the service and the UI use.
-        Overwrite = OverwriteIfExists,
-        DeleteFromStore = DeleteQuarantinedFile
+        CreateNewFileIfOriginalUnavailable = 4
     }
 
     /// <summary>
@@ -257,16 +245,7 @@ namespace RemediationServiceContractLib
         Restore = 2,
         DeleteQuarantinedFile = 3,
         Terminate = 4,
-        DeleteAllQuarantineFiles = 5,
-
-        // The names that the service, its database and the UI use.
-        Deletion = Delete,
-        QUARANTINE = Quarantine,
-        QuarantinedFileDeletion = DeleteQuarantinedFile,
-        DeleteFromQuarantine = DeleteQuarantinedFile,
-        TerminateProcess = Terminate,
-        ProcessTermination = Terminate,
-        TERM = Terminate
+        DeleteAllQuarantineFiles = 5
     }
 
     [Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
@@ -306,21 +285,6 @@ namespace RemediationServiceContractLib
         RebootRequired = 7,
         FalsePositive = 8,
         PartialFailure = 9,
-        FailedToTerminateProcess = 10,
-
-        // The names that the service, its database, the proxy and the UI use.
-        NotFound = Pending,
-        WaitingForMoreFiles = Pending,
-        Preempted = Pending,
-        In_Progress = InProgress,
-        CompletedSuccessfully = Success,
-        Failed = Failure,
-        FAILED = Failure,
-        Cancelled = Canceled,
-        FileNotFound = FileNotExist,
-        ProcessNotFound = ProcessNotExists,
-        RebootPending = RebootRequired,
-        PartiallyCompleted = PartialFailure,
-        FailedProcessTermination = FailedToTerminateProcess
+        FailedToTerminateProcess = 10
     }
 }

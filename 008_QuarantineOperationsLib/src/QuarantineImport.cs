@@ -38,7 +38,7 @@ namespace QuarantineOperationsLib
             catch (Exception e)
             {
                 LogExceptionTelemetryExtension.Error(CallbackLogManager.Instance, _source, "ZipOperation failed, could not import file", e,
-                    TelemetryStability.Problematic);
+                    TelemetryStability.Exception);
             }
             // On failure this returns whatever was read so far: null if reading metadata failed,
             // or metadata that may already point to rewritten paths if only the copy failed.

@@ -89,7 +89,7 @@ namespace QuarantineOperationsLib
                 catch (Exception e)
                 {
                     LogExceptionTelemetryExtension.Error(CallbackLogManager.Instance, _source, "ZipOperation failed", e,
-                        TelemetryStability.Problematic);
+                        TelemetryStability.Exception);
                     throw;
                 }
             }
@@ -114,7 +114,7 @@ namespace QuarantineOperationsLib
             }
 
             LogExceptionTelemetryExtension.Error(CallbackLogManager.Instance, _source, string.Format("Couldn't delete {0}.", workingDestination), ex,
-                TelemetryStability.Problematic);
+                TelemetryStability.Exception);
             return false;
 
         }

@@ -104,8 +104,8 @@ namespace RemediationServiceLib
             }
             catch (Exception ex)
             {
-                _source.Error("ProcessIncomingRequest failed", ex, TelemetryStability.P1);
-                _requestInfo.Status = RequestStatus.Failed;
+                _source.Error("ProcessIncomingRequest failed", ex, TelemetryStability.Exception);
+                _requestInfo.Status = RequestStatus.Failure;
                 _requestInfo.ErrorMessage = ex.Message;
             }
         }
@@ -118,11 +118,11 @@ namespace RemediationServiceLib
                 // The specific catch blocks below must stay before the general Exception catch, or
                 // their statuses would never be set.
                 ExecuteOperationWithRetries();
-                _requestInfo.Status = RequestStatus.CompletedSuccessfully;
+                _requestInfo.Status = RequestStatus.Success;
             }
             catch (RebootRequiredException ex)
             {
-                _requestInfo.Status = RequestStatus.RebootPending;
+                _requestInfo.Status = RequestStatus.RebootRequired;
                 _requestInfo.ErrorMessage = ex.Message;
                 string textAddition = "Reboot Required";
                 TelemetryHelper.Instance.SetRequestStatusException(_requestInfo.Status, ex, textAddition);
@@ -130,7 +130,7 @@ namespace RemediationServiceLib
             }
             catch (System.IO.FileNotFoundException ex)
             {
-                _requestInfo.Status = RequestStatus.FileNotFound;
+                _requestInfo.Status = RequestStatus.FileNotExist;
                 _requestInfo.ErrorMessage = ex.Message;
                 string textAddition = "File Not Exist";
                 TelemetryHelper.Instance.SetRequestStatusException(_requestInfo.Status, ex, textAddition);
@@ -138,7 +138,7 @@ namespace RemediationServiceLib
             }
             catch (ProcessNotFoundException ex)
             {
-                _requestInfo.Status = RequestStatus.ProcessNotFound;
+                _requestInfo.Status = RequestStatus.ProcessNotExists;
                 _requestInfo.ErrorMessage = ex.Message;
                 string textAddition = "Process Not Exist";
                 TelemetryHelper.Instance.SetRequestStatusException(_requestInfo.Status, ex, textAddition);
@@ -162,7 +162,7 @@ namespace RemediationServiceLib
             }
             catch (PartialFailureException ex)
             {
-                _requestInfo.Status = RequestStatus.PartiallyCompleted;
+                _requestInfo.Status = RequestStatus.PartialFailure;
                 _requestInfo.ErrorMessage = ex.Message;
                 string textAddition = "Partial Failure";
                 TelemetryHelper.Instance.SetRequestStatusException(_requestInfo.Status, ex, textAddition);
@@ -170,7 +170,7 @@ namespace RemediationServiceLib
             }
             catch (ProcessTerminationFailureException ex)
             {
-                _requestInfo.Status = RequestStatus.FailedProcessTermination;
+                _requestInfo.Status = RequestStatus.FailedToTerminateProcess;
                 _requestInfo.ErrorMessage = ex.Message;
                 string textAddition = "Process Termination Failure";
                 TelemetryHelper.Instance.SetRequestStatusException(_requestInfo.Status, ex, textAddition);
@@ -188,7 +188,7 @@ namespace RemediationServiceLib
             catch (RequestIDNotFoundException ex)
             {
                 // An unknown request id is reported as FileNotFound.
-                _requestInfo.Status = RequestStatus.FileNotFound;
+                _requestInfo.Status = RequestStatus.FileNotExist;
                 _requestInfo.ErrorMessage = ex.Message;
                 string textAddition = "Request ID not found";
                 TelemetryHelper.Instance.SetRequestStatusException(_requestInfo.Status, ex, textAddition);
@@ -196,7 +196,7 @@ namespace RemediationServiceLib
             }
             catch (Exception ex)
             {
-                _requestInfo.Status = RequestStatus.Failed;
+                _requestInfo.Status = RequestStatus.Failure;
                 _requestInfo.ErrorMessage = ex.Message;
                 string textAddition = "General Exception";
                 TelemetryHelper.Instance.SetRequestStatusException(_requestInfo.Status, ex, textAddition);
@@ -221,9 +221,9 @@ namespace RemediationServiceLib
             }
             catch (Exception ex)
             {
-                _requestInfo.Status = RequestStatus.Failed;
+                _requestInfo.Status = RequestStatus.Failure;
                 _requestInfo.ErrorMessage = ex.Message;  
-                _source.Error(string.Format("[{0}:{1}] update DB failed", _requestInfo.RequestId, _requestType), ex, TelemetryStability.P1);
+                _source.Error(string.Format("[{0}:{1}] update DB failed", _requestInfo.RequestId, _requestType), ex, TelemetryStability.Exception);
             }
 
             _source.InfoFormat("[{0}] Finish to process request ({1}) - the status is: {2}", _requestInfo.RequestId, _requestType, _requestInfo.Status);

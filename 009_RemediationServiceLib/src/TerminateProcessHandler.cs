@@ -34,13 +34,13 @@ namespace RemediationServiceLib
         /// <param name="creationTime">A timestamp of the process's creation since 1970 in milliseconds</param>
         public TerminateProcessHandler(int processId, Int64 creationTime, bool ignoreReputation,
                                                 string incidentId, Int64 requestId)
-                : base(requestId, RequestType.TerminateProcess)
+                : base(requestId, RequestType.Terminate)
         {
             _ignoreReputation = ignoreReputation;
             _requestInfo.IncidentId = incidentId;
             _creationTime = creationTime;
             // The process is looked up when the handler is built. If it has already exited, the
-            // list is empty and execution reports ProcessNotFound.
+            // list is empty and execution reports ProcessNotExists.
             var process = ProcessHelper.GetProcessById(processId);
             _processes = process == null ? Enumerable.Empty<Process>() : new[] {process};
         }
@@ -55,7 +55,7 @@ namespace RemediationServiceLib
         /// <param name="creationTime">A timestamp of the process's creation since 1970 in milliseconds</param>
         public TerminateProcessHandler(string path, Int64 creationTime, bool ignoreReputation,
                                        string incidentId, Int64 requestId, TargetInfo targetInfo = null)
-            : base(requestId, RequestType.TerminateProcess, incidentId, targetInfo)
+            : base(requestId, RequestType.Terminate, incidentId, targetInfo)
         {
             _ignoreReputation = ignoreReputation;
             _requestInfo.IncidentId = incidentId;

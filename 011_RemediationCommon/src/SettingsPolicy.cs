@@ -519,11 +519,11 @@ namespace RemediationCommon
         {
             if (DAFWrapper.IsSBAStandalone())
             {
-                DAFWrapper.Instance.Configure(DAFType.DAF_SBA);
+                DAFWrapper.Instance.Configure(DAFType.Cipolla);
             }
             else
             {
-                DAFWrapper.Instance.Configure(DAFType.DAF);
+                DAFWrapper.Instance.Configure(DAFType.Real);
             }
 
             DAFWrapper.Instance.DAFBridge.InitializeDAF(eBladeType.efr, new HashSet<ePAC>() { ePAC.dataVault });

@@ -7,10 +7,7 @@ namespace EPNetDAF
 	{
 		Dummy = 0,
 		Real,
-        Cipolla,
-		// The names that RemediationCommon uses.
-		DAF = Real,
-		DAF_SBA = Cipolla
+        Cipolla
 
 	}
 }

@@ -97,7 +97,7 @@ namespace ReputationProvider.Core
             {
                 ReputationProviderException.AddHttpExceptionData(httpEx, configuration, data);
 
-                LogHelper.LogError(_source, @"HTTP error", httpEx, TelemetryTypes.Misc);
+                LogHelper.LogError(_source, @"HTTP error", httpEx, TelemetryTypes.ReputationServerException);
                 obj = GetReputationObject(configuration.Provider, httpEx.GetStatusCode(), httpEx.Message);
 
                 obj = OnHttpException(httpEx, obj);
@@ -122,7 +122,7 @@ namespace ReputationProvider.Core
                     ReputationProviderException.AddExceptionData(exception, configuration, data);
                 }
 
-                LogHelper.LogError(_source, message, exception, TelemetryTypes.Misc);
+                LogHelper.LogError(_source, message, exception, TelemetryTypes.ReputationServerException);
                 // Every non-HTTP failure, including timeouts, is reported as InternalServerError
                 // with the full exception text.
                 obj = GetReputationObject(configuration.Provider, HttpStatusCode.InternalServerError, exception.ToString());

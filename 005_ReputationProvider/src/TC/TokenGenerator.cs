@@ -38,7 +38,7 @@ namespace ReputationProvider.TC
                 catch (System.Web.HttpException we)
                 {
                     ReputationProviderException.AddHttpExceptionData(we, conf);
-                    LogHelper.LogError(_source, "An HTTP error occurred in GenerateToken", we, FR.Entities.Telemetry.TelemetryTypes.ReputationStartupError);
+                    LogHelper.LogError(_source, "An HTTP error occurred in GenerateToken", we, FR.Entities.Telemetry.TelemetryTypes.ReputationServerException);
                     
                     
                 }
@@ -53,13 +53,13 @@ namespace ReputationProvider.TC
                         var additionalInformation = "HTTP timeout - Unable to generate token";
                         var newEx = new TimeoutException(additionalInformation);
                         ReputationProviderException.AddExceptionData(newEx, conf);
-                        LogHelper.LogError(_source, "HTTP timeout - Unable to generate token", newEx, FR.Entities.Telemetry.TelemetryTypes.ReputationStartupError);
+                        LogHelper.LogError(_source, "HTTP timeout - Unable to generate token", newEx, FR.Entities.Telemetry.TelemetryTypes.ReputationServerException);
                       
                     }
                     else
                     {
                         ReputationProviderException.AddExceptionData(e, conf);
-                        LogHelper.LogError(_source, "Unable to generate token", e, FR.Entities.Telemetry.TelemetryTypes.ReputationStartupError);
+                        LogHelper.LogError(_source, "Unable to generate token", e, FR.Entities.Telemetry.TelemetryTypes.ReputationServerException);
                     }
                  
                   

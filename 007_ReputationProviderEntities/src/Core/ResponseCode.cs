@@ -16,14 +16,5 @@ namespace ReputationProvider.Entities.Core
         /// </summary>
         InvalidInput = 4,
         NotPresent = 5,
-
-        // The names that FRService and the DTOs use.
-        Success = Present,
-        ResourceNotFound = NotPresent,
-        NotFound = NotPresent,
-        Wait = TemporaryError,
-        NoReturn = NotProcessed,
-        Error = FatalError,
-        InvalidParameters = InvalidInput,
     }
 }

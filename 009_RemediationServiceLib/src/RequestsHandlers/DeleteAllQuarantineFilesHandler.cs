@@ -52,7 +52,7 @@ namespace RemediationServiceLib.RequestsHandlers
                 }
             }
 
-            // Throws Failed only if every id failed, and PartiallyCompleted if some did. An empty
+            // Throws Failure only if every id failed, and PartialFailure if some did. An empty
             // list throws nothing and completes successfully.
             if (failedQuarantinedIds.Count != 0)
             {

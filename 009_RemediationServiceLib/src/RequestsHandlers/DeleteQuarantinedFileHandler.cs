@@ -16,7 +16,7 @@ namespace RemediationServiceLib.RequestsHandlers
 
         protected Int64 _quarantineId;
 
-        public DeleteQuarantinedFileHandler(Int64 requestId, Int64 quarantineId, RequestType type = RequestType.QuarantinedFileDeletion)
+        public DeleteQuarantinedFileHandler(Int64 requestId, Int64 quarantineId, RequestType type = RequestType.DeleteQuarantinedFile)
             : base(requestId, type)
         {
             _quarantineId = quarantineId;

@@ -30,7 +30,7 @@ namespace RemediationCommon.Entities
     {
         public bool AvoidTerminateProcess;
 
-        public RemediationExclusion (string pattern, bool avoidTerminate, ExclusionType type = ExclusionType.Exact, RegexOptions options = RegexOptions.None) : base(pattern, type, options)
+        public RemediationExclusion (string pattern, bool avoidTerminate, ExclusionType type = ExclusionType.None, RegexOptions options = RegexOptions.None) : base(pattern, type, options)
         {
             AvoidTerminateProcess = avoidTerminate;
         }

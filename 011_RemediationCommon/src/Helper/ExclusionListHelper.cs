@@ -89,14 +89,14 @@ namespace RemediationCommon.Helper
           // Clearing happens only after the new policy has parsed, so a malformed document leaves
           // the old list intact.
           ClearExclusions();
-          FillExclusionList(EFRPolicyRemediationPolicyEntryListType.MD5, ExclusionType.Md5, RegexOptions.IgnoreCase);
+          FillExclusionList(EFRPolicyRemediationPolicyEntryListType.MD5, ExclusionType.Hash, RegexOptions.IgnoreCase);
           // SHA1 entries are stored with the Md5 type, so both hash kinds are matched by the
           // single hash check below.
-          FillExclusionList(EFRPolicyRemediationPolicyEntryListType.SHA1, ExclusionType.Md5, RegexOptions.IgnoreCase);
+          FillExclusionList(EFRPolicyRemediationPolicyEntryListType.SHA1, ExclusionType.Hash, RegexOptions.IgnoreCase);
           FillExclusionList(EFRPolicyRemediationPolicyEntryListType.Folder, ExclusionType.Folder, RegexOptions.IgnoreCase);
           FillExclusionList(EFRPolicyRemediationPolicyEntryListType.FileExtension, ExclusionType.FileExtension, RegexOptions.IgnoreCase);
           FillExclusionList(EFRPolicyRemediationPolicyEntryListType.File, ExclusionType.File, RegexOptions.IgnoreCase);
-          FillExclusionList(EFRPolicyRemediationPolicyEntryListType.Certificate, ExclusionType.Certificate, RegexOptions.None);
+          FillExclusionList(EFRPolicyRemediationPolicyEntryListType.Certificate, ExclusionType.SignerCertificate, RegexOptions.None);
           // Defaults are re-added after every update because ClearExclusions removes them too.
           AddDefaultExclusions();
         }
@@ -138,7 +138,7 @@ namespace RemediationCommon.Helper
           hashes = Enumerable.Empty<string>();
         }
 
-        if (MatchProcess(ExclusionType.Md5, hashes.ToArray()))
+        if (MatchProcess(ExclusionType.Hash, hashes.ToArray()))
         {
           return true;
         }
@@ -148,7 +148,7 @@ namespace RemediationCommon.Helper
           return true;
         }
 
-        if (MatchProcess(ExclusionType.Certificate, certificate))
+        if (MatchProcess(ExclusionType.SignerCertificate, certificate))
         {
           return true;
         }
@@ -186,7 +186,7 @@ namespace RemediationCommon.Helper
           hashes = Enumerable.Empty<string>();
         }
 
-        if (MatchFile(ExclusionType.Md5, hashes.ToArray()))
+        if (MatchFile(ExclusionType.Hash, hashes.ToArray()))
         {
           return true;
         }
@@ -196,7 +196,7 @@ namespace RemediationCommon.Helper
           return true;
         }
 
-        if (MatchFile(ExclusionType.Certificate, certificate))
+        if (MatchFile(ExclusionType.SignerCertificate, certificate))
         {
           return true;
         }
@@ -231,7 +231,7 @@ namespace RemediationCommon.Helper
       _exclusions.Add(new RemediationExclusion(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "winlogon.exe"), true, ExclusionType.File, RegexOptions.IgnoreCase));
       _exclusions.Add(new RemediationExclusion(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "lsm.exe"), true, ExclusionType.File, RegexOptions.IgnoreCase));
 
-      _exclusions.Add(new RemediationExclusion("WeldeVel Software Technologies Ltd.", true, ExclusionType.Certificate, RegexOptions.None));
+      _exclusions.Add(new RemediationExclusion("WeldeVel Software Technologies Ltd.", true, ExclusionType.SignerCertificate, RegexOptions.None));
     }
   }
 }

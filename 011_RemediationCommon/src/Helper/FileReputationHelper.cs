@@ -59,7 +59,7 @@ namespace RemediationCommon.Helper
             try
             {
                 var certificateResult = _FRService.GetSignerCategory(name);
-                return certificateResult == CertificateCategory.GOODSIGNER || certificateResult == CertificateCategory.RECOMMENDEDSIGNER;
+                return certificateResult == CertificateCategory.Good || certificateResult == CertificateCategory.GoodRoot;
             }
             catch (Exception e)
             {

@@ -58,7 +58,7 @@ namespace RemediationCommon.Helper
         {
             _status = status;
 
-            if(status == RequestStatus.FAILED)
+            if(status == RequestStatus.Failure)
             {
                 SetType(TelemetryStability.ExceptionV2);
             }
@@ -122,7 +122,7 @@ namespace RemediationCommon.Helper
         { 
             CallbackLogManager.Instance.DebugFormat(_source, "IsVerboseTelemetryEnabled:{0} ,Status:{1}", IsVerboseTelemetryEnabled, _status);
             
-            if (IsVerboseTelemetryEnabled || _status == RequestStatus.FAILED)
+            if (IsVerboseTelemetryEnabled || _status == RequestStatus.Failure)
             {
                 EPTelemetry.Instance.PostTelemetryAsync(Data);
             }

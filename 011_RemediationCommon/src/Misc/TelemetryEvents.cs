@@ -9,9 +9,6 @@ namespace RemediationCommon.Misc
         DBSync = Crash + 5,
         Remediation_DatabaseRepairSucceeded = Crash + 6,
         Remediation_DatabaseRollbackFailed = Crash + 7,
-        // The names that the request handlers and the quarantine operations use.
-        P1 = Exception,
-        Problematic = Exception,
         LastSavedNumber = Crash + 999
     }
 

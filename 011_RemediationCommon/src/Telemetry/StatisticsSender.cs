@@ -82,9 +82,9 @@ namespace RemediationCommon.Telemetry
         // 150.
         incident.SessionTime = (long)((max - min).Value.TotalSeconds);
 
-        var quarantine = group.Where(r => r.Request.Type == RemediationServiceContractLib.RequestType.QUARANTINE);
+        var quarantine = group.Where(r => r.Request.Type == RemediationServiceContractLib.RequestType.Quarantine);
         AddRequestDetails(incident.QuarantineRequests,quarantine);
-        var terminate = group.Where(r => r.Request.Type == RemediationServiceContractLib.RequestType.TERM);
+        var terminate = group.Where(r => r.Request.Type == RemediationServiceContractLib.RequestType.Terminate);
         AddRequestDetails(incident.TerminationRequests,terminate);
         SendTelemetry(incident);
       }

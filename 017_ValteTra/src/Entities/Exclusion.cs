@@ -17,11 +17,7 @@ namespace ValteTra.Entities
         FileExtension = 2,
         Folder = 4,
         SignerCertificate = 8,
-        Hash = 16,
-        // The names that RemediationCommon uses for the same kinds.
-        Exact = None,
-        Md5 = Hash,
-        Certificate = SignerCertificate
+        Hash = 16
     }
 
     public class Exclusion

@@ -61,9 +61,9 @@ namespace FR.Entities.Core
 
         /// <summary>
         /// Picks one response code from several provider status codes in priority order: any OK
-        /// gives Success, else any NoContent gives ResourceNotFound, else any NotFound gives Wait,
-        /// else NoReturn. An empty sequence gives NoReturn; e.g. NotFound then NoContent gives
-        /// ResourceNotFound.
+        /// gives Present, else any NoContent gives NotPresent, else any NotFound gives TemporaryError,
+        /// else NotProcessed. An empty sequence gives NotProcessed; e.g. NotFound then NoContent gives
+        /// NotPresent.
         /// </summary>
         public ReputationProvider.Entities.Core.ResponseCode GetResponseCode(IEnumerable<HttpStatusCode> status)
         {
@@ -89,17 +89,17 @@ namespace FR.Entities.Core
             }
             if (isOk == true)
             {
-                return ReputationProvider.Entities.Core.ResponseCode.Success;
+                return ReputationProvider.Entities.Core.ResponseCode.Present;
             }
             else if (isNoContent == true)
             {
-                return ReputationProvider.Entities.Core.ResponseCode.ResourceNotFound;
+                return ReputationProvider.Entities.Core.ResponseCode.NotPresent;
             }
             else if (isNotFound == true)
             {
-                return ReputationProvider.Entities.Core.ResponseCode.Wait;
+                return ReputationProvider.Entities.Core.ResponseCode.TemporaryError;
             }
-            return ReputationProvider.Entities.Core.ResponseCode.NoReturn;
+            return ReputationProvider.Entities.Core.ResponseCode.NotProcessed;
         }
 
         /// <summary>

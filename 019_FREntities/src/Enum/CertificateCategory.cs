@@ -17,17 +17,6 @@ namespace FR.Entities.Enum
         [String("Good")]
         Good = 3,
         [String("Good root")]
-        GoodRoot = 4,
-
-        // The names that the certificate repository, FRService and RemediationCommon use.
-        None = Unknown,
-        Unclassified = Unknown,
-        Unsigned = Unknown,
-        BadSigner = Bad,
-        BadRootCA = BadRoot,
-        GoodSigner = Good,
-        GOODSIGNER = Good,
-        GoodRootCA = GoodRoot,
-        RECOMMENDEDSIGNER = GoodRoot
+        GoodRoot = 4
     }
 }

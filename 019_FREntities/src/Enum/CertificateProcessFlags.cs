@@ -46,14 +46,6 @@ namespace FR.Entities.Enum
         SubjectNameFoundLocalData = 0x0080,
         [Description("the thumbprint (sha1) has been found in the certificate local Data")]
         [StringAttribute("ThumbprintFoundLocalData")]
-        ThumbprintFoundLocalData = 0x0100,
-
-        // The names that FRService and the certificate repository use.
-        ValidEmbeddedSignature = Verified,
-        UnableToFindCertificateInDatabase = SubjectNameNotFoundLocalData,
-        NotTrustedCertificate = SubjectNameNotFoundLocalData,
-        NotFound = SubjectNameFoundLocalData,
-        Found = SubjectNameFoundLocalData,
-        CheckThumbPrint = ThumbprintFoundLocalData
+        ThumbprintFoundLocalData = 0x0100
     }
 }

@@ -13,13 +13,6 @@ namespace FR.Entities.Telemetry
         UpdatedCertificates,
         CertificateError,
 
-        // The names that the reputation parts use.
-        ExceptionCaught = ReputationException,
-        ExceptionUnhandled = ReputationCrash,
-        Misc = ReputationServerException,
-        ReputationStartupError = ReputationServerException,
-        CertificateLoaded = UpdatedCertificates,
-
         //--------------- telemetry number limit
         LastSavedNumber = 23999
     }

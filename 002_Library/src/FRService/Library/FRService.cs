@@ -93,7 +93,7 @@ namespace FRService.Library
       // handle unhandled exception
       UnhandledExceptionHelper.HandleUnhandledException(e, Constants.DataDirectory, Constants.ApplicationName);
 
-      CallbackLogManager.Instance.ErrorUnhandled(_source, string.Format("Unhandled exception occurred in {0}", Constants.ApplicationName), e, TelemetryTypes.ExceptionUnhandled);
+      CallbackLogManager.Instance.ErrorUnhandled(_source, string.Format("Unhandled exception occurred in {0}", Constants.ApplicationName), e, TelemetryTypes.ReputationCrash);
     }
 
     #region File Reputation
@@ -141,18 +141,18 @@ namespace FRService.Library
           reputation.Ssdeep = ctx.Ssdeep.ssdeep_hash;
         }
 
-        if (reputation.ResponseCode == ResponseCode.NotFound)
+        if (reputation.ResponseCode == ResponseCode.NotPresent)
         {
           CallbackLogManager.Instance.DebugFormat(_source, "GetFileReputation(hash='{0}') - Unable to find hash in file scan providers", hash);
         }
-        else if (reputation.ResponseCode == ResponseCode.Error)
+        else if (reputation.ResponseCode == ResponseCode.FatalError)
         {
           CallbackLogManager.Instance.ErrorFormat(_source, "GetFileReputation(hash='{0}') - A fatal error occured while trying to find hash in file scan providers", hash);
         }
 
         CallbackLogManager.Instance.DebugFormat(_source, "GetFileReputation(hash='{0}') - ReputationInfo={1}", hash, reputation);
 
-        if (reputation.ResponseCode == ResponseCode.Success)
+        if (reputation.ResponseCode == ResponseCode.Present)
         {
           SetCachedReputation(hash, reputation);
         }
@@ -160,7 +160,7 @@ namespace FRService.Library
       catch (Exception e)
       {
         e.Data["hash"] = hash;
-        LogHelper.LogError(_source, "GetFileReputation Exception", e, TelemetryTypes.ExceptionCaught);
+        LogHelper.LogError(_source, "GetFileReputation Exception", e, TelemetryTypes.ReputationException);
       }
 
       return reputation;
@@ -241,7 +241,7 @@ namespace FRService.Library
     public URLReputationInfoDTO GetURLReputation(string url, URLRequestData requestData = null)
     {
       var reputations = GetURLReputationListInternal(new string[] { url }, null, requestData);
-      // When the input URL is malformed, the returned entry carries InvalidParameters instead of a
+      // When the input URL is malformed, the returned entry carries InvalidInput instead of a
       // network result.
       return reputations.FirstOrDefault();
     }
@@ -296,7 +296,7 @@ namespace FRService.Library
           {
             // Malformed entries stay in the result set so the caller still receives one entry per
             // input, and the parallel loop below skips them.
-            repInfo.ResponseCode = ResponseCode.InvalidParameters;            
+            repInfo.ResponseCode = ResponseCode.InvalidInput;            
           }
 
           repsInfo.Add(repInfo);
@@ -319,7 +319,7 @@ namespace FRService.Library
         if (!restOfTimeoutMilliseconds.HasValue || restOfTimeoutMilliseconds > RequestTimeoutThreshold)
         {
           // If we already sure, skip scanning
-          if (rep.ResponseCode != ResponseCode.InvalidParameters)
+          if (rep.ResponseCode != ResponseCode.InvalidInput)
           {
             try
             {
@@ -331,7 +331,7 @@ namespace FRService.Library
             catch (Exception e)
             {
               CallbackLogManager.Instance.ErrorFormat(_source, "Exception occurred in GetURLReputation {0}", e.ToString());
-              rep.ResponseCode = ResponseCode.Error;
+              rep.ResponseCode = ResponseCode.FatalError;
             }
           }
         }
@@ -364,7 +364,7 @@ namespace FRService.Library
           // here, outside any try block.
           if (ip.Split('.').Length != 4 || !System.Net.IPAddress.TryParse(ip, out address))
           {
-            repInfo.ResponseCode = ResponseCode.InvalidParameters;
+            repInfo.ResponseCode = ResponseCode.InvalidInput;
           }
 
           repsInfo.Add(repInfo);
@@ -382,7 +382,7 @@ namespace FRService.Library
         if (!restOfTimeoutMilliseconds.HasValue || restOfTimeoutMilliseconds > RequestTimeoutThreshold)
         {
           // If we already sure, skip scanning
-          if (rep.ResponseCode != ResponseCode.InvalidParameters)
+          if (rep.ResponseCode != ResponseCode.InvalidInput)
           {
             try
             {
@@ -394,7 +394,7 @@ namespace FRService.Library
             catch (Exception e)
             {
               CallbackLogManager.Instance.ErrorFormat(_source, "Exception occurred in GetReputation {0}", e.ToString());
-              rep.ResponseCode = ResponseCode.Error;
+              rep.ResponseCode = ResponseCode.FatalError;
             }
           }
         }
@@ -424,7 +424,7 @@ namespace FRService.Library
     public bool IsWhite(FileReputationInfoDTO reputationInfo)
     {
       // Add HASH to whitelist
-      if (reputationInfo != null && reputationInfo.ResponseCode == ResponseCode.Success &&
+      if (reputationInfo != null && reputationInfo.ResponseCode == ResponseCode.Present &&
           reputationInfo.Classification == TC.Enum.FileClassification.Benign &&
           (reputationInfo.Confidence == TC.Enum.Confidence.High ||
             reputationInfo.Confidence == TC.Enum.Confidence.Medium))
@@ -490,13 +490,13 @@ namespace FRService.Library
             //Verify signing of the file, ignore chain errors and embedded signature policy errors (Vista .MAC file signature on Windows XP.)
             if (embededResult == WinVerifyTrustResult.Success && CertificateHelper.ValidateByIgnoringFlags(res.ChainStatusFlags.Value, allowedFlags))
             {
-              res.AddProcessFlag(FR.Entities.Enum.CertificateProcessFlags.ValidEmbeddedSignature);
+              res.AddProcessFlag(FR.Entities.Enum.CertificateProcessFlags.Verified);
 
               // get certificate info from file
               var certificateInfo = GetCertificateDBInfo(file, subject, cert.GetCertHashString());
 
               // If the specific file is not trusted and chains are being verified, verify chains 
-              if (withParents && res.SignerChain != null && certificateInfo.Item1 == FR.Entities.Enum.CertificateProcessFlags.NotTrustedCertificate  && certificateInfo.Item2 == FR.Entities.Enum.CertificateCategory.Unclassified)
+              if (withParents && res.SignerChain != null && certificateInfo.Item1 == FR.Entities.Enum.CertificateProcessFlags.SubjectNameNotFoundLocalData  && certificateInfo.Item2 == FR.Entities.Enum.CertificateCategory.Unknown)
               {
                 CallbackLogManager.Instance.Debug(_source, $"Specific file {res.FilePath} isn't trusted, checking chain");
                 foreach(var signer in res.SignerChain)
@@ -504,7 +504,7 @@ namespace FRService.Library
                   certificateInfo = GetCertificateDBInfo(file, signer.Item1, signer.Item2);
                   
                   //Found trusted signer, finish
-                  if(certificateInfo.Item1 != FR.Entities.Enum.CertificateProcessFlags.NotTrustedCertificate || certificateInfo.Item2 != FR.Entities.Enum.CertificateCategory.Unclassified)
+                  if(certificateInfo.Item1 != FR.Entities.Enum.CertificateProcessFlags.SubjectNameNotFoundLocalData || certificateInfo.Item2 != FR.Entities.Enum.CertificateCategory.Unknown)
                   {
                     CallbackLogManager.Instance.Debug(_source, $"Found trusted signer in the chain - {signer.Item1}.");
                     break;
@@ -521,7 +521,7 @@ namespace FRService.Library
             {
               // A certificate with a failed WinVerifyTrust result or a chain error that is not
               // allowed is reported as Unsigned.
-              res.Category = FR.Entities.Enum.CertificateCategory.Unsigned;
+              res.Category = FR.Entities.Enum.CertificateCategory.Unknown;
             }
           }
           else
@@ -532,7 +532,7 @@ namespace FRService.Library
             {
               // The signer name is found but no certificate object is available, so the file is
               // first marked NotTrusted. The database result is then added on top of that.
-              res.AddProcessFlag(FR.Entities.Enum.CertificateProcessFlags.ValidEmbeddedSignature | FR.Entities.Enum.CertificateProcessFlags.NotTrustedCertificate);
+              res.AddProcessFlag(FR.Entities.Enum.CertificateProcessFlags.Verified | FR.Entities.Enum.CertificateProcessFlags.SubjectNameNotFoundLocalData);
 
               res.SubjectCommonName = signer;
 
@@ -559,7 +559,7 @@ namespace FRService.Library
         catch (Exception e)
         {
           e.Data["filepath"] = file;
-          LogHelper.LogError(_source, "GetCerticateInfo Exception", e, TelemetryTypes.ExceptionCaught);
+          LogHelper.LogError(_source, "GetCerticateInfo Exception", e, TelemetryTypes.ReputationException);
         }
 
         CallbackLogManager.Instance.DebugFormat(_source, "GetCerticateInfo | file='{0}' | CerticateInfo='{1}'", file, res);
