@@ -132,7 +132,7 @@ namespace Tests
             Blade("Anti Bot");
             Assert.Empty(_window.Rows());
             Blade("Management UI");
-            Assert.All(_window.Rows(), r => Assert.Equal(ClientIdentifier.UI.ToString(), r["ClientId"]));
+            Assert.All(_window.Rows(), r => Assert.Equal("UI", r["ClientId"]));
             Assert.Equal("Quarantined", _window.Row(path)?["Status"]);
             Blade("All");
             Assert.Equal("Quarantined", _window.Row(path)?["Status"]);
@@ -254,6 +254,18 @@ namespace Tests
         }
 
         [Fact]
+        public void Filters_OnTheDateTimeColumnMatchTheShownText()
+        {
+            string path = Remediate("dated.txt", RemediationType.Quarantine).OriginalPath;
+            _window.Refresh();
+
+            _window.Filter("DateTime", "Contains", _window.Row(path)["DateTime"]);
+            Window.Until(true, () => _window.Row(path) != null);
+            _window.Filter("DateTime", "Empty");
+            Window.Until(0, () => _window.Rows().Count);
+        }
+
+        [Fact]
         public void Filters_ContainsWithAnEmptyValueRemovesTheColumnsFilter()
         {
             _window.Filter("OriginalPath", "Contains", _dir);
@@ -317,7 +329,7 @@ namespace Tests
 
         /// <summary>Kills the service, which ends every subscription: runs last (RestartLastOrderer).</summary>
         [Fact]
-        public void Restart_WithTheServiceDownTheLoadShowsItsErrorAndARefreshAfterTheRestartLists()
+        public void Restart_WithTheServiceDownTheLoadShowsItsErrorAndARefreshAfterTheRestartListsAndNotificationsArrive()
         {
             bool up = false;
             _service.Stop();
@@ -332,6 +344,11 @@ namespace Tests
                 Window.Wait(down.Click("btnRefresh"));
                 down.Fetched(mark);
                 Assert.Contains(down.Rows(), r => r["Id"] == _fixture.LoadIds[0].ToString());
+                // Started while the service was down, the window subscribes once it is up: notifications reach it.
+                Assert.True(ServiceFixture.WaitFor(RemediationProxy.IsServiceAlive, 30), "the window did not subscribe");
+                string path = MakeFile("after-restart.txt", "after restart");
+                down.FileDialog("btnQuarantine", path, "", true);
+                down.UntilStatus("Done: " + path);
             }
             finally
             {

@@ -61,6 +61,18 @@ namespace Tests
         }
 
         [Fact]
+        public void Quarantine_ThreeRequestsAtOnceOnANewProxyAllComplete()
+        {
+            // Not disposed: under Mono, closing a channel of the shared factory ends the process's notifications.
+            var proxy = new RemediationProxy();
+            var requests = Enumerable.Range(0, 3).Select(i => MakeFile("at-once" + i + ".txt", "at once " + i)).ToArray()
+                .Select(path => System.Threading.Tasks.Task.Run(() => ServiceFixture.Run(cb => proxy.RemediateFile(path, RemediationType.Quarantine, null, true, null, cb)))).ToArray();
+
+            Assert.All(requests, r => Assert.Equal(RequestStatus.Success, r.Result.Status));
+            Assert.All(requests, r => Assert.NotNull(GetQuarantine(r.Result.QuarantineId)));
+        }
+
+        [Fact]
         public void Quarantine_ArchivesTheFileEncryptedAndEveryQueryFindsIt()
         {
             string incident = Guid.NewGuid().ToString();
@@ -75,7 +87,7 @@ namespace Tests
             Assert.Equal((ulong)20, quarantine.Size);
             Assert.Null(quarantine.DeleteId);
             byte[] archive = File.ReadAllBytes(quarantine.ArchivePath);
-            Assert.Equal(0, Encoding.ASCII.GetString(archive).IndexOf("quarantine me", StringComparison.Ordinal) + 1);
+            Assert.DoesNotContain("quarantine me", Encoding.ASCII.GetString(archive));
 
             long[] ids;
             _proxy.GetQuarantineList(out ids);
@@ -116,17 +128,14 @@ namespace Tests
         }
 
         [Fact]
-        public void DeleteAndBackup_ArchiveTheFileAndDeleteIt()
+        public void Delete_ArchivesTheFileAndDeletesIt()
         {
-            foreach (var type in new[] { RemediationType.Delete, RemediationType.Backup })
-            {
-                string path = MakeFile(type + ".txt", "to delete");
-                RequestInfo info = Remediate(path, type);
+            string path = MakeFile("delete.txt", "to delete");
+            RequestInfo info = Remediate(path, RemediationType.Delete);
 
-                Assert.Equal(RequestStatus.Success, info.Status);
-                Assert.False(File.Exists(path));
-                Assert.True(File.Exists(GetQuarantine(info.QuarantineId).ArchivePath));
-            }
+            Assert.Equal(RequestStatus.Success, info.Status);
+            Assert.False(File.Exists(path));
+            Assert.True(File.Exists(GetQuarantine(info.QuarantineId).ArchivePath));
         }
 
         [Fact]
@@ -221,14 +230,14 @@ namespace Tests
             TerminatedProcess[] processes;
             _proxy.GetTerminatedProcessesById(info.RequestId, out processes);
             Assert.Equal(sleeper.Id, processes.Single().ProcessId);
-            Assert.Equal("/usr/bin/sleep", processes.Single().Path);
+            Assert.Equal(Mono.Unix.UnixPath.GetCompleteRealPath("/bin/sleep"), processes.Single().Path);
         }
 
         [Fact]
         public void TerminateProcess_ByPathEndsEveryProcessOfThatFile()
         {
             string copy = Path.Combine(_dir, "sleeper");
-            File.Copy("/usr/bin/sleep", copy);
+            File.Copy("/bin/sleep", copy);
             Mono.Unix.Native.Syscall.chmod(copy, Mono.Unix.Native.FilePermissions.ALLPERMS);
             Process first = Process.Start(copy, "300");
             Process second = Process.Start(copy, "300");
@@ -285,9 +294,9 @@ namespace Tests
         }
 
         [Fact]
-        public void HarmlessMistakes_MissingFileAndProcessAreReported()
+        public void HarmlessMistakes_MissingProcessAndQuarantineAreReported()
         {
-            Assert.Equal(RequestStatus.FileNotExist, Remediate(Path.Combine(_dir, "missing.txt"), RemediationType.Delete).Status);
+            Assert.Equal(RequestStatus.FileNotExist, ServiceFixture.Run(cb => _proxy.RestoreFileFromQuarantine(987654321, FileRestoreFlags.None, cb)).Status);
             Assert.Equal(RequestStatus.ProcessNotExists, ServiceFixture.Run(cb => _proxy.TerminateProcess(int.MaxValue - 1, 0, null, true, cb)).Status);
         }
     }

@@ -23,7 +23,6 @@ namespace Tests
 
         public string ProgramData { get { return Path.Combine(Root, "programdata"); } }
 
-
         public ServiceFixture()
         {
             Directory.CreateDirectory(ProgramData);
@@ -49,9 +48,7 @@ namespace Tests
         /// </summary>
         public void WaitForSubscription()
         {
-            for (int i = 0; i < 20 && !RemediationProxy.IsServiceAlive(); i++)
-            {
-            }
+            WaitFor(RemediationProxy.IsServiceAlive, 10);
         }
 
         public string DataFolder { get { return Path.Combine(ProgramData, "CheckPoint", "Endpoint Security", "Remediation"); } }

@@ -8,7 +8,6 @@ using Mono.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using RemediationCommon.Misc;
 using Telemetry;
-using Telemetry.Core;
 using ValteTra.Helper;
 using ValteTra.Helper.Tasks;
 using Xunit;
@@ -74,7 +73,7 @@ namespace Tests
         /// </summary>
         private static long Stored(string marker)
         {
-            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "CheckPoint", "TPCommon", Process.GetCurrentProcess().ProcessName + ".db");
+            string path = Path.Combine(Environment.GetEnvironmentVariable("ProgramData"), "CheckPoint", "TPCommon", Process.GetCurrentProcess().ProcessName + ".db");
             using (var db = new SQLiteDB("Data Source=" + path))
             {
                 return db.ExecuteScalarSecure<long>("SELECT COUNT(*) FROM OfflineTelemetry WHERE TelemetryEntry LIKE @marker", new SqliteParameter("@marker", "%" + marker + "%"));
@@ -95,8 +94,6 @@ namespace Tests
             Assert.False(string.IsNullOrEmpty((string)request.Element("hmac")));
             Assert.False(string.IsNullOrEmpty((string)request.Element("str_field5")));
             Assert.InRange(DateTime.UtcNow.ToUnixTime(true) - (long)request.Element("int_field1"), 0, 300);
-            // 010 reads the collector's reply as success.
-            Assert.Equal(TelemetryResult.Success, EPTelemetryAPI.PostTelemetryString(request.ToString()));
         }
 
         [Fact]

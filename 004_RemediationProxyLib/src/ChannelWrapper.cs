@@ -67,8 +67,16 @@ namespace RemediationProxyLib
             get
             {
                 // Reading State goes through RemediationChannel, so after Close this creates a new
-                // channel in the Created state rather than failing.
-                return ((IClientChannel)RemediationChannel).State;
+                // channel. Under Mono, building a duplex net.tcp channel connects at once and throws
+                // while the service is down: the channel is then not opened.
+                try
+                {
+                    return ((IClientChannel)RemediationChannel).State;
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                    return CommunicationState.Faulted;
+                }
             }
         }
 

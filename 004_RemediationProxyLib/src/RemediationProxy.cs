@@ -80,10 +80,10 @@ namespace RemediationProxyLib
                     {
                         requestCallback(requestInfo);
 
-                        // InProgress and NotFound keep the entry registered, so later
+                        // InProgress and Pending keep the entry registered, so later
                         // notifications for the same id still reach the same callback; any other
                         // status is final.
-                        bool isRequestFinished = (requestInfo.Status != RequestStatus.InProgress && requestInfo.Status != RequestStatus.NotFound);
+                        bool isRequestFinished = (requestInfo.Status != RequestStatus.InProgress && requestInfo.Status != RequestStatus.Pending);
                         if (isRequestFinished)
                         {
                             UnregisterAsyncRequest(requestInfo.RequestId);
@@ -709,6 +709,16 @@ namespace RemediationProxyLib
                     Monitor.Pulse(channelStateChanged);
                 }
             };
+            try
+            {
+                // Opened here, before any request: requests sent at once on a channel that is not
+                // open each try to open it, and all but one fail.
+                channel_.Open();
+            }
+            catch (Exception e) when (e is CommunicationException || e is System.Net.Sockets.SocketException)
+            {
+                // The service is down: the first request opens the channel.
+            }
         }
         public void Dispose()
         {

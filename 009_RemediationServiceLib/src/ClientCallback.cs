@@ -13,6 +13,11 @@ namespace RemediationServiceLib
     {
         private static readonly Type _source = typeof(ClientCallback);
         private static readonly List<IRemediationClientCallback> _callbacks = new List<IRemediationClientCallback>();
+        /// <summary>
+        /// One notification is sent at a time: under Mono a callback channel opens on its first
+        /// send, and a second send while it opens fails.
+        /// </summary>
+        private static readonly object _sendLock = new object();
 
         public static void Subscribe(IRemediationClientCallback callback)
         {
@@ -37,7 +42,10 @@ namespace RemediationServiceLib
             {
                 try
                 {
-                    callback.Notify(requestInfo);
+                    lock (_sendLock)
+                    {
+                        callback.Notify(requestInfo);
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -11,7 +11,6 @@ using ValteTra.Helper.Log;
 using RemediationCommon.Entities;
 using RemediationCommon.Helper;
 using RemediationCommon.Misc;
-
 using RemediationDBLib;
 using RemediationServiceContractLib;
 using RemediationServiceLib.Helper;
@@ -36,7 +35,7 @@ namespace RemediationServiceLib
         private bool             _isFileStream;
         private Int64 _unfinishedRequestId;
         /// <summary>
-        /// Set only when resuming a request left in RebootPending; it skips termination, backup and
+        /// Set only when resuming a request left in RebootRequired; it skips termination, backup and
         /// metadata so that only the delete step runs again.
         /// </summary>
         bool isDeleteAtferReboot;
@@ -182,14 +181,14 @@ namespace RemediationServiceLib
 
             // After a reboot, a pending delete counts as done only if the file is gone. Otherwise
             // the request is marked Failed.
-            if (request.Status ==RequestStatus.RebootPending)
+            if (request.Status ==RequestStatus.RebootRequired)
             {
                 isDeleteAtferReboot = true;
                 using (new WowHelper(_filePath))
                 {
                     // Checked inside WowHelper so the existence test uses the same path view as
                     // the original delete.
-                    request.Status = File.Exists(_filePath) ? RequestStatus.Failed : RequestStatus.CompletedSuccessfully;
+                    request.Status = File.Exists(_filePath) ? RequestStatus.Failure : RequestStatus.Success;
                 }
             }
             _requestInfo.Status = request.Status;

@@ -17,7 +17,9 @@ namespace RemediationServiceLib
     /// The service behind the contract: remediation operations run their request handler off the
     /// calling thread (the import runs on it), and the queries read the database.
     /// </summary>
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    // PerCall: under Mono the first messages of a new session, dispatched at once, race to make
+    // and open its instance context, and one of them is lost. The service keeps no session state.
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall, ConcurrencyMode = ConcurrencyMode.Multiple)]
     internal class RemediationService : IRemediationService
     {
         private static readonly Type _source = typeof(RemediationService);

@@ -43,7 +43,6 @@ namespace RemediationServiceLib
 
             _requestInfo.QuarantineId = restorationRequest.QuarantineId;
             _customRestorePath = restorationRequest.CustomRestorePath;
-            _filePath = GetRestorePath(_customRestorePath, _requestInfo.QuarantineId);
         }
 
         /// <summary>
@@ -57,7 +56,6 @@ namespace RemediationServiceLib
             _requestInfo.QuarantineId = quarantineId;
             _flags = flags;
             _customRestorePath = customRestorePath;
-            _filePath = GetRestorePath(customRestorePath, quarantineId);
         }
 
         /// <summary>
@@ -92,6 +90,8 @@ namespace RemediationServiceLib
 
         protected override void ExecuteOperation()
         {
+            // Looked up here, after the request is stored, so an unknown quarantine id is answered.
+            _filePath = GetRestorePath(_customRestorePath, _requestInfo.QuarantineId);
             _source.InfoFormat("ExecuteOperation called for file {0}", _filePath);
             using (new WowHelper(_filePath))
             {
@@ -105,14 +105,14 @@ namespace RemediationServiceLib
 
                     // With the flag off, RestoreFile is passed false for overwrite, so it is asked
                     // not to replace an existing file at the target.
-                    var overwrite = _flags.HasFlag(FileRestoreFlags.Overwrite);
+                    var overwrite = _flags.HasFlag(FileRestoreFlags.OverwriteIfExists);
                     FileMetadata metadataForRestore;
                     
                     metadataForRestore = GetFileMetadataForRestore(quarantine);
                     quarantineOperation.RestoreFile(_filePath, metadataForRestore, overwrite);
                     TelemetryHelper.Instance.SetFileMetadata(metadataForRestore);
 
-                    if (_flags.HasFlag(FileRestoreFlags.DeleteFromStore))
+                    if (_flags.HasFlag(FileRestoreFlags.DeleteQuarantinedFile))
                     {
                         // The archive is deleted only after a successful restore. An exception in
                         // RestoreFile skips both this delete and the id updates.

@@ -163,7 +163,7 @@ namespace RemediationDBLib
             var updated = false;
 
             // Unix has no Windows ACLs: the file keeps the permissions it was created with.
-            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            if (EnvironmentHelper.IsUnix)
             {
                 return;
             }
@@ -333,8 +333,8 @@ namespace RemediationDBLib
         {
             using (var context = new RemediationDBContext())
             {
-                var entries = context.ExecuteReader(SQLCommands.GetUnfinishedRequests, (int)RequestStatus.In_Progress,
-                                                    (int)RequestStatus.WaitingForMoreFiles, (int)RequestStatus.Preempted);
+                var entries = context.ExecuteReader(SQLCommands.GetUnfinishedRequests, (int)RequestStatus.InProgress,
+                                                    (int)RequestStatus.Pending, (int)RequestStatus.Pending);
                 var requests = new List<Request>(entries.Count());
                 foreach (var entry in entries)
                 {
@@ -460,7 +460,7 @@ namespace RemediationDBLib
 
                 switch (type)
                 {
-                    case RequestType.Deletion:
+                    case RequestType.Delete:
                         entityName = "DeletionRequest";
                         break;
                     case RequestType.Quarantine:
@@ -469,10 +469,10 @@ namespace RemediationDBLib
                     case RequestType.Restore:
                         entityName = "RestorationRequest";
                         break;
-                    case RequestType.QuarantinedFileDeletion:
+                    case RequestType.DeleteQuarantinedFile:
                         entityName = "QuarantinedFileDeletionRequest";
                         break;
-                    case RequestType.ProcessTermination:
+                    case RequestType.Terminate:
                         entityName = "ProcessTerminationRequest";
                         break;
                     default:

@@ -122,12 +122,12 @@ namespace RemediationManagerUI
         //service ids
         var data = new Dictionary<ClientIdentifier, string>
         {
-          {ClientIdentifier.ANY, "All"},
-          {ClientIdentifier.UIClient, "Management UI"},
-          {ClientIdentifier.ABClient, "Anti Bot"},
-          {ClientIdentifier.AMClient, "Anti Malware"},
-          {ClientIdentifier.FRClient, "Forensics"},
-          {ClientIdentifier.TEClient, "Threat Emulation"},
+          {ClientIdentifier.Master, "All"},
+          {ClientIdentifier.UI, "Management UI"},
+          {ClientIdentifier.AB, "Anti Bot"},
+          {ClientIdentifier.AM, "Anti Malware"},
+          {ClientIdentifier.EFR, "Forensics"},
+          {ClientIdentifier.TE, "Threat Emulation"},
           {ClientIdentifier.Internal, "Internal"},
         };
 
@@ -139,7 +139,7 @@ namespace RemediationManagerUI
 
         // Initialize must run before the proxy is constructed, and only then are callbacks routed
         // to this form.
-        RemediationProxy.Initialize(ClientIdentifier.UIClient, RemCallbackHandler, LogCallbackHandler);
+        RemediationProxy.Initialize(ClientIdentifier.UI, RemCallbackHandler, LogCallbackHandler);
 
         _proxy = new RemediationProxy();
         _requests = new Dictionary<long, InternalRequest>();
@@ -333,11 +333,11 @@ namespace RemediationManagerUI
          try
          {
            if (string.IsNullOrWhiteSpace(e.Text))
-             _requests.Add(_proxy.RestoreFileFromQuarantine(long.Parse(row["Id"].ToString()), FileRestoreFlags.Overwrite | FileRestoreFlags.CreateNewFileIfOriginalUnavailable, RemCallbackHandler), req);
+             _requests.Add(_proxy.RestoreFileFromQuarantine(long.Parse(row["Id"].ToString()), FileRestoreFlags.OverwriteIfExists | FileRestoreFlags.CreateNewFileIfOriginalUnavailable, RemCallbackHandler), req);
            else
            {
              string destination = Path.Combine(e.Text, new FileInfo(row["OriginalPath"].ToString()).Name);
-             _requests.Add(_proxy.RestoreFileFromQuarantineToPath(long.Parse(row["Id"].ToString()), destination, FileRestoreFlags.Overwrite | FileRestoreFlags.CreateNewFileIfOriginalUnavailable, RemCallbackHandler), req);
+             _requests.Add(_proxy.RestoreFileFromQuarantineToPath(long.Parse(row["Id"].ToString()), destination, FileRestoreFlags.OverwriteIfExists | FileRestoreFlags.CreateNewFileIfOriginalUnavailable, RemCallbackHandler), req);
            }
 
          }
@@ -361,7 +361,7 @@ namespace RemediationManagerUI
         DataRowView row = (DataRowView)r.DataBoundItem;
         if (row["Status"].ToString() == SerializedQuarantine.SerializedQuarantineStatus.Quarantined.ToString())
         {
-          InternalRequest req = new InternalRequest(row["OriginalPath"].ToString(), RequestType.DeleteFromQuarantine);
+          InternalRequest req = new InternalRequest(row["OriginalPath"].ToString(), RequestType.DeleteQuarantinedFile);
 
           try
           {
@@ -429,31 +429,31 @@ namespace RemediationManagerUI
           // thread.
           Application.DoEvents();
 
-          // Not under _locker: the service notifies while it imports, RemCallbackHandler waits for
-          // _locker, and under Mono the import's reply waits for that notification (a hang).
+          int numOfFiles = 1;
+          foreach (string file in remAction.Files)
           {
-            int numOfFiles = 1;
-            foreach (string file in remAction.Files)
+            try
             {
-              try
-              {
-                // The percentage counts files already finished. For 4 files the bar shows 0, 25,
-                // 50 and 75 before each import.
-                UpdateStatus(string.Format("Importing... {0}/{1} ({2})", numOfFiles, remAction.Files.Length, Path.GetFileName(file)), true, (numOfFiles - 1) * 100 / remAction.Files.Length);
-                numOfFiles++;
-                long id = _proxy.QuarantineImport(file);
+              // The percentage counts files already finished. For 4 files the bar shows 0, 25,
+              // 50 and 75 before each import.
+              UpdateStatus(string.Format("Importing... {0}/{1} ({2})", numOfFiles, remAction.Files.Length, Path.GetFileName(file)), true, (numOfFiles - 1) * 100 / remAction.Files.Length);
+              numOfFiles++;
+              long id = _proxy.QuarantineImport(file);
 
-                Quarantine q = new Quarantine();
-                _proxy.GetQuarantineById(id, out q);
-                // Imported items are registered as Restore requests, so their callbacks show the
-                // original file name.
-                lock (_locker)
-                  _requests.Add(id, new InternalRequest(q.OriginalPath, RequestType.Restore));
-              }
-              catch (Exception ex)
+              Quarantine q = new Quarantine();
+              _proxy.GetQuarantineById(id, out q);
+              // Imported items are registered as Restore requests, so their callbacks show the
+              // original file name. Only this is under _locker: the service notifies while it
+              // imports, RemCallbackHandler waits for _locker, and under Mono the import's reply
+              // waits for that notification (a hang).
+              lock (_locker)
               {
-                MessageBox.Show("Failed to import \"" + file + "\"" + Environment.NewLine + "Error: " + ex.Message, "Import quarantined file");
+                _requests.Add(id, new InternalRequest(q.OriginalPath, RequestType.Restore));
               }
+            }
+            catch (Exception ex)
+            {
+              MessageBox.Show("Failed to import \"" + file + "\"" + Environment.NewLine + "Error: " + ex.Message, "Import quarantined file");
             }
           }
           btnImport.Enabled = true;
@@ -507,7 +507,7 @@ namespace RemediationManagerUI
     {
       // Callbacks for other clients' requests are ignored. Only UI, Internal and ANY are handled
       // here.
-      if (request.ClientId != ClientIdentifier.Internal && request.ClientId != ClientIdentifier.ANY && request.ClientId != ClientIdentifier.UIClient)
+      if (request.ClientId != ClientIdentifier.Internal && request.ClientId != ClientIdentifier.Master && request.ClientId != ClientIdentifier.UI)
         return;
 
       lock (_locker)
@@ -527,11 +527,11 @@ namespace RemediationManagerUI
 
         switch (request.Status)
         {
-          case RequestStatus.Cancelled:
+          case RequestStatus.Canceled:
             UpdateStatus("Cancelled: " + fileName);
             return;
 
-          case RequestStatus.Failed:
+          case RequestStatus.Failure:
             UpdateStatus("Failed: " + fileName);
             if (req.Type == RequestType.Restore)
             {
@@ -551,7 +551,7 @@ namespace RemediationManagerUI
             UpdateStatus("False Positive: " + fileName);
             return;
 
-          case RequestStatus.FileNotFound:
+          case RequestStatus.FileNotExist:
             UpdateStatus("File not found: " + fileName);
             return;
 
@@ -645,17 +645,19 @@ namespace RemediationManagerUI
               else
                 filter.Append(" AND ");
 
+              // A column that is not text (DateTime) is compared by its text form.
+              string column = _quarantineDB.Columns[s].DataType == typeof(string) ? s : "Convert(" + s + ", 'System.String')";
               switch (fv.FilterType)
               {
                 case Filter.FilterTypes.Contains:
-                  filter.Append(s + " LIKE '%" + EscapeLikeValue(fv.Value) + "%'");
+                  filter.Append(column + " LIKE '%" + EscapeLikeValue(fv.Value) + "%'");
                   break;
                 case Filter.FilterTypes.Empty:
                   // Empty matches both "" and DBNull, since rows may carry either.
-                  filter.Append( "(" + s + "='' OR " + s + " IS NULL)");
+                  filter.Append( "(" + column + "='' OR " + s + " IS NULL)");
                   break;
                 case Filter.FilterTypes.HasValue:
-                  filter.Append(s + "<>''");
+                  filter.Append(column + "<>''");
                   break;
               }
             }
@@ -768,7 +770,13 @@ namespace RemediationManagerUI
         UpdateStatus("Fetching");
         // The grid is unbound while this thread fills the table, so that only the UI thread changes
         // the grid (a bound grid follows the table's changes on the thread that makes them).
-        try { this.Invoke(_dlgUpdateDS, new object[] { null }); } catch (InvalidOperationException) { }
+        try
+        {
+          this.Invoke(_dlgUpdateDS, new object[] { null });
+        }
+        catch (InvalidOperationException)
+        {
+        }
         // The table is cleared only after ids were fetched. Rows are reloaded one id at a time.
         _quarantineDB.Clear();
 
@@ -794,7 +802,7 @@ namespace RemediationManagerUI
 
               // The blade filter is applied here while loading, not through RowFilter. Changing
               // the blade needs a refetch.
-              if (_lstClientsSelectedItem == ClientIdentifier.ANY || q.ClientId == _lstClientsSelectedItem)
+              if (_lstClientsSelectedItem == ClientIdentifier.Master || q.ClientId == _lstClientsSelectedItem)
                 _quarantineDB.LoadDataRow(new SerializedQuarantine(q).GetPropArray(), false);
             }
             catch (Exception ex)

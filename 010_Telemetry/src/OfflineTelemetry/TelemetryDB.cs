@@ -23,7 +23,7 @@ namespace Telemetry.OfflineTelemetry
 
         static TelemetryDB()
         {
-            _directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"CheckPoint\TPCommon");
+            _directory = Environment.ExpandEnvironmentVariables(@"%ProgramData%\CheckPoint\TPCommon");
             AssemblyResolver.AddDirectory(Paths.SQLiteLibraryPath);
         }
 

@@ -10,8 +10,8 @@ using EPNetUpdater.Parser;
 using EPNetUpdater.ServicesManager;
 using EPNetUpdater.WAL;
 using EPNetUpdater.Entities;
-using EPNetUpdater.Config;
 using EPNetUpdater.ExternalUpdates;
+using EPNetUpdater.Config;
 using EPNetUpdater.Helper;
 using System.Threading;
 using System.Diagnostics;
@@ -563,7 +563,7 @@ namespace EPNetUpdater.Engine
 			{
 				throw new Exception("epwd not running");
 			}
-			if (Environment.OSVersion.Platform == PlatformID.Unix)
+			if (EnvironmentHelper.IsUnix)
 			{
 				// No WMI under Mono: the process's own exit event gives the same notification.
 				targetProcess[0].EnableRaisingEvents = true;

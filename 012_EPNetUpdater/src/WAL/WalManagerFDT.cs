@@ -40,7 +40,6 @@ namespace EPNetUpdater.WAL
 
             CallbackLogManager.Instance.Debug(_source, "Wal manager FDT Init");
 
-
             UpdaterContentMetadata = new List<FileDownloadTool.DCFileMetadata>();
             _downloadDirUri = new Uri(_WalDirectory);
 

@@ -354,7 +354,6 @@ namespace ValteTra.Helper
             return true;
         }
 
-
         /// <summary>
         /// Exclusive open with delete access; the caller owns the handle and must check IsInvalid
         /// and dispose it.

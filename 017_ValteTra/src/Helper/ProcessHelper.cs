@@ -177,7 +177,6 @@ namespace ValteTra.Helper
             }
         }
 
-
         /// <summary>
         /// The file that the process runs; for a program run under mono, the assembly that mono
         /// runs.

@@ -80,17 +80,6 @@ namespace ValteTra.Helper
             return sb.ToString();
         }
 
-        public static string ReplaceCaseInsensitive(this string value, string oldValue, string newValue)
-        {
-            int index = value.IndexOf(oldValue, StringComparison.OrdinalIgnoreCase);
-            while (index >= 0)
-            {
-                value = value.Substring(0, index) + newValue + value.Substring(index + oldValue.Length);
-                index = value.IndexOf(oldValue, index + newValue.Length, StringComparison.OrdinalIgnoreCase);
-            }
-            return value;
-        }
-
         public static string AppendIfNotPresent(this string value, string suffix)
         {
             return value.EndsWith(suffix, StringComparison.Ordinal) ? value : value + suffix;

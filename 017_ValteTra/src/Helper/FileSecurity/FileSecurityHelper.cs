@@ -15,7 +15,6 @@ namespace ValteTra.Helper.FileSecurity
     {
         private static readonly Type _source = typeof(FileSecurityHelper);
 
-
         /// <summary>
         /// Makes the Administrators group the owner of the file or folder; false when that fails.
         /// </summary>

@@ -43,7 +43,6 @@ namespace ValteTra.Helper.FileSecurity
         /// </summary>
         public static IntPtr GetThreadToken(uint desiredAccess, out IntPtr handle)
         {
-
             // Unix has no access tokens: no token, so privilege changes do nothing.
             if (EnvironmentHelper.IsUnix)
             {
