@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.ServiceModel;
 using RemediationServiceContractLib;
 using ValteTra.Helper.Log;
 
@@ -23,7 +25,10 @@ namespace RemediationServiceLib
         {
             lock (_callbacks)
             {
-                if (!_callbacks.Contains(callback))
+                // One callback a session: the service is PerCall, so each call of a session may give
+                // another object for the same callback channel.
+                string session = ((IContextChannel)callback).SessionId;
+                if (!_callbacks.Any(c => ((IContextChannel)c).SessionId == session))
                 {
                     _callbacks.Add(callback);
                 }
