@@ -171,10 +171,11 @@ namespace Tests
         [Fact]
         public void Reset_PutsBackWhatTheUpdateChanged()
         {
-            string kept = Path.Combine(Target("kept"), "x.txt"), gone = Path.Combine(Target("gone"), "y.txt");
-            Directory.CreateDirectory(Target("kept"));
+            string kept = Path.Combine(Target("kept"), "x.txt"), keptSub = Path.Combine(Target("kept"), "sub", "z.txt"), gone = Path.Combine(Target("gone"), "y.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(keptSub));
             Directory.CreateDirectory(Target("gone"));
             File.WriteAllText(kept, "old x");
+            File.WriteAllText(keptSub, "old z");
             File.WriteAllText(gone, "y");
             Publish(1, null, string.Format("<Dir SrcPath=\"kept\" DestPath=\"{0}\" TaskAction=\"Replace\" /><Dir SrcPath=\"gone\" DestPath=\"{1}\" TaskAction=\"Delete\" />", Target("kept"), Target("gone")));
             Run("-k KEY");
@@ -186,6 +187,7 @@ namespace Tests
 
             AssertAsBefore();
             Assert.Equal("old x", File.ReadAllText(kept));
+            Assert.Equal("old z", File.ReadAllText(keptSub));
             Assert.Equal("y", File.ReadAllText(gone));
             Assert.Equal("0", RegistryValue(UpdaterKey, "UpdateVersion"));
         }

@@ -763,7 +763,7 @@ namespace EPNetUpdater.Engine
 					string backedupFileDir = Path.GetDirectoryName(backedupFile);
 					// Keeps the sub-path below the backed-up directory, for example
 					// backup\A\B\c.txt from task dir A with parent P is stored as P\A\B\c.txt.
-					string destDir = Path.Combine(destPath, backedupDirName, backedupFileDir.Replace(backupFilePath, "").TrimStart('\\'));
+					string destDir = Path.Combine(destPath, backedupDirName, backedupFileDir.Replace(backupFilePath, "").TrimStart('\\', Path.DirectorySeparatorChar));
 					archive.CreateEntryFromFile(backedupFile, Path.Combine(destDir, Path.GetFileName(backedupFile)));
 				}
 			}
