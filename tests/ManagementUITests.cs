@@ -152,8 +152,7 @@ namespace Tests
             foreach (string path in new[] { first, second })
             {
                 _window.UntilStatus("Done: " + path);
-                _window.UntilRow(path, "Quarantined");
-                Assert.Equal(tag, _window.Row(path)["IncidentId"]);
+                Assert.Equal(tag, _window.UntilRow(path, "Quarantined")["IncidentId"]);
                 Assert.True(File.Exists(path));
             }
         }
@@ -423,12 +422,13 @@ namespace Tests
         /// <summary>Polls until actual() gives expected, also while it throws; after Timeout fails with the last value.</summary>
         public static void Until<T>(T expected, Func<T> actual)
         {
+            T last = default(T);
             ServiceFixture.WaitFor(() =>
             {
-                try { return Equals(actual(), expected); }
+                try { return Equals(last = actual(), expected); }
                 catch (Exception) { return false; }
             }, Timeout.TotalSeconds);
-            Assert.Equal(expected, actual());
+            Assert.Equal(expected, last);
         }
 
         public int Mark()
@@ -488,7 +488,13 @@ namespace Tests
 
         public Dictionary<string, string> Row(string path) => Rows().LastOrDefault(r => r["OriginalPath"] == path);
 
-        public void UntilRow(string path, string status) => Until(status, () => Row(path)?["Status"]);
+        /// <summary>Waits for the file's row to show the status, and gives that row (a fetch may empty the grid at any time).</summary>
+        public Dictionary<string, string> UntilRow(string path, string status)
+        {
+            Dictionary<string, string> row = null;
+            Until(status, () => (row = Row(path))?["Status"]);
+            return row;
+        }
 
         /// <summary>Once the window is idle, selects the grid's rows of these files, and only them.</summary>
         public void Select(params string[] paths)
