@@ -73,6 +73,19 @@ namespace Tests
         }
 
         [Fact]
+        public void Connect_SixteenMoreProxiesKeptOpenAreAllAnswered()
+        {
+            // With the fixture's two, more sessions than Mono's default throttle lets the service accept; kept as clients keep them.
+            var proxies = new List<RemediationProxy>();
+            for (int i = 0; i < 16; i++)
+            {
+                var answered = System.Threading.Tasks.Task.Run(() => { var proxy = new RemediationProxy(); long[] ids; proxy.GetQuarantineList(out ids); proxies.Add(proxy); });
+                Assert.True(answered.Wait(TimeSpan.FromSeconds(10)), "proxy " + i + " got no answer");
+            }
+            GC.KeepAlive(proxies);
+        }
+
+        [Fact]
         public void Quarantine_ArchivesTheFileEncryptedAndEveryQueryFindsIt()
         {
             string incident = Guid.NewGuid().ToString();

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using RemediationCommon;
 using RemediationDBLib;
 using RemediationServiceContractLib;
@@ -47,6 +48,11 @@ namespace RemediationServiceLib.Engine
 
                 _host = new ServiceHost(typeof(RemediationService));
                 _host.AddServiceEndpoint(typeof(IRemediationService), RemediationServiceContrac.CreateBinding(), RemediationServiceContrac.RemediationServiceUri);
+                // Mono accepts no more channels than the lesser of these two (default 10 and 16), and every client
+                // holds two (its subscription and its proxy): a sixth client's channel would never open. Both take
+                // .NET 4's default number of sessions.
+                int sessions = 100 * Environment.ProcessorCount;
+                _host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = sessions, MaxConcurrentCalls = sessions });
                 _host.Open();
                 // Mono's ServiceHost.Open leaves an ambient transaction on this thread; SQLite connections opened here
                 // would enlist in it and hold their locks for good.
