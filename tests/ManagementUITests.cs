@@ -64,7 +64,7 @@ namespace Tests
                     service.Proxy.GetQuarantineList(out LoadIds);
                     Window window = null;
                     Resubscribe(() => window = new Window());
-                    service.Proxy = new RemediationProxy();
+                    service.Proxy = ServiceFixture.NewProxy();
                     window.Fetched(0);
                     return window;
                 });

@@ -64,7 +64,7 @@ namespace Tests
         public void Quarantine_ThreeRequestsAtOnceOnANewProxyAllComplete()
         {
             // Not disposed: under Mono, closing a channel of the shared factory ends the process's notifications.
-            var proxy = new RemediationProxy();
+            var proxy = ServiceFixture.NewProxy();
             var requests = Enumerable.Range(0, 3).Select(i => MakeFile("at-once" + i + ".txt", "at once " + i)).ToArray()
                 .Select(path => System.Threading.Tasks.Task.Run(() => ServiceFixture.Run(cb => proxy.RemediateFile(path, RemediationType.Quarantine, null, true, null, cb)))).ToArray();
 
@@ -79,8 +79,10 @@ namespace Tests
             var proxies = new List<RemediationProxy>();
             for (int i = 0; i < 16; i++)
             {
-                var answered = System.Threading.Tasks.Task.Run(() => { var proxy = new RemediationProxy(); long[] ids; proxy.GetQuarantineList(out ids); proxies.Add(proxy); });
+                var proxy = ServiceFixture.NewProxy();
+                var answered = System.Threading.Tasks.Task.Run(() => { long[] ids; proxy.GetQuarantineList(out ids); });
                 Assert.True(answered.Wait(TimeSpan.FromSeconds(10)), "proxy " + i + " got no answer");
+                proxies.Add(proxy);
             }
             GC.KeepAlive(proxies);
         }
@@ -275,7 +277,7 @@ namespace Tests
             db.AddRequest(new RemediationDBLib.QuarantineRequest { RequestId = cutOffId, FilePath = cutOff });
             _service.Start();
             _service.WaitForSubscription();
-            _service.Proxy = _proxy = new RemediationProxy();
+            _service.Proxy = _proxy = ServiceFixture.NewProxy();
 
             Assert.Equal(kept, GetQuarantine(kept).Id);
             Request request = null;

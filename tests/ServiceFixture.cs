@@ -37,10 +37,26 @@ namespace Tests
         public void Connect()
         {
             RemediationProxy.Initialize(ClientIdentifier.UI, info => Notifications.Add(info));
-            Proxy = new RemediationProxy();
+            Proxy = NewProxy();
             WaitForSubscription();
             // Mono's WCF leaves an ambient transaction on this thread, which SQLite in later tests would enlist in.
             System.Transactions.Transaction.Current = null;
+        }
+
+        /// <summary>
+        /// Makes a proxy, whose constructor opens its channel to the service; every proxy of the tests is made here.
+        /// </summary>
+        public static RemediationProxy NewProxy()
+        {
+            for (int attempt = 1; attempt <= 3; attempt++)
+            {
+                var made = System.Threading.Tasks.Task.Run(() => new RemediationProxy());
+                // Mono's net.tcp listener at times loses an accepted connection, whose open then waits for good: leave it, open another.
+                if (made.Wait(TimeSpan.FromSeconds(30)))
+                    return made.Result;
+                Console.Error.WriteLine("Proxy " + attempt + " got no answer in 30 s: making another");
+            }
+            throw new TimeoutException("The service answered none of three proxies");
         }
 
         /// <summary>
