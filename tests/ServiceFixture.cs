@@ -118,11 +118,12 @@ namespace Tests
         /// </summary>
         public static bool WaitFor(Func<bool> condition, double seconds)
         {
-            for (var watch = Stopwatch.StartNew(); watch.Elapsed.TotalSeconds < seconds && !condition(); )
+            bool holds;
+            for (var watch = Stopwatch.StartNew(); !(holds = condition()) && watch.Elapsed.TotalSeconds < seconds; )
             {
                 Thread.Sleep(100);
             }
-            return condition();
+            return holds;
         }
 
         /// <summary>
