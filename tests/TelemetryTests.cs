@@ -74,6 +74,9 @@ namespace Tests
         private static long Stored(string marker)
         {
             string path = Path.Combine(Environment.GetEnvironmentVariable("ProgramData"), "CheckPoint", "TPCommon", Process.GetCurrentProcess().ProcessName + ".db");
+            // Mono's WCF client leaves an ambient transaction on a thread that made a one-way request (a service test's, before
+            // this test on the same thread): SQLite would enlist in it and lock the store against the telemetry thread's insert.
+            System.Transactions.Transaction.Current = null;
             using (var db = new SQLiteDB("Data Source=" + path))
             {
                 return db.ExecuteScalarSecure<long>("SELECT COUNT(*) FROM OfflineTelemetry WHERE TelemetryEntry LIKE @marker", new SqliteParameter("@marker", "%" + marker + "%"));
