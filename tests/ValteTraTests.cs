@@ -3,10 +3,16 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
+using System.Threading.Tasks;
 using EPNetAssemblyResolver;
+using log4net.Core;
+using Microsoft.Win32;
 using Mono.Data.Sqlite;
+using Newtonsoft.Json.Linq;
 using ValteTra.Entities;
 using ValteTra.Helper;
+using ValteTra.Helper.FileSecurity;
+using ValteTra.Helper.Log;
 using Xunit;
 
 namespace Tests
@@ -88,6 +94,98 @@ namespace Tests
             Assert.True(RegistryHelper.TryGetValueSoftwareX86(key, "Count", out value));
             Assert.Equal(7, value);
             Assert.False(RegistryHelper.TryGetValueSoftwareX86(key, "Missing", out value));
+        }
+
+        [Fact]
+        public void FileHelper_UnMarkKeepsTheOtherPendingRenamesWhole()
+        {
+            const string key = @"HKEY_LOCAL_MACHINE\System\CurrentControlSet\Control\Session Manager";
+            string dir = "/" + Guid.NewGuid().ToString("N");
+            Registry.SetValue(key, "PendingFileRenameOperations", new[] { @"\??\" + dir + "/a.txt", "", @"\??\" + dir + "/b.tmp", @"!\??\" + dir + "/b.txt" }, RegistryValueKind.MultiString);
+
+            FileHelper.UnMarkToDeleteAfterReboot(dir + "/a.txt");
+
+            Assert.Equal(new[] { @"\??\" + dir + "/b.tmp", @"!\??\" + dir + "/b.txt" }, (string[])Registry.GetValue(key, "PendingFileRenameOperations", null));
+        }
+
+        [Fact]
+        public void JsonHelper_MergeReplacesAnObjectWithAScalarOrAnArrayAndMergesObjects()
+        {
+            var left = JObject.Parse("{\"a\":{\"x\":1},\"b\":{\"y\":2},\"c\":{\"z\":1,\"w\":3}}");
+
+            JsonHelper.Merge(left, JObject.Parse("{\"a\":5,\"b\":[1,2],\"c\":{\"z\":2}}"));
+
+            Assert.Equal("{\"a\":5,\"b\":[1,2],\"c\":{\"z\":2,\"w\":3}}", left.ToString(Newtonsoft.Json.Formatting.None));
+        }
+
+        [Fact]
+        public void RollingZipFileAppender_ArchivesEveryRotatedLogBesideItUnderAFolderWithADot()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".d", "logs");
+            Directory.CreateDirectory(dir);
+            for (int i = 1; i <= 20; i++)
+            {
+                File.WriteAllText(Path.Combine(dir, "app.log." + i), "line " + i);
+            }
+            var appender = new RollingZipFileAppender { File = Path.Combine(dir, "app.log"), Layout = new log4net.Layout.PatternLayout("%message%newline") };
+            appender.ActivateOptions();
+
+            // Archives made in the same millisecond share a name: a log whose name is taken waits for the next append.
+            Func<int> rotated = () => Directory.GetFiles(dir).Count(f => char.IsDigit(f[f.Length - 1]));
+            for (int i = 0; i < 50 && rotated() > 0; i++)
+            {
+                appender.DoAppend(new LoggingEvent(typeof(ValteTraTests), null, "test", Level.Info, "message", null));
+            }
+            appender.Close();
+
+            Assert.Equal(0, rotated());
+            Assert.Equal(20, Directory.GetFiles(dir, "app_*.zip").Length);
+        }
+
+        [Fact]
+        public void ProcessHelper_RunProcessEndsForAChildWithMoreOutputThanThePipeHolds()
+        {
+            var run = Task.Run(() => ProcessHelper.RunProcess("seq", "1 200000"));
+
+            Assert.True(run.Wait(60000), "the child did not end");
+            Assert.Equal(0, run.Result);
+        }
+
+        [Fact]
+        public void SessionInfo_TakesBracesInNames()
+        {
+            var session = new SessionInfo(1, "a{b}", "DOMAIN", true);
+
+            Assert.Equal(@"DOMAIN\a{b}", session.UserDomainName);
+            Assert.Contains(@"userDomainName=DOMAIN\a{b}", session.ToString());
+        }
+
+        [Fact]
+        public void FileSecurityConverter_ReadsADescriptorWithoutAnOwner()
+        {
+            Assert.Null(FileSecurityConverter.ToFileSecurityInfo("G:BA").Owner);
+            Assert.Null(FileSecurityConverter.GetOwnerFromSddl("G:BA"));
+        }
+
+        [Fact]
+        public void ReparsePointHelper_GivesTheTargetOfALinkItself()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string target = Path.Combine(dir, "target.txt"), link = Path.Combine(dir, "link.txt");
+            File.WriteAllText(target, "x");
+            new Mono.Unix.UnixFileInfo(target).CreateSymbolicLink(link);
+
+            Assert.Equal(target, ReparsePointHelper.GetTargetOrGetTargetInParentDirectories(link));
+        }
+
+        [Theory]
+        [InlineData("http://h/a", "http://h/a?k=v")]
+        [InlineData("http://h/api/", "http://h/api/?k=v")]
+        [InlineData("http://h/a?x=1", "http://h/a?x=1&k=v")]
+        public void HTTPHelper_AppendsParametersToTheQuery(string uri, string expected)
+        {
+            Assert.Equal(expected, new Uri(uri).AppendWithQuestionMark().AbsoluteUri + "k=v");
         }
     }
 }

@@ -425,8 +425,8 @@ namespace ValteTra.EndpointUI
         /// </summary>
         private void RequestHandler()
         {
-            // Each wake-up dequeues at most one request, and an empty queue just waits for the
-            // next signal.
+            // Each wake-up dequeues at most one request and, having found one, sets the event
+            // again, since signals coalesce; an empty queue just waits for the next signal.
             while (listenerEvent.WaitOne())
             {
                 // The exit path used by DestroyConnections, which clears isInitialized before
@@ -439,6 +439,7 @@ namespace ValteTra.EndpointUI
                 var request = zdxListener.Requests.TryDequeueRequest();
                 if (request != null)
                 {
+                    listenerEvent.Set();
                     var type = ZDxAPI.ZDxItemType.Any;
                     try
                     {
@@ -468,10 +469,10 @@ namespace ValteTra.EndpointUI
                                 IntPtr tmpResult = IntPtr.Zero;
                                 ZDxAPI.ZDxGetAssoc(request.PortData, "arg", ref tmpResult);
                                 ZDxAPI.ZDxGetType(tmpResult, ref type);
-                                ZDxAPI.ZDxReleaseItem(tmpResult);
 
                                 if (type != ZDxAPI.ZDxItemType.Map)
                                 {
+                                    ZDxAPI.ZDxReleaseItem(tmpResult);
                                     continue;
                                 }
 
@@ -486,6 +487,7 @@ namespace ValteTra.EndpointUI
 
                                     callCallbacks[funcToCall].Invoke(result);
                                 }
+                                ZDxAPI.ZDxReleaseItem(tmpResult);
                             } break;
                             // This is the case when we've got a request from Tray UI process, so 
                             // there is a need to return the answer to this request

@@ -84,7 +84,9 @@ namespace ValteTra.Helper
             }
 
             logger.DebugFormat(source, "The assembly '{0}' was not found", assemblyName);
+            lock (_lock) {
             logger.DebugFormat(source, "DirectoryToSearchIn: " + string.Join(", ", DirectoryToSearchIn_));
+            }
 
             //If we reach here, then we couldn't find the assembly file in any of the directories included
             return null;

@@ -77,7 +77,7 @@ namespace ValteTra.Helper
 
       // carefull machine dependent !!
       char[] returnChars = new char[byteArray.Length / 2];
-      Buffer.BlockCopy(byteArray, 0, returnChars, 0, byteArray.Length);
+      Buffer.BlockCopy(byteArray, 0, returnChars, 0, returnChars.Length * 2);
       return new string(returnChars);
     }
   }

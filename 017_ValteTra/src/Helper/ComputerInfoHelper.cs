@@ -151,9 +151,7 @@ namespace ValteTra.Helper
     public static DateTime? GetLastBootTime()
     {
       var bootTimes = GetWMIDateValue("Win32_OperatingSystem", "LastBootUpTime");
-      // This compares references with the shared empty sequence, so it is true for the iterator
-      // returned here. With no instances, First then throws rather than returning null.
-      if (bootTimes != Enumerable.Empty<DateTime>())
+      if (bootTimes.Any())
       {
         return bootTimes.First();
       }

@@ -203,16 +203,16 @@ namespace ValteTra.Helper
             var rootedPaths = files.Where(f => PathHelper.IsPathRooted(f));
 
             List<string> newPendingFiles = new List<string>();
-            foreach (string pendingFile in currentPendingFiles)
+            for (int i = 0; i + 1 < currentPendingFiles.Length; i += 2)
             {
-                // Entries come in source/target pairs. Skipping empty strings drops the targets,
-                // and each kept source gets an empty target again, so every kept entry is written
-                // back as a delete.
-                if (string.IsNullOrEmpty(pendingFile) || rootedPaths.Any(f => pendingFile.Contains(f)))
+                // Entries come in source/target pairs. A pair whose source matches is dropped
+                // whole; every other pair is written back with its own target.
+                string pendingFile = currentPendingFiles[i];
+                if (rootedPaths.Any(f => pendingFile.Contains(f)))
                     continue;
 
                 newPendingFiles.Add(pendingFile);
-                newPendingFiles.Add(string.Empty);
+                newPendingFiles.Add(currentPendingFiles[i + 1]);
             }
 
             try
@@ -228,8 +228,8 @@ namespace ValteTra.Helper
         }
 
         /// <summary>
-        /// Any IOException counts as locked, including errors that are not sharing violations; a
-        /// missing file reports unlocked.
+        /// Any IOException or denied access counts as locked, including errors that are not sharing
+        /// violations; a missing file reports unlocked.
         /// </summary>
         public static bool IsLocked(string path, FileAccess access = FileAccess.ReadWrite)
         {
@@ -248,6 +248,10 @@ namespace ValteTra.Helper
                 return false;
             }
             catch(IOException)
+            {
+                return true;
+            }
+            catch(UnauthorizedAccessException)
             {
                 return true;
             }

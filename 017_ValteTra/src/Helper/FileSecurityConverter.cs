@@ -34,8 +34,8 @@ namespace ValteTra.Helper
                 // The owner is read as a SID first, so if it cannot be translated the SID string
                 // can still be used.
                 owner_ = fileSecurity.GetOwner(typeof(SecurityIdentifier));
-                NTAccount ntaccountOwner = owner_.Translate(typeof(NTAccount)) as NTAccount;
-                owner = ntaccountOwner.Value;
+                NTAccount ntaccountOwner = owner_?.Translate(typeof(NTAccount)) as NTAccount;
+                owner = ntaccountOwner?.Value;
             }
             catch (IdentityNotMappedException)
             {
@@ -164,7 +164,7 @@ namespace ValteTra.Helper
             System.Security.AccessControl.FileSecurity fs = MakeFileSecurity(sddl);
             // Throws NullReferenceException when the SDDL cannot be parsed, because
             // MakeFileSecurity returned null.
-            return fs.GetOwner(typeof(SecurityIdentifier)).Value;
+            return fs.GetOwner(typeof(SecurityIdentifier))?.Value;
         }
 
         #region Private methods

@@ -268,7 +268,7 @@ namespace ValteTra.Helper
         public static Uri AppendWithQuestionMark(this Uri uri)
         {
             if (uri != null && !uri.AbsoluteUri.EndsWith("?")) {
-                uri = new Uri(uri.AbsoluteUri.TrimEnd('/') + "?");
+                uri = new Uri(uri.AbsoluteUri + (uri.Query.Length == 0 ? "?" : "&"));
             }
 
             return uri;

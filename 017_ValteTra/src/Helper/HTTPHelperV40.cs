@@ -44,15 +44,14 @@ namespace ValteTra.Helper
             // what the caller receives on success.
             HttpResponseMessage response = null;
             // A null proxy means the user's default Windows proxy; if that also comes back null
-            // the request goes direct and no bypass retry is possible.
+            // and no proxy URI is given, the request goes direct; no bypass retry is possible.
             if (proxy == null)
                 proxy = ProxyHelper.GetDefaultUserProxy();
             try
             {
                 using (var handler = new HttpClientHandler())
                 {
-                    // An explicit proxy URI takes precedence over the proxy object, but UseProxy
-                    // below still follows the proxy object, not the URI.
+                    // An explicit proxy URI takes precedence over the proxy object.
                     if (!String.IsNullOrEmpty(proxyUri))
                     {
                         handler.Proxy = new WebProxy(proxyUri);
@@ -61,7 +60,7 @@ namespace ValteTra.Helper
                     {
                         handler.Proxy = proxy;
                     }
-                    handler.UseProxy = (proxy != null);
+                    handler.UseProxy = (handler.Proxy != null);
                     bypassedProxy = false;
                     // The out flag must be assigned before this call, because the catch path
                     // either reassigns it or rethrows.

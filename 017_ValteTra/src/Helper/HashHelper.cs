@@ -78,9 +78,10 @@ namespace ValteTra.Helper
 
         public static string ComputeSHA1(string content, Encoding encoding)
         {
-            // The SHA1 instance is not disposed here, unlike in the other overloads.
-            var sha1 = SHA1.Create();
-            byte[] hashBytes = sha1.ComputeHash(encoding.GetBytes(content));
+            byte[] hashBytes;
+            using (var sha1 = SHA1.Create()) {
+                hashBytes = sha1.ComputeHash(encoding.GetBytes(content));
+            }
 
             // Gives the same lowercase hex format as ByteArrayToHexString().ToLower().
             return BitConverter.ToString(hashBytes).Replace("-", string.Empty).ToLower();

@@ -92,7 +92,7 @@ namespace ValteTra.Helper
                 else
                 {
                     var leftObject = leftToken as JObject;
-                    if (leftObject == null)
+                    if (leftObject == null || !(rightChildProp.Value is JObject))
                     {
                         // replace the existing value
                         var parentProperty = (JProperty)leftToken.Parent;

@@ -24,9 +24,7 @@ namespace ValteTra.Helper
                 value = value.Replace("ProgramFiles64Folder", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
             }
             value = value.Replace("CommonAppDataFolder", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
-            // WindowsFolder is replaced with the System folder path, the same value as
-            // SystemFolder.
-            value = value.Replace("WindowsFolder", Environment.GetFolderPath(Environment.SpecialFolder.System));
+            value = value.Replace("WindowsFolder", Environment.GetFolderPath(Environment.SpecialFolder.Windows));
             value = value.Replace("CommonFilesFolder", Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles));
             value = value.Replace("SystemFolder", Environment.GetFolderPath(Environment.SpecialFolder.System));
             // If TEMP is unset, Replace gets a null new value and removes the token.

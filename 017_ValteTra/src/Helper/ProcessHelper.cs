@@ -206,9 +206,11 @@ namespace ValteTra.Helper
             process.StartInfo.RedirectStandardError = true;
             process.StartInfo.CreateNoWindow = true;
             process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            // Output and error are redirected but never read, so a child that writes more than the
-            // pipe buffer can hold may block forever, hanging WaitForExit.
+            // Output and error are redirected and read in the background, then dropped, so a
+            // child that writes more than the pipe buffer holds does not block.
             process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             process.WaitForExit();
             return process.ExitCode;
         }

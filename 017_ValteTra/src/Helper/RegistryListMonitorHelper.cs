@@ -23,6 +23,7 @@ namespace ValteTra.Helper
     /// change while monitoring is stopped.
     /// </summary>
     private List<RegistryKey> _registryKeyList;
+    private List<RegistryKey> _openedKeyList = new List<RegistryKey>();
     private Thread _thread;
     private object _threadLock = new object();
     private ManualResetEvent _eventTerminate = new ManualResetEvent(false);
@@ -113,6 +114,7 @@ namespace ValteTra.Helper
         }
 
         _registryKeyList.Add(registryKey);
+        _openedKeyList.Add(registryKey);
 
       }
     }
@@ -148,13 +150,16 @@ namespace ValteTra.Helper
           throw new InvalidOperationException("Monitoring thread is running");
         }
 
-        // A freshly opened key is a different instance from the one in the list, so Remove matches
-        // only if RegistryKey equality treats them as equal.
+        // A freshly opened key is a different instance from the one in the list, so the stored key
+        // is found by its name and view, then removed, and disposed if this helper opened it.
         var registryKey = RegistryKey.OpenBaseKey(hive, view).OpenSubKey(path);
 
         if (registryKey != null)
         {
-          _registryKeyList.Remove(registryKey);
+          var storedKey = _registryKeyList.Find(k => k.View == registryKey.View && string.Equals(k.Name, registryKey.Name, StringComparison.OrdinalIgnoreCase));
+          _registryKeyList.Remove(storedKey);
+          if (_openedKeyList.Remove(storedKey))
+            storedKey.Dispose();
           registryKey.Dispose();
         }
       }
@@ -174,12 +179,13 @@ namespace ValteTra.Helper
           throw new InvalidOperationException("Monitoring thread is running");
         }
 
-        foreach (var registryKey in _registryKeyList)
+        foreach (var registryKey in _openedKeyList)
         {
           registryKey.Dispose();
         }
 
         _registryKeyList.Clear();
+        _openedKeyList.Clear();
       }
     }
 

@@ -55,7 +55,7 @@ namespace ValteTra.Helper
           string sqlAddColumn = String.Format("ALTER TABLE {0} ADD [{1}] {2} NULL", tableName, columnName == null ? null : columnName.Replace("]", "]]"), columnType);
 
           var row = db.ExecuteQuery<string>(sqlAddColumn);
-          return !row.FirstOrDefault<string>().Contains("Error");
+          return !(row.FirstOrDefault<string>()?.Contains("Error") ?? false);
         }
       }
       catch (Exception e)

@@ -24,10 +24,9 @@ namespace ValteTra.Helper
         private static List<string> hostNames = new List<string>();        // 本机或作为agent端的机器名集合
 
         /// <summary>
-        /// Needs a dotted IPv4 quad with each part from 0 to 255, followed by at least one more
-        /// character.
+        /// Needs a dotted IPv4 quad with each part from 0 to 255 and nothing else.
         /// </summary>
-        private static string ipPattern = @"^(([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])\.){3}([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5]).+$";
+        private static string ipPattern = @"^(([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])\.){3}([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])$";
         private static string networkDirName = @"NetworkRestore";
         private static string[] pathPrefixesToEscape = new string[] { @"\device\mup\", @"\device\LanmanRedirector\", @"\device\rdpdr\", @"\??\device\lanmanredirector\", @"\??\device\rdpdr\",
                                                                       @"\\?\globalroot\", @"\\?\unc\", @"unc\", @"\\?\" };
@@ -73,10 +72,10 @@ namespace ValteTra.Helper
             try
             {
                 // A null, empty or unrecognised path returns an empty string rather than throwing.
-                if (string.IsNullOrEmpty(path) || pathPrefixesToEscape.None(prefix => path.StartsWith(prefix)))
+                if (string.IsNullOrEmpty(path) || pathPrefixesToEscape.None(prefix => path.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase)))
                     return localPath;
 
-                path = NormalizeNtPath(path);
+                path = NormalizeNtPath(path).TrimStart(Path.DirectorySeparatorChar);
                 string[] items = path.Split(Path.DirectorySeparatorChar);
                 string ltr;
                 if (IsIP(items[0]) || IsLocalUser(items[0]))
@@ -137,11 +136,11 @@ namespace ValteTra.Helper
         }
 
         /// <summary>
-        /// 校验是否是IP开头的路径
+        /// 校验是否是本机IP开头的路径
         /// </summary>
         private static bool IsIP(string ip)
         {
-            return Regex.IsMatch(ip, ipPattern);
+            return Regex.IsMatch(ip, ipPattern) && ipList.Contains(ip);
         }
 
         /// <summary>

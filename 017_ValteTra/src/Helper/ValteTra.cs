@@ -102,18 +102,18 @@ namespace ValteTra.Helper
             DomainName = domainName;
             // Concatenating a null user name gives an empty string, so a session with no user
             // reads as "DOMAIN\".
-            UserDomainName = string.Format(DomainName + "\\" + UserName);
+            UserDomainName = string.Format("{0}\\{1}", DomainName, UserName);
             Active = active;
         }
 
         public override string ToString()
         {
-            return string.Format(string.Format("SessionInfo: sessionId={0}, userName={1}, domainName={2}, userDomainName={3}, active={4}",
+            return string.Format("SessionInfo: sessionId={0}, userName={1}, domainName={2}, userDomainName={3}, active={4}",
                     SessionId,
                     UserName,
                     DomainName,
                     UserDomainName,
-                    Active));
+                    Active);
         }
     }
 

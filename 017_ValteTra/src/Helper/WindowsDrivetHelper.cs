@@ -110,7 +110,7 @@ namespace ValteTra.Helper
         {
             foreach (var item in driver_details)
             {
-                if (path.IndexOf(item.Key, StringComparison.CurrentCultureIgnoreCase) >= 0)
+                if ((path + "\\").IndexOf(item.Key.TrimEnd('\\') + "\\", StringComparison.CurrentCultureIgnoreCase) >= 0)
                 {
                     details = item.Value;
                     return true;

@@ -56,6 +56,10 @@ namespace ValteTra.Helper.FailureHandling
                     _miniDumpWriteDumpExceptionDelegate = (MiniDumpWriteDumpExceptionDeletegate)MarshalHelper.LoadFunction<MiniDumpWriteDumpExceptionDeletegate>(_DbgcoreLibrary, MiniDumpHelperDllFunction);
                 }
             }
+            else
+            {
+                throw new DllNotFoundException(libraryPath);
+            }
 
             var success = false;
 

@@ -126,10 +126,11 @@ namespace ValteTra.Helper.FailureHandling
 
         public static void WriteCrashDump(string dir)
         {
-            MiniDumpHelper.WriteDump(GetPathForDump(dir), GetDumpType());
+            var path = GetPathForDump(dir);
+            MiniDumpHelper.WriteDump(path, GetDumpType());
             // Cleanup runs after the new dump is written, so the newest dump is counted among the
             // kept files.
-            CleanDumpDirectory(dir);
+            CleanDumpDirectory(Path.GetDirectoryName(path));
         }
 
         public static string GetPathForDump(string dir)

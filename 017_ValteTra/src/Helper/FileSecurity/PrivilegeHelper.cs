@@ -62,7 +62,7 @@ namespace ValteTra.Helper.FileSecurity
         internal static int EnableTokenPrivilege(IntPtr tokenHandler, Privilege privilege, ref TOKEN_PRIVILEGE oldPrivilegeState)
         {
             CallbackLogManager.Instance.DebugFormat(_source, string.Format("EnableTokenPrivilege '{0}' begins", privilege));
-            int errorCode = 0;
+            int errorCode = -1;
             TOKEN_PRIVILEGE privilegeTokenWithNewState = new TOKEN_PRIVILEGE();
             string privilegeName = EnumHelper.GetEnumStringAttribute(privilege);
             if (Advapi32.LookupPrivilegeValue(null, privilegeName, ref privilegeTokenWithNewState.Privilege.Luid)

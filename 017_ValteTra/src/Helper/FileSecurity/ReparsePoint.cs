@@ -29,8 +29,8 @@ namespace ValteTra.Helper.FileSecurity
         /// Symbolic links carry this tag; their target is read from the print name.
         /// </summary>
         private const uint IO_REPARSE_TAG_SYMLINK = 0xA000000C;
-        private const string NonInterpretedPathPrefix = "?\\";
-        private const string TerminatingCharacter = "\\0";
+        private const string NonInterpretedPathPrefix = "\\??\\";
+        private const string TerminatingCharacter = "\0";
         private const string ObjectManagerSymLinkPrefix = @"\";
 
         /// <summary>
@@ -60,8 +60,8 @@ namespace ValteTra.Helper.FileSecurity
 
         /// <summary>
         /// Returns the link target, or null when the handle is not a reparse point or carries a tag
-        /// other than junction or symlink. The buffer holds at most 520 bytes of path data, so
-        /// longer reparse data does not fit in it.
+        /// other than junction or symlink. The buffer has MAXIMUM_REPARSE_DATA_BUFFER_SIZE (16 KB),
+        /// so any reparse data fits in it.
         /// </summary>
         internal static string InternalGetTarget(SafeFileHandle handle)
         {
@@ -99,9 +99,9 @@ namespace ValteTra.Helper.FileSecurity
 
                 if (reparseDataBuffer.ReparseTag == IO_REPARSE_TAG_SYMLINK)
                 {
-                    // Offsets and lengths are byte counts into PathBuffer, which matches what
-                    // Encoding.Unicode.GetString expects.
-                    target = Encoding.Unicode.GetString(reparseDataBuffer.PathBuffer, reparseDataBuffer.PrintNameOffset,
+                    // Offsets and lengths are byte counts into the symlink's path buffer, which
+                    // follows a 4-byte Flags field, so it starts 4 bytes into PathBuffer here.
+                    target = Encoding.Unicode.GetString(reparseDataBuffer.PathBuffer, reparseDataBuffer.PrintNameOffset + 4,
                     reparseDataBuffer.PrintNameLength);
                 }
                 else if (reparseDataBuffer.ReparseTag == IO_REPARSE_TAG_MOUNT_POINT)
@@ -116,7 +116,7 @@ namespace ValteTra.Helper.FileSecurity
                     }
                     if (target.Contains(TerminatingCharacter))
                     {
-                        target = target.Substring(0, target.IndexOf(TerminatingCharacter));
+                        target = target.Substring(0, target.IndexOf(TerminatingCharacter, StringComparison.Ordinal));
                     }
                     if (target.StartsWith(ObjectManagerSymLinkPrefix))
                     {
@@ -141,9 +141,9 @@ namespace ValteTra.Helper.FileSecurity
         private struct REPARSE_DATA_BUFFER
         {
             /// <summary>
-            /// 260 UTF-16 characters, so 520 bytes.
+            /// MAXIMUM_REPARSE_DATA_BUFFER_SIZE (16 KB) less the 16 bytes of the fields above.
             /// </summary>
-            private const Int32 maxUnicodePathLength = 260 * 2;
+            private const Int32 maxUnicodePathLength = 16 * 1024 - 16;
             public UInt32 ReparseTag;
             public UInt16 ReparseDataLength;
             public UInt16 Reserved;

@@ -84,8 +84,8 @@ namespace ValteTra.Helper.FileSecurity
         }
 
         /// <summary>
-        /// Without checkParentDir only the path itself is checked. With it, only the parent
-        /// directories are checked and the path's own target is dropped. Both routes throw when
+        /// Without checkParentDir only the path itself is checked. With it, the parent
+        /// directories are checked when the path itself is no link. Both routes throw when
         /// nothing is found.
         /// </summary>
         public static string GetTarget(string path, bool checkParentDir = false)
@@ -101,7 +101,7 @@ namespace ValteTra.Helper.FileSecurity
                 }
                 return target;
             }
-            target = TargetsInParentsDirectories(path);
+            target = target ?? TargetsInParentsDirectories(path);
             if (target == null)
             {
                 throw new ArgumentException("path '{0}' specified is not a symbolic link.", path);

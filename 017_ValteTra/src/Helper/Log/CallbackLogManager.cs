@@ -70,25 +70,28 @@ namespace ValteTra.Helper.Log
 
         private void OnLog(Type source, LogLevel level, Object message)
         {
-            if (Log != null)
+            var handler = Log;
+            if (handler != null)
             {
-                Log(source, level, message);
+                handler(source, level, message);
             }
         }
 
         private void OnLogException(Type source, LogLevel level, Object message, Exception ex)
         {
-            if (LogException != null)
+            var handler = LogException;
+            if (handler != null)
             {
-                LogException(source, level, message, ex);
+                handler(source, level, message, ex);
             }
         }
 
         private void OnLogFormat(Type source, LogLevel level, string format, params object[] args)
         {
-            if (LogFormat != null)
+            var handler = LogFormat;
+            if (handler != null)
             {
-                LogFormat(source, level, format, args);
+                handler(source, level, format, args);
             }
         }
     }

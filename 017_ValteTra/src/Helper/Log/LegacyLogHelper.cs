@@ -311,9 +311,8 @@ namespace ValteTra.Helper.Log
 
         private void LogQueueDrainerThread()
         {
-            // Blocks until a write is signalled. The exit signal is only tested after the write
-            // event fires or the loop wakes.
-            while (_writeEvent.WaitOne() || _exitWriteThreadEvent.WaitOne())
+            // Blocks until a write or the exit is signalled.
+            while (WaitHandle.WaitAny(new WaitHandle[] { _writeEvent, _exitWriteThreadEvent }) != WaitHandle.WaitTimeout)
             {
                 // If we got the exit signal - just flush and exit
                 if (_exitWriteThreadEvent.WaitOne(0))

@@ -65,13 +65,12 @@ namespace ValteTra.Helper.Log
             foreach (var candidateLog in candidateLogs)
                 try
                 {
-                    // Cuts at the first '.' in the full path, so a dot in a directory name would
-                    // truncate there.
-                    string entryName = candidateLog.Substring(0, candidateLog.IndexOf('.')) + "_" + DateTime.Now.ToString(DATETIME_FILE_FORMAT);
-                    using (var archive = new ZipArchive(new FileStream(entryName + ".zip", FileMode.Create), ZipArchiveMode.Create))
+                    // Cuts at the first '.' of the file name. A name already taken in the same
+                    // millisecond throws, and the log stays for the next archiving.
+                    string entryName = candidateLog.Substring(0, candidateLog.IndexOf('.', directoryPath.Length)) + "_" + DateTime.Now.ToString(DATETIME_FILE_FORMAT);
+                    using (var archive = new ZipArchive(new FileStream(entryName + ".zip", FileMode.CreateNew), ZipArchiveMode.Create))
                     {
-                        // The entry name ends in "log" with no dot before it.
-                        archive.CreateEntryFromFile(candidateLog, entryName + "log");
+                        archive.CreateEntryFromFile(candidateLog, Path.GetFileName(entryName) + ".log");
                     }
                     System.IO.File.Delete(candidateLog);
                 }

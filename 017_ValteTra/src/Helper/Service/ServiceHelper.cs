@@ -26,10 +26,11 @@ namespace ValteTra.Helper.Service
             UInt32 processID = 0;
             // The name is escaped so a quote or backslash in it cannot end the WQL string literal.
             string query = "SELECT PROCESSID FROM WIN32_SERVICE WHERE NAME = '" + EscapeWqlString(serviceName) + "'";
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
             try
             {
-                foreach (ManagementObject currentService in searcher.Get())
+                using (ManagementObjectCollection services = searcher.Get())
+                foreach (ManagementObject currentService in services)
                 {
                     processID = (uint)currentService["PROCESSID"];
                     // A stopped service reports ProcessId 0; that gives no process, and the method
