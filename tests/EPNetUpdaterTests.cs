@@ -172,16 +172,24 @@ namespace Tests
         public void Reset_PutsBackWhatTheUpdateChanged()
         {
             string kept = Path.Combine(Target("kept"), "x.txt"), keptSub = Path.Combine(Target("kept"), "sub", "z.txt"), gone = Path.Combine(Target("gone"), "y.txt");
+            string forced = Target("k.txt"), otherB = Path.Combine(Target("other"), "b.txt");
             Directory.CreateDirectory(Path.GetDirectoryName(keptSub));
             Directory.CreateDirectory(Target("gone"));
+            Directory.CreateDirectory(Target("other"));
             File.WriteAllText(kept, "old x");
             File.WriteAllText(keptSub, "old z");
             File.WriteAllText(gone, "y");
-            Publish(1, null, string.Format("<Dir SrcPath=\"kept\" DestPath=\"{0}\" TaskAction=\"Replace\" /><Dir SrcPath=\"gone\" DestPath=\"{1}\" TaskAction=\"Delete\" />", Target("kept"), Target("gone")));
+            File.WriteAllText(forced, "old k");
+            File.WriteAllText(otherB, "other old b");
+            Publish(1, null, string.Format("<Dir SrcPath=\"kept\" DestPath=\"{0}\" TaskAction=\"Replace\" /><Dir SrcPath=\"gone\" DestPath=\"{1}\" TaskAction=\"Delete\" />" +
+                "<File SrcPath=\"a.txt\" DestPath=\"{2}\" TaskAction=\"Add\" Force=\"true\" /><File SrcPath=\"b.txt\" DestPath=\"{3}\" TaskAction=\"Update\" />",
+                Target("kept"), Target("gone"), forced, otherB));
             Run("-k KEY");
             AssertUpdated();
             Assert.Equal("new k", File.ReadAllText(kept));
             Assert.False(Directory.Exists(Target("gone")));
+            Assert.Equal("new a", File.ReadAllText(forced));
+            Assert.Equal("new b", File.ReadAllText(otherB));
 
             Assert.Equal(0, Run("-r -x IE,ATPS,CST,STA").Item1);
 
@@ -189,7 +197,23 @@ namespace Tests
             Assert.Equal("old x", File.ReadAllText(kept));
             Assert.Equal("old z", File.ReadAllText(keptSub));
             Assert.Equal("y", File.ReadAllText(gone));
+            Assert.Equal("old k", File.ReadAllText(forced));
+            Assert.Equal("other old b", File.ReadAllText(otherB));
             Assert.Equal("0", RegistryValue(UpdaterKey, "UpdateVersion"));
+        }
+
+        [Fact]
+        public void Update_ANumericRegistryValueAlreadyThereDoesNotStopTheUpdate()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(RegistryFile("weldevel/endpoint security/sample")));
+            File.WriteAllText(RegistryFile("weldevel/endpoint security/sample"), "<values><value name=\"Setting\" type=\"int\">1</value></values>");
+            Publish(1);
+
+            Run("-k KEY");
+
+            Assert.Equal("new a", File.ReadAllText(Target("a.txt")));
+            Assert.Equal("1", RegistryValue("weldevel/endpoint security/sample", "Setting"));
+            Assert.Equal("1", RegistryValue(UpdaterKey, "UpdateVersion"));
         }
 
         [Fact]

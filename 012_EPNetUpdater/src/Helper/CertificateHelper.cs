@@ -36,6 +36,7 @@ namespace EPNetUpdater.Helper
 			// this bad flags should not be found
 			var badFlags = X509ChainStatusFlags.NotTimeValid
 				| X509ChainStatusFlags.NotSignatureValid
+				| X509ChainStatusFlags.Revoked
 				| X509ChainStatusFlags.UntrustedRoot
 				| X509ChainStatusFlags.PartialChain
 				| X509ChainStatusFlags.CtlNotTimeValid

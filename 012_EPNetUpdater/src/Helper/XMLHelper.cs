@@ -55,8 +55,8 @@ namespace EPNetUpdater.Helper
 
         public static bool ShouldExecute(RegistrysTaskXml taskXML)
         {
-            // A null result is treated as "value missing". The cast requires string data.
-            var value = (string) ut.RegistryHelper.GetValueByPath(ut.RegistryHelper.OpenKey_Software_x86(), taskXML.Key, taskXML.Value);
+            // A null result is treated as "value missing". Data of other types is compared as its text.
+            var value = ut.RegistryHelper.GetValueByPath(ut.RegistryHelper.OpenKey_Software_x86(), taskXML.Key, taskXML.Value)?.ToString();
 
             //check if registry has string data
             if (value == null)
@@ -108,8 +108,8 @@ namespace EPNetUpdater.Helper
         /// <summary>
         /// Update and Replace always get a backup path. Add and Delete get one only when the file
         /// exists, and a null here later tells the reset logic there was nothing to restore. The
-        /// backup is keyed by archive hash and file name only, so two tasks in one archive with the
-        /// same file name share a path.
+        /// backup is keyed by archive hash, a hash of the destination's folder and the file name, so
+        /// two tasks in one archive with the same file name in different folders keep apart.
         /// </summary>
         public static string GetBackupPath(FileSystemTask taskXML, string archiveHash)
         {
@@ -117,12 +117,12 @@ namespace EPNetUpdater.Helper
             {
                 case TaskActionXml.Update:
                 case TaskActionXml.Replace:
-                    return Path.Combine("%BackupDirectory%", archiveHash, Path.GetFileName(taskXML.DestPath));
+                    return Path.Combine("%BackupDirectory%", archiveHash, ut.HashHelper.ComputeSHA1(Path.GetDirectoryName(taskXML.DestPath), Encoding.UTF8), Path.GetFileName(taskXML.DestPath));
                 case TaskActionXml.Add:
                 case TaskActionXml.Delete:
                     if (taskXML.Exists())
                     {
-                        return Path.Combine("%BackupDirectory%", archiveHash, Path.GetFileName(taskXML.DestPath));
+                        return Path.Combine("%BackupDirectory%", archiveHash, ut.HashHelper.ComputeSHA1(Path.GetDirectoryName(taskXML.DestPath), Encoding.UTF8), Path.GetFileName(taskXML.DestPath));
                     }
                     return null;
             }
@@ -211,7 +211,7 @@ namespace EPNetUpdater.Helper
                 if (XMLHelper.ShouldExecute(registry))
                 {
                     //save existing value
-                    registry.BackupData = (string) ut.RegistryHelper.GetValueByPath(ut.RegistryHelper.OpenKey_Software_x86(), registry.Key, registry.Value);
+                    registry.BackupData = ut.RegistryHelper.GetValueByPath(ut.RegistryHelper.OpenKey_Software_x86(), registry.Key, registry.Value)?.ToString();
 
                     newRegistry.Add(registry);
                 }
@@ -314,7 +314,7 @@ namespace EPNetUpdater.Helper
                             }
                             else
                             {
-                                resTask.SrcPath = GetArchiveRelativePath(task.SrcPath, archive.SHA1);
+                                resTask.SrcPath = GetArchiveRelativePath(task.BackupPath, archive.SHA1);
                             }
                             break;
                         // A deleted file is restored by adding it back from its backup copy.
@@ -323,7 +323,7 @@ namespace EPNetUpdater.Helper
                             resTask.SrcPath = GetArchiveRelativePath(task.BackupPath, archive.SHA1);
                             break;
                         case TaskActionXml.Update:
-                            resTask.SrcPath = GetArchiveRelativePath(task.SrcPath, archive.SHA1);
+                            resTask.SrcPath = GetArchiveRelativePath(task.BackupPath, archive.SHA1);
                             break;
                     }
 

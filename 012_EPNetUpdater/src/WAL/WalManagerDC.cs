@@ -104,8 +104,8 @@ namespace EPNetUpdater.WAL
             CallbackLogManager.Instance.DebugFormat(_source, "Filling update content metadata");
 
             var downloadLinks = _fileMetadata.body.getMetaData.MetaData
-                .GroupBy(i => i.SHA1)
-                .ToDictionary(i => i.First().SHA1, i => new FileInfo(i.First().SHA1, i.First().FileName, i.First().DownloadURL));
+                .GroupBy(i => i.SHA1.ToLower())
+                .ToDictionary(i => i.Key, i => new FileInfo(i.First().SHA1, i.First().FileName, i.First().DownloadURL));
 
             _fileInfos = new List<FileInfo>();
 

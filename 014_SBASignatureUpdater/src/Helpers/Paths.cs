@@ -26,7 +26,10 @@ namespace SBASignatureUpdater.Helpers
             {
                 // Both the 32-bit Software key and the subkey may be missing; a missing subkey
                 // gives null, but a missing Software key throws here.
-                return  (string)OpenKey_Software_x86().GetValueByPath(_updaterInstallDirRegistryPath, _updaterInstallDirRegistryName);
+                using (var software = OpenKey_Software_x86())
+                {
+                    return (string)software.GetValueByPath(_updaterInstallDirRegistryPath, _updaterInstallDirRegistryName);
+                }
             }
         }
 
