@@ -326,6 +326,60 @@ namespace Tests
             Assert.True(File.Exists(path));
         }
 
+        /// <summary>
+        /// Holds the service (SIGSTOP) while the action runs, so that what the window sends meanwhile is answered after it.
+        /// </summary>
+        private void WithServiceHeld(Action action)
+        {
+            int pid = int.Parse(File.ReadAllText(Path.Combine(_service.Root, "service.lock")).Trim());
+            Mono.Unix.Native.Syscall.kill(pid, Mono.Unix.Native.Signum.SIGSTOP);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Mono.Unix.Native.Syscall.kill(pid, Mono.Unix.Native.Signum.SIGCONT);
+            }
+        }
+
+        [Fact]
+        public void StatusBar_ARefreshClickedWhileANotificationWaitsForTheWindowIsDone()
+        {
+            string missing = Path.Combine(_dir, "held.txt");
+            Button refresh = _window.Control<Button>("btnRefresh");
+            Task<object> busy = null;
+            // The notification arrives while the window's thread sleeps, and waits for it; then the refresh is clicked.
+            WithServiceHeld(() =>
+            {
+                _window.FileDialog("btnDelete", missing, "", true);
+                busy = _window.Post(() => { Thread.Sleep(3000); refresh.PerformClick(); });
+            });
+            Window.Wait(busy);
+            _window.UntilStatus("File not found: " + missing);
+        }
+
+        [Fact]
+        public void Select_ASelectionChangedWhileTheListIsFetchedIsAnswered()
+        {
+            string path = Remediate("held-select.txt", RemediationType.Quarantine).OriginalPath;
+            _window.Refresh();
+            _window.Select(path);
+            var grid = _window.Control<DataGridView>("grdQuarantineFiles");
+            int mark = _window.Mark();
+            Task<object> select = null;
+            // The refresh's fetch waits for the held service for the id list when the selection changes.
+            WithServiceHeld(() =>
+            {
+                Window.Wait(_window.Click("btnRefresh"));
+                Thread.Sleep(1000);
+                select = _window.Post(() => grid.ClearSelection());
+                Thread.Sleep(1000);
+            });
+            Window.Wait(select);
+            _window.Fetched(mark);
+        }
+
         /// <summary>Kills the service, which ends every subscription: runs last (RestartLastOrderer).</summary>
         [Fact]
         public void Restart_WithTheServiceDownTheLoadShowsItsErrorAndARefreshAfterTheRestartListsAndNotificationsArrive()

@@ -128,6 +128,23 @@ namespace Tests
         }
 
         [Fact]
+        public void Notify_TellsTheRequestsReceivedAndCompletedTimes()
+        {
+            RequestInfo info = Remediate(MakeFile("timed.txt", "timed"), RemediationType.Quarantine);
+
+            Assert.Equal(RequestStatus.Success, info.Status);
+            Assert.NotNull(info.ReceivedTime);
+            Assert.NotNull(info.CompletedTime);
+            Assert.InRange(info.CompletedTime.Value - info.ReceivedTime.Value, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+        }
+
+        [Fact]
+        public void RemediateFile_AnInvalidPathIsRefusedToTheCaller()
+        {
+            Assert.Throws<ArgumentException>(() => _proxy.RemediateFile("", RemediationType.Delete, null, true, null, info => { }));
+        }
+
+        [Fact]
         public void Queries_OnIdsThatDoNotExistAnswerEmpty()
         {
             Request request;
@@ -223,6 +240,43 @@ namespace Tests
             Assert.Equal(original.MD5, imported.MD5);
             Assert.True(File.Exists(imported.ArchivePath));
             Assert.Contains(Environment.MachineName, imported.OriginalPath);
+
+            // Its archive is in the quarantine now: a second import fails and adds no entry.
+            long again = _proxy.QuarantineImport(archive);
+            Request request;
+            _proxy.GetRequestById(again, out request);
+            Assert.Equal(RequestStatus.Failure, request.Status);
+            Assert.Null(GetQuarantine(again));
+        }
+
+        [Fact]
+        public void ExclusionList_AFolderThatDoesNotAvoidTerminationStopsOnlyTheDeletion()
+        {
+            var items = new[]
+            {
+                new RemediationCommon.EFRPolicyRemediationPolicyEntryExcludedItem { Value = @"C:\Tools", AvoidTerminateProcess = false },
+                new RemediationCommon.EFRPolicyRemediationPolicyEntryExcludedItem { Value = @"C:\Kept", AvoidTerminateProcess = true }
+            };
+            var exclusions = RemediationCommon.Helper.ExclusionListHelper.Instance;
+            exclusions.UpdateExclusionList(XMLHelper.XMLSerialize(new RemediationCommon.EFRPolicyRemediationPolicy
+            {
+                ExclusionList = new[] { new RemediationCommon.EFRPolicyRemediationPolicyEntry { ListType = RemediationCommon.EFRPolicyRemediationPolicyEntryListType.Folder, ExcludedItemList = items } }
+            }));
+
+            Assert.True(exclusions.IsDeleteFileExcluded(path: @"C:\Tools\a.exe"));
+            Assert.False(exclusions.IsTerminateProcessExcluded(path: @"C:\Tools\a.exe"));
+            Assert.True(exclusions.IsTerminateProcessExcluded(path: @"C:\Kept\a.exe"));
+        }
+
+        [Fact]
+        public void ZipCrypto_AnArchiveWrittenOverALargerOneHoldsOnlyItsOwnEntries()
+        {
+            string archive = Path.Combine(_dir, "over.zip");
+            RemediationCommon.Helper.ZipCryptoHelper.EncryptAndCompress(new MemoryStream(new byte[100000]), "old", "file_entry", "metadata_entry", archive, "abcdefgh");
+
+            RemediationCommon.Helper.ZipCryptoHelper.EncryptAndCompress(new MemoryStream(Encoding.ASCII.GetBytes("new")), "new", "file_entry", "metadata_entry", archive, "abcdefgh");
+
+            Assert.Equal("new", RemediationCommon.Helper.ZipHelper.GetEntryString(archive, "metadata_entry"));
         }
 
         [Fact]

@@ -97,6 +97,21 @@ namespace Tests
         }
 
         [Fact]
+        public void Certificates_InfoReadBackIsWrittenAgainWithItsFlags()
+        {
+            string unsigned = Path.GetTempFileName();
+            File.WriteAllText(unsigned, "unsigned");
+            string dir = TempDir();
+            Run(dir, "openssl", "req -x509 -newkey rsa:2048 -nodes -keyout signer.key -out signer.crt -days 2 -subj \"/CN=FR Untrusted Signer\"");
+            // The unsigned file has process flags (NotSigned), the file signed by a root that no store holds chain flags (UntrustedRoot).
+            foreach (string info in new[] { _service.GetCertificateInfoToString(unsigned), _service.GetCertificateInfoToString(Sign(dir, "signer")) })
+            {
+                Assert.Equal(info, ValteTra.Helper.XMLHelper.DataContractDeserializeObject<FR.Entities.DTOs.CertificateResultDTO>(info).ToString());
+            }
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
         public void Certificates_AFileSignedByACertificateTheListNamesGoodIsTrusted()
         {
             string dir = TempDir();
@@ -137,6 +152,44 @@ namespace Tests
             }
             Assert.False(_service.HasTrustedCertificate(file));
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void Certificates_AListWhoseIndexCannotBeBuiltLeavesTheNextListRead()
+        {
+            string list = Path.Combine(Path.GetDirectoryName(typeof(FR.DAL.DTOs.ElteTecCertificateRepository).Assembly.Location), "pa_certs.xml");
+            string original = File.Exists(list) ? File.ReadAllText(list) : null;
+            string shipped = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pa_certs.xml"));
+            try
+            {
+                File.WriteAllText(list, shipped);
+                Assert.Equal(CertificateCategory.Unknown, _service.GetSignerCategory("FR Later Signer"));
+                // Each write is read again by the watcher after 1 to 5 s.
+                System.Threading.Thread.Sleep(7000);
+                File.WriteAllText(list, shipped.Replace("<good_certificates />", "<good_certificates><certificate publicKeyHash=\"00\" /></good_certificates>"));
+                System.Threading.Thread.Sleep(7000);
+                File.WriteAllText(list, shipped.Replace("<good_certificates />", "<good_certificates><certificate name=\"FR Later Signer\" publicKeyHash=\"01\" /></good_certificates>"));
+
+                ServiceFixture.WaitFor(() => _service.GetSignerCategory("FR Later Signer") == CertificateCategory.Good, 15);
+                Assert.Equal(CertificateCategory.Good, _service.GetSignerCategory("FR Later Signer"));
+            }
+            finally
+            {
+                if (original == null)
+                {
+                    File.Delete(list);
+                }
+                else
+                {
+                    File.WriteAllText(list, original);
+                }
+            }
+        }
+
+        [Fact]
+        public void Contract_EveryOperationOfTheServiceContractIsDescribed()
+        {
+            Assert.Equal(12, System.ServiceModel.Description.ContractDescription.GetContract(typeof(FRService.Library.IFRService)).Operations.Count);
         }
 
         [Fact]

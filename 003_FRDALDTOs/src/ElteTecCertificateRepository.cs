@@ -133,12 +133,14 @@ namespace FR.DAL.DTOs
                     CallbackLogManager.Instance.Error(_source, "Could not find certificate file");
                     return new Dictionary<string, Dictionary<string, CertificateCategory>>();
                 }
-                if (!TrySafeReadingCertificateFileWithMutex(out _zaSettings))
+                ElteTecSettings zaSettings;
+                if (!TrySafeReadingCertificateFileWithMutex(out zaSettings))
                 {
                     CallbackLogManager.Instance.Error(_source, "Could not load certificate file");
                     LogHelper.LogError(_source, "Certificate Exception", new Exception("Could not load certificate file"), TelemetryTypes.CertificateError);
                     return new Dictionary<string, Dictionary<string, CertificateCategory>>();
                 }
+                _zaSettings = zaSettings;
                 SwapCertificateListWithNewOne();
                 return _certificatesContainer;
             }
@@ -317,10 +319,20 @@ namespace FR.DAL.DTOs
                     diffBetweenOldAndNewNumberOfCertificates ?? 0, 0, 0, "");
 
                 // _zaSettings must be replaced before the swap, because FillCertificateDictionary
-                // reads the static field, not the local.
+                // reads the static field, not the local. If the index can't be built from the new
+                // settings, the previous settings and index stay in use.
+                var previousSettings = _zaSettings;
                 _zaSettings = newContainer;
-                SwapCertificateListWithNewOne();
-                CallbackLogManager.Instance.Info(_source, "Updated Certificates");
+                try
+                {
+                    SwapCertificateListWithNewOne();
+                    CallbackLogManager.Instance.Info(_source, "Updated Certificates");
+                }
+                catch (Exception exception)
+                {
+                    _zaSettings = previousSettings;
+                    LogHelper.LogError(_source, "Certificate Exception", exception, TelemetryTypes.CertificateError);
+                }
                 _watcher.EnableRaisingEvents = true;
             }
         }

@@ -239,8 +239,7 @@ namespace RemediationProxyLib
             return RegisterAsyncRequest(callback, (requestId) =>
             {
                 // The path is made absolute on the client, since the service runs with its own
-                // working directory; GetFullPath throws for an invalid path, and that exception
-                // surfaces inside the task, not to the caller.
+                // working directory; GetFullPath throws to the caller for an invalid path.
                 channel_.RemediationChannel.RemediateFile(requestId, Path.GetFullPath(path), type, incident_id, ignoreReputation, targetInfo);
             });
         }
@@ -489,8 +488,8 @@ namespace RemediationProxyLib
         }
 
         /// <summary>
-        /// Returns the id at once and sends the request on a thread-pool task; a callback is
-        /// registered before sending so that no early notification is missed.
+        /// Sends the request (one-way) and returns its id; a callback is registered before sending
+        /// so that no early notification is missed, and removed again if the sending fails.
         /// </summary>
         private static long RegisterAsyncRequest(RemediationCallback callback, Action<long> RequestAction)
         {
@@ -510,21 +509,21 @@ namespace RemediationProxyLib
                 }
             }
 
-            // send async request
+            // send the request: its result comes in its notifications
             try
             {
-                // Exceptions thrown by the request inside the task, including
-                // EndpointNotFoundException, stay in the task and are not caught below; the catch
-                // only covers the scheduling itself.
-                Task.Run(() =>
-                {
-                    RequestAction(requestId);
-                });
+                RequestAction(requestId);
                 return requestId;
             }
             catch (System.ServiceModel.EndpointNotFoundException)
             {
+                UnregisterAsyncRequest(requestId);
                 throw new ServiceDownException();
+            }
+            catch
+            {
+                UnregisterAsyncRequest(requestId);
+                throw;
             }
         }
         static private void UnregisterAsyncRequest(long id)

@@ -79,11 +79,9 @@ namespace RemediationServiceContractLib
         public RequestStatus Status { get; set; }
         [System.Runtime.Serialization.DataMember]
         public string ErrorMessage { get; set; }
-        /// <summary>
-        /// These two carry no DataMember, so the data contract serializer drops them and callback
-        /// receivers always see them as null.
-        /// </summary>
+        [System.Runtime.Serialization.DataMember]
         public DateTime? ReceivedTime { get; set; }
+        [System.Runtime.Serialization.DataMember]
         public DateTime? CompletedTime { get; set; }
         [System.Runtime.Serialization.DataMember]
         public ulong Value { get; set; }

@@ -40,9 +40,8 @@ namespace QuarantineOperationsLib
                 LogExceptionTelemetryExtension.Error(CallbackLogManager.Instance, _source, "ZipOperation failed, could not import file", e,
                     TelemetryStability.Exception);
             }
-            // On failure this returns whatever was read so far: null if reading metadata failed,
-            // or metadata that may already point to rewritten paths if only the copy failed.
-            return metadata;
+            // On failure this returns null, so the caller stops.
+            return null;
         }
 
         private static void AlterMetadata(FileMetadata metadata, string importedQuarantineFilesResorePath, string quarantineDir)

@@ -369,6 +369,7 @@ namespace QuarantineOperationsLib
 
         private void DeleteFileLinks(IEnumerable<string> fileLinks)
         {
+            Exception failure = null;
             foreach (var fileLink in fileLinks)
             {
                 try
@@ -380,8 +381,13 @@ namespace QuarantineOperationsLib
                     if (!(e is FileNotFoundException))
                     {
                         Console.WriteLine("Error deleting file link {0} for {1} : {2}", fileLink, _filePath, e.Message);
+                        failure = e;
                     }
                 }
+            }
+            if (failure != null)
+            {
+                throw failure;
             }
         }
 
@@ -628,7 +634,10 @@ namespace QuarantineOperationsLib
         {
             Process p = Process.GetProcessById(pid);
 
-            TerminateProcess(p, ignoreReputation);
+            if (!TerminateProcess(p, ignoreReputation))
+            {
+                throw new ProcessTerminationFailureException(string.Format("Failed to terminate the process {0}", pid));
+            }
         }
 
         public void TerminateProcess(string executable, bool ignoreReputation = false)

@@ -80,10 +80,14 @@ namespace QuarantineOperationsLib
                 catch (UnauthorizedAccessException)
                 {
                     // On denied access the directory is taken over and copied once more; if
-                    // ownership fails the copy is silently skipped.
+                    // ownership fails the denial is thrown on.
                     if (FileSecurityHelper.TakeOwnership(Path.GetDirectoryName(askingDestination)))
                     {
                         File.Copy(workingDestination, askingDestination, true);
+                    }
+                    else
+                    {
+                        throw;
                     }
                 }
                 catch (Exception e)

@@ -611,10 +611,11 @@ namespace RemediationCommon
                 XmlDocument policyXmlDocument = new XmlDocument();
                 policyXmlDocument.XmlResolver = null;
                 policyXmlDocument.LoadXml(xml);
-                this.SettingsPolicies.EFRPolicy = XMLHelper.XMLDeserializeObject<EFRPolicy>(policyXmlDocument.OuterXml);
+                var efrPolicy = XMLHelper.XMLDeserializeObject<EFRPolicy>(policyXmlDocument.OuterXml);
 
                 lock (_lock)
                 {
+                    this.SettingsPolicies.EFRPolicy = efrPolicy;
                     if ((this.SettingsPolicies.EFRPolicy.UepmPolicyInfo.policyVersion == this._currentEFRPolicyVersion) &&
                         (this.SettingsPolicies.EFRPolicy.UepmPolicyInfo.policyName == SettingsPolicyProvider._currentEFRPolicyName))
                     {

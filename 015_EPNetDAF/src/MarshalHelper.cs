@@ -59,10 +59,10 @@ namespace EPNetDAF
             {
                 // Slots never reached by the loop are still IntPtr.Zero.
                 foreach(IntPtr keyPtr in KeysArr)
-                    Marshal.FreeHGlobal(keyPtr);
+                    Marshal.FreeBSTR(keyPtr);
 
                 foreach(IntPtr valPtr in ValsArr)
-                    Marshal.FreeHGlobal(valPtr);
+                    Marshal.FreeBSTR(valPtr);
 
                 m_Log.ErrorFormat(typeof(MarshalHelper), "Failed to marshal map. {0}", ex.Message);
             }
@@ -101,7 +101,7 @@ namespace EPNetDAF
             catch(Exception ex)
             {
                 foreach(IntPtr ptr in inpArr)
-                    Marshal.FreeHGlobal(ptr);
+                    Marshal.FreeBSTR(ptr);
 
                 m_Log.ErrorFormat(typeof(MarshalHelper), "Failed to marshal list. {0}", ex.Message);
             }

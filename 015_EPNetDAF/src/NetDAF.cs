@@ -239,10 +239,9 @@ namespace EPNetDAF
 		public bool ReportIncident(string IncidentID, ForensicsincidentType IncidentType, string MaliciousPath,
 	string Action, string ProtectionName, long TimeStamp, int HitCount, string IncindentXml)
 		{
-			// This checks only for UnInitialized, so calls after FinalizeDAF reach into the freed
-			// library. The same pattern applies to SendDataToLogServer, SendBladePayload and both
-			// license getters.
-			if (State == DAFState.UnInitialized)
+			// Refused unless initialized: after FinalizeDAF the library is freed. SendDataToLogServer
+			// and SendBladePayload check the same way.
+			if (State != DAFState.Initialized)
 				return false;
 			try
 			{
@@ -289,7 +288,7 @@ namespace EPNetDAF
 		public bool SendDataToLogServer(int eventId, string eventTypeString, LogConvertorSeverity severity,
 										string productName, string productDescription, IEnumerable<string> userSpecificData)
 		{
-			if (State == DAFState.UnInitialized)
+			if (State != DAFState.Initialized)
 				return false;
 			IntPtr ptr = IntPtr.Zero;
 			try
@@ -341,7 +340,7 @@ namespace EPNetDAF
 		}
 		public bool SendBladePayload(PayloadType payloadType, string payloadData)
 		{
-			if (State == DAFState.UnInitialized)
+			if (State != DAFState.Initialized)
 				return false;
 			try
 			{

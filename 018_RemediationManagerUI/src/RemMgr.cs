@@ -320,6 +320,7 @@ namespace RemediationManagerUI
    /// </summary>
    void _restoreSelector_RestoreFileInSpecificDirectory(object sender, TextArgs e)
    {
+     lock (_locker)    //callbacks look the requests up under it
      foreach (DataGridViewRow r in grdQuarantineFiles.SelectedRows)
      {
        DataRowView row = (DataRowView)r.DataBoundItem;
@@ -356,6 +357,7 @@ namespace RemediationManagerUI
 
     void btnPermDelete_Click(object sender, EventArgs e)
     {
+      lock (_locker)    //callbacks look the requests up under it
       foreach (DataGridViewRow r in grdQuarantineFiles.SelectedRows)
       {
         DataRowView row = (DataRowView)r.DataBoundItem;
@@ -389,7 +391,11 @@ namespace RemediationManagerUI
         if (isListLoading) // control editor is not ready to this event at loading phase.
             return;
         
-        lock (_listLocker)
+        // A fetch holding the list invokes this thread, so waiting for it here would hang the
+        // window: the selection is left to the fetch, which rebinds the grid.
+        if (!Monitor.TryEnter(_listLocker))
+            return;
+        try
         {
         bool enableButtons = false;
 
@@ -412,6 +418,10 @@ namespace RemediationManagerUI
         deletePermanentlyToolStripMenuItem.Enabled = enableButtons;
         restoreToolStripMenuItem.Enabled = enableButtons;
       }
+        finally
+        {
+          Monitor.Exit(_listLocker);
+        }
     }
 
     void btnImport_Click(object sender, EventArgs e)
@@ -510,6 +520,9 @@ namespace RemediationManagerUI
       if (request.ClientId != ClientIdentifier.Internal && request.ClientId != ClientIdentifier.Master && request.ClientId != ClientIdentifier.UI)
         return;
 
+      InternalRequest req;
+      // Only the lookup holds _locker: the status updates below wait for the UI thread, which may
+      // itself be waiting for _locker (Quarantine, Delete, Import).
       lock (_locker)
       {
         // Ids that were never registered through _requests, or that belong to other sessions, are
@@ -517,7 +530,8 @@ namespace RemediationManagerUI
         if (!_requests.ContainsKey(request.RequestId))
           return;
 
-        InternalRequest req = _requests[request.RequestId];
+        req = _requests[request.RequestId];
+      }
 
         req.CurrentServiceSideInfo = request;
 
@@ -572,7 +586,6 @@ namespace RemediationManagerUI
             btnRefresh_Click(btnRefresh, new EventArgs());
             break;
         }
-      }
     }
 
     private void LogCallbackHandler(string log)

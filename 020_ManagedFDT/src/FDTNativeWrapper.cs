@@ -233,8 +233,9 @@ namespace ManagedFDT
                     throw new UnmanagedFDTFilterException("Invalid Filter class provided as parameter.");
             }
             initUnmanagedFDT();
+            currentMetadataResult = null;
             // The metadata callback runs inside this call and sets currentMetadataResult before it
-            // returns.
+            // returns, when it delivers data.
             int call_result = FDT_get_data(ref unmanagedFdtObj, ((UnmanagedDCFileFilter)filter).unmanagedFilterObj);
             // The handle is freed before the status check, so a failed fetch does not leak it.
             freeUnmanagedFDT();

@@ -64,9 +64,9 @@ namespace RemediationService
             // Only command 157 is handled; any other custom command is ignored.
             if (command == 157)
             {
-                var key = RegistryHelper.OpenKey_Software_x86(false);
-
-                var profile = (string) RegistryHelper.GetValueByPath(key, @"WeldeVel\Endpoint Security", "AllowProcessStopService");
+                string profile;
+                using (var key = RegistryHelper.OpenKey_Software_x86(false))
+                    profile = (string) RegistryHelper.GetValueByPath(key, @"WeldeVel\Endpoint Security", "AllowProcessStopService");
                 if (profile == null)
                     return;
 

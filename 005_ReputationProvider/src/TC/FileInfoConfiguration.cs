@@ -64,7 +64,7 @@ namespace ReputationProvider.TC
             JObject con = new JObject();
             // The ssdeep object becomes the base of the context only when ssdeep is enabled.
             // Otherwise the path, type, ck and signature fields are added to an empty object.
-            if ((context != null) && (context.Ssdeep != null) && context.FileRequestData.SsdeepEnabled)
+            if ((context != null) && (context.Ssdeep != null) && context.FileRequestData?.SsdeepEnabled == true)
                 con = JObject.FromObject(context.Ssdeep);
             j.Add("context", con);
 

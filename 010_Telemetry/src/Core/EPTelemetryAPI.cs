@@ -16,8 +16,7 @@ namespace Telemetry.Core
     {
         /// <summary>
         /// The endpoint is read once per process. If the value is missing or not a well-formed
-        /// absolute URI, the built-in default is used. The finally block applies the default, but a
-        /// registry exception still escapes after it.
+        /// absolute URI, the built-in default is used; so it is when the registry cannot be read.
         /// </summary>
         static EPTelemetryAPI()
         {
@@ -27,6 +26,10 @@ namespace Telemetry.Core
             {
                 URL = RegistryHelper.GetValueByPath(
                 RegistryHelper.OpenKey_Software_x86(writable: false), @"CheckPointRW\Endpoint Security\Telemetry", "URL") as string;
+            }
+            catch (Exception ex)
+            {
+                logger.Error(source, ex);
             }
             finally
             {

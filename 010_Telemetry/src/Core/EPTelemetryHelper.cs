@@ -168,7 +168,7 @@ namespace Telemetry.Core
                     _commonDetaitls.str_field3 = GetLogonUserName();
                     _commonDetaitls.str_field4 = ProcessHelper.GetVersion(Process.GetCurrentProcess());
                 }
-                else if (_commonDetaitls.str_field3 == logonUserNameNotFoundStr)
+                else if (_commonDetaitls.str_field3 == logonUserNameNotFoundStr || _commonDetaitls.str_field3 == ValteTra.Helper.StringHelper.StringToMD5(logonUserNameNotFoundStr, true))
                 {
                     _commonDetaitls.str_field3 = GetLogonUserName();
                 }
@@ -197,7 +197,7 @@ namespace Telemetry.Core
                     return _installMask;
                 }
 
-                return 0;
+                return _installMask;
             }
         }
 
@@ -359,7 +359,7 @@ namespace Telemetry.Core
                     return _inPOCMode??false;
                 }
 
-                return false;
+                return _inPOCMode??false;
             }
         }
 

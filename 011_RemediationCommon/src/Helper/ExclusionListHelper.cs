@@ -112,8 +112,9 @@ namespace RemediationCommon.Helper
     {
       foreach (var obj in objects)
       {
-        // type may combine several flags; an exclusion is tried when its own type is among them.
-        foreach (var ex in _exclusions.Where(ex => type.HasFlag(ex.Type)))
+        // type may combine several flags; an exclusion is tried when its own type is among them
+        // and it avoids terminating the process.
+        foreach (var ex in _exclusions.Where(ex => type.HasFlag(ex.Type) && ex.AvoidTerminateProcess))
         {
           if (ex.Match(obj).Success)
           {
@@ -175,12 +176,11 @@ namespace RemediationCommon.Helper
 
     public bool IsDeleteFileExcluded(IEnumerable<string> hashes = null, string path = "", string certificate = "")
     {
-       // This reads the set outside the lock, so it can race with a concurrent update.
-       CallbackLogManager.Instance.DebugFormat(_source, "MatchFile - There are currently {0} matches", _exclusions.Count, 
-         String.Join("", _exclusions.Select((RemediationExclusion exclusion) => exclusion.ToString())));
-
       lock (_lock)
       {
+        CallbackLogManager.Instance.DebugFormat(_source, "MatchFile - There are currently {0} matches", _exclusions.Count, 
+          String.Join("", _exclusions.Select((RemediationExclusion exclusion) => exclusion.ToString())));
+
         if (hashes == null)
         {
           hashes = Enumerable.Empty<string>();

@@ -6,7 +6,7 @@ namespace RemediationCommon.Helper
 {
     public class RequestIdHelper
     {
-        static int _clientId;
+        int _clientId;
         System.Random _rnd = new Random();
         public RequestIdHelper(ClientIdentifier clientId)
         {

@@ -40,7 +40,7 @@ namespace RemediationCommon.Helper
             byte[] pass = ByteHelper.GetBytes(password);
             Directory.CreateDirectory(Path.GetDirectoryName(destZipFile));
 
-            using (var outStream = new FileStream(destZipFile, FileMode.OpenOrCreate))
+            using (var outStream = new FileStream(destZipFile, FileMode.Create))
             using (var zip = new ZipArchive(outStream, ZipArchiveMode.Create, false))
             {
                 var fileZipEntry = zip.CreateEntry(fileEntryName, CompressionLevel.Fastest);

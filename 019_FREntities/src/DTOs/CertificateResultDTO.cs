@@ -42,15 +42,15 @@ namespace FR.Entities.DTOs
         public string SubjectCommonName { get; set; }
 
         /// <summary>
-        /// Written from the enum value; the setter only stores the incoming names, which
-        /// ProcessFlags turns back into flags later.
+        /// Written from ProcessFlags; the setter only stores the incoming names, which
+        /// ProcessFlags turns back into flags when first read.
         /// </summary>
         [DataMember(Name="ProcessFlags")]
         public ProcessFlagCollection ProcessFlagsSerialized
         {
             get
             {
-                return new ProcessFlagCollection(EnumHelper.ToIEnumerableString(this._ProcessFlags));
+                return new ProcessFlagCollection(EnumHelper.ToIEnumerableString(this.ProcessFlags));
             }
             set
             {
@@ -64,7 +64,7 @@ namespace FR.Entities.DTOs
         {
             get
             {
-                return new ChainStatusFlagCollection(EnumHelper.ToIEnumerableString(this._ChainStatusFlags));
+                return new ChainStatusFlagCollection(EnumHelper.ToIEnumerableString(this.ChainStatusFlags));
             }
             set
             {

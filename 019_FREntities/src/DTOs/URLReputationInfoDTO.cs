@@ -100,8 +100,8 @@ namespace FR.Entities.DTOs
 
                 if (other.GoogleSafeBrowsingCategories != null)
                 {
-                    // This appends and does not replace. If Assign is called twice with
-                    // categories, the entries are duplicated.
+                    // A new collection of the copied names, as for Categories below.
+                    GoogleSafeBrowsingCategories = new GoogleSafeBrowsingCategoriesCollection();
                     GoogleSafeBrowsingCategories.AddRange(other.GoogleSafeBrowsingCategories);
                 }
 

@@ -101,7 +101,7 @@ namespace FRService.Library
         /// holds. This lets a result from GetFileReputation be checked without passing its hash
         /// again.
         /// </summary>
-        [OperationContract]
+        [OperationContract(Name = "IsWhiteByReputationInfo")]
         bool IsWhite(FileReputationInfoDTO reputationInfo);
 
         /// <summary>
