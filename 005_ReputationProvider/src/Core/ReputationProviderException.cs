@@ -38,7 +38,7 @@ namespace ReputationProvider.Core
             // At least one parameter
             else
             {
-                // Adds a "?" and then the encoded parameters.
+                // Adds a "?" (an "&" after an existing query) and then the encoded parameters.
                 return config.Uri.AppendWithQuestionMark().AbsoluteUri + config.QueryParms.ToQueryString();
             }
         }
