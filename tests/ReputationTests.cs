@@ -118,38 +118,28 @@ namespace Tests
             Run(dir, "openssl", "req -x509 -newkey rsa:2048 -nodes -keyout signer.key -out signer.crt -days 2 -subj \"/CN=FR Test Signer\"");
             string file = Sign(dir, "signer");
             var cert = new X509Certificate2(Path.Combine(dir, "signer.crt"));
-            // 003 reads pa_certs.xml beside its assembly as loaded (the test host's shadow copy, where none ships): on first
-            // use, or again through its watcher (after 1 to 5 s).
-            string list = Path.Combine(Path.GetDirectoryName(typeof(FR.DAL.DTOs.ElteTecCertificateRepository).Assembly.Location), "pa_certs.xml");
-            string original = File.Exists(list) ? File.ReadAllText(list) : null;
-            string shipped = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pa_certs.xml"));
-            File.WriteAllText(list, shipped.Replace("<good_certificates />", "<good_certificates><certificate name=\"FR Test Signer\" publicKeyHash=\"" + cert.Thumbprint + "\" /></good_certificates>")
-                .Replace("<bad_certificates />", "<bad_certificates><certificate name=\"FR Bad Signer\" publicKeyHash=\"00\" /></bad_certificates>"));
-            // Self-signed, so its signature is valid only while the user's root store holds it.
-            UserStore(X509StoreManager.CurrentUser.TrustedRoot, cert, true);
-            try
+            WithCertificateList((list, shipped) =>
             {
-                ServiceFixture.WaitFor(() => _service.GetSignerCategory("FR Test Signer") == CertificateCategory.Good, 15);
-                Assert.Equal(CertificateCategory.Good, _service.GetSignerCategory("FR Test Signer"));
-                Assert.Equal(CertificateCategory.Bad, _service.GetSignerCategory("FR Bad Signer"));
-                string info = _service.GetCertificateInfoToString(file);
-                Assert.Contains("<Category>Good</Category>", info);
-                Assert.Contains("<ProcessFlag>ThumbprintFoundLocalData</ProcessFlag>", info);
-                Assert.Contains("<SubjectCommonName>FR Test Signer</SubjectCommonName>", info);
-                Assert.True(_service.HasTrustedCertificate(file));
-            }
-            finally
-            {
-                UserStore(X509StoreManager.CurrentUser.TrustedRoot, cert, false);
-                if (original == null)
+                File.WriteAllText(list, shipped.Replace("<good_certificates />", "<good_certificates><certificate name=\"FR Test Signer\" publicKeyHash=\"" + cert.Thumbprint + "\" /></good_certificates>")
+                    .Replace("<bad_certificates />", "<bad_certificates><certificate name=\"FR Bad Signer\" publicKeyHash=\"00\" /></bad_certificates>"));
+                // Self-signed, so its signature is valid only while the user's root store holds it.
+                UserStore(X509StoreManager.CurrentUser.TrustedRoot, cert, true);
+                try
                 {
-                    File.Delete(list);
+                    ServiceFixture.WaitFor(() => _service.GetSignerCategory("FR Test Signer") == CertificateCategory.Good, 15);
+                    Assert.Equal(CertificateCategory.Good, _service.GetSignerCategory("FR Test Signer"));
+                    Assert.Equal(CertificateCategory.Bad, _service.GetSignerCategory("FR Bad Signer"));
+                    string info = _service.GetCertificateInfoToString(file);
+                    Assert.Contains("<Category>Good</Category>", info);
+                    Assert.Contains("<ProcessFlag>ThumbprintFoundLocalData</ProcessFlag>", info);
+                    Assert.Contains("<SubjectCommonName>FR Test Signer</SubjectCommonName>", info);
+                    Assert.True(_service.HasTrustedCertificate(file));
                 }
-                else
+                finally
                 {
-                    File.WriteAllText(list, original);
+                    UserStore(X509StoreManager.CurrentUser.TrustedRoot, cert, false);
                 }
-            }
+            });
             Assert.False(_service.HasTrustedCertificate(file));
             Directory.Delete(dir, true);
         }
@@ -157,10 +147,7 @@ namespace Tests
         [Fact]
         public void Certificates_AListWhoseIndexCannotBeBuiltLeavesTheNextListRead()
         {
-            string list = Path.Combine(Path.GetDirectoryName(typeof(FR.DAL.DTOs.ElteTecCertificateRepository).Assembly.Location), "pa_certs.xml");
-            string original = File.Exists(list) ? File.ReadAllText(list) : null;
-            string shipped = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pa_certs.xml"));
-            try
+            WithCertificateList((list, shipped) =>
             {
                 File.WriteAllText(list, shipped);
                 Assert.Equal(CertificateCategory.Unknown, _service.GetSignerCategory("FR Later Signer"));
@@ -172,18 +159,7 @@ namespace Tests
 
                 ServiceFixture.WaitFor(() => _service.GetSignerCategory("FR Later Signer") == CertificateCategory.Good, 15);
                 Assert.Equal(CertificateCategory.Good, _service.GetSignerCategory("FR Later Signer"));
-            }
-            finally
-            {
-                if (original == null)
-                {
-                    File.Delete(list);
-                }
-                else
-                {
-                    File.WriteAllText(list, original);
-                }
-            }
+            });
         }
 
         [Fact]
@@ -223,6 +199,32 @@ namespace Tests
                 UserStore(X509StoreManager.CurrentUser.IntermediateCA, spoof, false);
             }
             Directory.Delete(dir, true);
+        }
+
+        /// <summary>
+        /// Runs the action with the path of the pa_certs.xml that 003 reads and the shipped list's text, then puts that file
+        /// back as it was. 003 reads it beside its assembly as loaded (the test host's shadow copy, where none ships): on
+        /// first use, or again through its watcher (after 1 to 5 s).
+        /// </summary>
+        private static void WithCertificateList(Action<string, string> action)
+        {
+            string list = Path.Combine(Path.GetDirectoryName(typeof(FR.DAL.DTOs.ElteTecCertificateRepository).Assembly.Location), "pa_certs.xml");
+            string original = File.Exists(list) ? File.ReadAllText(list) : null;
+            try
+            {
+                action(list, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pa_certs.xml")));
+            }
+            finally
+            {
+                if (original == null)
+                {
+                    File.Delete(list);
+                }
+                else
+                {
+                    File.WriteAllText(list, original);
+                }
+            }
         }
 
         private static string TempDir()

@@ -7,7 +7,6 @@ using System.ServiceModel;
 using System.Security.Principal;
 using System.IO;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Dynamic;
 using System.Linq;
 

@@ -194,7 +194,6 @@ namespace Telemetry.Core
                 if (_installMask == 0 && RegistryHelper.TryGetValueSoftwareX86(DeploymentStatusRegistryPath, "InstallMask", out value) && value is int)
                 {
                     _installMask = (int)value;
-                    return _installMask;
                 }
 
                 return _installMask;
@@ -356,7 +355,6 @@ namespace Telemetry.Core
                 if ( _inPOCMode == null && RegistryHelper.TryGetValueSoftwareX86(TelemetryRegistryPath, "POC", out value))
                 {
                     _inPOCMode = (value as string == "1");
-                    return _inPOCMode??false;
                 }
 
                 return _inPOCMode??false;
