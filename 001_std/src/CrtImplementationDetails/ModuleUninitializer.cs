@@ -18,14 +18,14 @@ namespace CrtImplementationDetails
 		[SecuritySafeCritical]
 		internal void AddHandler(EventHandler handler)
 		{
-			bool zero = false;
+			bool lockTaken = false;
 			// Constrained region so the lock release in finally is not skipped by an asynchronous
 			// failure.
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
-				Monitor.Enter(ModuleUninitializer.@lock, ref zero);
+				Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
 				// Prepares the handler ahead of time so calling it during unload does not need
 				// fresh JIT work.
 				RuntimeHelpers.PrepareDelegate(handler);
@@ -34,7 +34,7 @@ namespace CrtImplementationDetails
 			finally
 			{
                 // Exit only if Enter actually took the lock.
-                if (zero)
+                if (lockTaken)
                 {
                     Monitor.Exit(ModuleUninitializer.@lock);
                 }
@@ -60,19 +60,19 @@ namespace CrtImplementationDetails
 		[SecurityCritical, PrePrepareMethod]
 		private void SingletonDomainUnload(object source, EventArgs arguments)
 		{
-			bool flag = false;
+			bool lockTaken = false;
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 				RuntimeHelpers.PrepareConstrainedRegions();
-				Monitor.Enter(ModuleUninitializer.@lock, ref flag);
+				Monitor.Enter(ModuleUninitializer.@lock, ref lockTaken);
 				IEnumerator enumerator = base.GetEnumerator();
 				try
 				{
 					// Stack enumeration is last-in first-out, so later registrations run first.
 					while (enumerator.MoveNext())
 					{
-						EventHandler eventHandler = (EventHandler)((object)enumerator.Current);
+						EventHandler eventHandler = (EventHandler)enumerator.Current;
 						// A throwing handler stops the remaining ones; the lock is still released.
 						eventHandler(source, arguments);
 					}
@@ -80,8 +80,7 @@ namespace CrtImplementationDetails
 				finally
 				{
                     
-				    IEnumerator enumeratorCopy = enumerator;
-				    var disposable = enumeratorCopy as IDisposable;
+				    var disposable = enumerator as IDisposable;
 				    if (disposable != null)
 				    {
 				        disposable.Dispose();
@@ -90,7 +89,7 @@ namespace CrtImplementationDetails
 			}
 			finally
 			{
-                if (flag)
+                if (lockTaken)
                 {
                     Monitor.Exit(ModuleUninitializer.@lock);
                 }
