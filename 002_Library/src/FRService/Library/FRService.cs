@@ -462,7 +462,7 @@ namespace FRService.Library
           }
 
           // Check embeded signature
-          WinVerifyTrustResult embededResult = CertificateHelper.VerifyEmbeddedSignature(file);
+          WinVerifyTrustResult embeddedResult = CertificateHelper.VerifyEmbeddedSignature(file);
 
           var cert = CertificateHelper.GetCertificate(file);
 
@@ -485,10 +485,10 @@ namespace FRService.Library
             }
 
             // store WinVerifyTrust result in case we will need it
-            res.WinVerifyTrustResult = embededResult;
+            res.WinVerifyTrustResult = embeddedResult;
 
             //Verify signing of the file, ignore chain errors and embedded signature policy errors (Vista .MAC file signature on Windows XP.)
-            if (embededResult == WinVerifyTrustResult.Success && CertificateHelper.ValidateByIgnoringFlags(res.ChainStatusFlags.Value, allowedFlags))
+            if (embeddedResult == WinVerifyTrustResult.Success && CertificateHelper.ValidateByIgnoringFlags(res.ChainStatusFlags.Value, allowedFlags))
             {
               res.AddProcessFlag(FR.Entities.Enum.CertificateProcessFlags.Verified);
 
