@@ -17,7 +17,7 @@ using Telemetry;
 
 namespace FR.DAL.DTOs
 {
-    internal class ZAAttribureConstants
+    internal class ZAAttributeConstants
     {
         internal const string ZonaAlarmNamespaceString = "http://schema.certvendor.example/certificates/v1";
         internal const string CertificateTagInXml = "certificate";
@@ -31,7 +31,7 @@ namespace FR.DAL.DTOs
     /// Every element and the root share one XML namespace. A file written without it deserializes
     /// with the sections left null, and those sections are then skipped.
     /// </summary>
-    [XmlRootAttribute(ElementName = ZAAttribureConstants.CertificateTagInXml, Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+    [XmlRootAttribute(ElementName = ZAAttributeConstants.CertificateTagInXml, Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
     public class Certificate
     {
         [XmlAttributeAttribute(AttributeName = "name")]
@@ -42,44 +42,44 @@ namespace FR.DAL.DTOs
         public string Action { get; set; }
     }
 
-    [XmlRootAttribute(ElementName = ZAAttribureConstants.BadRootCertificateTagInXml, Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+    [XmlRootAttribute(ElementName = ZAAttributeConstants.BadRootCertificateTagInXml, Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
     public class Bad_root_certificates
     {
-        [XmlElement(ElementName = ZAAttribureConstants.CertificateTagInXml, Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+        [XmlElement(ElementName = ZAAttributeConstants.CertificateTagInXml, Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
         public List<Certificate> Certificate { get; set; }
     }
 
-    [XmlRootAttribute(ElementName = ZAAttribureConstants.GoodRootCertificateTagInXml, Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+    [XmlRootAttribute(ElementName = ZAAttributeConstants.GoodRootCertificateTagInXml, Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
     public class Good_root_certificates
     {
-        [XmlElement(ElementName = ZAAttribureConstants.CertificateTagInXml, Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+        [XmlElement(ElementName = ZAAttributeConstants.CertificateTagInXml, Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
         public List<Certificate> Certificate { get; set; }
     }
 
-    [XmlRootAttribute(ElementName = ZAAttribureConstants.BadCertificateTagInXml, Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+    [XmlRootAttribute(ElementName = ZAAttributeConstants.BadCertificateTagInXml, Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
     public class Bad_certificates
     {
-        [XmlElement(ElementName = ZAAttribureConstants.CertificateTagInXml, Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+        [XmlElement(ElementName = ZAAttributeConstants.CertificateTagInXml, Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
         public List<Certificate> Certificate { get; set; }
     }
 
-    [XmlRootAttribute(ElementName = ZAAttribureConstants.GoodCertificateTagInXml, Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+    [XmlRootAttribute(ElementName = ZAAttributeConstants.GoodCertificateTagInXml, Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
     public class Good_certificates
     {
-        [XmlElement(ElementName = ZAAttribureConstants.CertificateTagInXml, Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+        [XmlElement(ElementName = ZAAttributeConstants.CertificateTagInXml, Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
         public List<Certificate> Certificate { get; set; }
     }
 
-    [XmlRootAttribute(ElementName = "ElteTecSettings", Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+    [XmlRootAttribute(ElementName = "ElteTecSettings", Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
     public class ElteTecSettings
     {
-        [XmlElement(ElementName = ZAAttribureConstants.BadRootCertificateTagInXml, Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+        [XmlElement(ElementName = ZAAttributeConstants.BadRootCertificateTagInXml, Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
         public Bad_root_certificates Bad_root_certificates { get; set; }
-        [XmlElement(ElementName = ZAAttribureConstants.GoodRootCertificateTagInXml, Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+        [XmlElement(ElementName = ZAAttributeConstants.GoodRootCertificateTagInXml, Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
         public Good_root_certificates Good_root_certificates { get; set; }
-        [XmlElement(ElementName = ZAAttribureConstants.BadCertificateTagInXml, Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+        [XmlElement(ElementName = ZAAttributeConstants.BadCertificateTagInXml, Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
         public Bad_certificates Bad_certificates { get; set; }
-        [XmlElement(ElementName = ZAAttribureConstants.GoodCertificateTagInXml, Namespace = ZAAttribureConstants.ZonaAlarmNamespaceString)]
+        [XmlElement(ElementName = ZAAttributeConstants.GoodCertificateTagInXml, Namespace = ZAAttributeConstants.ZonaAlarmNamespaceString)]
         public Good_certificates Good_certificates { get; set; }
         [XmlAttributeAttribute(AttributeName = "xmlns")]
         public string Xmlns { get; set; }
@@ -196,21 +196,21 @@ namespace FR.DAL.DTOs
             }
         }
 
-        private static void AddDictionaryItem(Dictionary<String, Dictionary<String, CertificateCategory>> container, Certificate item, CertificateCategory catagory)
+        private static void AddDictionaryItem(Dictionary<String, Dictionary<String, CertificateCategory>> container, Certificate item, CertificateCategory category)
         {
             Dictionary<String, CertificateCategory> signerThumbprints;
             if (!container.TryGetValue(item.Name, out signerThumbprints))
             {
                 signerThumbprints = new Dictionary<string, CertificateCategory>();
-                signerThumbprints.Add(item.PublicKeyHash, catagory);
+                signerThumbprints.Add(item.PublicKeyHash, category);
                 container.Add(item.Name, signerThumbprints);
                 return;
             }
 
-            CertificateCategory signerThumbprintCatagory;
-            if (!container[item.Name].TryGetValue(item.PublicKeyHash, out signerThumbprintCatagory))
+            CertificateCategory signerThumbprintCategory;
+            if (!container[item.Name].TryGetValue(item.PublicKeyHash, out signerThumbprintCategory))
             {
-                container[item.Name].Add(item.PublicKeyHash, catagory);
+                container[item.Name].Add(item.PublicKeyHash, category);
                 return;
             }
 
@@ -218,11 +218,11 @@ namespace FR.DAL.DTOs
             // conflict is only logged. Because FillCertificateDictionary adds bad roots, then good
             // roots, good signers and bad signers, a key listed as both bad root and good signer
             // stays BadRoot. A key listed as both good signer and bad signer stays Good.
-            if (((signerThumbprintCatagory == CertificateCategory.Bad || signerThumbprintCatagory == CertificateCategory.BadRoot) &&
-                (catagory == CertificateCategory.Good || catagory == CertificateCategory.GoodRoot))
+            if (((signerThumbprintCategory == CertificateCategory.Bad || signerThumbprintCategory == CertificateCategory.BadRoot) &&
+                (category == CertificateCategory.Good || category == CertificateCategory.GoodRoot))
                    ||
-                ((catagory == CertificateCategory.Bad || catagory == CertificateCategory.BadRoot) &&
-                (signerThumbprintCatagory == CertificateCategory.Good || signerThumbprintCatagory == CertificateCategory.GoodRoot)))
+                ((category == CertificateCategory.Bad || category == CertificateCategory.BadRoot) &&
+                (signerThumbprintCategory == CertificateCategory.Good || signerThumbprintCategory == CertificateCategory.GoodRoot)))
             {
                 CallbackLogManager.Instance.Error(_source, String.Format("{0} appears also in Good and also in Bad certificates", item.PublicKeyHash));
             }
@@ -241,12 +241,12 @@ namespace FR.DAL.DTOs
                 return new Tuple<CertificateProcessFlags, CertificateCategory>(CertificateProcessFlags.SubjectNameNotFoundLocalData, CertificateCategory.Unknown);
             }
 
-            CertificateCategory signerCatagory;
+            CertificateCategory signerCategory;
 
             // A known signer with a missing or unmatched thumbprint still returns a category: that
             // of the first entry in the signer's inner dictionary. It is reported as SubjectNameFoundLocalData,
             // without the ThumbprintFoundLocalData flag.
-            if (String.IsNullOrEmpty(thumbprint) || !foundSigners.TryGetValue(thumbprint, out signerCatagory))
+            if (String.IsNullOrEmpty(thumbprint) || !foundSigners.TryGetValue(thumbprint, out signerCategory))
             {
                 CallbackLogManager.Instance.Debug(_source, String.Format("GetCerticateInfo {0}| Found {1} certificate(s) where {2}", fileText, zaCertificatesContainer.Count(), CertificateProcessFlags.SubjectNameFoundLocalData.GetEnumDescription()));
                 return new Tuple<CertificateProcessFlags, CertificateCategory>(CertificateProcessFlags.SubjectNameFoundLocalData, foundSigners.FirstOrDefault().Value);
@@ -255,7 +255,7 @@ namespace FR.DAL.DTOs
             // Only an exact signer name plus key hash match sets SubjectNameFoundLocalData together with
             // ThumbprintFoundLocalData.
             CallbackLogManager.Instance.DebugFormat(_source, String.Format("GetCerticateInfo {0}| Found {1} certificate(s) where {2}", fileText, zaCertificatesContainer.Count(), CertificateProcessFlags.SubjectNameFoundLocalData.GetEnumDescription()));
-            return new Tuple<CertificateProcessFlags, CertificateCategory>(CertificateProcessFlags.SubjectNameFoundLocalData | CertificateProcessFlags.ThumbprintFoundLocalData, signerCatagory);
+            return new Tuple<CertificateProcessFlags, CertificateCategory>(CertificateProcessFlags.SubjectNameFoundLocalData | CertificateProcessFlags.ThumbprintFoundLocalData, signerCategory);
         }
 
         private static FileSystemWatcher _watcher;
@@ -300,10 +300,10 @@ namespace FR.DAL.DTOs
                 // finish and spreads out reloads when several processes watch the same file.
                 Thread.Sleep(random.Next(1000, 5000));
                 CallbackLogManager.Instance.Info(_source, "Certificate file has been changed");
-                ElteTecSettings newContainer;
+                ElteTecSettings newSettings;
 
                 // If the read fails, the previous settings and index stay in use.
-                if (!TrySafeReadingCertificateFileWithMutex(out newContainer) || newContainer == null)
+                if (!TrySafeReadingCertificateFileWithMutex(out newSettings) || newSettings == null)
                 {
                     _watcher.EnableRaisingEvents = true;
                     return;
@@ -311,7 +311,7 @@ namespace FR.DAL.DTOs
                 // Telemetry counts only good signer certificates. For example, 120 new against 100
                 // old reports 120 and 20. If there was no earlier load, the difference is null and
                 // is posted as 0.
-                int? numOfNewCertificatesReadFromFile = newContainer?.Good_certificates?.Certificate?.Count;
+                int? numOfNewCertificatesReadFromFile = newSettings?.Good_certificates?.Certificate?.Count;
                 int? diffBetweenOldAndNewNumberOfCertificates = numOfNewCertificatesReadFromFile - _zaSettings?.Good_certificates?.Certificate?.Count;
 
                 EPTelemetry.Instance.PostTelemetry(TelemetryTypes.UpdatedCertificates, "", "", "Success", "", 
@@ -322,7 +322,7 @@ namespace FR.DAL.DTOs
                 // reads the static field, not the local. If the index can't be built from the new
                 // settings, the previous settings and index stay in use.
                 var previousSettings = _zaSettings;
-                _zaSettings = newContainer;
+                _zaSettings = newSettings;
                 try
                 {
                     SwapCertificateListWithNewOne();
@@ -346,14 +346,14 @@ namespace FR.DAL.DTOs
             {
                 // The name makes this a system-wide mutex shared with other processes, so the file
                 // is never parsed while another holder of the same mutex has it.
-                using (Mutex rightsMutex = new Mutex(false, @"FileReputationCertificates"))
+                using (Mutex certificateFileMutex = new Mutex(false, @"FileReputationCertificates"))
                 {
                     bool haveHandle = false;
                     try
                     {
                         // Waits at most 10 seconds. On timeout the read is reported as failed and
                         // the current index is kept.
-                        haveHandle = rightsMutex.WaitOne(10000);
+                        haveHandle = certificateFileMutex.WaitOne(10000);
                     }
                     catch (AbandonedMutexException)
                     {
@@ -386,7 +386,7 @@ namespace FR.DAL.DTOs
                     }
                     finally
                     {
-                        rightsMutex.ReleaseMutex();
+                        certificateFileMutex.ReleaseMutex();
                     }
                 }
             }
@@ -406,14 +406,14 @@ namespace FR.DAL.DTOs
             {
                 using (StreamReader streamReader = new StreamReader(fileStream))
                 {
-                    string file = streamReader.ReadToEnd();
+                    string fileContent = streamReader.ReadToEnd();
                     // An empty file counts as a failed read rather than as an empty certificate
                     // list. This keeps a half-written file from wiping the index.
-                    if (file.Length == 0)
+                    if (fileContent.Length == 0)
                     {
                         return false;
                     }
-                    zaSettings = XMLHelper.XMLDeserializeObject<ElteTecSettings>(file);
+                    zaSettings = XMLHelper.XMLDeserializeObject<ElteTecSettings>(fileContent);
                     streamReader.Close();
                 }
                 fileStream.Close();
