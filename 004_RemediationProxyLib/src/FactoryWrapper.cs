@@ -88,8 +88,8 @@ namespace RemediationProxyLib
                         // The binding has no receive timeout, so an idle duplex channel does
                         // not time out while it waits for notifications, and takes messages of
                         // any size, so large replies are not rejected.
-                        Binding binding = RemediationServiceContrac.CreateBinding();
-                        EndpointAddress address = new EndpointAddress(RemediationServiceContrac.RemediationServiceUri);
+                        Binding binding = RemediationServiceContract.CreateBinding();
+                        EndpointAddress address = new EndpointAddress(RemediationServiceContract.RemediationServiceUri);
                         factory_ = new DuplexChannelFactory<IRemediationService>(instanceCtx, binding, address);
                         // Lets the service impersonate the calling Windows identity when it
                         // handles a request.

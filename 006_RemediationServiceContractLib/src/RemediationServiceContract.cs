@@ -10,7 +10,7 @@ namespace RemediationServiceContractLib
     /// Holds the endpoint address that service host and clients must agree on; changing it breaks
     /// every client that still uses the old value.
     /// </summary>
-    public static class RemediationServiceContrac
+    public static class RemediationServiceContract
     {
         public static string RemediationPipeUri
         {

@@ -47,7 +47,7 @@ namespace RemediationServiceLib.Engine
                 RemediationDB.ConfigureDB();
 
                 _host = new ServiceHost(typeof(RemediationService));
-                _host.AddServiceEndpoint(typeof(IRemediationService), RemediationServiceContrac.CreateBinding(), RemediationServiceContrac.RemediationServiceUri);
+                _host.AddServiceEndpoint(typeof(IRemediationService), RemediationServiceContract.CreateBinding(), RemediationServiceContract.RemediationServiceUri);
                 // Mono accepts no more channels than the lesser of these two (default 10 and 16), and every client
                 // holds two (its subscription and its proxy): a sixth client's channel would never open. Both take
                 // .NET 4's default number of sessions.
@@ -57,7 +57,7 @@ namespace RemediationServiceLib.Engine
                 // Mono's ServiceHost.Open leaves an ambient transaction on this thread; SQLite connections opened here
                 // would enlist in it and hold their locks for good.
                 System.Transactions.Transaction.Current = null;
-                _source.InfoFormat("Listening on {0}", RemediationServiceContrac.RemediationServiceUri);
+                _source.InfoFormat("Listening on {0}", RemediationServiceContract.RemediationServiceUri);
 
                 ResumeUnfinishedRequests();
             }
