@@ -21,10 +21,10 @@ namespace Telemetry.Core
         static EPTelemetryAPI()
         {
             TLSHelper.SetTlsMode();
-            var URL = "";
+            var url = "";
             try
             {
-                URL = RegistryHelper.GetValueByPath(
+                url = RegistryHelper.GetValueByPath(
                 RegistryHelper.OpenKey_Software_x86(writable: false), @"CheckPointRW\Endpoint Security\Telemetry", "URL") as string;
             }
             catch (Exception ex)
@@ -33,12 +33,12 @@ namespace Telemetry.Core
             }
             finally
             {
-                if (URL.IsNullOrWhiteSpace() || !Uri.IsWellFormedUriString(URL, UriKind.Absolute))
+                if (url.IsNullOrWhiteSpace() || !Uri.IsWellFormedUriString(url, UriKind.Absolute))
                 {
-                    URL = "https://gwevents.example/gwstats/services/antimalware/1_0_0/log";
+                    url = "https://gwevents.example/gwstats/services/antimalware/1_0_0/log";
                 }
             }
-            RequestUri = new Uri(URL);
+            RequestUri = new Uri(url);
         }
         internal static readonly ILog logger = CallbackLogManager.Instance;
         internal static readonly Type source = typeof(EPTelemetryAPI);

@@ -38,7 +38,7 @@ namespace Telemetry.Core
         private static string _verboseMode = null;
         private static string _epsVersion = null;
 
-        private static TelemetryRequest _commonDetaitls;
+        private static TelemetryRequest _commonDetails;
         /// <summary>
         /// MAC prefixes matched with StartsWith against the upper-case hex of the physical address;
         /// any adapter whose address begins with one of these is never picked by
@@ -78,7 +78,7 @@ namespace Telemetry.Core
         {
             // Each request starts as a clone of the cached common details, so the per-report
             // fields set below never leak back into the shared template.
-            TelemetryRequest result = CommonDetaitls.Clone() as TelemetryRequest;
+            TelemetryRequest result = CommonDetails.Clone();
 
             // Fill data.
             result.ck = GetCK();
@@ -114,22 +114,22 @@ namespace Telemetry.Core
             return result;
         }
 
-        private static TelemetryRequest CommonDetaitls
+        private static TelemetryRequest CommonDetails
         {
             get
             {
                 // Built once on first use and reused for the process lifetime; values read here
                 // (domain, version, machine name, install mode) are not refreshed later.
-                if (_commonDetaitls == null)
+                if (_commonDetails == null)
                 {
-                    _commonDetaitls = new TelemetryRequest();
+                    _commonDetails = new TelemetryRequest();
 
-                    _commonDetaitls.organizational_identifier = DomainHelper.GetOrganizationDomain();
-                    _commonDetaitls.unique_client = GetUniqueMachineId(true);
+                    _commonDetails.organizational_identifier = DomainHelper.GetOrganizationDomain();
+                    _commonDetails.unique_client = GetUniqueMachineId(true);
 
                     // The hmac covers only organizational_identifier and unique_client joined by
                     // "_", so it must be recomputed if either of them changes.
-                    _commonDetaitls.hmac = CryptoHelper.CalculateHMACMD5("<hmac-key-placeholder>", (_commonDetaitls.organizational_identifier + "_" + _commonDetaitls.unique_client));
+                    _commonDetails.hmac = CryptoHelper.CalculateHMACMD5("<hmac-key-placeholder>", (_commonDetails.organizational_identifier + "_" + _commonDetails.unique_client));
 
                     // Fill additional data.
                     var extraInfoMap = new Dictionary<string, object>()
@@ -154,26 +154,26 @@ namespace Telemetry.Core
                     // The extra-info map travels as a JSON string in list_of_files; on
                     // serialization failure a fixed marker string is sent instead of dropping the
                     // request.
-                    _commonDetaitls.list_of_files = JsonHelper.TrySerialize(extraInfoMap, out serializeMapResult) ? serializeMapResult : "extraInfo serialization failure";
-                    _commonDetaitls.protocol_version = "2.0";
-                    _commonDetaitls.client_version = IsInPocMode ? "0.4": "1.4";
+                    _commonDetails.list_of_files = JsonHelper.TrySerialize(extraInfoMap, out serializeMapResult) ? serializeMapResult : "extraInfo serialization failure";
+                    _commonDetails.protocol_version = "2.0";
+                    _commonDetails.client_version = IsInPocMode ? "0.4": "1.4";
 
                     // Legacy columns
                     string monthlyUpdate = GetMonthlyUpdateVersion();
                     // The monthly update is appended upper-cased, e.g. version "1.2" with update
                     // "a3" gives "1.2_MO_A3".
                     string newEPVersion = string.IsNullOrEmpty(monthlyUpdate) ? EPVersion : (EPVersion + "_MO_" + monthlyUpdate.ToUpper());
-                    _commonDetaitls.str_field1 = newEPVersion;
-                    _commonDetaitls.str_field2 = GetMachineName();
-                    _commonDetaitls.str_field3 = GetLogonUserName();
-                    _commonDetaitls.str_field4 = ProcessHelper.GetVersion(Process.GetCurrentProcess());
+                    _commonDetails.str_field1 = newEPVersion;
+                    _commonDetails.str_field2 = GetMachineName();
+                    _commonDetails.str_field3 = GetLogonUserName();
+                    _commonDetails.str_field4 = ProcessHelper.GetVersion(Process.GetCurrentProcess());
                 }
-                else if (_commonDetaitls.str_field3 == logonUserNameNotFoundStr || _commonDetaitls.str_field3 == ValteTra.Helper.StringHelper.StringToMD5(logonUserNameNotFoundStr, true))
+                else if (_commonDetails.str_field3 == logonUserNameNotFoundStr || _commonDetails.str_field3 == ValteTra.Helper.StringHelper.StringToMD5(logonUserNameNotFoundStr, true))
                 {
-                    _commonDetaitls.str_field3 = GetLogonUserName();
+                    _commonDetails.str_field3 = GetLogonUserName();
                 }
 
-                return _commonDetaitls;
+                return _commonDetails;
             }
         }
 
@@ -324,7 +324,7 @@ namespace Telemetry.Core
 
             if (allMacAddresses.Count() == 0) { return macAddress; }
 
-            var penultimateMacs = allMacAddresses.Where(x =>
+            var allowedMacs = allMacAddresses.Where(x =>
             {
                 foreach (var item in bannedMacs)
                 {
@@ -339,9 +339,7 @@ namespace Telemetry.Core
 
             // The first remaining address in sorted order is picked and passed to
             // StringInsertString with "-", 5 and 2.
-            macAddress = penultimateMacs.Count() == 0 ? string.Empty : ValteTra.Helper.StringHelper.StringInsertString(penultimateMacs.First(), "-", 5, 2);
-
-            return macAddress;
+            return allowedMacs.Count() == 0 ? string.Empty : ValteTra.Helper.StringHelper.StringInsertString(allowedMacs.First(), "-", 5, 2);
         }
 
 

@@ -81,8 +81,8 @@ namespace Telemetry.OfflineTelemetry
                 return;
             }
             // Verbose mode drains up to 1000 entries per run; normally 10.
-            int MaxMessagesToRetry = VerboseModeHelper.VerboseModeEnabled() ? MaxNumberOfOfflineMessages : MaxNumberOfOfflineMessagesToSend;
-            for (int i = 0; i < MaxMessagesToRetry; i++)
+            int maxMessagesToRetry = VerboseModeHelper.VerboseModeEnabled() ? MaxNumberOfOfflineMessages : MaxNumberOfOfflineMessagesToSend;
+            for (int i = 0; i < maxMessagesToRetry; i++)
             {
                 if (_task.Token.IsCancellationRequested)
                 {
@@ -138,8 +138,8 @@ namespace Telemetry.OfflineTelemetry
         private int GetNumberOfMessagesToPurge()
         {
             int currentSize = _db.GetCount();
-            var percentageTobeRemainedInDB = (int)(0.25 * MaxNumberOfOfflineMessages);
-            int numberOfMessagesToDelete = currentSize - (MaxNumberOfOfflineMessages - percentageTobeRemainedInDB);
+            var numberToRemainInDB = (int)(0.25 * MaxNumberOfOfflineMessages);
+            int numberOfMessagesToDelete = currentSize - (MaxNumberOfOfflineMessages - numberToRemainInDB);
 
             if (currentSize <= MaxNumberOfOfflineMessages)
             {

@@ -41,14 +41,14 @@ namespace Telemetry.OfflineTelemetry
         {
             using (var db = new SQLiteDB(_connectionString))
             {
-                var parameters = new SQLiteParameter
+                var entryParam = new SQLiteParameter
                 {
                     ParameterName = "@Entry",
                     DbType = System.Data.DbType.String,
                     Value = telemetryEntry
                 };
 
-                db.ExecuteScalarSecure<int>(SQLCommands.AddEntry, parameters);
+                db.ExecuteScalarSecure<int>(SQLCommands.AddEntry, entryParam);
             }
             logger.Debug(source,
                 string.Format("AddTelemetryEntry. current size: {0}", GetCount()));
@@ -84,22 +84,21 @@ namespace Telemetry.OfflineTelemetry
 
         public OfflineTelemetry GetTelemetryEntry()
         {
-            IEnumerable<System.Collections.Specialized.NameValueCollection> lst;
+            IEnumerable<System.Collections.Specialized.NameValueCollection> rows;
             using (var db = new SQLiteDB(_connectionString))
             {
-                lst = db.ExecuteReader(SQLCommands.GetEntry);
+                rows = db.ExecuteReader(SQLCommands.GetEntry);
             }
 
             // Empty table returns null, which callers use as the signal to stop.
-            if (lst.Count() != 0)
+            if (rows.Count() != 0)
             {
-                var dic = lst.FirstOrDefault();
-                var entry = new OfflineTelemetry
+                var row = rows.FirstOrDefault();
+                return new OfflineTelemetry
                 {
-                    Id = int.Parse(dic["Id"]),
-                    TelemetryEntry = dic["TelemetryEntry"]
+                    Id = int.Parse(row["Id"]),
+                    TelemetryEntry = row["TelemetryEntry"]
                 };
-                return entry;
             }
 
             return null;
