@@ -100,7 +100,7 @@ namespace RemediationServiceLib
 
         public void GetQuarantineList(out long[] ids)
         {
-            ids = RemediationDB.GetQuarantieList();
+            ids = RemediationDB.GetQuarantineList();
         }
 
         public void GetQuarantineListByIncidentId(string incidentId, out long[] ids)
@@ -115,12 +115,12 @@ namespace RemediationServiceLib
 
         public void GetQuarantineListByPath(string path, out long[] ids)
         {
-            ids = RemediationDB.GetQuarantieListByPath(path);
+            ids = RemediationDB.GetQuarantineListByPath(path);
         }
 
         public void GetQuarantineListByMD5(string md5, out long[] ids)
         {
-            ids = RemediationDB.GetQuarantieListByMD5(new Binary(md5.HexStringToByteArray()));
+            ids = RemediationDB.GetQuarantineListByMD5(new Binary(md5.HexStringToByteArray()));
         }
 
         public void GetProcessTerminationsByIncidentId(string incidentId, out long[] ids)

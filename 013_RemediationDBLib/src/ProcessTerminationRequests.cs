@@ -27,7 +27,7 @@ namespace RemediationDBLib
 			/// <summary>
 			/// Every key must be present and numeric except Path. Otherwise the parse throws.
 			/// </summary>
-			public void InitializProcessTerminationRequest(NameValueCollection entry)
+			public void InitializeProcessTerminationRequest(NameValueCollection entry)
 			{
 				RequestId = long.Parse(entry["RequestId"]);
 				Pid = long.Parse(entry["Pid"]);
@@ -103,7 +103,7 @@ namespace RemediationDBLib
 				foreach (NameValueCollection entry in results)
 				{
 					ProcessTerminationRequest ptr = new ProcessTerminationRequest();
-					ptr.InitializProcessTerminationRequest(entry);
+					ptr.InitializeProcessTerminationRequest(entry);
 					ProcTerminationRequests.Add(ptr);
 				}
 			}

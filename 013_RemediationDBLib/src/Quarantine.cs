@@ -24,7 +24,7 @@ namespace RemediationDBLib
 		/// </summary>
 		public Binary MD5
 		{
-			get { return (Binary)StringHelper.HexStringToByteArray(_md5); }
+			get { return StringHelper.HexStringToByteArray(_md5); }
 			set { _md5 = StringHelper.ByteArrayToHexString(value.ToArray()); }
 		}
 		public ulong Size { get; set; }
@@ -48,10 +48,10 @@ namespace RemediationDBLib
 			ArchiveSize = ulong.Parse(entry["ArchiveSize"]);
 			_md5 = entry["Md5"];
 			Size = ulong.Parse(entry["Size"]);
-			FileAttributes outfileAttributes;
+			FileAttributes fileAttributes;
 			// An unparseable value leaves the attributes at 0 instead of throwing.
-			Enum.TryParse(entry["Attributes"], out outfileAttributes);
-			Attributes = outfileAttributes;
+			Enum.TryParse(entry["Attributes"], out fileAttributes);
+			Attributes = fileAttributes;
 			_lastModificationTime = long.Parse(entry["LastModificationTime"]);
 			MachineName = entry["MachineName"];
 			// An empty or missing column means no linked request, so the value becomes null.

@@ -12,6 +12,7 @@ using ValteTra.Helper.Log;
 using RemediationServiceContractLib;
 using Telemetry;
 using RemediationCommon;
+using RemediationCommon.Types;
 
 namespace RemediationDBLib
 {
@@ -22,7 +23,7 @@ namespace RemediationDBLib
         private static string _dbDirectory;
         private static string _dbBackupDirectory;
         private static string _dbCorruptedBackupDirectory;
-        private static string _connection;
+        private static string _connectionString;
 
         private static DBRepairOperation dbRepairState = DBRepairOperation.None;
 
@@ -90,7 +91,7 @@ namespace RemediationDBLib
             {
                 using (var context = new RemediationDBContext())
                 {
-                    return context.ExecuteScalar<int>(SQLCommands.GetDBVersion,1);
+                    return context.ExecuteScalar<int>(SQLCommands.GetDBVersion, (int)MetadataInfoType.DbVersion);
                 }
             }
             catch (Exception ex)
@@ -155,7 +156,7 @@ namespace RemediationDBLib
 
         private static void SetDbVersion(RemediationDBContext context)
         {
-            context.Execute(SQLCommands.InsertDBVersion, 1, _currentDbVersion.ToString());
+            context.Execute(SQLCommands.InsertDBVersion, (int)MetadataInfoType.DbVersion, _currentDbVersion.ToString());
         }
 
         internal static void SetDbFullControlToUsers(string path = null)
@@ -268,8 +269,8 @@ namespace RemediationDBLib
 
         public static void Initialize(string dbDirectory, string dbBackupDirectory, string dbCorruptedBackupDirectory)
         {
-            _connection = String.Format("default isolationlevel=ReadCommitted;Data Source = {0};Version=3;Pooling=True;Max Pool Size=100; journal mode=WAL;", Path.Combine(dbDirectory, "RemediationDB.db"));
-            RemediationDBContext.SetConnectionString(_connection);
+            _connectionString = String.Format("default isolationlevel=ReadCommitted;Data Source = {0};Version=3;Pooling=True;Max Pool Size=100; journal mode=WAL;", Path.Combine(dbDirectory, "RemediationDB.db"));
+            RemediationDBContext.SetConnectionString(_connectionString);
 
             _dbDirectory = dbDirectory;
             _dbBackupDirectory = dbBackupDirectory;
@@ -321,11 +322,11 @@ namespace RemediationDBLib
             request.UpdateRequest();
         }
 
-        public void UpdateRequestStatus(long RequestId, RequestStatus status)
+        public void UpdateRequestStatus(long requestId, RequestStatus status)
         {
             using (var context = new RemediationDBContext())
             {
-                context.Execute(SQLCommands.UpdateRequestStatus, (int)status, RequestId);
+                context.Execute(SQLCommands.UpdateRequestStatus, (int)status, requestId);
             }
         }
 
@@ -353,8 +354,7 @@ namespace RemediationDBLib
             using (var context = new RemediationDBContext())
             {
                 var entries = context.ExecuteReader(SQLCommands.GetRequestIds);
-                var requests = entries.Select(e => Int64.Parse(e["Id"])).ToArray();
-                return requests;
+                return entries.Select(e => Int64.Parse(e["Id"])).ToArray();
             }
         }
 
@@ -363,48 +363,43 @@ namespace RemediationDBLib
             using (var context = new RemediationDBContext())
             {
                 var entries = context.ExecuteReader(SQLCommands.GetRequestIdsFromTime, fromTime.ToUnixTime());
-                var requests = entries.Select(e => Int64.Parse(e["Id"])).ToArray();
-                return requests;
+                return entries.Select(e => Int64.Parse(e["Id"])).ToArray();
             }
         }
 
-        public static Int64[] GetQuarantieList() {
+        public static Int64[] GetQuarantineList() {
             using (var context = new RemediationDBContext()) {
                 var entries = context.ExecuteReader(SQLCommands.GetQuarantineIds);
-                var requests = entries.Select(e => Int64.Parse(e["RequestId"])).ToArray();
-                return requests;
+                return entries.Select(e => Int64.Parse(e["RequestId"])).ToArray();
             }
         }
 
         public static Int64[] GetNotDeletedQuarantineList() {
             using (var context = new RemediationDBContext()) {
                 var entries = context.ExecuteReader(SQLCommands.GetNotDeletedQuarantineIds);
-                var requests = entries.Select(e => Int64.Parse(e["RequestId"])).ToArray();
-                return requests;
+                return entries.Select(e => Int64.Parse(e["RequestId"])).ToArray();
             }
 
         }
 
         public static Int64 GetNumberOfNotDeletedQuarantineFiles() {
             using (var context = new RemediationDBContext()) {
-                var entry = context.ExecuteReader(SQLCommands.GetNumberOfNotDeletedQuarantines);
-                if (entry.Count() != 1)
+                var entries = context.ExecuteReader(SQLCommands.GetNumberOfNotDeletedQuarantines);
+                if (entries.Count() != 1)
                     return -1;
-                var requests = Int64.Parse(entry.First()["count"]);
-                return requests;
+                return Int64.Parse(entries.First()["count"]);
             }
         }
 
         public static Int64[] GetQuarantineListByIncidentId(string incidentId) {
             using (var context = new RemediationDBContext()) {
                 var entries = context.ExecuteReader(SQLCommands.GetQuarantineListByIncidentId, incidentId);
-                var requests = entries.Select(e => Int64.Parse(e["Id"])).ToArray();
-                return requests;
+                return entries.Select(e => Int64.Parse(e["Id"])).ToArray();
             }
 
         }
 
-        public static Int64[] GetQuarantieListByPath(string path)
+        public static Int64[] GetQuarantineListByPath(string path)
         {
             using (var context = new RemediationDBContext())
             {
@@ -415,8 +410,7 @@ namespace RemediationDBLib
                     if (PathHelper.IsSame(path, entry["FilePath"]))
                         listRequests.Add(Int64.Parse(entry["RequestId"]));
                 }
-                var requests = listRequests.ToArray();
-                return requests;
+                return listRequests.ToArray();
             }
         }
 
@@ -432,13 +426,12 @@ namespace RemediationDBLib
             return listRequests;
         }
 
-        public static Int64[] GetQuarantieListByMD5(Binary md5)
+        public static Int64[] GetQuarantineListByMD5(Binary md5)
         {
             using (var context = new RemediationDBContext())
             {
                 var entries = context.ExecuteReader(SQLCommands.GetQuarantineIdsByMd5, StringHelper.ByteArrayToHexString(md5.ToArray()));
-                var requests = entries.Select(e => Int64.Parse(e["RequestId"])).ToArray();
-                return requests;
+                return entries.Select(e => Int64.Parse(e["RequestId"])).ToArray();
             }
         }
 
@@ -447,8 +440,7 @@ namespace RemediationDBLib
             using (var context = new RemediationDBContext())
             {
                 var entries = context.ExecuteReader(SQLCommands.GetTerminationListByIncidentId, incidentId);
-                var requests = entries.Select(e => Int64.Parse(e["Id"])).ToArray();
-                return requests;
+                return entries.Select(e => Int64.Parse(e["Id"])).ToArray();
             }
         }
 
@@ -479,9 +471,8 @@ namespace RemediationDBLib
                         return null;
                 }
 
-                var entries = context.ExecuteReader(SQLCommands.GetListByIncidentAndCliendID, entityName, incidentId, (Int32)clientID);
-                var requests = entries.Select(e => Int64.Parse(e["Id"])).ToArray();
-                return requests;
+                var entries = context.ExecuteReader(SQLCommands.GetListByIncidentAndClientID, entityName, incidentId, (Int32)clientID);
+                return entries.Select(e => Int64.Parse(e["Id"])).ToArray();
             }
 
         }
@@ -500,8 +491,7 @@ namespace RemediationDBLib
             {
                 var pastDate = DateTime.Now.AddDays(-1 * daysExpirationNumber);
                 var entries = context.ExecuteReader(SQLCommands.GetQuarantineExpiredIds, pastDate.ToUnixTime());
-                var quarantines = new List<Int64>(entries.Select(e => Int64.Parse(e["RequestId"])).ToArray());
-                return quarantines;
+                return new List<Int64>(entries.Select(e => Int64.Parse(e["RequestId"])).ToArray());
             }
         }
 

@@ -140,7 +140,7 @@ namespace RemediationDBLib
             /// 1 -> incidentId,
             /// 2 -> ClientId
             /// </summary>
-            public static readonly string GetListByIncidentAndCliendID =
+            public static readonly string GetListByIncidentAndClientID =
               "SELECT Id FROM Request JOIN {0} ON {0}.RequestId = Request.Id WHERE IncidentId = \"{1}\" AND ClientId = \"{2}\";";
 
         /// <summary>
