@@ -19,9 +19,9 @@ namespace EPNetDAF
         /// Substitute byte written in place of header fields this side does not fill, so every
         /// position stays occupied.
         /// </summary>
-        private static readonly byte LogsubstitutionChar = 0x1A;
+        private static readonly byte LogSubstitutionChar = 0x1A;
         private static readonly string LogSeparator = Encoding.UTF8.GetString(new byte[] { LogSeparatorChar });
-        private static readonly string Logsubstitution = Encoding.UTF8.GetString(new byte[] { LogsubstitutionChar });
+        private static readonly string LogSubstitution = Encoding.UTF8.GetString(new byte[] { LogSubstitutionChar });
 
         /// <summary>
         /// With separator true the field is terminated, so the next field starts a new position;
@@ -80,7 +80,7 @@ namespace EPNetDAF
         /// </summary>
         private static void AddSubstitution(this StringBuilder sb)
         {
-            sb.Append(Logsubstitution);
+            sb.Append(LogSubstitution);
             sb.Append(LogSeparator);
         }
     }

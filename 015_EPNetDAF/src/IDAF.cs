@@ -18,7 +18,7 @@ namespace EPNetDAF
 
         event EventHandler<PayloadArrivedEventArgs> PayloadArrived;
 
-        event EventHandler<XMLEventArgs> CommandRecieved;
+        event EventHandler<XMLEventArgs> CommandReceived;
 
         DAFState State { get; }
 
@@ -35,7 +35,7 @@ namespace EPNetDAF
         /// </summary>
         string GetPolicy(ePolicyType policyType, ePAC epac);
 
-        bool ReportIncident(string IncidentID, ForensicsincidentType IncidentType, string MaliciousPath, string Action, string ProtectionName, long TimeStamp, int HitCount, string IncindentXml);
+        bool ReportIncident(string IncidentID, ForensicsIncidentType IncidentType, string MaliciousPath, string Action, string ProtectionName, long TimeStamp, int HitCount, string IncidentXml);
 
         /// <summary>
         /// The header fields and userSpecificData line up with CPLogBuilder's header and body.

@@ -83,24 +83,24 @@ namespace EPNetDAF
 
             unmanagedArray = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)) * inputData.Count);
 
-            IntPtr[] inpArr = new IntPtr[inputData.Count];
+            IntPtr[] stringPointers = new IntPtr[inputData.Count];
 
             try
             {
                 int i = 0;
                 foreach(string dataElem in inputData)
                 {
-                    inpArr[i] = Marshal.StringToBSTR(dataElem);
+                    stringPointers[i] = Marshal.StringToBSTR(dataElem);
                     i++;
                 }
 
-                Marshal.Copy(inpArr, 0, unmanagedArray, inpArr.Length);
+                Marshal.Copy(stringPointers, 0, unmanagedArray, stringPointers.Length);
 
                 return inputData.Count;
             }
             catch(Exception ex)
             {
-                foreach(IntPtr ptr in inpArr)
+                foreach(IntPtr ptr in stringPointers)
                     Marshal.FreeBSTR(ptr);
 
                 m_Log.ErrorFormat(typeof(MarshalHelper), "Failed to marshal list. {0}", ex.Message);

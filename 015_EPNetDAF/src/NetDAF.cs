@@ -24,7 +24,7 @@ namespace EPNetDAF
 		#region Native Members
 
 		private static readonly string DAF_STUB_LOCATION = "bin\\DafStub.dll";
-		private IntPtr _DafStublibrary;
+		private IntPtr _dafStubLibrary;
 
 		private static readonly ValteTra.Core.ILog m_Log = ValteTra.Helper.Log.CallbackLogManager.Instance;
 
@@ -35,7 +35,7 @@ namespace EPNetDAF
 
 		private SetOperationStatusDelegate _setOperationStatusDelegate;
 		private BladeImpersonationDelegate _bladeImpersonationDelegate;
-		private InitializeDelegate _initizlizeDelegate;
+		private InitializeDelegate _initializeDelegate;
 		private FinalizeDelegate _finalizeDelegate;
 		private GetPolicyDelegate _getPolicyDelegate;
 		private GetActivationStatusDelegate _getActivationStatusDelegate;
@@ -58,7 +58,7 @@ namespace EPNetDAF
 		public event EventHandler<PolicyReceivedEventArgs> PolicyReceived;
 		public event EventHandler<ActivationStatusNotificationEventArgs> ActivationStatusChanged;
 		public event EventHandler<PayloadArrivedEventArgs> PayloadArrived;
-		public event EventHandler<XMLEventArgs> CommandRecieved;
+		public event EventHandler<XMLEventArgs> CommandReceived;
 
 		/// <summary>
 		/// These fields keep the callback delegates reachable for as long as this instance lives.
@@ -146,7 +146,7 @@ namespace EPNetDAF
 					_bladeImpersonationDelegate((int)b);
 				}
 				var returnCode = eDafStubRetCode.e_DafStub_ERROR_NOT_SET;
-				var retCode = _initizlizeDelegate((int)bladeType);
+				var retCode = _initializeDelegate((int)bladeType);
 				if (EnumHelper.TryParse(retCode, out returnCode))
 				{
 					if (returnCode == eDafStubRetCode.e_DafStub_ERROR_DAF_ADAPTOR_SUCCESS)
@@ -182,7 +182,7 @@ namespace EPNetDAF
 				var result = _finalizeDelegate();
 				m_Log.DebugFormat(_source, "Finalize return code {0}", ((eDafStubRetCode)result).GetEnumDescription());
 				State = DAFState.Finalized;
-				Kernel32.FreeLibrary(_DafStublibrary);
+				Kernel32.FreeLibrary(_dafStubLibrary);
 			}
 			else
 			{
@@ -236,8 +236,8 @@ namespace EPNetDAF
 			return result;
 		}
 
-		public bool ReportIncident(string IncidentID, ForensicsincidentType IncidentType, string MaliciousPath,
-	string Action, string ProtectionName, long TimeStamp, int HitCount, string IncindentXml)
+		public bool ReportIncident(string IncidentID, ForensicsIncidentType IncidentType, string MaliciousPath,
+	string Action, string ProtectionName, long TimeStamp, int HitCount, string IncidentXml)
 		{
 			// Refused unless initialized: after FinalizeDAF the library is freed. SendDataToLogServer
 			// and SendBladePayload check the same way.
@@ -246,7 +246,7 @@ namespace EPNetDAF
 			try
 			{
 				var res = (eDafStubRetCode)_reportIncidentDelegate(IncidentID, (int)IncidentType, MaliciousPath, Action,
-	ProtectionName, TimeStamp, HitCount, IncindentXml);
+	ProtectionName, TimeStamp, HitCount, IncidentXml);
 				if (res == eDafStubRetCode.e_DafStub_ERROR_DAF_ADAPTOR_SUCCESS)
 					return true;
 				else
@@ -299,10 +299,10 @@ namespace EPNetDAF
 				// Add Body
 				CPLogBuilder.AddBody(sb, userSpecificData);
 
-				var jsonString = sb.ToSafeString();
+				var logRecord = sb.ToSafeString();
 
-				m_Log.InfoFormat(_source, "collect log data: {0}", jsonString);
-				Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(jsonString);
+				m_Log.InfoFormat(_source, "collect log data: {0}", logRecord);
+				Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(logRecord);
 
 				// One extra byte holds a terminating zero, so the native side can also read the
 				// buffer as a C string. The size passed to CollectLog excludes that byte. For
@@ -483,17 +483,17 @@ namespace EPNetDAF
 					return false;
 				}
 				var dafStubDllPath = Path.Combine(devAgentLocation, DAF_STUB_LOCATION);
-				_DafStublibrary = Kernel32.LoadLibrary(dafStubDllPath);
-				if (_DafStublibrary == IntPtr.Zero)
+				_dafStubLibrary = Kernel32.LoadLibrary(dafStubDllPath);
+				if (_dafStubLibrary == IntPtr.Zero)
 				{
 					var w32ex = new Win32Exception(Marshal.GetLastWin32Error());
 					m_Log.Error(_source, "LoadLibrary failed", w32ex);
 					return false;
 				}
-				m_Log.DebugFormat(_source, "Dll found :{0} pointer:{1}", dafStubDllPath, _DafStublibrary);
+				m_Log.DebugFormat(_source, "Dll found :{0} pointer:{1}", dafStubDllPath, _dafStubLibrary);
 				_setOperationStatusDelegate = (SetOperationStatusDelegate)LoadFunction<SetOperationStatusDelegate>("SetOperationStatus");
 				_bladeImpersonationDelegate = (BladeImpersonationDelegate)LoadFunction<BladeImpersonationDelegate>("AddBladeImpersonation");
-				_initizlizeDelegate = (InitializeDelegate)LoadFunction<InitializeDelegate>("Initialize");
+				_initializeDelegate = (InitializeDelegate)LoadFunction<InitializeDelegate>("Initialize");
 				_finalizeDelegate = (FinalizeDelegate)LoadFunction<FinalizeDelegate>("Finalize");
 				_getPolicyDelegate = (GetPolicyDelegate)LoadFunction<GetPolicyDelegate>("GetPolicy");
 				_getActivationStatusDelegate = (GetActivationStatusDelegate)LoadFunction<GetActivationStatusDelegate>("GetActivationStatus");
@@ -525,7 +525,7 @@ namespace EPNetDAF
 		/// </summary>
 		internal Delegate LoadFunction<T>(string functionName)
 		{
-			var functionPointer = Kernel32.GetProcAddress(_DafStublibrary, functionName);
+			var functionPointer = Kernel32.GetProcAddress(_dafStubLibrary, functionName);
 			if (functionPointer == IntPtr.Zero)
 				throw new Exception("Could not find function : " + functionName);
 			try
@@ -583,7 +583,7 @@ namespace EPNetDAF
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate int ReportIncidentDelegate([MarshalAs(UnmanagedType.BStr)] String IncidentID, int IncidentType, [MarshalAs(UnmanagedType.BStr)] String MaliciousPath,
 	[MarshalAs(UnmanagedType.BStr)] String Action, [MarshalAs(UnmanagedType.BStr)] String ProtectionName, long TimeStamp,
-	int HitCount, [MarshalAs(UnmanagedType.BStr)] String IncindentXml);
+	int HitCount, [MarshalAs(UnmanagedType.BStr)] String IncidentXml);
 
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate int RegisterPolicyArrivalNotificationCallbackDelegate(
