@@ -18,8 +18,8 @@ namespace ReputationProvider
             _configuration.SetHeaders(resource);
             _configuration.SetTimeout(timeout);
 
-            JRepObject obj = _dataFetcher.GetInfo(_configuration);
-            return obj.StatusCode == HttpStatusCode.OK ? _parser.Parse(obj) : obj;
+            JRepObject result = _dataFetcher.GetInfo(_configuration);
+            return result.StatusCode == HttpStatusCode.OK ? _parser.Parse(result) : result;
         }
     }
 }

@@ -97,11 +97,11 @@ namespace FR.Entities
     }
 
     /// <summary>
-    /// The contract name keeps this spelling; renaming the class or the Name value changes the XML
-    /// element and breaks readers expecting it.
+    /// The contract name keeps its own spelling; changing the Name value changes the XML element
+    /// and breaks readers expecting it.
     /// </summary>
     [DataContract(Name = "FileReleatedResources", Namespace = "")]
-    public class FileReleatedResources
+    public class FileRelatedResources
     {
         /// <summary>
         /// Counted independently of the list below; nothing here keeps it equal to

@@ -47,7 +47,7 @@ namespace ReputationProvider.Core
         /// </summary>
         public virtual JRepObject GetInfo(IHttpConfiguration configuration)
         {
-            JRepObject obj = null;
+            JRepObject result = null;
             Stream stream = null;
             HttpResponseMessage response = null;
             string data = null;
@@ -61,8 +61,8 @@ namespace ReputationProvider.Core
                     // reported as an unexpected error.
                     var configurationGet = (IHttpConfigurationGet)configuration;
 
-                    var redirected = false;
-                    response = HTTPHelperV40.GetSync(configurationGet.Uri, configurationGet.QueryParms, configurationGet.Proxy, out redirected, configurationGet.Headers, configurationGet.Timeout);
+                    var bypassedProxy = false;
+                    response = HTTPHelperV40.GetSync(configurationGet.Uri, configurationGet.QueryParms, configurationGet.Proxy, out bypassedProxy, configurationGet.Headers, configurationGet.Timeout);
                     // Blocks on the async read; a cancelled read surfaces as AggregateException,
                     // handled below as a timeout.
                     stream = response.Content.ReadAsStreamAsync().Result;
@@ -73,8 +73,8 @@ namespace ReputationProvider.Core
                     // Kept outside the try so the request body can be attached to exception data.
                     data = configurationPost.Data;
 
-                    var redirected = false;
-                    response = HTTPHelperV40.PostSync(configurationPost.Uri, configurationPost.Data, out redirected, configurationPost.QueryParms, configurationPost.Proxy, configurationPost.Headers, configurationPost.Timeout, null, null, null);
+                    var bypassedProxy = false;
+                    response = HTTPHelperV40.PostSync(configurationPost.Uri, configurationPost.Data, out bypassedProxy, configurationPost.QueryParms, configurationPost.Proxy, configurationPost.Headers, configurationPost.Timeout, null, null, null);
                     stream = response.Content.ReadAsStreamAsync().Result;
                 }
 
@@ -84,13 +84,13 @@ namespace ReputationProvider.Core
                     stream = PostFetchingData(stream);
                     // The body must be a JSON object; a top-level array or bad JSON throws and is
                     // reported as InternalServerError.
-                    obj = new JRepObject(JObject.Parse(StreamHelper.ToString(stream, Encoding.UTF8)), configuration.Provider);
-                    obj.StatusCode = HttpStatusCode.OK;
+                    result = new JRepObject(JObject.Parse(StreamHelper.ToString(stream, Encoding.UTF8)), configuration.Provider);
+                    result.StatusCode = HttpStatusCode.OK;
                 }
                 else
                 {
-                    obj = new JRepObject(configuration.Provider);
-                    obj.StatusCode = HttpStatusCode.NoContent;
+                    result = new JRepObject(configuration.Provider);
+                    result.StatusCode = HttpStatusCode.NoContent;
                 }
             }
             catch (HttpException httpEx)
@@ -98,9 +98,9 @@ namespace ReputationProvider.Core
                 ReputationProviderException.AddHttpExceptionData(httpEx, configuration, data);
 
                 LogHelper.LogError(_source, @"HTTP error", httpEx, TelemetryTypes.ReputationServerException);
-                obj = GetReputationObject(configuration.Provider, httpEx.GetStatusCode(), httpEx.Message);
+                result = GetReputationObject(configuration.Provider, httpEx.GetStatusCode(), httpEx.Message);
 
-                obj = OnHttpException(httpEx, obj);
+                result = OnHttpException(httpEx, result);
             }
             catch (Exception ex)
             {
@@ -109,7 +109,7 @@ namespace ReputationProvider.Core
 
                 // A cancelled operation wrapped in AggregateException is how a timeout shows up
                 // here, so it is renamed and logged as a TimeoutException.
-                if (ex is AggregateException && (ex as AggregateException).InnerException is OperationCanceledException)
+                if (ex is AggregateException && ex.InnerException is OperationCanceledException)
                 {
                     message = "HTTP timeout";
                     exception = new TimeoutException(message);
@@ -125,28 +125,26 @@ namespace ReputationProvider.Core
                 LogHelper.LogError(_source, message, exception, TelemetryTypes.ReputationServerException);
                 // Every non-HTTP failure, including timeouts, is reported as InternalServerError
                 // with the full exception text.
-                obj = GetReputationObject(configuration.Provider, HttpStatusCode.InternalServerError, exception.ToString());
+                result = GetReputationObject(configuration.Provider, HttpStatusCode.InternalServerError, exception.ToString());
             }
 
             // Runs for both the success and failure paths.
-            obj = SetStatusCode(obj);
-
-            return obj;
+            return SetStatusCode(result);
         }
 
         private static JRepObject GetReputationObject(ReputationProviderType provider, HttpStatusCode statusCode, string message)
         {
-            var obj = new JRepObject(provider);
-            obj.StatusCode = statusCode;
-            obj.StatusText = message;
+            var result = new JRepObject(provider);
+            result.StatusCode = statusCode;
+            result.StatusText = message;
 
-            return obj;
+            return result;
         }
 
         /// <summary>
         /// Subclasses may replace or adjust the error result built from an HttpException.
         /// </summary>
-        public virtual JRepObject OnHttpException(HttpException we, JRepObject obj)
+        public virtual JRepObject OnHttpException(HttpException httpEx, JRepObject obj)
         {
             return obj;
         }

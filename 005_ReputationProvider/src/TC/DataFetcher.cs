@@ -38,15 +38,15 @@ namespace ReputationProvider.TC
         /// <summary>
         /// Handle HTTP Exception
         /// </summary>
-        /// <param name="we">HTTP exception raised by the request</param>
+        /// <param name="httpEx">HTTP exception raised by the request</param>
         /// <param name="obj">Exception data returned</param>
         /// <returns></returns>
-        public override JRepObject OnHttpException(HttpException we, JRepObject obj)
+        public override JRepObject OnHttpException(HttpException httpEx, JRepObject obj)
         {
             // Only a 403 triggers a token renewal. It is retried while the counter is at most
             // TC_TokenRetryCount, so a count of 2 allows two renewals. Other errors pass through
             // unchanged.
-            if (we.GetStatusCode() == HttpStatusCode.Forbidden && 
+            if (httpEx.GetStatusCode() == HttpStatusCode.Forbidden && 
                 ConfigurationManagerTC.Instance.TC_TokenRetry <= ConfigurationManagerTC.Instance.TC_TokenRetryCount)
             {
                 // Token might be expired

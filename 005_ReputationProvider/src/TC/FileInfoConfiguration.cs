@@ -74,8 +74,8 @@ namespace ReputationProvider.TC
                 j["context"]["file_name"] = System.IO.Path.GetFileName(context.FileRequestData.FileInfo.Path);
             }
 
-			if ((context != null) && context.FileRequestData?.FileInfo?.Extenstion != null)
-			    j["context"]["file_type"] = context.FileRequestData.FileInfo.Extenstion;
+			if ((context != null) && context.FileRequestData?.FileInfo?.Extension != null)
+			    j["context"]["file_type"] = context.FileRequestData.FileInfo.Extension;
 
 			if ((context != null) && context.FileRequestData?.ck != null)
                j["context"]["ck"] = context.FileRequestData.ck; 

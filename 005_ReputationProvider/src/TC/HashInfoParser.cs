@@ -26,10 +26,10 @@ namespace ReputationProvider.TC
             JHashInfoDTO hashInfo = new JHashInfoDTO(obj);
             if ((obj != null) && (obj.StatusCode == HttpStatusCode.OK))
             {
-                ResponseCodeTC rTC = ResponseCodeTC.NODATA; // should not happenned
-                // The parsed status code goes unread below. If the parse fails, rTC keeps whatever
+                ResponseCodeTC responseCode = ResponseCodeTC.NODATA; // should not happenned
+                // The parsed status code goes unread below. If the parse fails, responseCode keeps whatever
                 // value TryParse leaves in it.
-                EnumHelper.TryParse<ResponseCodeTC>(obj.SelectToken("response[0].status.code").ToSafeString(), out rTC);
+                EnumHelper.TryParse<ResponseCodeTC>(obj.SelectToken("response[0].status.code").ToSafeString(), out responseCode);
                 hashInfo.ResourceName = obj.SelectToken("response[0].resource").ToSafeString();
                 FileClassification fileClassification = obj.SelectToken("response[0].reputation.classification").ToSafeString().GetEnumFromString<FileClassification>();
                 Severity severity = obj.SelectToken("response[0].reputation.severity").ToSafeString().GetEnumFromString<Severity>();
@@ -57,15 +57,15 @@ namespace ReputationProvider.TC
                         FileVersion = findings.SelectToken("file_version").ToSafeString(),
                         Company = findings.SelectToken("company").ToSafeString(),
                     };
-                    var sb = findings.SelectToken("signed_by");
-                    if ((sb != null) && (sb.HasValues))
+                    var signedBy = findings.SelectToken("signed_by");
+                    if ((signedBy != null) && (signedBy.HasValues))
                     {
-                        List<string> l = new List<string>();
-                        foreach (var s in sb.Children())
+                        List<string> signers = new List<string>();
+                        foreach (var s in signedBy.Children())
                         {
-                            l.Add(s.ToSafeString());
+                            signers.Add(s.ToSafeString());
                         }
-                        hashInfo.Findings.SignedBy = l;
+                        hashInfo.Findings.SignedBy = signers;
                     }
 
                     // These two are set after the SignedBy block and read from the same findings
@@ -92,12 +92,12 @@ namespace ReputationProvider.TC
                     var malwareTypes = context.SelectToken("malware_types");
                     if ((malwareTypes != null) && (malwareTypes.HasValues))
                     {
-                        List<string> l = new List<string>();
+                        List<string> types = new List<string>();
                         foreach (var s in malwareTypes.Children())
                         {
-                            l.Add(s.ToSafeString());
+                            types.Add(s.ToSafeString());
                         }
-                        hashInfo.Context.MalwareTypes = l;
+                        hashInfo.Context.MalwareTypes = types;
                     }
 
                     // This repeats the ProtectionName already set in the initializer, with the
@@ -118,8 +118,8 @@ namespace ReputationProvider.TC
                     }
                     // The verdict's classification, confidence and risk reuse the top-level
                     // variables and overwrite them. Severity is not part of the verdict.
-                    var fileClassification2 = context.SelectToken("tc_verdict");
-                    if ((fileClassification2 != null) && (fileClassification2.HasValues))
+                    var tcVerdict = context.SelectToken("tc_verdict");
+                    if ((tcVerdict != null) && (tcVerdict.HasValues))
                     {
                         // These tokens are read through absolute paths from obj, not relative to
                         // the context token.

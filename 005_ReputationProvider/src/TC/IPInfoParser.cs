@@ -24,8 +24,8 @@ namespace ReputationProvider.TC
             {
                 if (obj.StatusCode == HttpStatusCode.OK)
                 {
-                    ResponseCodeTC rTC = ResponseCodeTC.NODATA; // should not happenned
-                    EnumHelper.TryParse<ResponseCodeTC>(obj.SelectToken("response[0].status.code").ToSafeString(), out rTC);
+                    ResponseCodeTC responseCode = ResponseCodeTC.NODATA; // should not happenned
+                    EnumHelper.TryParse<ResponseCodeTC>(obj.SelectToken("response[0].status.code").ToSafeString(), out responseCode);
                     ipInfo.ResourceName = obj.SelectToken("response[0].resource").ToSafeString();
                     IPClassification ipClassification = obj.SelectToken("response[0].reputation.classification").ToSafeString().GetEnumFromString<IPClassification>();
                     Severity severity = obj.SelectToken("response[0].reputation.severity").ToSafeString().GetEnumFromString<Severity>();

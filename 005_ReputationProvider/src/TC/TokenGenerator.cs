@@ -25,8 +25,8 @@ namespace ReputationProvider.TC
                 try
                 {
                     CallbackLogManager.Instance.Debug(_source, "Generate TC Token");
-                    bool isFundamentalError;
-                    res = HTTPHelperV40.GetSync(conf.Uri, conf.QueryParms,null, out isFundamentalError, conf.Headers, conf.Timeout);
+                    bool bypassedProxy;
+                    res = HTTPHelperV40.GetSync(conf.Uri, conf.QueryParms,null, out bypassedProxy, conf.Headers, conf.Timeout);
                     // On a non-OK status, or on any exception, _token keeps its previous value,
                     // which may be null. Errors are logged and not rethrown.
                     if (res.StatusCode==System.Net.HttpStatusCode.OK)
@@ -35,10 +35,10 @@ namespace ReputationProvider.TC
                         CallbackLogManager.Instance.Debug(_source, "TC Token generated");
                     }
                 }
-                catch (System.Web.HttpException we)
+                catch (System.Web.HttpException httpEx)
                 {
-                    ReputationProviderException.AddHttpExceptionData(we, conf);
-                    LogHelper.LogError(_source, "An HTTP error occurred in GenerateToken", we, FR.Entities.Telemetry.TelemetryTypes.ReputationServerException);
+                    ReputationProviderException.AddHttpExceptionData(httpEx, conf);
+                    LogHelper.LogError(_source, "An HTTP error occurred in GenerateToken", httpEx, FR.Entities.Telemetry.TelemetryTypes.ReputationServerException);
                     
                     
                 }

@@ -40,16 +40,16 @@ namespace ReputationProvider.TC
                     var code = ResponseCodeTC.None;
                     // The parsed code is kept in a local only; when parsing fails it stays
                     // ResponseCodeTC.None.
-                    EnumHelper.TryParse(((JToken)obj).SelectToken("response[0].status.code").ToSafeString(), out code);
-                    info.ResourceName = ((JToken)obj).SelectToken("response[0].resource").ToSafeString();
-                    var classification = EnumHelper.GetEnumFromString<URLClassification>(((JToken)obj).SelectToken("response[0].reputation.classification").ToSafeString());
-                    var severity = EnumHelper.GetEnumFromString<Severity>(((JToken)obj).SelectToken("response[0].reputation.severity").ToSafeString());
-                    var confidence = EnumHelper.GetEnumFromString<Confidence>(((JToken)obj).SelectToken("response[0].reputation.confidence").ToSafeString());
+                    EnumHelper.TryParse(obj.SelectToken("response[0].status.code").ToSafeString(), out code);
+                    info.ResourceName = obj.SelectToken("response[0].resource").ToSafeString();
+                    var classification = EnumHelper.GetEnumFromString<URLClassification>(obj.SelectToken("response[0].reputation.classification").ToSafeString());
+                    var severity = EnumHelper.GetEnumFromString<Severity>(obj.SelectToken("response[0].reputation.severity").ToSafeString());
+                    var confidence = EnumHelper.GetEnumFromString<Confidence>(obj.SelectToken("response[0].reputation.confidence").ToSafeString());
                     // A missing or unreadable risk becomes 0.
-                    var risk = ((JToken)obj).SelectToken("response[0].risk").ToSafeDouble(0);
+                    var risk = obj.SelectToken("response[0].risk").ToSafeDouble(0);
                     info.ReputationData = new JURLReputationDataDTO(classification, severity, confidence, risk);
 
-                    JToken context = ((JToken)obj).SelectToken("response[0].context");
+                    JToken context = obj.SelectToken("response[0].context");
                     // Context is only created when the token has children; otherwise info.Context
                     // is left unset.
                     if (context != null && context.HasValues)
@@ -63,7 +63,7 @@ namespace ReputationProvider.TC
                         info.Context.VTPositives = context.SelectToken("vt_positives").ToSafeInt(0);
 
                         //phishing section
-                        JToken phishing = ((JToken)obj).SelectToken("response[0].context.phishing");
+                        JToken phishing = obj.SelectToken("response[0].context.phishing");
                         // Writes into the Phishing object already held by the new context; the
                         // parser does not create it.
                         if (phishing != null && phishing.HasValues)
@@ -73,7 +73,7 @@ namespace ReputationProvider.TC
                         }
 
                         //filtering categories
-                        JToken filteringCategories = ((JToken)obj).SelectToken("response[0].context.categories");
+                        JToken filteringCategories = obj.SelectToken("response[0].context.categories");
                         // Categories are only assigned when present and non-empty.
                         if (filteringCategories != null && filteringCategories.HasValues)
                         {

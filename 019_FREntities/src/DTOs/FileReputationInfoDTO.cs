@@ -120,7 +120,7 @@ namespace FR.Entities.DTOs
         public MalwareTypesCollection MalwareTypes { get; set; }
 
         [DataMember(Order = 28)]
-        public FileReleatedResources RelatedFiles { get; set; }
+        public FileRelatedResources RelatedFiles { get; set; }
 
         [DataMember(Order = 29, EmitDefaultValue = false)]
         public string Ssdeep { get; set; }
@@ -147,7 +147,7 @@ namespace FR.Entities.DTOs
             this.MalwareTypes = new MalwareTypesCollection();
             // The similar files list is created too, so callers can add to it without a null
             // check.
-            this.RelatedFiles = new FileReleatedResources();
+            this.RelatedFiles = new FileRelatedResources();
             this.RelatedFiles.SimilarFilesDetails = new List<FilesSimilarDetail>();
         }
 

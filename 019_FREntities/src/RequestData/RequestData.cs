@@ -25,7 +25,7 @@ namespace FR.Entities.RequestData
     {
         public string Path;
         public string BackupPath;
-        public string Extenstion;
+        public string Extension;
         public string MD5;
 
         public DigitalSignature Signature;
