@@ -64,15 +64,15 @@ namespace RemediationService
             // Only command 157 is handled; any other custom command is ignored.
             if (command == 157)
             {
-                string profile;
+                string allowProcessStopService;
                 using (var key = RegistryHelper.OpenKey_Software_x86(false))
-                    profile = (string) RegistryHelper.GetValueByPath(key, @"WeldeVel\Endpoint Security", "AllowProcessStopService");
-                if (profile == null)
+                    allowProcessStopService = (string) RegistryHelper.GetValueByPath(key, @"WeldeVel\Endpoint Security", "AllowProcessStopService");
+                if (allowProcessStopService == null)
                     return;
 
                 // Case-sensitive exact match: a missing value or anything other than "TRUE" leaves
                 // the service running.
-                if (profile == "TRUE")
+                if (allowProcessStopService == "TRUE")
                     this.Stop();
             }
         }
