@@ -206,32 +206,32 @@ namespace FR.WAL
             {
                 if (obj.StatusCode == HttpStatusCode.OK)
                 {
-                    var jInfoDTO = (JIPInfoDTO)obj;
-                    result.Risk = jInfoDTO.ReputationData.Risk;
-                    result.Severity = jInfoDTO.ReputationData.Severity;
-                    result.Confidence = jInfoDTO.ReputationData.Confidence;
-                    result.Classification = jInfoDTO.ReputationData.Classification.GetEnumStringAttribute();
+                    var ipInfoDTO = (JIPInfoDTO)obj;
+                    result.Risk = ipInfoDTO.ReputationData.Risk;
+                    result.Severity = ipInfoDTO.ReputationData.Severity;
+                    result.Confidence = ipInfoDTO.ReputationData.Confidence;
+                    result.Classification = ipInfoDTO.ReputationData.Classification.GetEnumStringAttribute();
 
-                    if (jInfoDTO.Context != null)
+                    if (ipInfoDTO.Context != null)
                     {
-                        result.MalwareFamily = jInfoDTO.Context.MalwareFamily;
-                        result.Asn = jInfoDTO.Context.Asn;
-                        result.AsOwner = jInfoDTO.Context.AsOwner;
+                        result.MalwareFamily = ipInfoDTO.Context.MalwareFamily;
+                        result.Asn = ipInfoDTO.Context.Asn;
+                        result.AsOwner = ipInfoDTO.Context.AsOwner;
 
                         // Location fields are copied one by one into the result's existing
                         // Location object, which is left untouched when the provider sends none.
-                        if (jInfoDTO.Context.Location != null)
+                        if (ipInfoDTO.Context.Location != null)
                         {
-                            result.Location.AreaCode = jInfoDTO.Context.Location.AreaCode;
-                            result.Location.City = jInfoDTO.Context.Location.City;
-                            result.Location.CountryCode = jInfoDTO.Context.Location.CountryCode;
-                            result.Location.CountryName = jInfoDTO.Context.Location.CountryName;
-                            result.Location.DmaCode = jInfoDTO.Context.Location.DmaCode;
-                            result.Location.Latitude = jInfoDTO.Context.Location.Latitude;
-                            result.Location.Longitude = jInfoDTO.Context.Location.Longitude;
-                            result.Location.MetroCode = jInfoDTO.Context.Location.MetroCode;
-                            result.Location.PostalCode = jInfoDTO.Context.Location.PostalCode;
-                            result.Location.Region = jInfoDTO.Context.Location.Region;
+                            result.Location.AreaCode = ipInfoDTO.Context.Location.AreaCode;
+                            result.Location.City = ipInfoDTO.Context.Location.City;
+                            result.Location.CountryCode = ipInfoDTO.Context.Location.CountryCode;
+                            result.Location.CountryName = ipInfoDTO.Context.Location.CountryName;
+                            result.Location.DmaCode = ipInfoDTO.Context.Location.DmaCode;
+                            result.Location.Latitude = ipInfoDTO.Context.Location.Latitude;
+                            result.Location.Longitude = ipInfoDTO.Context.Location.Longitude;
+                            result.Location.MetroCode = ipInfoDTO.Context.Location.MetroCode;
+                            result.Location.PostalCode = ipInfoDTO.Context.Location.PostalCode;
+                            result.Location.Region = ipInfoDTO.Context.Location.Region;
                         }
                     }
                 }

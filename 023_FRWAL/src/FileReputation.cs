@@ -26,10 +26,10 @@ namespace FR.WAL
         }
 
         /// <summary>
-        /// Queries every hash provider whose type is set in flag, by default TC and WF, and returns
+        /// Queries every hash provider whose type is set in providerTypes, by default TC and WF, and returns
         /// one final reply per matching provider.
         /// </summary>
-        internal static IEnumerable<JRepObject> GetHashInfos(string hash, ReputationContext context = null, ReputationProviderType flag = ReputationProviderType.TC | ReputationProviderType.WF)
+        internal static IEnumerable<JRepObject> GetHashInfos(string hash, ReputationContext context = null, ReputationProviderType providerTypes = ReputationProviderType.TC | ReputationProviderType.WF)
         {
             var objs = new List<JRepObject>();
 
@@ -38,7 +38,7 @@ namespace FR.WAL
                 IEnumerable<IHashInfoProvider> providers = scope.Resolve<IEnumerable<IHashInfoProvider>>();
                 foreach (var provider in providers)
                 {
-                    if (flag.HasFlag(provider.Provider))
+                    if (providerTypes.HasFlag(provider.Provider))
                     {
                         JRepObject jobj;
                         // Repeats the call as long as the provider asks for a retry, with no limit
@@ -64,8 +64,7 @@ namespace FR.WAL
             var configHelper = new ConfigurationManagerHelper(ConfigurationManagerHelper.GetConfigurationFile(callingDir));
             // Only the TC provider is asked, matching the fields Calculator copies.
             var objs = GetHashInfos(hash, context, ReputationProviderType.TC);
-            var dto = Calculator.CalculateReputation(hash, objs, configHelper.GetAppSetting<bool>("IsDiagnostics"));
-            return dto;
+            return Calculator.CalculateReputation(hash, objs, configHelper.GetAppSetting<bool>("IsDiagnostics"));
         }
 
         /// <summary>

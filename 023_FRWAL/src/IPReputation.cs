@@ -37,7 +37,7 @@ namespace FR.WAL
                 do
                 {
                     jobj = provider.GetIPInfo(ip, timeout);
-                } while (jobj.Retry && jobj.Retry);
+                } while (jobj.Retry);
 
                 return jobj;
             }
@@ -51,9 +51,7 @@ namespace FR.WAL
             var callingDir = AssemblyHelper.GetCallingAssemblyPath();
             var configHelper = new ConfigurationManagerHelper(ConfigurationManagerHelper.GetConfigurationFile(callingDir));
 
-            var dto = Calculator.CalculateIPReputation(ip, GetIPInfo(ip, timeout), configHelper.GetAppSetting<bool>("IsDiagnostics"));
-
-            return dto;
+            return Calculator.CalculateIPReputation(ip, GetIPInfo(ip, timeout), configHelper.GetAppSetting<bool>("IsDiagnostics"));
         }
     }
 }

@@ -34,7 +34,7 @@ namespace FR.WAL
                 do
                 {
                     jobj = provider.GetURLInfo(url, timeout, context);
-                } while (jobj.Retry && jobj.Retry);
+                } while (jobj.Retry);
 
                 return jobj;
             }
@@ -48,9 +48,7 @@ namespace FR.WAL
             var callingDir = AssemblyHelper.GetCallingAssemblyPath();
             var configHelper = new ConfigurationManagerHelper(ConfigurationManagerHelper.GetConfigurationFile(callingDir));
 
-            var dto = Calculator.CalculateURLReputation(url, GetURLInfo(url, timeout, context), configHelper.GetAppSetting<bool>("IsDiagnostics"));
-            
-            return dto;
+            return Calculator.CalculateURLReputation(url, GetURLInfo(url, timeout, context), configHelper.GetAppSetting<bool>("IsDiagnostics"));
         }
     }
 }
