@@ -97,7 +97,7 @@ namespace RemediationProxyLib
                         channel_ = (IContextChannel)factory_.CreateChannel();
                         // State handlers are attached to each new channel, because a replaced
                         // channel does not carry over the handlers of the previous one.
-                        SetCahnnelStateChangedEvent(ref channel_);
+                        SetChannelStateChangedEvent(ref channel_);
                     }
 
                     return (IRemediationService)channel_;
@@ -105,7 +105,7 @@ namespace RemediationProxyLib
             }
         }
 
-        private void SetCahnnelStateChangedEvent(ref IContextChannel channel)
+        private void SetChannelStateChangedEvent(ref IContextChannel channel)
         {
             lock (lock_)
             {
@@ -148,21 +148,21 @@ namespace RemediationProxyLib
                         {
                             // The handler is copied to a local so a concurrent unsubscribe cannot
                             // make it null between the check and the call.
-                            EventHandler Opened = this.Opened;
-                            if (Opened != null)
+                            EventHandler opened = this.Opened;
+                            if (opened != null)
                             {
                                 // Subscribers run while the lock is held, so a handler that blocks
                                 // also blocks Close and channel creation.
-                                Opened(this, EventArgs.Empty);
+                                opened(this, EventArgs.Empty);
                             }
                         }
                         break;
                     case CommunicationState.Closed:
                         {
-                            EventHandler Closed = this.Closed;
-                            if (Closed != null)
+                            EventHandler closed = this.Closed;
+                            if (closed != null)
                             {
-                                Closed(this, EventArgs.Empty);
+                                closed(this, EventArgs.Empty);
                             }
                         }
                         break;

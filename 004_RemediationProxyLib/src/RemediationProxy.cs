@@ -88,7 +88,7 @@ namespace RemediationProxyLib
                             UnregisterAsyncRequest(requestInfo.RequestId);
                         }
                     }
-                    else if ((RemediationCallback)null != defaultCallback_ && defaultCallback_ != requestCallback)
+                    else if (null != defaultCallback_ && defaultCallback_ != requestCallback)
                     {
                         defaultCallback_(requestInfo);
                     }
@@ -126,7 +126,7 @@ namespace RemediationProxyLib
         /// <param name="clientId">Client identifier to be used</param>
         static public void Initialize(ClientIdentifier clientId)
         {
-            Initialize(clientId, (RemediationCallback)null, (LogCallback)null);
+            Initialize(clientId, null, null);
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace RemediationProxyLib
         /// <seealso cref="RemediationCallback"/>
         static public void Initialize(ClientIdentifier clientId, RemediationCallback callback)
         {
-            Initialize(clientId, callback, (LogCallback)null);
+            Initialize(clientId, callback, null);
         }
 
         /// <summary>
@@ -148,7 +148,7 @@ namespace RemediationProxyLib
         /// <seealso cref="LogCallback"/>
         static public void Initialize(ClientIdentifier clientId, LogCallback log)
         {
-            Initialize(clientId, (RemediationCallback)null, log);
+            Initialize(clientId, null, log);
         }
 
         /// <summary>
@@ -490,7 +490,7 @@ namespace RemediationProxyLib
         /// Sends the request (one-way) and returns its id; a callback is registered before sending
         /// so that no early notification is missed, and removed again if the sending fails.
         /// </summary>
-        private static long RegisterAsyncRequest(RemediationCallback callback, Action<long> RequestAction)
+        private static long RegisterAsyncRequest(RemediationCallback callback, Action<long> requestAction)
         {
             long requestId = requestIdHelper_.GenerateId();
             // register delegate for this request
@@ -511,7 +511,7 @@ namespace RemediationProxyLib
             // send the request: its result comes in its notifications
             try
             {
-                RequestAction(requestId);
+                requestAction(requestId);
                 return requestId;
             }
             catch (System.ServiceModel.EndpointNotFoundException)
@@ -598,7 +598,7 @@ namespace RemediationProxyLib
         {
             Thread.CurrentThread.IsBackground = true;
 
-            bool bLoggedFirstFailure = false;
+            bool bLoggedConnected = false;
 
             try
             {
@@ -618,10 +618,10 @@ namespace RemediationProxyLib
                             // The flag marks that the connected state was last logged, so connect
                             // and disconnect are each logged once per transition rather than on
                             // every retry.
-                            if (bLoggedFirstFailure)
+                            if (bLoggedConnected)
                             {
                                 Log("Disconnect from the Remediation Service");
-                                bLoggedFirstFailure = false;
+                                bLoggedConnected = false;
                             }
 
                             lock (channelStateChanged)
@@ -635,10 +635,10 @@ namespace RemediationProxyLib
 
                     while (callbackChannel_.State == CommunicationState.Opened && !channelDeinitialized_)
                     {
-                        if (!bLoggedFirstFailure)
+                        if (!bLoggedConnected)
                         {
                             Log("Connect to the Remediation Service");
-                            bLoggedFirstFailure = true;
+                            bLoggedConnected = true;
                         }
                         lock (channelStateChanged)
                         {
