@@ -14,13 +14,13 @@ namespace QuarantineOperationsLib
         private static readonly Type _source = typeof (QuarantineImport);
 
         public static FileMetadata Import(string archivePath, string password,
-            string importedQuarantineFilesRestorePath, string quarantineDir, bool AlterOriginalPath = true)
+            string importedQuarantineFilesRestorePath, string quarantineDir, bool alterOriginalPath = true)
         {
             FileMetadata metadata = null;
             try
             {
                 metadata = ZipOperations.GetMetadata(archivePath, password);
-                if (AlterOriginalPath)
+                if (alterOriginalPath)
                 {
                     // Must run before the copy so the archive lands under quarantineDir and never
                     // at a path taken from the archive's own metadata.
@@ -44,14 +44,14 @@ namespace QuarantineOperationsLib
             return null;
         }
 
-        private static void AlterMetadata(FileMetadata metadata, string importedQuarantineFilesResorePath, string quarantineDir)
+        private static void AlterMetadata(FileMetadata metadata, string importedQuarantineFilesRestorePath, string quarantineDir)
         {
             var quarantinePath = quarantineDir + Path.GetFileName(metadata.QuarantinePath);
             var filePath = metadata.OriginalPath;
             // Drive colons are stripped so the original path becomes a subfolder, e.g.
             // "C:\a\b.exe" from host PC1 with root "R\" gives "R\PC1\C\a\b.exe". The roots are
             // joined by plain concatenation, so they should end in a separator.
-            var originalPath = importedQuarantineFilesResorePath + metadata.MachineName + "\\" +
+            var originalPath = importedQuarantineFilesRestorePath + metadata.MachineName + "\\" +
                                filePath.Replace(":", string.Empty);
 
             // Metadata comes from the archive, so names with ".." could escape the target folders;
@@ -60,9 +60,9 @@ namespace QuarantineOperationsLib
             {
                 throw new InvalidDataException(string.Format("Quarantine path '{0}' is outside of '{1}'", quarantinePath, quarantineDir));
             }
-            if (!IsUnderFolder(originalPath, importedQuarantineFilesResorePath))
+            if (!IsUnderFolder(originalPath, importedQuarantineFilesRestorePath))
             {
-                throw new InvalidDataException(string.Format("Restore path '{0}' is outside of '{1}'", originalPath, importedQuarantineFilesResorePath));
+                throw new InvalidDataException(string.Format("Restore path '{0}' is outside of '{1}'", originalPath, importedQuarantineFilesRestorePath));
             }
 
             metadata.QuarantinePath = quarantinePath;

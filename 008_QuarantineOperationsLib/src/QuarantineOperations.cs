@@ -498,12 +498,12 @@ namespace QuarantineOperationsLib
         private FileMetadata GetMetadata(FileSecurity fileSecurity, ClientIdentifier clientId,
             HashDetails md5AndSha)
         {
-            var infoFile = FileSecurityConverter.ToFileSecurityInfo(fileSecurity);
+            var securityInfo = FileSecurityConverter.ToFileSecurityInfo(fileSecurity);
             var quarantineFileName = Guid.NewGuid().ToString();
             var info = new FileMetadata
             {
-                InheritsAccess = infoFile.InheritDACL,
-                InheritsAudit = infoFile.InheritSACL,
+                InheritsAccess = securityInfo.InheritDACL,
+                InheritsAudit = securityInfo.InheritSACL,
                 IsFileStream = _isFileStream,
                 OriginalPath = _filePath,
                 QuarantineFileName = quarantineFileName,
@@ -515,7 +515,7 @@ namespace QuarantineOperationsLib
                 MD5HashString = md5AndSha.Md5,
                 SHAHashString = md5AndSha.Sha1,
                 MachineName = Environment.MachineName,
-                FileOwner = infoFile.Owner,
+                FileOwner = securityInfo.Owner,
                 Sddl = fileSecurity == null ? null : fileSecurity.GetSecurityDescriptorSddlForm(AccessControlSections.All)
             };
 
@@ -557,8 +557,7 @@ namespace QuarantineOperationsLib
                         // access to the share.
                         using (new ImpersonatorHelper())
                         {
-                            var currentFileMetadata = fileMetadata;
-	                     File.Copy(currentFileMetadata.QuarantinePath, Path.Combine(destinationPath, currentFileMetadata.QuarantineFileName), true);
+	                     File.Copy(fileMetadata.QuarantinePath, Path.Combine(destinationPath, fileMetadata.QuarantineFileName), true);
                         }
                     }
                 }
