@@ -38,7 +38,7 @@ namespace RemediationServiceLib
         /// Set only when resuming a request left in RebootRequired; it skips termination, backup and
         /// metadata so that only the delete step runs again.
         /// </summary>
-        bool isDeleteAtferReboot;
+        bool isDeleteAfterReboot;
         /// <summary>
         /// C'tor that is explicitly called when there is an unfinished request
         /// </summary>
@@ -117,7 +117,7 @@ namespace RemediationServiceLib
                 var flags = _fileContent != null ? QuarantineOperationsFlags.None : QuarantineOperationsFlags.RecalcHashes;
                 using (var quarantineOperation = new QuarantineOperations(_filePath, _fileContent, _hashDetails, flags))
                 {
-                    if (!isDeleteAtferReboot)
+                    if (!isDeleteAfterReboot)
                     {
                         FileMetadata metaData = null;
                         ClientIdentifier client = RequestIdHelper.GetClientFromRequestId(_requestInfo.RequestId);
@@ -183,7 +183,7 @@ namespace RemediationServiceLib
             // the request is marked Failed.
             if (request.Status ==RequestStatus.RebootRequired)
             {
-                isDeleteAtferReboot = true;
+                isDeleteAfterReboot = true;
                 using (new WowHelper(_filePath))
                 {
                     // Checked inside WowHelper so the existence test uses the same path view as
@@ -200,12 +200,11 @@ namespace RemediationServiceLib
         /// </summary>
         public RemediationDBLib.Quarantine MetadataToQuarantine(FileMetadata metadata)
         {
-            FileSecurityInfo fileSecurityInfo = null;
-            fileSecurityInfo = FileSecurityConverter.ToFileSecurityInfo(metadata.Sddl);
+            FileSecurityInfo fileSecurityInfo = FileSecurityConverter.ToFileSecurityInfo(metadata.Sddl);
             FileInfo info = new FileInfo(metadata.QuarantinePath);
             UInt64 quarantineFileSize = (UInt64)info.Length;
 
-            RemediationDBLib.Quarantine quarantine = new RemediationDBLib.Quarantine
+            return new RemediationDBLib.Quarantine
             {
                 RequestId = _requestInfo.RequestId,
                 ArchivePath = metadata.QuarantinePath,
@@ -217,8 +216,6 @@ namespace RemediationServiceLib
                 ClientID = metadata.ClientId,
                 MachineName = metadata.MachineName
             };
-
-            return quarantine;
         }
 
         public void SaveMetadata(FileMetadata metadata)

@@ -106,9 +106,7 @@ namespace RemediationServiceLib
                     // With the flag off, RestoreFile is passed false for overwrite, so it is asked
                     // not to replace an existing file at the target.
                     var overwrite = _flags.HasFlag(FileRestoreFlags.OverwriteIfExists);
-                    FileMetadata metadataForRestore;
-                    
-                    metadataForRestore = GetFileMetadataForRestore(quarantine);
+                    FileMetadata metadataForRestore = GetFileMetadataForRestore(quarantine);
                     quarantineOperation.RestoreFile(_filePath, metadataForRestore, overwrite);
                     TelemetryHelper.Instance.SetFileMetadata(metadataForRestore);
 
@@ -116,8 +114,8 @@ namespace RemediationServiceLib
                     {
                         // The archive is deleted only after a successful restore. An exception in
                         // RestoreFile skips both this delete and the id updates.
-                        var outputflePath = PathProvider.QuarantineFullPath(quarantine.ArchivePath);
-                        FileInfo info = new FileInfo(outputflePath);
+                        var archiveFullPath = PathProvider.QuarantineFullPath(quarantine.ArchivePath);
+                        FileInfo info = new FileInfo(archiveFullPath);
                         info.Delete();
                         quarantine.DeleteId = _requestInfo.RequestId;
                     }
@@ -140,10 +138,8 @@ namespace RemediationServiceLib
             var quarantineRequest = new QuarantineRequest();
             quarantineRequest.GetRequestById(quarantine.RequestId);
 
-            FileMetadata metaData;
             string fileName = PathProvider.QuarantineFullPath(quarantine.ArchivePath);
-            
-            metaData = ZipOperations.GetMetadata(fileName, SettingsPolicyProvider.Instance.SettingsPolicies.Settings.Password);
+            FileMetadata metaData = ZipOperations.GetMetadata(fileName, SettingsPolicyProvider.Instance.SettingsPolicies.Settings.Password);
 
             if (quarantineRequest.IsFileStream)
             {

@@ -35,10 +35,10 @@ namespace RemediationServiceLib.RequestsHandlers
         {
             _source.InfoFormat("ExecuteOperation called for id {0}", _requestInfo.RequestId);
 
-            Int64[] quarantineArr = RemediationDB.GetNotDeletedQuarantineList();
+            Int64[] quarantineIds = RemediationDB.GetNotDeletedQuarantineList();
             var failedQuarantinedIds = new List<Int64>();
 
-            foreach (var quarantineId in quarantineArr)
+            foreach (var quarantineId in quarantineIds)
             {
                 _quarantineId = quarantineId;
                 try
@@ -56,7 +56,7 @@ namespace RemediationServiceLib.RequestsHandlers
             // list throws nothing and completes successfully.
             if (failedQuarantinedIds.Count != 0)
             {
-                if (quarantineArr.Count() == failedQuarantinedIds.Count)
+                if (quarantineIds.Count() == failedQuarantinedIds.Count)
                 {
                     throw new Exception("Failure deleting all quarantined files");
                 }
