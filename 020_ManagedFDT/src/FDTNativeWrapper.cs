@@ -65,7 +65,7 @@ namespace ManagedFDT
                               /**< file being downloaded */
                               uint total_size,
                               /**< total size of file */
-                              uint bytes_transfered,
+                              uint bytes_transferred,
                               /**< bytes downloaded at time of callback */
                               IntPtr opaque);
         /**< Opaque return value fed to callback function */
@@ -197,13 +197,11 @@ namespace ManagedFDT
             {
                 get
                 {
-                    string retval;
                     // The enum member name is the native attribute key, so renaming a
                     // DCFileProperties member changes which attribute is read.
                     IntPtr valueIntPtr = fwobj_get(fileObj, Enum.GetName(typeof(DCFileProperties), property));
                     // A missing attribute yields null instead of an empty string.
-                    retval = valueIntPtr == IntPtr.Zero ? null : Marshal.PtrToStringAnsi(valueIntPtr);
-                    return retval;
+                    return valueIntPtr == IntPtr.Zero ? null : Marshal.PtrToStringAnsi(valueIntPtr);
                 }
                 set
                 {
@@ -303,7 +301,7 @@ namespace ManagedFDT
             int result = FDT_set_opts(ref unmanagedFdtObj, 
                 (int) FDT_OPT.FDT_OPT_ASYNCH , /* synchronous operation */
                 Convert.ToInt32(false), 
-                0);
+                (int) FDT_OPT.FDT_OPT_EOL);
 
             if (result != (int) FDTStatus.FDT_OK)
             {
