@@ -6,10 +6,7 @@ namespace RemediationCommon
         {
             get
             {
-                string path = SettingsPolicyProvider.Instance.SettingsPolicies.Settings.DataDirectory;
-
-                return path;
-                
+                return SettingsPolicyProvider.Instance.SettingsPolicies.Settings.DataDirectory;
             }
         }
 

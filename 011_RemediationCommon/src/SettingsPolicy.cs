@@ -68,7 +68,7 @@ namespace RemediationCommon
     [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://schema.checkpoint.com/policy/v1/")]
     public class EFRPolicyRemediationPolicyQuarantinePolicy
     {
-        private long maxQuarantineSizeField;
+        private long maxQuarantineSizeBytesField;
 
         private string folderToRestoreImportedFilesField;
 
@@ -88,11 +88,11 @@ namespace RemediationCommon
         {
             get
             {
-                return maxQuarantineSizeField != default(long) ? maxQuarantineSizeField : maxQuarantineSizeMBField*1024*1024;
+                return maxQuarantineSizeBytesField != default(long) ? maxQuarantineSizeBytesField : maxQuarantineSizeMBField*1024*1024;
             }
             set
             {
-                this.maxQuarantineSizeField = value;
+                this.maxQuarantineSizeBytesField = value;
             }
         }
 
@@ -425,7 +425,7 @@ namespace RemediationCommon
 
         private string logConfigurationFileField;
 
-        private string folderToRestoreFileStreams;
+        private string folderToRestoreFileStreamsField;
 
         private string dataDirectoryField;
 
@@ -449,11 +449,11 @@ namespace RemediationCommon
         {
             get
             {
-                return folderToRestoreFileStreams != null ? Environment.ExpandEnvironmentVariables(this.folderToRestoreFileStreams) : folderToRestoreFileStreams;
+                return folderToRestoreFileStreamsField != null ? Environment.ExpandEnvironmentVariables(this.folderToRestoreFileStreamsField) : folderToRestoreFileStreamsField;
             }
             set
             {
-                this.folderToRestoreFileStreams = value;
+                this.folderToRestoreFileStreamsField = value;
             }
         }
 
@@ -535,7 +535,7 @@ namespace RemediationCommon
         public void StartFetchPolicy()
         {
             CallbackLogManager.Instance.Info(_source, "Try fetching policies");
-            var Task = System.Threading.Tasks.Task.Run(() =>
+            Task.Run(() =>
                 {
                     return FetchPolicies();
                 });            

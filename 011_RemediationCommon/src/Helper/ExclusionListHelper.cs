@@ -45,20 +45,20 @@ namespace RemediationCommon.Helper
       List<EFRPolicyRemediationPolicyEntryExcludedItem> items;
       if (_serverItems.TryGetValue(policyType, out items))
       {
-        foreach (var t in items)
+        foreach (var item in items)
         {
           // Patterns that match everything are dropped so a single policy entry cannot exclude
           // every file and process.
-          if (WildcardHelper.IsPatternMatchAll(t.Value) || !WildcardHelper.IsValidPattern(t.Value))
+          if (WildcardHelper.IsPatternMatchAll(item.Value) || !WildcardHelper.IsValidPattern(item.Value))
           {
             CallbackLogManager.Instance.WarnFormat(_source, "pattern '{0}' with type='{1}' and avoidTerminateProcess='{2}' is not valid and is not included",
-                t.Value, policyType, t.AvoidTerminateProcess);
+                item.Value, policyType, item.AvoidTerminateProcess);
           }
           else
           {
             CallbackLogManager.Instance.DebugFormat(_source, "pattern '{0}' with type='{1}' and avoidTerminateProcess='{2}' is added to the exclusions",
-                t.Value, policyType, t.AvoidTerminateProcess);
-            _exclusions.Add(new RemediationExclusion(t.Value, t.AvoidTerminateProcess, exclusionType, options)); 
+                item.Value, policyType, item.AvoidTerminateProcess);
+            _exclusions.Add(new RemediationExclusion(item.Value, item.AvoidTerminateProcess, exclusionType, options)); 
           }
         }
       }
@@ -83,14 +83,14 @@ namespace RemediationCommon.Helper
 
           var exclusionPolicyXmlNode = new XmlDocument();
           exclusionPolicyXmlNode.LoadXml(xmlExclusionPolicy);
-          var m = XMLHelper.XMLDeserializeObject<EFRPolicyRemediationPolicy>(exclusionPolicyXmlNode.OuterXml);
-          _serverItems = m.ExclusionList.ToDictionary(entry => entry.ListType, entry => entry.ExcludedItemList.ToList());
+          var remediationPolicy = XMLHelper.XMLDeserializeObject<EFRPolicyRemediationPolicy>(exclusionPolicyXmlNode.OuterXml);
+          _serverItems = remediationPolicy.ExclusionList.ToDictionary(entry => entry.ListType, entry => entry.ExcludedItemList.ToList());
 
           // Clearing happens only after the new policy has parsed, so a malformed document leaves
           // the old list intact.
           ClearExclusions();
           FillExclusionList(EFRPolicyRemediationPolicyEntryListType.MD5, ExclusionType.Hash, RegexOptions.IgnoreCase);
-          // SHA1 entries are stored with the Md5 type, so both hash kinds are matched by the
+          // SHA1 entries are stored with the Hash type, as MD5 ones are, so both are matched by the
           // single hash check below.
           FillExclusionList(EFRPolicyRemediationPolicyEntryListType.SHA1, ExclusionType.Hash, RegexOptions.IgnoreCase);
           FillExclusionList(EFRPolicyRemediationPolicyEntryListType.Folder, ExclusionType.Folder, RegexOptions.IgnoreCase);
@@ -108,17 +108,17 @@ namespace RemediationCommon.Helper
       }
     }
 
-    private bool MatchProcess(ExclusionType type, params string[] objects)
+    private bool MatchProcess(ExclusionType type, params string[] values)
     {
-      foreach (var obj in objects)
+      foreach (var value in values)
       {
         // type may combine several flags; an exclusion is tried when its own type is among them
         // and it avoids terminating the process.
         foreach (var ex in _exclusions.Where(ex => type.HasFlag(ex.Type) && ex.AvoidTerminateProcess))
         {
-          if (ex.Match(obj).Success)
+          if (ex.Match(value).Success)
           {
-            CallbackLogManager.Instance.DebugFormat(_source, "MatchProcess - pattern='{0}' with type='{1}' matches '{2}'", ex.Pattern, ex.Type, obj);
+            CallbackLogManager.Instance.DebugFormat(_source, "MatchProcess - pattern='{0}' with type='{1}' matches '{2}'", ex.Pattern, ex.Type, value);
             return true;
           }
         }
@@ -158,15 +158,15 @@ namespace RemediationCommon.Helper
       }
     }
 
-    private bool MatchFile(ExclusionType type, params string[] objects)
+    private bool MatchFile(ExclusionType type, params string[] values)
     {
-      foreach (var obj in objects)
+      foreach (var value in values)
       {
         foreach (var ex in _exclusions.Where(ex => type.HasFlag(ex.Type)))
         {
-          if (ex.Match(obj).Success)
+          if (ex.Match(value).Success)
           {
-            CallbackLogManager.Instance.DebugFormat(_source, "MatchFile - pattern='{0}' with type='{1}' matches '{2}'", ex.Pattern, ex.Type, obj);
+            CallbackLogManager.Instance.DebugFormat(_source, "MatchFile - pattern='{0}' with type='{1}' matches '{2}'", ex.Pattern, ex.Type, value);
             return true;
           }
         }

@@ -58,8 +58,8 @@ namespace RemediationCommon.Helper
         {
             try
             {
-                var certificateResult = _FRService.GetSignerCategory(name);
-                return certificateResult == CertificateCategory.Good || certificateResult == CertificateCategory.GoodRoot;
+                var signerCategory = _FRService.GetSignerCategory(name);
+                return signerCategory == CertificateCategory.Good || signerCategory == CertificateCategory.GoodRoot;
             }
             catch (Exception e)
             {

@@ -28,10 +28,10 @@ namespace RemediationCommon.Helper
 
         public static DateTime? GetLastStatisticsSendTime()
         {
-            object minutesFromJan1_1970 = ValteTra.Helper.RegistryHelper.GetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false), @"WeldeVel\Endpoint Security\Remediation", "IncidentStatisticsLastUpdate");
-            if (minutesFromJan1_1970 != null)
+            object minutesSinceMinValue = ValteTra.Helper.RegistryHelper.GetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false), @"WeldeVel\Endpoint Security\Remediation", "IncidentStatisticsLastUpdate");
+            if (minutesSinceMinValue != null)
             {
-                return (DateTime.MinValue.AddMinutes((int)minutesFromJan1_1970));            
+                return (DateTime.MinValue.AddMinutes((int)minutesSinceMinValue));            
             }
             return null;
         }
@@ -72,8 +72,8 @@ namespace RemediationCommon.Helper
 
         public static string GetTPCommonLibraryPath(string libraryName)
         {
-            string remediationProPath = EPNetAssemblyResolver.Paths.TPCommonDirectory;
-            return Path.Combine(remediationProPath, libraryName);
+            string tpCommonDirectory = EPNetAssemblyResolver.Paths.TPCommonDirectory;
+            return Path.Combine(tpCommonDirectory, libraryName);
         }
     }
 }

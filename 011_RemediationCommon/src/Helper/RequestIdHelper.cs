@@ -20,7 +20,7 @@ namespace RemediationCommon.Helper
 
         public static ClientIdentifier GetClientFromRequestId(long requestId)
         {
-            return (ClientIdentifier)(int)(requestId >> 56);
+            return (ClientIdentifier)(requestId >> 56);
         }
 
         public static DateTime GetTimeFromRequestId(long requestId)

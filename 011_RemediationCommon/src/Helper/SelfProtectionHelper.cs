@@ -45,8 +45,8 @@ namespace RemediationCommon.Helper
             try
             {
                 FillSpecialFolder();
-                XmlDocument vscoonfig = LoadVsconfigXml();
-                _nodes = ParseSelfProtectionPathes(vscoonfig);
+                XmlDocument vsconfig = LoadVsconfigXml();
+                _nodes = ParseSelfProtectionPaths(vsconfig);
                 GetSelfProtectionFolders();
             }
             catch(Exception e)
@@ -111,19 +111,19 @@ namespace RemediationCommon.Helper
         {
             try
             {
-                string s2 = "";
+                string configText = "";
                 string vscfgFileName = DAFWrapper.GetSelfProtectionFileName();
 
                 using (new WowHelper(vscfgFileName))
                 {
-                    s2 = File.ReadAllText(vscfgFileName);
+                    configText = File.ReadAllText(vscfgFileName);
                 }
 
-                s2 = s2.Substring(s2.IndexOf("<?xml "));
+                configText = configText.Substring(configText.IndexOf("<?xml "));
 
                 XmlDocument vsconfig = new XmlDocument();
                 vsconfig.XmlResolver = null;
-                vsconfig.LoadXml(s2);
+                vsconfig.LoadXml(configText);
 
                 return vsconfig;
             }
@@ -133,10 +133,10 @@ namespace RemediationCommon.Helper
             }
         }
 
-        private XmlNodeList ParseSelfProtectionPathes(XmlDocument vscoonfig)
+        private XmlNodeList ParseSelfProtectionPaths(XmlDocument vsconfig)
         {
-            XmlNode s2 = vscoonfig.DocumentElement;
-            return s2.SelectNodes("//rulegroup[@name=\"protourfiles\"]/ruleentry[@allow=\"false\"]/itementry[@param=\"filename\" or @param=\"path\"]");
+            XmlNode root = vsconfig.DocumentElement;
+            return root.SelectNodes("//rulegroup[@name=\"protourfiles\"]/ruleentry[@allow=\"false\"]/itementry[@param=\"filename\" or @param=\"path\"]");
         }     
 
         private bool IsDirectory(XmlNode node)

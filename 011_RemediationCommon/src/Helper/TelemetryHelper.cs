@@ -77,10 +77,10 @@ namespace RemediationCommon.Helper
 
         public void SetFileMetadata(FileMetadata fileMetadata)
         {
-            string serializedMeatadata;
-            if(JsonHelper.TrySerialize(fileMetadata, out serializedMeatadata, false))
+            string serializedMetadata;
+            if(JsonHelper.TrySerialize(fileMetadata, out serializedMetadata, false))
             {
-                Data.strField6 = serializedMeatadata;
+                Data.strField6 = serializedMetadata;
             }
         }
 

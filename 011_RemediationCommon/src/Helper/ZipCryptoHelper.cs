@@ -8,10 +8,10 @@ namespace RemediationCommon.Helper
 {
     public class ZipCryptoHelper
     {        
-        public static void DecryptAndExtract(string inputZipFile, string destZipFile,string entryName, string password)
+        public static void DecryptAndExtract(string inputZipFile, string destFile,string entryName, string password)
         {
             byte[] pass = ByteHelper.GetBytes(password);
-            Directory.CreateDirectory(Path.GetDirectoryName(destZipFile));
+            Directory.CreateDirectory(Path.GetDirectoryName(destFile));
 
             using (var zipFile = ZipFile.OpenRead(inputZipFile))
             {
@@ -23,7 +23,7 @@ namespace RemediationCommon.Helper
 
                 using (Stream decryptionStream = fileInZip.Open())
                 {
-                    using (FileStream unZippedStream = new FileStream(destZipFile, FileMode.Create))
+                    using (FileStream unZippedStream = new FileStream(destFile, FileMode.Create))
                     {
                         RijndaelManaged cryptoProvider = new RijndaelManaged();
                         using (var cryptoStream = new CryptoStream(decryptionStream, cryptoProvider.CreateDecryptor(pass, pass), CryptoStreamMode.Read))
