@@ -37,11 +37,11 @@ namespace SBASignatureUpdater
             }
         }
 
-        private static Assembly ResolveHandler(object o, ResolveEventArgs args)
+        private static Assembly ResolveHandler(object sender, ResolveEventArgs args)
         {
-            var ass = new AssemblyName(args.Name);
+            var assemblyName = new AssemblyName(args.Name);
 
-            var name = ass.Name;
+            var name = assemblyName.Name;
             // Looks for the missing assembly as a .dll in the updater's install directory, which
             // is read from the registry on every resolve.
             var path = Path.Combine(Path.GetDirectoryName(Paths.UpdaterPath), name + ".dll");

@@ -24,7 +24,7 @@ namespace SBASignatureUpdater.Helpers
 
         private object _lock = new object();
 
-        private Task _workerThread;
+        private Task _animationTask;
 
         private bool _cancelling;
 
@@ -46,8 +46,8 @@ namespace SBASignatureUpdater.Helpers
                 // one animation task writes at a time.
                 SetStatusForCurrentOperation();
                 _currentMessage = message;
-                _workerThread = new Task(() => DisplayMessageWithAnimation(message));
-                _workerThread.Start();
+                _animationTask = new Task(() => DisplayMessageWithAnimation(message));
+                _animationTask.Start();
                 System.Threading.Thread.Sleep(50); // Gives the task some time to start running
             }    
         }
@@ -126,13 +126,13 @@ namespace SBASignatureUpdater.Helpers
         /// </summary>
         private void StopCurrentOperation()
         {
-            if (_workerThread != null && !_workerThread.IsCompleted)
+            if (_animationTask != null && !_animationTask.IsCompleted)
             {
                 // The flag is read by the animation loop; Wait blocks until that loop sees it and
                 // exits.
                 _cancelling = true;
-                _workerThread.Wait();
-                _workerThread = null;
+                _animationTask.Wait();
+                _animationTask = null;
                 _cancelling = false;
             }
         }

@@ -5,7 +5,7 @@ namespace SBASignatureUpdater.Helpers
 {
     public class LogHelper
     {
-        #region Properies
+        #region Properties
 
         private string _logPath;
 

@@ -9,9 +9,9 @@ namespace SBASignatureUpdater.Helpers
 
         private const string _updaterInstallDirRegistryPath = @"WeldeVel\Endpoint Security\TPCommon\Updater";
 
-        private const string _updaterInstallDirRegistryName = @"UpdaterExecutePath";
+        private const string _updaterExecutePathRegistryName = @"UpdaterExecutePath";
 
-        private const string _updateVersionRegistryName = @"UpdaterVersion";
+        private const string _updaterVersionRegistryName = @"UpdaterVersion";
 
         #endregion
 
@@ -28,7 +28,7 @@ namespace SBASignatureUpdater.Helpers
                 // gives null, but a missing Software key throws here.
                 using (var software = OpenKey_Software_x86())
                 {
-                    return (string)software.GetValueByPath(_updaterInstallDirRegistryPath, _updaterInstallDirRegistryName);
+                    return (string)software.GetValueByPath(_updaterInstallDirRegistryPath, _updaterExecutePathRegistryName);
                 }
             }
         }
@@ -36,12 +36,11 @@ namespace SBASignatureUpdater.Helpers
         /// <summary>
         /// Gets the updater version value
         /// </summary>
-        public static string UpdaterDestination
+        public static string UpdaterVersion
         {
             get
             {
-                // Despite the property name, this reads the updater version value.
-                return (string)OpenKey_Software_x86().GetValueByPath(_updaterInstallDirRegistryPath, _updateVersionRegistryName);
+                return (string)OpenKey_Software_x86().GetValueByPath(_updaterInstallDirRegistryPath, _updaterVersionRegistryName);
             }
         }
 
@@ -79,7 +78,7 @@ namespace SBASignatureUpdater.Helpers
 
         #endregion
 
-        #region Extentions
+        #region Extensions
 
         /// <summary>
         /// Reads a value from the registry

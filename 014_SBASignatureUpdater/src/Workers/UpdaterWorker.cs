@@ -116,7 +116,7 @@ namespace SBASignatureUpdater.Workers
 
         private bool RunUpdater()
         {
-            _consoleHelper.DisplayInProgressMessage(string.Format("Running SBA signature updater, please wait"));
+            _consoleHelper.DisplayInProgressMessage("Running SBA signature updater, please wait");
 
             try
             {
@@ -148,7 +148,7 @@ namespace SBASignatureUpdater.Workers
             }
             catch 
             {
-                _consoleHelper.DisplayMessage(string.Format("Could not start the updater process, please make sure the ThreatEmulation blade is up and running."));
+                _consoleHelper.DisplayMessage("Could not start the updater process, please make sure the ThreatEmulation blade is up and running.");
             }
 
             return false;
