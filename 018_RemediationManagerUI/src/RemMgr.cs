@@ -76,7 +76,7 @@ namespace RemediationManagerUI
     public const string DisplayHiddenButtonsRegistryPath = @"WeldeVel\Endpoint Security\Remediation";
     public const string DisplayHiddenButtonsRegistryName = "DisplayHiddenButtons";
     private updateGridDS _dlgUpdateDS; //for calls to GridDataSource from background threads
-    upd _dlgUpdateStatus; //for calls to UpdateStatus from background threads
+    updateStatus _dlgUpdateStatus; //for calls to UpdateStatus from background threads
     /// <summary>
     /// The delegates are stored once so background threads can pass them to Invoke and marshal onto
     /// the UI thread.
@@ -90,7 +90,7 @@ namespace RemediationManagerUI
       _btnRefreshClick = btnRefresh_Click;
       _filters = new Dictionary<string, FilterValue>();
       _restoreSelector = new RestoreSelector();
-      _restoreSelector.RestoreFile += new EventHandler<TextArgs>(_restoreSelector_RestoreFileInSpecificDirectory);
+      _restoreSelector.RestoreFile += new EventHandler<TextArgs>(_restoreSelector_RestoreFile);
    }
 
     private delegate void updateButtonVisibility(Button button, bool isVisible);
@@ -318,7 +318,7 @@ namespace RemediationManagerUI
    /// An empty e.Text restores each file to its original location. Otherwise the file goes into
    /// folder e.Text under its original file name.
    /// </summary>
-   void _restoreSelector_RestoreFileInSpecificDirectory(object sender, TextArgs e)
+   void _restoreSelector_RestoreFile(object sender, TextArgs e)
    {
      lock (_locker)    //callbacks look the requests up under it
      foreach (DataGridViewRow r in grdQuarantineFiles.SelectedRows)
@@ -439,18 +439,18 @@ namespace RemediationManagerUI
           // thread.
           Application.DoEvents();
 
-          int numOfFiles = 1;
+          int fileNumber = 1;
           foreach (string file in remAction.Files)
           {
             try
             {
               // The percentage counts files already finished. For 4 files the bar shows 0, 25,
               // 50 and 75 before each import.
-              UpdateStatus(string.Format("Importing... {0}/{1} ({2})", numOfFiles, remAction.Files.Length, Path.GetFileName(file)), true, (numOfFiles - 1) * 100 / remAction.Files.Length);
-              numOfFiles++;
+              UpdateStatus(string.Format("Importing... {0}/{1} ({2})", fileNumber, remAction.Files.Length, Path.GetFileName(file)), true, (fileNumber - 1) * 100 / remAction.Files.Length);
+              fileNumber++;
               long id = _proxy.QuarantineImport(file);
 
-              Quarantine q = new Quarantine();
+              Quarantine q;
               _proxy.GetQuarantineById(id, out q);
               // Imported items are registered as Restore requests, so their callbacks show the
               // original file name. Only this is under _locker: the service notifies while it
@@ -511,7 +511,7 @@ namespace RemediationManagerUI
       UpdateStatus(status, false, 0);
     }
 
-    private delegate void upd(string status, bool showPct, int pct);
+    private delegate void updateStatus(string status, bool showPct, int pct);
 
     private void RemCallbackHandler(RequestInfo request)
     {
@@ -683,7 +683,7 @@ namespace RemediationManagerUI
           foreach (string s in _filters.Keys)
           {
             FilterValue fv;
-            fv = fv = _filters[s];
+            fv = _filters[s];
             switch (fv.FilterType)
             {
               case Filter.FilterTypes.Contains:
@@ -697,8 +697,7 @@ namespace RemediationManagerUI
                 break;
             }
           }
-          string filter_to_show = hintFilter.ToString();
-          MessageBox.Show("Active Filter:\r\n\r\n" + filter_to_show, "Table Filters", MessageBoxButtons.OK, MessageBoxIcon.Information);
+          MessageBox.Show("Active Filter:\r\n\r\n" + hintFilter.ToString(), "Table Filters", MessageBoxButtons.OK, MessageBoxIcon.Information);
           break;
       }
     }

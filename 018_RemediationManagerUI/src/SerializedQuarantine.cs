@@ -8,25 +8,25 @@ namespace RemediationManagerUI
     public class SerializedQuarantine
     {
 
-        private Quarantine Q;
+        private Quarantine _quarantine;
         
         public SerializedQuarantine(Quarantine q)
         {
-            Q = q;
+            _quarantine = q;
         }
 
-        public long Id { get { return Q.Id; } }
-        public ClientIdentifier ClientId { get { return Q.ClientId; } }
-        public string OriginalPath { get { return Q.OriginalPath; } }
+        public long Id { get { return _quarantine.Id; } }
+        public ClientIdentifier ClientId { get { return _quarantine.ClientId; } }
+        public string OriginalPath { get { return _quarantine.OriginalPath; } }
         public SerializedQuarantineStatus Status
         {
             get
             {
-                if (Q.DeleteId != null || Q.RestoreId != null)
+                if (_quarantine.DeleteId != null || _quarantine.RestoreId != null)
                 {
                     // A record carrying both ids reports Restored, so restore takes precedence
                     // over delete.
-                    return Q.RestoreId != null ? SerializedQuarantineStatus.Restored : SerializedQuarantineStatus.Deleted;
+                    return _quarantine.RestoreId != null ? SerializedQuarantineStatus.Restored : SerializedQuarantineStatus.Deleted;
                 }
                 else
                 {
@@ -38,13 +38,13 @@ namespace RemediationManagerUI
         /// Converted with ToLocalTime on every read, so the displayed time follows this machine's
         /// time zone.
         /// </summary>
-        public DateTime DateTime { get { return Q.DateTime.ToLocalTime(); } }
+        public DateTime DateTime { get { return _quarantine.DateTime.ToLocalTime(); } }
         /// <summary>
         /// Bytes become uppercase hex with the dashes removed, e.g. {0x0A, 0xFF} gives "0AFF".
         /// </summary>
-        public string MD5 { get { return BitConverter.ToString(Q.MD5).Replace("-", string.Empty); } }
-        public ulong Size { get { return Q.Size; } }
-        public string IncidentId { get { return Q.IncidentId; } }
+        public string MD5 { get { return BitConverter.ToString(_quarantine.MD5).Replace("-", string.Empty); } }
+        public ulong Size { get { return _quarantine.Size; } }
+        public string IncidentId { get { return _quarantine.IncidentId; } }
 
         public object[] GetPropArray()
         {
