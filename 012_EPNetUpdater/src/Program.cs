@@ -5,7 +5,6 @@ namespace EPNetUpdater
     using EPNetUpdater.Engine;
     using ValteTra.Helper;
     using ValteTra.Helper.Log;
-    using EpNetUpdater.Entities;
     using CommandLine;
     using System;
     using System.Reflection;
@@ -73,7 +72,7 @@ namespace EPNetUpdater
                 // later step throws.
                 Engine.Engine.Instance.GeneralErrorTelemetry(ExceptionErrorMessage.GetExceptionError(ex));
 
-                ((ValteTra.Core.LoggerBase)CallbackLogManager.Instance).ErrorFormat(_source, "An exception occurred in Main {0}", ex.ToString());
+                CallbackLogManager.Instance.ErrorFormat(_source, "An exception occurred in Main {0}", ex.ToString());
 
                 Engine.Engine.Instance.Stop(ErrorCode.ERROR, false);
             }

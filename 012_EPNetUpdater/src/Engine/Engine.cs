@@ -73,7 +73,7 @@ namespace EPNetUpdater.Engine
 		UpdateXml _resetUpdateDefinition;
 		string _currentUpdateVersion;
 		string _newUpdateVersion;
-		private WalReturnStatus _FinalDownloadResult;
+		private WalReturnStatus _finalDownloadResult;
 		#endregion
 
 		#region Singleton
@@ -113,7 +113,7 @@ namespace EPNetUpdater.Engine
 			_status = EngineStatus.Unknown;
 			_action = EngineAction.None;
 			_currentUpdateVersion = _newUpdateVersion = null;
-			_FinalDownloadResult = WalReturnStatus.NotRun;
+			_finalDownloadResult = WalReturnStatus.NotRun;
 			_relUpdateDefinition = null;
 			_comment = "";
 
@@ -128,8 +128,8 @@ namespace EPNetUpdater.Engine
 		private bool ShouldSkip(EPNetUpdater.Config.Constants.Product product)
 		{
 			var isImageProduct = product.GetEnumAttributeValue<ImageUpdateAttribute, bool>();
-			var isImageProductFinishSuccessfully = isImageProduct && !_settings.ImageUpdate;
-			return isImageProductFinishSuccessfully || (_productListToIgnore != null && _productListToIgnore.Contains(product));
+			var skipImageProduct = isImageProduct && !_settings.ImageUpdate;
+			return skipImageProduct || (_productListToIgnore != null && _productListToIgnore.Contains(product));
 		}
 
 		private void InitUpdate(string productVersion)
@@ -440,7 +440,6 @@ namespace EPNetUpdater.Engine
 				return false;
 			}
 
-			_settings = new EngineSettings();
 			// A key is required except in reset mode.
 			if (!ParserHelper.ParseCmdArgs(args, out _settings) || (!_settings.Reset && string.IsNullOrWhiteSpace(_settings.CertificateKey)))
 			{
@@ -479,13 +478,13 @@ namespace EPNetUpdater.Engine
 		/// Invalid names are logged and skipped, and the valid ones are still added; the result is
 		/// false when any name was invalid.
 		/// </summary>
-		public bool ParseIgnoreList(string IgnoreList, out List<EPNetUpdater.Config.Constants.Product> productListToIgnore)
+		public bool ParseIgnoreList(string ignoreList, out List<EPNetUpdater.Config.Constants.Product> productListToIgnore)
 		{
 			bool returnValue = true;
-			string[] productListOfIgnores = IgnoreList.Split(',');
+			string[] productNames = ignoreList.Split(',');
 			productListToIgnore = new List<EPNetUpdater.Config.Constants.Product>();
 			EPNetUpdater.Config.Constants.Product result;
-			foreach (var product in productListOfIgnores)
+			foreach (var product in productNames)
 			{
 				if (!EnumHelper.TryParse<EPNetUpdater.Config.Constants.Product>(product.ToUpper(), out result))
 				{
@@ -574,13 +573,13 @@ namespace EPNetUpdater.Engine
 				new WqlEventQuery(string.Format("SELECT * FROM Win32_ProcessStopTrace WHERE ProcessID = {0}", targetProcess[0].Id)));
 
 			// Watch the watcher and get its notification
-			_epwdWatcher.EventArrived += new EventArrivedEventHandler(stopWatch_EventArrived);
+			_epwdWatcher.EventArrived += new EventArrivedEventHandler(EpwdWatcher_EventArrived);
 
 			// Start the watcher and wait for events
 			_epwdWatcher.Start();
 		}
 
-		private void stopWatch_EventArrived(object sender, EventArrivedEventArgs e)
+		private void EpwdWatcher_EventArrived(object sender, EventArrivedEventArgs e)
 		{
 			OnEpwdStopped(e.NewEvent.Properties["ProcessName"].Value.ToString());
 		}
@@ -1003,12 +1002,12 @@ namespace EPNetUpdater.Engine
 
 			_telemetryStatus.IsReset = _settings.Reset;
 
-			if (!string.IsNullOrEmpty(_settings.replaceUpdaterOutputCode))
+			if (!string.IsNullOrEmpty(_settings.ReplaceUpdaterOutputCode))
 			{
 				// Only "0" and "1" are copied into telemetry; any other code is left out.
-				if (_settings.replaceUpdaterOutputCode == "0" || _settings.replaceUpdaterOutputCode == "1")
+				if (_settings.ReplaceUpdaterOutputCode == "0" || _settings.ReplaceUpdaterOutputCode == "1")
 				{
-					_telemetryStatus.ReplaceUpdaterReturnCode = int.Parse(_settings.replaceUpdaterOutputCode);
+					_telemetryStatus.ReplaceUpdaterReturnCode = int.Parse(_settings.ReplaceUpdaterOutputCode);
 				}
 			}
 
@@ -1032,15 +1031,15 @@ namespace EPNetUpdater.Engine
 		//this is when the telemetry is off, we report a ping
 		private void PostPingTelemetry()
 		{
-			var ut = new UpdaterOperationResult();
-			ut.IsReset = _settings.Reset;
-			ut.CertificateKey = _settings.CertificateKey;
-			ut.UpdaterTag = _settings.ProductVersion;
-			ut.IsTelemetryOn = false;
-			ut.GeneralErrorMessage = "Telemetry is off";
+			var pingStatus = new UpdaterOperationResult();
+			pingStatus.IsReset = _settings.Reset;
+			pingStatus.CertificateKey = _settings.CertificateKey;
+			pingStatus.UpdaterTag = _settings.ProductVersion;
+			pingStatus.IsTelemetryOn = false;
+			pingStatus.GeneralErrorMessage = "Telemetry is off";
 
 			string json;
-			if (JsonHelper.TrySerialize(ut, out json, false))
+			if (JsonHelper.TrySerialize(pingStatus, out json, false))
 			{
 				CallbackLogManager.Instance.Info(_source, json);
 				Telemetry.EPTelemetry.Instance.PostSplitStringTelemetry(json, TelemetryInformation.ExecutionStatusNew);
@@ -1107,7 +1106,7 @@ namespace EPNetUpdater.Engine
 			var pi = new ProductInfo
 			{
 				ProductDisplayName = _product.GetEnumDescription(),
-				FinalDownloadResult = _FinalDownloadResult.ToSafeString(),
+				FinalDownloadResult = _finalDownloadResult.ToSafeString(),
 				CurrentUpdateVersion = _currentUpdateVersion,
 				NewUpdateVersion = _newUpdateVersion
 			};
@@ -1131,7 +1130,7 @@ namespace EPNetUpdater.Engine
 			_comment = "";
 			try
 			{
-				if (!string.IsNullOrEmpty(_settings.replaceUpdaterOutputCode))
+				if (!string.IsNullOrEmpty(_settings.ReplaceUpdaterOutputCode))
 				{
 					HandleReplaceUpdaterExecution();
 				}
@@ -1226,19 +1225,19 @@ namespace EPNetUpdater.Engine
 
 		private bool DownloadABSignatures()
 		{
-			_FinalDownloadResult = WalReturnStatus.Failure;
-			ABSignatureDownloader absignatureDownloader = new ABSignatureDownloader();
-			absignatureDownloader.GetRemotePackageMetadata();
-			if (absignatureDownloader.IsUptoDate())
+			_finalDownloadResult = WalReturnStatus.Failure;
+			ABSignatureDownloader abSignatureDownloader = new ABSignatureDownloader();
+			abSignatureDownloader.GetRemotePackageMetadata();
+			if (abSignatureDownloader.IsUpToDate())
 			{
-				_FinalDownloadResult = WalReturnStatus.UpToDate;
+				_finalDownloadResult = WalReturnStatus.UpToDate;
 				HandleDefinitionUpToDate();
 				return false;
 			}
 
-			_newUpdateVersion = absignatureDownloader.SignatureVersion;
-			_relUpdateDefinition = absignatureDownloader.Download();
-			_FinalDownloadResult = WalReturnStatus.Success;
+			_newUpdateVersion = abSignatureDownloader.SignatureVersion;
+			_relUpdateDefinition = abSignatureDownloader.Download();
+			_finalDownloadResult = WalReturnStatus.Success;
 			return true;
 		}
 
@@ -1285,7 +1284,7 @@ namespace EPNetUpdater.Engine
 			// always run, so both WAL results reach telemetry.
 			if (statusFDT == WalReturnStatus.Success)
 			{
-				_FinalDownloadResult = WalReturnStatus.Success;
+				_finalDownloadResult = WalReturnStatus.Success;
 				ConfigurationManager.Instance.ChangeDownloadDirectory(_walManagerFDT.GetWalDirectory());
 				return true;
 			}
@@ -1293,7 +1292,7 @@ namespace EPNetUpdater.Engine
 			{
 				if (statusDC == WalReturnStatus.Success)
 				{
-					_FinalDownloadResult = WalReturnStatus.Success;
+					_finalDownloadResult = WalReturnStatus.Success;
 					ConfigurationManager.Instance.ChangeDownloadDirectory(_walManagerDC.GetWalDirectory());
 					return true;
 				}
@@ -1304,21 +1303,21 @@ namespace EPNetUpdater.Engine
 			// is Failure.
 			if (statusDC == WalReturnStatus.UpToDate || statusFDT == WalReturnStatus.UpToDate)
 			{
-				_FinalDownloadResult = WalReturnStatus.UpToDate;
+				_finalDownloadResult = WalReturnStatus.UpToDate;
 				HandleDefinitionUpToDate();
 			}
 			else if (statusDC == WalReturnStatus.NothingToDownload || statusFDT == WalReturnStatus.NothingToDownload)
 			{
-				_FinalDownloadResult = WalReturnStatus.NothingToDownload;
+				_finalDownloadResult = WalReturnStatus.NothingToDownload;
 				HandleDefinitionEmpty();
 			}
 			else if (statusDC == statusFDT)
 			{
-				_FinalDownloadResult = statusDC;
+				_finalDownloadResult = statusDC;
 			}
 			else
 			{
-				_FinalDownloadResult = WalReturnStatus.Failure;
+				_finalDownloadResult = WalReturnStatus.Failure;
 			}
 
 			return false;
@@ -1417,8 +1416,8 @@ namespace EPNetUpdater.Engine
 
 		private bool WasProductUpdated()
 		{
-			string updateDefinitionFile = RegistryHelper.GetUpdateDefinitionVersion();
-			if (String.IsNullOrEmpty(updateDefinitionFile) || updateDefinitionFile == "0")
+			string updateVersion = RegistryHelper.GetUpdateDefinitionVersion();
+			if (String.IsNullOrEmpty(updateVersion) || updateVersion == "0")
 			{
 				return false;
 			}
@@ -1449,11 +1448,11 @@ namespace EPNetUpdater.Engine
 		}
 
 		/// <summary>
-		/// updateDef is set only when the result is Success; on every other path it stays null.
+		/// updateDefinitionPath is set only when the result is Success; on every other path it stays null.
 		/// </summary>
-		public WalReturn GetUpdateDefinition(WalManagerBase walMgr, out string updateDef)
+		public WalReturn GetUpdateDefinition(WalManagerBase walMgr, out string updateDefinitionPath)
 		{
-			updateDef = null;
+			updateDefinitionPath = null;
 			var res = walMgr.Init(_product.ToString(), _settings.CertificateKey, _settings.ProductVersion);
 			if (res.Status != WalReturnStatus.Success)
 			{
@@ -1470,18 +1469,18 @@ namespace EPNetUpdater.Engine
 				return res;
 			}
 
-			string updateDefPath = walMgr.GetDefinitionMetadataDownloadPath();
-			string updateDefName = Path.GetFileNameWithoutExtension(updateDefPath) + ".xml";
-			updateDef = Path.Combine(ConfigurationManager.Instance.WorkingDirectory, updateDefName);
+			string definitionCabPath = walMgr.GetDefinitionMetadataDownloadPath();
+			string updateDefName = Path.GetFileNameWithoutExtension(definitionCabPath) + ".xml";
+			updateDefinitionPath = Path.Combine(ConfigurationManager.Instance.WorkingDirectory, updateDefName);
 
 			// The definition file inside the cab must match the cab's own base name, for example
 			// X.cab must contain X.xml.
-			if (!CabHelper.Exist(updateDefPath, updateDefName))
+			if (!CabHelper.Exist(definitionCabPath, updateDefName))
 			{
 				_status = EngineStatus.Failed;
 				return new WalReturn(WalReturnStatus.Failure, "Unable to get update definition, " + updateDefName + " doesn't exist in cab file");
 			}
-			CabHelper.Unpack(updateDefPath, ConfigurationManager.Instance.WorkingDirectory);
+			CabHelper.Unpack(definitionCabPath, ConfigurationManager.Instance.WorkingDirectory);
 
 			return new WalReturn(WalReturnStatus.Success, null);
 		}
@@ -1541,7 +1540,7 @@ namespace EPNetUpdater.Engine
 		/// </summary>
 		private void HandleReplaceUpdaterExecution()
 		{
-			CallbackLogManager.Instance.DebugFormat(_source, "Handeling Replace updater responce {0}", this._settings.replaceUpdaterOutputCode.ToLower());
+			CallbackLogManager.Instance.DebugFormat(_source, "Handeling Replace updater responce {0}", this._settings.ReplaceUpdaterOutputCode.ToLower());
 
 			_relUpdateDefinition = XMLHelper.GetRelUpdateDefinition();
 
@@ -1553,7 +1552,7 @@ namespace EPNetUpdater.Engine
 			ScManager.Instance.Init(_relUpdateDefinition);
 			ScManager.Instance.StartRelevantServices();
 
-			if (_settings.replaceUpdaterOutputCode.ToLower() != ErrorCode.SUCCESS.ToString().ToLower())
+			if (_settings.ReplaceUpdaterOutputCode.ToLower() != ErrorCode.SUCCESS.ToString().ToLower())
 			{
 				throw new Exception("EpNetReplaceUpdater.exe returnd error code: Failed");
 			}

@@ -1,4 +1,4 @@
-namespace EpNetUpdater.Entities
+namespace EPNetUpdater.Entities
 {
     using System;
     using System.Collections.Generic;

@@ -15,7 +15,7 @@ namespace EPNetUpdater.Entities
         public List<ArchiveXml> Archives { get; set; } = new List<ArchiveXml>();
 
         [XmlArrayItem("Registry", IsNullable = false)]
-        public List<RegistrysTaskXml> Registries { get; set; } = new List<RegistrysTaskXml>();
+        public List<RegistryTaskXml> Registries { get; set; } = new List<RegistryTaskXml>();
 
         public ArchiveXml GetUpdaterArchive()
         {

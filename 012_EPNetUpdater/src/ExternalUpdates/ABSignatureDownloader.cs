@@ -28,7 +28,7 @@ namespace EPNetUpdater.ExternalUpdates
             }
         }
 
-        public bool IsUptoDate()
+        public bool IsUpToDate()
         {
             return _metadata.Status == WalReturnStatus.UpToDate;
         }

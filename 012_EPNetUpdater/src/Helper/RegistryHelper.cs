@@ -52,7 +52,7 @@ namespace EPNetUpdater.Helper
 
         public static void SetStatus(EngineStatus status)
         {
-            ((LoggerBase)CallbackLogManager.Instance).InfoFormat(_source, "Application status for product {0}: {1}", _product.ToString(), status);
+            CallbackLogManager.Instance.InfoFormat(_source, "Application status for product {0}: {1}", _product.ToString(), status);
             // Stores the enum's string attribute rather than its name, so GetStatus must parse it
             // back through the same attribute mapping.
             ValteTra.Helper.RegistryHelper.SetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false, RegistryView.Default), Path.Combine("WeldeVel\\Endpoint Security\\TPCommon\\Updater", _productRoot), "Status", EnumHelper.GetEnumStringAttribute(status));
@@ -77,7 +77,7 @@ namespace EPNetUpdater.Helper
 
         public static void SetProductVersion(string version)
         {
-            ((LoggerBase)CallbackLogManager.Instance).DebugFormat(_source, "Product version set to: {0}", version);
+            CallbackLogManager.Instance.DebugFormat(_source, "Product version set to: {0}", version);
             ValteTra.Helper.RegistryHelper.SetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false, RegistryView.Default), Path.Combine("WeldeVel\\Endpoint Security\\TPCommon\\Updater", _productRoot), "ProductVersion", version);
         }
 
@@ -113,7 +113,7 @@ namespace EPNetUpdater.Helper
 
         public static void SetDefinitionVersion(string version)
         {
-            ((LoggerBase)CallbackLogManager.Instance).DebugFormat(_source, "Update version set to: {0}", version);
+            CallbackLogManager.Instance.DebugFormat(_source, "Update version set to: {0}", version);
             ValteTra.Helper.RegistryHelper.SetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false, RegistryView.Default), Path.Combine("WeldeVel\\Endpoint Security\\TPCommon\\Updater", _productRoot), "UpdateVersion", version);
         }
 
@@ -123,8 +123,7 @@ namespace EPNetUpdater.Helper
         /// </summary>
         public static string GetUpdateDefinitionVersion()
         {
-            string updateVersion = (string) ValteTra.Helper.RegistryHelper.GetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false, RegistryView.Default), Path.Combine("WeldeVel\\Endpoint Security\\TPCommon\\Updater", _productRoot), "UpdateVersion");
-            return updateVersion;
+            return (string) ValteTra.Helper.RegistryHelper.GetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false, RegistryView.Default), Path.Combine("WeldeVel\\Endpoint Security\\TPCommon\\Updater", _productRoot), "UpdateVersion");
         }
 
         /// <summary>
@@ -132,8 +131,7 @@ namespace EPNetUpdater.Helper
         /// </summary>
         public static string GetLastWorkingProxy()
         {
-            string proxy = (string) ValteTra.Helper.RegistryHelper.GetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false, RegistryView.Default), "WeldeVel\\Endpoint Security\\TPCommon\\Updater", "LastWorkingProxy");
-            return proxy;
+            return (string) ValteTra.Helper.RegistryHelper.GetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false, RegistryView.Default), "WeldeVel\\Endpoint Security\\TPCommon\\Updater", "LastWorkingProxy");
         }
 
         public static void SetLastWorkingProxy(string proxy)
@@ -153,31 +151,31 @@ namespace EPNetUpdater.Helper
         /// One string carries both a time and the blade mask; a null or empty value is only shown
         /// as "None" in the log and is written as given.
         /// </summary>
-        public static void SetBladeMask(string timeAndbladesMask)
+        public static void SetBladeMask(string timeAndBladesMask)
         {
-            ((LoggerBase)CallbackLogManager.Instance).DebugFormat(_source, "Set SBA BladeMask and time to: {0}", string.IsNullOrEmpty(timeAndbladesMask) ? "None" : timeAndbladesMask);
-            ValteTra.Helper.RegistryHelper.SetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false, RegistryView.Default), "WeldeVel\\Endpoint Security\\TPCommon\\Updater", "UpdatingBlades", timeAndbladesMask);
+            CallbackLogManager.Instance.DebugFormat(_source, "Set SBA BladeMask and time to: {0}", string.IsNullOrEmpty(timeAndBladesMask) ? "None" : timeAndBladesMask);
+            ValteTra.Helper.RegistryHelper.SetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false, RegistryView.Default), "WeldeVel\\Endpoint Security\\TPCommon\\Updater", "UpdatingBlades", timeAndBladesMask);
         }
 
         /// <summary>
         /// Only services that have a value under ServiceMsg are returned. Cleared entries hold an
         /// empty string, not null, so they still appear with an empty message.
         /// </summary>
-        public static Dictionary<string, string> GetServiceMsg(IEnumerable<string> servicesName)
+        public static Dictionary<string, string> GetServiceMsg(IEnumerable<string> serviceNames)
         {
-            ((LoggerBase)CallbackLogManager.Instance).DebugFormat(_source, "Getting services messages");
-            Dictionary<string, string> serviecesMsg = new Dictionary<string, string>();
-            foreach (string serviceName in servicesName)
+            CallbackLogManager.Instance.DebugFormat(_source, "Getting services messages");
+            Dictionary<string, string> servicesMsg = new Dictionary<string, string>();
+            foreach (string serviceName in serviceNames)
             {
                 string msg = (string) ValteTra.Helper.RegistryHelper.GetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false, RegistryView.Default), "WeldeVel\\Endpoint Security\\TPCommon\\Updater\\ServiceMsg", serviceName);
                 if(msg != null)
                 {
                     // Add throws on a duplicate key, so a service name repeated in the input
                     // raises an exception here.
-                    serviecesMsg.Add(serviceName, msg);
+                    servicesMsg.Add(serviceName, msg);
                 }
             }
-            return serviecesMsg;
+            return servicesMsg;
         }
 
         /// <summary>
@@ -186,7 +184,7 @@ namespace EPNetUpdater.Helper
         /// </summary>
         public static void ClearServiceMsg(IEnumerable<string> serviceNames)
         {
-            ((LoggerBase)CallbackLogManager.Instance).DebugFormat(_source, "Clearing old services messages");
+            CallbackLogManager.Instance.DebugFormat(_source, "Clearing old services messages");
             foreach (string serviceName in serviceNames)
             {
                 ValteTra.Helper.RegistryHelper.SetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false, RegistryView.Default), "WeldeVel\\Endpoint Security\\TPCommon\\Updater\\ServiceMsg", serviceName, string.Empty);
@@ -195,7 +193,7 @@ namespace EPNetUpdater.Helper
 
         public static void SendUpdaterMsg(string msg)
         {
-            ((LoggerBase)CallbackLogManager.Instance).DebugFormat(_source, "Set updater notification message: {0}", msg);
+            CallbackLogManager.Instance.DebugFormat(_source, "Set updater notification message: {0}", msg);
             ValteTra.Helper.RegistryHelper.SetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false, RegistryView.Default), "WeldeVel\\Endpoint Security\\TPCommon\\Updater\\UpdaterMsg", "Message", msg);
         }
 
@@ -205,7 +203,7 @@ namespace EPNetUpdater.Helper
         /// </summary>
         public static void NotifyTEAboutUpdaterExecution()
         {
-            ((LoggerBase)CallbackLogManager.Instance).InfoFormat(_source, "Setting updater execution path to {0}", Environment.ExpandEnvironmentVariables("%ProgramFiles%\\WeldeVel\\Endpoint Security\\TPCommon\\Updater\\Updater\\EPNetUpdater.exe"));
+            CallbackLogManager.Instance.InfoFormat(_source, "Setting updater execution path to {0}", Environment.ExpandEnvironmentVariables("%ProgramFiles%\\WeldeVel\\Endpoint Security\\TPCommon\\Updater\\Updater\\EPNetUpdater.exe"));
             ValteTra.Helper.RegistryHelper.SetValueByPath(ValteTra.Helper.RegistryHelper.OpenKey_Software_x86(false, RegistryView.Default), "WeldeVel\\Endpoint Security\\TPCommon\\Updater", "UpdaterExecutePath", Environment.ExpandEnvironmentVariables("%ProgramFiles%\\WeldeVel\\Endpoint Security\\TPCommon\\Updater\\Updater\\EPNetUpdater.exe"));
         }
     }

@@ -1,4 +1,3 @@
-using EpNetUpdater.Entities;
 using EPNetUpdater.Config;
 using EPNetUpdater.Entities;
 using ValteTra.Core;
@@ -53,7 +52,7 @@ namespace EPNetUpdater.Helper
             return true;
         }
 
-        public static bool ShouldExecute(RegistrysTaskXml taskXML)
+        public static bool ShouldExecute(RegistryTaskXml taskXML)
         {
             // A null result is treated as "value missing". Data of other types is compared as its text.
             var value = ut.RegistryHelper.GetValueByPath(ut.RegistryHelper.OpenKey_Software_x86(), taskXML.Key, taskXML.Value)?.ToString();
@@ -133,11 +132,11 @@ namespace EPNetUpdater.Helper
         {
             CallbackLogManager.Instance.Debug(_source, "Creating relevant update XML");
 
-            var updater = ut.XMLHelper.XMLDeserializeObject<UpdateXml>(xml);
+            var update = ut.XMLHelper.XMLDeserializeObject<UpdateXml>(xml);
 
             var newUpdate = new UpdateXml();
-            newUpdate.Archives = CreateRelArchives(updater.Archives);
-            newUpdate.Registries = CreateRelRegistrys(updater.Registries);
+            newUpdate.Archives = CreateRelArchives(update.Archives);
+            newUpdate.Registries = CreateRelRegistries(update.Registries);
 
             return newUpdate.ToString();
         }
@@ -203,20 +202,20 @@ namespace EPNetUpdater.Helper
             return newArchive;
         }
 
-        internal static List<RegistrysTaskXml> CreateRelRegistrys(List<RegistrysTaskXml> registrys)
+        internal static List<RegistryTaskXml> CreateRelRegistries(List<RegistryTaskXml> registries)
         {
-            List<RegistrysTaskXml> newRegistry = new List<RegistrysTaskXml>();
-            foreach (var registry in registrys)
+            List<RegistryTaskXml> newRegistries = new List<RegistryTaskXml>();
+            foreach (var registry in registries)
             {
                 if (XMLHelper.ShouldExecute(registry))
                 {
                     //save existing value
                     registry.BackupData = ut.RegistryHelper.GetValueByPath(ut.RegistryHelper.OpenKey_Software_x86(), registry.Key, registry.Value)?.ToString();
 
-                    newRegistry.Add(registry);
+                    newRegistries.Add(registry);
                 }
             }
-            return newRegistry;
+            return newRegistries;
         }
 
         /// <summary>
@@ -249,15 +248,13 @@ namespace EPNetUpdater.Helper
 
         internal static string CreateResXMLFile(string xml)
         {
-            var updater = ut.XMLHelper.XMLDeserializeObject<UpdateXml>(xml);
+            var update = ut.XMLHelper.XMLDeserializeObject<UpdateXml>(xml);
 
             var resetUpdate = new UpdateXml();
 
-            resetUpdate.Archives = new List<ArchiveXml>();
+            resetUpdate.Archives = CreateResArchives(update.Archives);
 
-            resetUpdate.Archives = CreateResArchives(updater.Archives);
-
-            resetUpdate.Registries = CreateResRegistrys(updater.Registries);
+            resetUpdate.Registries = CreateResRegistries(update.Registries);
 
             return resetUpdate.ToString();
         }
@@ -275,10 +272,10 @@ namespace EPNetUpdater.Helper
             regularArchive.Name = "resetUpdater.zip";
             regularArchive.SHA1 = string.Empty;
 
-            var updaterDependedArchive = new ArchiveXml();
-            updaterDependedArchive.Name = "resetReplaceUpdater.zip";
-            updaterDependedArchive.SHA1 = string.Empty;
-            updaterDependedArchive.UpdaterArchive = true;
+            var updaterArchive = new ArchiveXml();
+            updaterArchive.Name = "resetReplaceUpdater.zip";
+            updaterArchive.SHA1 = string.Empty;
+            updaterArchive.UpdaterArchive = true;
 
             foreach (var archive in archives)
             {
@@ -291,7 +288,7 @@ namespace EPNetUpdater.Helper
                         resTask.BackupPath = null;
                         resTask.SHA1 = null;
 
-                        updaterDependedArchive.Tasks.Add(resTask);
+                        updaterArchive.Tasks.Add(resTask);
                     }
                     continue;
                 }
@@ -337,7 +334,7 @@ namespace EPNetUpdater.Helper
             }
 
             newArchives.Add(regularArchive);
-            newArchives.Add(updaterDependedArchive);
+            newArchives.Add(updaterArchive);
 
             return newArchives;
         }
@@ -352,49 +349,49 @@ namespace EPNetUpdater.Helper
 
         /// <summary>
         /// Builds the undo tasks for registry entries from the BackupData captured in
-        /// CreateRelRegistrys. An add with no earlier data becomes a delete, a delete is re-added
+        /// CreateRelRegistries. An add with no earlier data becomes a delete, a delete is re-added
         /// with its old data, and an update restores the old data.
         /// </summary>
-        internal static List<RegistrysTaskXml> CreateResRegistrys(List<RegistrysTaskXml> registries)
+        internal static List<RegistryTaskXml> CreateResRegistries(List<RegistryTaskXml> registries)
         {
-            List<RegistrysTaskXml> newRegistry = new List<RegistrysTaskXml>();
+            List<RegistryTaskXml> newRegistries = new List<RegistryTaskXml>();
             foreach (var registry in registries)
             {
-                var newregistryTask = new RegistrysTaskXml();
-                newregistryTask.TaskAction = registry.TaskAction;
+                var newRegistryTask = new RegistryTaskXml();
+                newRegistryTask.TaskAction = registry.TaskAction;
 
                 switch (registry.TaskAction)
                 {
                     case TaskActionXml.Add:
                         if (String.IsNullOrEmpty(registry.BackupData))
                         {
-                            newregistryTask.TaskAction = TaskActionXml.Delete;
-                            newregistryTask.Data = null;
+                            newRegistryTask.TaskAction = TaskActionXml.Delete;
+                            newRegistryTask.Data = null;
                         }
                         else
                         {
-                            newregistryTask.Data = registry.BackupData;
+                            newRegistryTask.Data = registry.BackupData;
                         }
                         break;
                     case TaskActionXml.Delete:
-                        newregistryTask.TaskAction = TaskActionXml.Add;
-                        newregistryTask.Data = registry.BackupData;
+                        newRegistryTask.TaskAction = TaskActionXml.Add;
+                        newRegistryTask.Data = registry.BackupData;
                         break;
                     case TaskActionXml.Update:
-                        newregistryTask.Data = registry.BackupData;
+                        newRegistryTask.Data = registry.BackupData;
                         break;
                 }
 
-                newregistryTask.BackupData = null;
-                newregistryTask.Services = registry.Services;
-                newregistryTask.Key = registry.Key;
-                newregistryTask.Value = registry.Value;
-                newregistryTask.Type = registry.Type;
-                newregistryTask.Force = registry.Force;
+                newRegistryTask.BackupData = null;
+                newRegistryTask.Services = registry.Services;
+                newRegistryTask.Key = registry.Key;
+                newRegistryTask.Value = registry.Value;
+                newRegistryTask.Type = registry.Type;
+                newRegistryTask.Force = registry.Force;
 
-                newRegistry.Add(newregistryTask);
+                newRegistries.Add(newRegistryTask);
             }
-            return newRegistry;
+            return newRegistries;
         }
 
         internal static UpdateXml CreateResDefinition(string relevantUpdateDefPath)
@@ -565,9 +562,9 @@ namespace EPNetUpdater.Helper
             return msg;
         }
 
-        internal static bool IsEmpty(UpdateXml updater)
+        internal static bool IsEmpty(UpdateXml update)
         {
-            return updater.Registries.Count() == 0 && updater.Archives.Count() == 0;
+            return update.Registries.Count() == 0 && update.Archives.Count() == 0;
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ namespace EPNetUpdater.Parser
         public bool Reset { get; set; }
 
         [Option('o', "replaceUpdaterOutputCode", Required = false, MetaValue = "STRING")]
-        public string replaceUpdaterOutputCode { get; set; }
+        public string ReplaceUpdaterOutputCode { get; set; }
         
         /// <summary>
         /// A comma-separated list; this class does not split or check it.
@@ -73,7 +73,7 @@ namespace EPNetUpdater.Parser
         {
             // Includes the certificate key as plain text, so anything that logs this string
             // records the key.
-            return $"SendTelemetry={SendTelemetry}, CertificateKey={CertificateKey}, ProductVersion={ProductVersion}, Reset={Reset}, replaceUpdaterOutputCode={replaceUpdaterOutputCode} IgnoreList={IgnoreList} isE2={IsE2}";
+            return $"SendTelemetry={SendTelemetry}, CertificateKey={CertificateKey}, ProductVersion={ProductVersion}, Reset={Reset}, replaceUpdaterOutputCode={ReplaceUpdaterOutputCode} IgnoreList={IgnoreList} isE2={IsE2}";
         }
     }
 }

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using EPNetUpdater.Config;
 using EPNetUpdater.Entities;
-using EpNetUpdater.Entities;
 using EPNetUpdater.Helper;
 using ValteTra.Helper.Log;
 using ValteTra.Helper.Service;
@@ -34,7 +33,7 @@ namespace EPNetUpdater.ServicesManager
         /// </summary>
         private Dictionary<string, ServiceActionXml> _servicesAction = new Dictionary<string, ServiceActionXml>();
 
-        private bool _initiated;
+        private bool _initialized;
 
         public ExtendedServiceControllerCollection ServicesToRestart = new ExtendedServiceControllerCollection();
 
@@ -61,14 +60,14 @@ namespace EPNetUpdater.ServicesManager
         #region Public Functions
 
         /// <summary>
-        /// Runs once until Clear resets _initiated; a second call with a different update is
+        /// Runs once until Clear resets _initialized; a second call with a different update is
         /// ignored and keeps the first update's services.
         /// </summary>
         public void Init(UpdateXml update)
         {
-            if (_initiated)
+            if (_initialized)
                 return;
-            _initiated = true;
+            _initialized = true;
 
             CallbackLogManager.Instance.Debug(_source, $"Services manager Init");
             update.Archives.ForEach(archive =>
@@ -78,9 +77,9 @@ namespace EPNetUpdater.ServicesManager
                     CalcServiceAction(fileTask.Services);
                 });
             });
-            update.Registries.ForEach(Registry =>
+            update.Registries.ForEach(registry =>
             {
-                CalcServiceAction(Registry.Services);
+                CalcServiceAction(registry.Services);
             });
 
             // Must follow the collection loops above, because it turns the merged actions into the
@@ -101,7 +100,7 @@ namespace EPNetUpdater.ServicesManager
         {
             CallbackLogManager.Instance.Debug(_source, $"Clear services to restart/reload");
             _bladesMask = 0;
-            _initiated = false;
+            _initialized = false;
             _servicesAction.Clear();
             ServicesToRestart.Clear();
             ServicesToReload.Clear();
@@ -239,10 +238,10 @@ namespace EPNetUpdater.ServicesManager
                 }
                 if (pair.Value == ServiceActionXml.Restart)
                 {
-                    int cpstartst_bit = 0;
+                    int bladeBit = 0;
                     // A service missing from BladeMask adds 0 to the mask.
-                    Config.ConfigurationManager.Instance.BladeMask.TryGetValue(pair.Key, out cpstartst_bit);
-                   _bladesMask +=  cpstartst_bit;
+                    Config.ConfigurationManager.Instance.BladeMask.TryGetValue(pair.Key, out bladeBit);
+                   _bladesMask +=  bladeBit;
                     ServicesToRestart.Add(pair.Key);
                 }
                 else if (pair.Value == ServiceActionXml.Reload)
@@ -256,21 +255,21 @@ namespace EPNetUpdater.ServicesManager
         /// On duplicates the higher enum value wins, so the merge depends on the declared order of
         /// ServiceActionXml values.
         /// </summary>
-        private void CalcServiceAction(List<ServiceXml> servicesField)
+        private void CalcServiceAction(List<ServiceXml> services)
         {
-            foreach (ServiceXml originalServiceField in servicesField)
+            foreach (ServiceXml originalService in services)
             {
-                ServiceXml serviceField = GetServiceActionByIgnoreFlag(originalServiceField);
-                if (!_servicesAction.ContainsKey(serviceField.Name))
+                ServiceXml service = GetServiceActionByIgnoreFlag(originalService);
+                if (!_servicesAction.ContainsKey(service.Name))
                 {
-                    _servicesAction[serviceField.Name] = serviceField.ServiceAction;
+                    _servicesAction[service.Name] = service.ServiceAction;
                 }
                 else
                 {
-                    ServiceActionXml serviceAction = _servicesAction[serviceField.Name];
-                    if (serviceField.ServiceAction > serviceAction)
+                    ServiceActionXml serviceAction = _servicesAction[service.Name];
+                    if (service.ServiceAction > serviceAction)
                     {
-                        _servicesAction[serviceField.Name] = serviceField.ServiceAction;
+                        _servicesAction[service.Name] = service.ServiceAction;
                     }
                 }
             }
@@ -280,25 +279,25 @@ namespace EPNetUpdater.ServicesManager
         /// Turns Restart into Reload when IgnoreRestart is "true" in any letter case; this changes
         /// the passed object itself.
         /// </summary>
-        private ServiceXml GetServiceActionByIgnoreFlag(ServiceXml originalServiceField)
+        private ServiceXml GetServiceActionByIgnoreFlag(ServiceXml originalService)
         {
             try
             {
-                if (originalServiceField.ServiceAction != ServiceActionXml.Restart) return originalServiceField;
-                if (string.IsNullOrEmpty(originalServiceField.IgnoreRestart)) return originalServiceField;
-                if (originalServiceField.IgnoreRestart.ToLowerInvariant() != true.ToString().ToLowerInvariant())
-                    return originalServiceField;
+                if (originalService.ServiceAction != ServiceActionXml.Restart) return originalService;
+                if (string.IsNullOrEmpty(originalService.IgnoreRestart)) return originalService;
+                if (originalService.IgnoreRestart.ToLowerInvariant() != true.ToString().ToLowerInvariant())
+                    return originalService;
 
-                originalServiceField.ServiceAction = ServiceActionXml.Reload;
+                originalService.ServiceAction = ServiceActionXml.Reload;
                 CallbackLogManager.Instance.InfoFormat(_source, "Overwrite service: {0} action to: {1}",
-                    originalServiceField.Name, originalServiceField.ServiceAction.ToString());
+                    originalService.Name, originalService.ServiceAction.ToString());
             }
             catch (Exception ex)
             {
                 CallbackLogManager.Instance.ErrorFormat(_source,
                     "Exception occurred during GetServiceActionByIgnoreFlag, err: {0}", ex.ToString());
             }
-            return originalServiceField;
+            return originalService;
         }
 
         /// <summary>
@@ -325,23 +324,23 @@ namespace EPNetUpdater.ServicesManager
                                                         service, value);
                 // A reply must be exactly "<id>_<status>"; an ID containing '_' gives more than
                 // two tokens and is skipped.
-                string[] sValue = value.Split('_');
-                if (sValue.Length != 2)
+                string[] tokens = value.Split('_');
+                if (tokens.Length != 2)
                 {
                     CallbackLogManager.Instance.WarnFormat(_source,
-                                                           "Wrong message tokens lenght {0}", sValue.Length);
+                                                           "Wrong message tokens lenght {0}", tokens.Length);
                     continue;
                 }
 
-                string idValue = sValue[0];
-                string serviceValue = sValue[1];
+                string idValue = tokens[0];
+                string replyStatus = tokens[1];
                 if (_reloadMsg.ID.ToLower() != idValue.ToLower()) // we just want to use same ID (because the same Registry values)
                 {
                     CallbackLogManager.Instance.WarnFormat(_source,
                                                            "Wrong response ID {0}", idValue);
                     continue;
                 }
-                if (serviceValue.ToLower() == "failed")
+                if (replyStatus.ToLower() == "failed")
                 {
                     CallbackLogManager.Instance.ErrorFormat(_source,
                                                             "{0} failed to reload", service);
@@ -364,9 +363,9 @@ namespace EPNetUpdater.ServicesManager
     {
         public void Add(string serviceName)
         {
-            ExtendedServiceController _service = ExtendedServiceController.GetService(serviceName);
-            if (_service != null)
-                Add(_service);
+            ExtendedServiceController service = ExtendedServiceController.GetService(serviceName);
+            if (service != null)
+                Add(service);
         }
     }
 

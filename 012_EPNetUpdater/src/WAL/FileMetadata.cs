@@ -19,12 +19,8 @@ namespace EPNetUpdater.WAL
         [XmlRoot(ElementName = "Envelope", Namespace = "http://schemas.xmlsoap.org/soap/envelope/")]
         public class SOAPEnvelope
         {
-            /// <summary>
-            /// This binds the "soap" attribute in the envelope namespace to the property soapa, not
-            /// an attribute called soapa.
-            /// </summary>
             [XmlAttribute(AttributeName = "soap", Namespace = "http://schemas.xmlsoap.org/soap/envelope/")]
-            public string soapa { get; set; }
+            public string soap { get; set; }
 
             [XmlAttribute(AttributeName = "xsd", Namespace = "http://www.w3.org/2001/XMLSchema")]
             public string xsd { get; set; }

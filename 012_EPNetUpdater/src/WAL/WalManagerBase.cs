@@ -19,10 +19,10 @@ namespace EPNetUpdater.WAL
     {
         protected static Type _source;
         protected string _identifier;
-        protected string _WalDirectory;
+        protected string _walDirectory;
         protected WalReturn _returnStatus;
         protected string _product;
-        protected string _CK;
+        protected string _certificateKey;
         protected string _policyVersion;
         protected string _currentUpdateVersion;
         protected bool _bypassedProxy;
@@ -30,7 +30,7 @@ namespace EPNetUpdater.WAL
         #region protected methods
 
         /// <summary>
-        /// Every .zip or .tar.gz file anywhere under _WalDirectory must match the SHA1 of some
+        /// Every .zip or .tar.gz file anywhere under _walDirectory must match the SHA1 of some
         /// archive listed in the update, and one unmatched file fails the whole check. If no
         /// archives are found, the status is set to Success.
         /// </summary>
@@ -40,7 +40,7 @@ namespace EPNetUpdater.WAL
 
             string[] archiveExtensions = new[] { ".zip", ".tar.gz" };
 
-            var contentFiles = Directory.EnumerateFiles(_WalDirectory, "*.*", SearchOption.AllDirectories)
+            var contentFiles = Directory.EnumerateFiles(_walDirectory, "*.*", SearchOption.AllDirectories)
                                 .Where(fileName => archiveExtensions.Any(extension => fileName.EndsWith(extension, System.StringComparison.InvariantCultureIgnoreCase)));
 
             foreach (string filePath in contentFiles)
@@ -68,23 +68,23 @@ namespace EPNetUpdater.WAL
         /// Creates the per-identifier folder under the download directory. CreateDirectory does
         /// nothing if the folder already exists. The parameters are not used in this base version.
         /// </summary>
-        public virtual WalReturn Init(string product, string CK, string policyVersion)
+        public virtual WalReturn Init(string product, string certificateKey, string policyVersion)
         {
             try
             {
                 // The identifier becomes the folder name, so each manager works in its own folder,
                 // for example DownloadDirectory\abc for identifier "abc".
-                _WalDirectory = Path.Combine(ConfigurationManager.Instance.DownloadDirectory, _identifier);
+                _walDirectory = Path.Combine(ConfigurationManager.Instance.DownloadDirectory, _identifier);
 
-                CallbackLogManager.Instance.InfoFormat(_source, "Create folder {0}", this._WalDirectory);
+                CallbackLogManager.Instance.InfoFormat(_source, "Create folder {0}", this._walDirectory);
 
-                Directory.CreateDirectory(_WalDirectory);
+                Directory.CreateDirectory(_walDirectory);
                 this._returnStatus.Status = WalReturnStatus.Success;
                 this._returnStatus.StatusMessage = string.Empty;
             }
             catch (Exception ex)
             {
-                this._returnStatus = new WalReturn(WalReturnStatus.Failure, string.Format("CreateDirectory({0}) threw an exception: {1}", this._WalDirectory, ExceptionErrorMessage.GetExceptionError(ex)));
+                this._returnStatus = new WalReturn(WalReturnStatus.Failure, string.Format("CreateDirectory({0}) threw an exception: {1}", this._walDirectory, ExceptionErrorMessage.GetExceptionError(ex)));
             }
 
             return this._returnStatus;
@@ -128,7 +128,7 @@ namespace EPNetUpdater.WAL
 
         public string GetWalDirectory()
         {
-            return this._WalDirectory;
+            return this._walDirectory;
         }
 
         /// <summary>
@@ -161,8 +161,7 @@ namespace EPNetUpdater.WAL
                 return null;
             }
 
-            WalManagerOperationResult telemetryResult =
-                new WalManagerOperationResult
+            return new WalManagerOperationResult
                 {
                     WalManagerName = _identifier,
                     Status = _returnStatus.Status.ToString(),
@@ -170,8 +169,6 @@ namespace EPNetUpdater.WAL
                     Proxy = GetProxyDisplayString(),
                     BypassedProxy = _bypassedProxy
                 };
-
-            return telemetryResult;
         }
 
         /// <summary>

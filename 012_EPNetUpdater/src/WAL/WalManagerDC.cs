@@ -33,23 +33,20 @@ namespace EPNetUpdater.WAL
 
         }
 
-        public override WalReturn Init(string product, string CK, string policyVersion)
+        public override WalReturn Init(string product, string certificateKey, string policyVersion)
         {
             _source = typeof(WalManagerDC);
-            WalReturn wr = base.Init(product, CK, policyVersion);
+            WalReturn wr = base.Init(product, certificateKey, policyVersion);
             if (wr.Status != WalReturnStatus.Success)
             {
                 return wr;
             }
 
-
-            _source = typeof(WalManagerDC);
-
             CallbackLogManager.Instance.Debug(_source, "Wal manager DC Init");
 
             _dcUri = new Uri(ConfigurationManager.Instance.DCUri);
 
-            string soap = string.Format(@"<?xml version=""1.0"" encoding=""UTF-8""?><soapenv:Envelope xmlns:soapenv=""http://schemas.xmlsoap.org/soap/envelope/"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""><soapenv:Body><ns1:getMetaData userID=""{0}"" userPassword=""{1}"" client=""{2}"" stn=""0"" xmlns:ns1=""urn:downloadcenter""><ns1:MetaData><ns1:Product>{3}</ns1:Product><ns1:Version>{4}</ns1:Version><ns1:OS>Windows</ns1:OS><ns1:FileType></ns1:FileType><ns1:CertificateKey>{5}</ns1:CertificateKey></ns1:MetaData></ns1:getMetaData></soapenv:Body></soapenv:Envelope>", "", CryptoHelper.CalculateHMACMD5("YOUR_HMAC_KEY", CK), "YOUR_CLIENT_ID", product, policyVersion, CK);
+            string soap = string.Format(@"<?xml version=""1.0"" encoding=""UTF-8""?><soapenv:Envelope xmlns:soapenv=""http://schemas.xmlsoap.org/soap/envelope/"" xmlns:xsd=""http://www.w3.org/2001/XMLSchema"" xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance""><soapenv:Body><ns1:getMetaData userID=""{0}"" userPassword=""{1}"" client=""{2}"" stn=""0"" xmlns:ns1=""urn:downloadcenter""><ns1:MetaData><ns1:Product>{3}</ns1:Product><ns1:Version>{4}</ns1:Version><ns1:OS>Windows</ns1:OS><ns1:FileType></ns1:FileType><ns1:CertificateKey>{5}</ns1:CertificateKey></ns1:MetaData></ns1:getMetaData></soapenv:Body></soapenv:Envelope>", "", CryptoHelper.CalculateHMACMD5("YOUR_HMAC_KEY", certificateKey), "YOUR_CLIENT_ID", product, policyVersion, certificateKey);
 
             _proxy = ValteTra.Helper.ProxyHelper.GetDefaultUserProxy();
 
@@ -58,11 +55,11 @@ namespace EPNetUpdater.WAL
             List<KeyValuePair<string, string>> optionalHeader = new List<KeyValuePair<string, string>>();
             optionalHeader.Add(new KeyValuePair<string, string>("UserAgent", "FDT_LIBCURL"));
 
-            bool byPassed = false;
+            bool bypassed = false;
 
             try
             {
-                string response = HTTPHelperV40.ReadAsStringSync(HTTPHelperV40.PostSync(_dcUri, soap, out byPassed, null, _proxy, optionalHeader, null, bypassUpdaterProxy).Content);
+                string response = HTTPHelperV40.ReadAsStringSync(HTTPHelperV40.PostSync(_dcUri, soap, out bypassed, null, _proxy, optionalHeader, null, bypassUpdaterProxy).Content);
 
                 _fileMetadata = ValteTra.Helper.XMLHelper.XMLDeserializeObject<FileMetadata.SOAPEnvelope>(response);
 
@@ -88,7 +85,7 @@ namespace EPNetUpdater.WAL
             }
             finally
             {
-                _bypassedProxy = byPassed;
+                _bypassedProxy = bypassed;
             }
 
             return _returnStatus;
@@ -147,7 +144,7 @@ namespace EPNetUpdater.WAL
         public override WalReturn DownloadUpdateDefinition()
         {
             CallbackLogManager.Instance.DebugFormat(_source, "Starts to download update definition file: {0}", _fileInfo.FileName);
-            _fileInfo.DownloadedFilePath = Path.Combine(_WalDirectory, _fileInfo.FileName);
+            _fileInfo.DownloadedFilePath = Path.Combine(_walDirectory, _fileInfo.FileName);
             DownloadContent(_fileInfo);
 
             // Verify XML's validity and SHA1
@@ -168,10 +165,10 @@ namespace EPNetUpdater.WAL
                 return _returnStatus;
             }
 
-            foreach (var kvp in _fileInfos)
+            foreach (var fileInfo in _fileInfos)
             {
-                CallbackLogManager.Instance.DebugFormat(_source, "Starts to download update content file: {0}", kvp.FileName);
-                DownloadContent(kvp);
+                CallbackLogManager.Instance.DebugFormat(_source, "Starts to download update content file: {0}", fileInfo.FileName);
+                DownloadContent(fileInfo);
 
                 if (_returnStatus.Status != WalReturnStatus.Success)
                 {
@@ -187,18 +184,18 @@ namespace EPNetUpdater.WAL
 
         private void DownloadContent(FileInfo fileInfo)
         {
-            var localPath = Path.Combine(_WalDirectory, fileInfo.FileName);
+            var localPath = Path.Combine(_walDirectory, fileInfo.FileName);
             if (File.Exists(localPath))
             {
                 File.Delete(localPath);
             }
 
-            bool byPassed = false;
+            bool bypassed = false;
 
             try
             {
-                System.IO.Stream stream = HTTPHelperV40.GetSync(new Uri(fileInfo.URL), null, _proxy, out byPassed).Content.ReadAsStreamAsync().Result;
-                using (Stream file = new FileStream(Path.Combine(_WalDirectory, fileInfo.FileName), FileMode.CreateNew))
+                System.IO.Stream stream = HTTPHelperV40.GetSync(new Uri(fileInfo.URL), null, _proxy, out bypassed).Content.ReadAsStreamAsync().Result;
+                using (Stream file = new FileStream(Path.Combine(_walDirectory, fileInfo.FileName), FileMode.CreateNew))
                 {
                     stream.Seek(0, SeekOrigin.Begin);
                     stream.CopyTo(file);
@@ -218,13 +215,13 @@ namespace EPNetUpdater.WAL
             }
             finally
             {
-                _bypassedProxy = byPassed;
+                _bypassedProxy = bypassed;
             }
         }
 
         public override string GetDefinitionMetadataDownloadPath()
         {
-            return Path.Combine(_WalDirectory, _fileInfo.FileName);
+            return Path.Combine(_walDirectory, _fileInfo.FileName);
         }
 
         public override string GetProxyDisplayString()

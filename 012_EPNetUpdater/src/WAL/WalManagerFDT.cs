@@ -28,10 +28,10 @@ namespace EPNetUpdater.WAL
 
         public WalManagerFDT() : base("FDT") { }
 
-        public override WalReturn Init(string product, string CK, string policyVersion)
+        public override WalReturn Init(string product, string certificateKey, string policyVersion)
         {
             _source = typeof(WalManagerFDT);
-            WalReturn wr = base.Init(product, CK, policyVersion);
+            WalReturn wr = base.Init(product, certificateKey, policyVersion);
             if (wr.Status != WalReturnStatus.Success)
             {
                 return wr;
@@ -41,7 +41,7 @@ namespace EPNetUpdater.WAL
             CallbackLogManager.Instance.Debug(_source, "Wal manager FDT Init");
 
             UpdaterContentMetadata = new List<FileDownloadTool.DCFileMetadata>();
-            _downloadDirUri = new Uri(_WalDirectory);
+            _downloadDirUri = new Uri(_walDirectory);
 
             try
             {
@@ -50,19 +50,19 @@ namespace EPNetUpdater.WAL
                     ConnParams =
                     {
                         ClientID = "YOUR_CLIENT_ID",
-                        Password = CryptoHelper.CalculateHMACMD5("YOUR_HMAC_KEY", CK).ToSecureString(),
+                        Password = CryptoHelper.CalculateHMACMD5("YOUR_HMAC_KEY", certificateKey).ToSecureString(),
                         Username = "".ToSecureString(),
                     }
                 };
 
-                Fdt.FileDownloadComplete += CompleteDownloadedCollback;
+                Fdt.FileDownloadComplete += CompleteDownloadedCallback;
 
                 Fdt.proxyURL = ProxyHelper.GetUpdaterProxy();
                 CallbackLogManager.Instance.DebugFormat(_source, "Setting proxy => {0}", Fdt.proxyURL == null ? "ProxyNone" : Fdt.proxyURL);
                 CallbackLogManager.Instance.DebugFormat(_source, "Product version: {0}", policyVersion);
 
                 _filter = Fdt.CreateFilter(product, policyVersion.ToLower(), "Windows");
-                _filter["CertificateKey"] = CK;
+                _filter["CertificateKey"] = certificateKey;
 
                 _filesMetadata = Fdt.downloadMetadata(_filter);
 
@@ -97,7 +97,7 @@ namespace EPNetUpdater.WAL
             {
                 Fdt.downloadFile(UpdaterDefinitionMetadata, _downloadDirUri);
 
-                var localPath = Path.Combine(_WalDirectory, UpdaterDefinitionMetadata[FileDownloadTool.DCFileProperties.URL]);
+                var localPath = Path.Combine(_walDirectory, UpdaterDefinitionMetadata[FileDownloadTool.DCFileProperties.URL]);
                 var sha1 = UpdaterDefinitionMetadata[FileDownloadTool.DCFileProperties.SHA1];
 
                 ValidateUpdateDefinition(localPath, sha1);
@@ -154,7 +154,7 @@ namespace EPNetUpdater.WAL
             CallbackLogManager.Instance.DebugFormat(_source, "Filling update definition metadata");
 
 
-            UpdaterDefinitionMetadata = _filesMetadata.Where(Metadata => Metadata[FileDownloadTool.DCFileProperties.URL].StartsWith(@"UpdateDefinition_", StringComparison.OrdinalIgnoreCase)).OrderBy(Metadata => DefinitionNumber(Metadata[FileDownloadTool.DCFileProperties.URL])).ToList().LastOrDefault();
+            UpdaterDefinitionMetadata = _filesMetadata.Where(metadata => metadata[FileDownloadTool.DCFileProperties.URL].StartsWith(@"UpdateDefinition_", StringComparison.OrdinalIgnoreCase)).OrderBy(metadata => DefinitionNumber(metadata[FileDownloadTool.DCFileProperties.URL])).ToList().LastOrDefault();
 
             if (UpdaterDefinitionMetadata == null)
             {
@@ -205,14 +205,14 @@ namespace EPNetUpdater.WAL
             _returnStatus.Status = WalReturnStatus.Success;
         }
 
-        private void CompleteDownloadedCollback(FileDownloadTool sender, FileDownloadTool.FDTEventArgs eventArgs)
+        private void CompleteDownloadedCallback(FileDownloadTool sender, FileDownloadTool.FDTEventArgs eventArgs)
         {
             CallbackLogManager.Instance.DebugFormat(_source, "Complete Download File {0}", Path.Combine(eventArgs.filePath.LocalPath, eventArgs.fileName));
         }
 
         public override string GetDefinitionMetadataDownloadPath()
         {
-            return Path.Combine(_WalDirectory, UpdaterDefinitionMetadata[FileDownloadTool.DCFileProperties.URL]);
+            return Path.Combine(_walDirectory, UpdaterDefinitionMetadata[FileDownloadTool.DCFileProperties.URL]);
         }
 
         public override string GetProxyDisplayString()

@@ -60,7 +60,7 @@ namespace EPNetUpdater.Entities.Task.Files
 	    /// <summary>
 	    /// Registry entries use this overload and support Update, Add and Delete.
 	    /// </summary>
-	    public static ITask CreateTask(RegistrysTaskXml taskXML)
+	    public static ITask CreateTask(RegistryTaskXml taskXML)
 	    {
 		    switch (taskXML.TaskAction)
 		    {

@@ -12,9 +12,9 @@ namespace EPNetUpdater.Entities.Task.Registry
     public abstract class RegistryTask : TaskBase
     {
         private readonly Type _source = typeof(RegistryTask);
-        protected readonly RegistrysTaskXml _registry;
+        protected readonly RegistryTaskXml _registry;
 
-        protected RegistryTask(RegistrysTaskXml registryTask)
+        protected RegistryTask(RegistryTaskXml registryTask)
         {
             _registry = registryTask;
         }
@@ -47,7 +47,7 @@ namespace EPNetUpdater.Entities.Task.Registry
 
     public class AddRegistryTask : RegistryTask
     {
-        public AddRegistryTask(RegistrysTaskXml registryTask) : base(registryTask) { }
+        public AddRegistryTask(RegistryTaskXml registryTask) : base(registryTask) { }
 
         protected override bool RunInternal()
         {
@@ -57,12 +57,12 @@ namespace EPNetUpdater.Entities.Task.Registry
 
     public class UpdateRegistryTask : AddRegistryTask
     {
-        public UpdateRegistryTask(RegistrysTaskXml registryTask) : base(registryTask) { }
+        public UpdateRegistryTask(RegistryTaskXml registryTask) : base(registryTask) { }
     }
 
     public class DeleteRegistryTask : RegistryTask
     {
-        public DeleteRegistryTask(RegistrysTaskXml registryTask) : base(registryTask) { }
+        public DeleteRegistryTask(RegistryTaskXml registryTask) : base(registryTask) { }
 
         protected override bool RunInternal()
         {

@@ -7,7 +7,7 @@ namespace EPNetUpdater.Entities
     /// A registry task: the value Value under Key (below HKLM\SOFTWARE in the 32-bit view) gets Data.
     /// BackupData holds the data it had before the update.
     /// </summary>
-    public class RegistrysTaskXml
+    public class RegistryTaskXml
     {
         [XmlAttribute]
         public string Key { get; set; }
