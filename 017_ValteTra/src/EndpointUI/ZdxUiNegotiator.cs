@@ -466,13 +466,13 @@ namespace ValteTra.EndpointUI
                             // we want to call our function and transmit a parameter
                             case ZDxAPI.ZDxRequestCode.Call:
                             {
-                                IntPtr tmpResult = IntPtr.Zero;
-                                ZDxAPI.ZDxGetAssoc(request.PortData, "arg", ref tmpResult);
-                                ZDxAPI.ZDxGetType(tmpResult, ref type);
+                                IntPtr argItem = IntPtr.Zero;
+                                ZDxAPI.ZDxGetAssoc(request.PortData, "arg", ref argItem);
+                                ZDxAPI.ZDxGetType(argItem, ref type);
 
                                 if (type != ZDxAPI.ZDxItemType.Map)
                                 {
-                                    ZDxAPI.ZDxReleaseItem(tmpResult);
+                                    ZDxAPI.ZDxReleaseItem(argItem);
                                     continue;
                                 }
 
@@ -483,11 +483,11 @@ namespace ValteTra.EndpointUI
                                     // An instance of the subscribed T is created and filled from
                                     // the "arg" map before the callback runs.
                                     object result = Activator.CreateInstance(currCallbackType);
-                                    ZDxAPI.SetZdxMapToNetClass(tmpResult, result);
+                                    ZDxAPI.SetZdxMapToNetClass(argItem, result);
 
                                     callCallbacks[funcToCall].Invoke(result);
                                 }
-                                ZDxAPI.ZDxReleaseItem(tmpResult);
+                                ZDxAPI.ZDxReleaseItem(argItem);
                             } break;
                             // This is the case when we've got a request from Tray UI process, so 
                             // there is a need to return the answer to this request

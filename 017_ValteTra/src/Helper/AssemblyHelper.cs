@@ -12,13 +12,13 @@ namespace ValteTra.Helper
         /// </summary>
         public static string GetCallingAssemblyPath()
         {
-            string codeBase = null;
+            string assemblyPath = null;
             string location = Assembly.GetCallingAssembly().Location;
             if (!String.IsNullOrEmpty(location))
             {
-                codeBase = location;
+                assemblyPath = location;
             }
-            return codeBase;
+            return assemblyPath;
         }
 
 		public static string GetCallingAssemblyDirectoryPath()

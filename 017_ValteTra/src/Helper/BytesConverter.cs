@@ -97,30 +97,30 @@ namespace ValteTra.Helper
             {
                 string trimmed = value.Trim();
 
-                var indexOfename = 0;
+                var unitIndex = 0;
                 // Walks back over trailing letters to find where the unit starts. All-letter input
                 // leaves an empty number and fails.
                 for (int i = trimmed.Length - 1; i >= 0; i--)
                 {
                     if (!Char.IsLetter(trimmed, i))
                     {
-                        indexOfename = i + 1;
+                        unitIndex = i + 1;
                         break;
                     }
                 }
 
                 // Any space before the unit stays here, and double.Parse accepts trailing
                 // whitespace.
-                var digitsPart = double.Parse(trimmed.Substring(0, indexOfename));
+                var digitsPart = double.Parse(trimmed.Substring(0, unitIndex));
 
                 // Used when there are no trailing letters; FileSizesFromString maps it to bytes.
-                var ename = "BYTES";
-                if (indexOfename < trimmed.Length)
+                var unitName = "BYTES";
+                if (unitIndex < trimmed.Length)
                 {
-                    ename = trimmed.Substring(indexOfename).Trim().ToUpper();
+                    unitName = trimmed.Substring(unitIndex).Trim().ToUpper();
                 }
 
-                var fileSize = FileSizesFromString(ename);
+                var fileSize = FileSizesFromString(unitName);
 
                 result = Convert2Bytes(digitsPart, fileSize);
             }

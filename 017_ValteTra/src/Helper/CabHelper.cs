@@ -14,9 +14,9 @@ namespace ValteTra.Helper
     /// <param name="destFolder">The destination folder (already created)</param>
     public static void Unpack(string cabFilePath, string destFolder)
     {
-      var cab = new CabInfo(@cabFilePath);
+      var cab = new CabInfo(cabFilePath);
 
-      cab.Unpack(@destFolder);
+      cab.Unpack(destFolder);
     }
 
     /// <summary>
@@ -24,10 +24,10 @@ namespace ValteTra.Helper
     /// </summary>
     /// <param name="cabFilePath">The path of the CAB file.</param>
     /// <param name="fileName">The file name</param>
-    /// <param name="IgnoreCase">Use case insensitive comparison</param>
-    public static bool Exist(string cabFilePath, string fileName, bool IgnoreCase = true)
+    /// <param name="ignoreCase">Use case insensitive comparison</param>
+    public static bool Exist(string cabFilePath, string fileName, bool ignoreCase = true)
     {
-      var cab = new CabInfo(@cabFilePath);
+      var cab = new CabInfo(cabFilePath);
 
       var files = cab.GetFiles();
 
@@ -37,7 +37,7 @@ namespace ValteTra.Helper
         return false;
       }
 
-      if (IgnoreCase)
+      if (ignoreCase)
       {
         // Lower-casing uses the current culture, so the result can depend on the locale.
         return files.Any(file => file.Name.ToLower() == fileName.ToLower());

@@ -168,9 +168,9 @@ namespace ValteTra.Helper
         {
           // ChassisTypes is an array per enclosure, so one machine can yield several chassis
           // values.
-          foreach (var index in (UInt16[])value)
+          foreach (var chassisType in (UInt16[])value)
           {
-            yield return (ChassisTypes)index;
+            yield return (ChassisTypes)chassisType;
           }
         }
       }
@@ -264,7 +264,7 @@ namespace ValteTra.Helper
       // Returns "N/A" for a null or empty sequence. Otherwise it returns the comma-joined values,
       // e.g. {1,2} gives "1,2".
       if (e == null || e.Count() == 0) return "N/A";
-      return string.Join(",", e.ToArray()); ;
+      return string.Join(",", e.ToArray());
     }
     private static bool TryGetValue(ManagementObject obj, string name, out object value)
     {

@@ -132,9 +132,9 @@ namespace ValteTra.Helper
 
             // Every requested bit must be present. Example: variable 0b0111 with value 0b0101
             // gives 0b0101 == 0b0101, so true. A value of 0 is always true.
-            ulong num = Convert.ToUInt64(value);
+            ulong flagBits = Convert.ToUInt64(value);
             // Convert.ToUInt64 throws OverflowException for a negative underlying value.
-            return ((Convert.ToUInt64(variable) & num) == num);
+            return ((Convert.ToUInt64(variable) & flagBits) == flagBits);
         }
 
         /// <summary>

@@ -1,5 +1,3 @@
-#define DEBUG
-
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -185,16 +183,16 @@ namespace ValteTra.Helper
             if (files == null || files.Count() == 0)
                 return;
 
-            object sfValue;
+            object pendingValue;
             try
             {
-                sfValue = Registry.GetValue(@"HKEY_LOCAL_MACHINE\System\CurrentControlSet\Control\Session Manager", "PendingFileRenameOperations", null);
+                pendingValue = Registry.GetValue(@"HKEY_LOCAL_MACHINE\System\CurrentControlSet\Control\Session Manager", "PendingFileRenameOperations", null);
             } catch (Exception ex)
             {
                 Log.CallbackLogManager.Instance.ErrorFormat(_source, "UnMarkToDeleteAfterReboot: Error reading registry key {0}", ex.Message);
                 return;
             }
-            string[] currentPendingFiles = sfValue as string[];
+            string[] currentPendingFiles = pendingValue as string[];
             // A missing or empty value means nothing is pending, so the registry is left
             // untouched.
             if (currentPendingFiles == null || currentPendingFiles.Count() == 0)
@@ -370,9 +368,7 @@ namespace ValteTra.Helper
             {
                 return new SafeFileHandle((IntPtr)Mono.Unix.Native.Syscall.open(filePath, Mono.Unix.Native.OpenFlags.O_RDWR), true);
             }
-            SafeFileHandle fileHandle = new SafeFileHandle(Kernel32.CreateFile(filePath, EFileAccess.GenericRead | EFileAccess.GenericWrite | EFileAccess.Delete, EFileShare.None, IntPtr.Zero, ECreationDisposition.OpenExisting, EFileAttributes.Normal, IntPtr.Zero), true);
-
-            return fileHandle;
+            return new SafeFileHandle(Kernel32.CreateFile(filePath, EFileAccess.GenericRead | EFileAccess.GenericWrite | EFileAccess.Delete, EFileShare.None, IntPtr.Zero, ECreationDisposition.OpenExisting, EFileAttributes.Normal, IntPtr.Zero), true);
         }
 
         public static IEnumerable<string> GetFileLinks(string filepath)
@@ -392,7 +388,7 @@ namespace ValteTra.Helper
             // through stringLength.
             IntPtr findHandle = Kernel32.FindFirstFileNameW(filepath, 0, ref stringLength, sb);
             errorCode = Marshal.GetLastWin32Error();
-            if (errorCode == 234) // ERROR_MORE_DATA
+            if (errorCode == Winerror.E_MORE_DATA)
             {
                 sb = new StringBuilder((int)stringLength);
                 findHandle = Kernel32.FindFirstFileNameW(filepath, 0, ref stringLength, sb);
@@ -410,7 +406,7 @@ namespace ValteTra.Helper
                     stringLength = 0;
                     bool success = Kernel32.FindNextFileNameW(findHandle, ref stringLength, sb);
                     errorCode = Marshal.GetLastWin32Error();
-                    if (success || errorCode != 234) // !ERROR_MORE_DATA
+                    if (success || errorCode != Winerror.E_MORE_DATA)
                     {
                         break;
                     }
@@ -423,7 +419,7 @@ namespace ValteTra.Helper
 
             // Reaching the end of the list leaves ERROR_HANDLE_EOF; any other final code is logged
             // but the links found so far are still returned.
-            if (errorCode != 38)  // ERROR_HANDLE_EOF
+            if (errorCode != Winerror.E_HANDLE_EOF)
             {
                 Log.CallbackLogManager.Instance.ErrorFormat(_source, string.Format("Error in GetFileLinks for file {0} ({1:X8})", filepath, errorCode));
             }
@@ -473,7 +469,7 @@ namespace ValteTra.Helper
 
                     // The first call passes no array, to learn how many entries are needed.
                     result = Rstrtmgr.RmGetList(sessionHandle, out procInfoNeeded, ref procInfoCount, null, ref reason);
-                    if (result != 234) // !ERROR_MORE_DATA
+                    if (result != Winerror.E_MORE_DATA)
                     {
                         if (result != 0)
                         {
@@ -499,7 +495,7 @@ namespace ValteTra.Helper
                         break;
                     }
 
-                    if (result != 234) // !ERROR_MORE_DATA
+                    if (result != Winerror.E_MORE_DATA)
                     {
                         throw new Exception(string.Format("Could not get list of processes (Error {0:X8})", result));
                     }

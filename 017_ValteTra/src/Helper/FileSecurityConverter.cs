@@ -28,21 +28,21 @@ namespace ValteTra.Helper
 
             string owner = null;
 
-            IdentityReference owner_ = null;
+            IdentityReference ownerSid = null;
             try
             {
                 // The owner is read as a SID first, so if it cannot be translated the SID string
                 // can still be used.
-                owner_ = fileSecurity.GetOwner(typeof(SecurityIdentifier));
-                NTAccount ntaccountOwner = owner_?.Translate(typeof(NTAccount)) as NTAccount;
+                ownerSid = fileSecurity.GetOwner(typeof(SecurityIdentifier));
+                NTAccount ntaccountOwner = ownerSid?.Translate(typeof(NTAccount)) as NTAccount;
                 owner = ntaccountOwner?.Value;
             }
             catch (IdentityNotMappedException)
             {
                 // The identity could not be mapped to a string.
-                if (owner_ != null)
+                if (ownerSid != null)
                 {
-                    owner = owner_.ToString();
+                    owner = ownerSid.ToString();
                 }
             }
 

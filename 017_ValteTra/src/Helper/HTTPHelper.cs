@@ -322,16 +322,13 @@ namespace ValteTra.Helper
             }
 
             var queryString = new List<string>();
-            var url = string.Empty;
 
             foreach (var item in source) {
                 // Only values are URL-encoded; keys are sent as given.
                 queryString.Add(item.Key + "=" + HttpUtility.UrlEncode(item.Value));
             }
 
-            url = string.Join("&", queryString.ToArray());
-
-            return url;
+            return string.Join("&", queryString.ToArray());
         }
 
         public static HttpStatusCode GetStatusCode(this HttpException exception)

@@ -185,7 +185,7 @@ namespace ValteTra.Helper
         /// <returns>response object with the result from the URL</returns>
         /// <exception cref="System.Web.HttpException">Thrown if requested URL has bad response code or does not exist</exception>
         public static HttpResponseMessage PostSync([SuppressMessage("Microsoft.Design", "CA1054:UriParametersShouldNotBeStrings", MessageId = "1#")]
-            Uri uri, string bodycontent, out bool bypassproxy,
+            Uri uri, string bodycontent, out bool bypassProxy,
             IEnumerable<KeyValuePair<string, string>> queryParms = null, IWebProxy proxy = null,
             IEnumerable<KeyValuePair<string, string>> headers = null, int? timeoutMilliSeconds = null, string requestContentType = null, Encoding encoding = null, string proxyUri = null)
         {
@@ -193,7 +193,7 @@ namespace ValteTra.Helper
             // pairs instead, which are null.
             if (bodycontent == null)
                 throw new ArgumentNullException("body content is null - unable to Post");
-            return PostSync(uri, bodycontent, out bypassproxy, null, queryParms, proxy, headers,
+            return PostSync(uri, bodycontent, out bypassProxy, null, queryParms, proxy, headers,
                             timeoutMilliSeconds, requestContentType, encoding, proxyUri);
         }
 

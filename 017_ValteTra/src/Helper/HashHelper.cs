@@ -96,7 +96,7 @@ namespace ValteTra.Helper
             }
         }
 
-        public static bool IsFileExistBySHA1(string filePath, string SHA1)
+        public static bool IsFileExistBySHA1(string filePath, string expectedSha1)
         {
             if (File.Exists(filePath) == false) {
                 return false;
@@ -105,10 +105,10 @@ namespace ValteTra.Helper
             String sha1 = ComputeSHA1(filePath);
 
             // The comparison ignores case, so an uppercase expected digest still matches.
-            return string.Compare(sha1, SHA1, true) == 0;
+            return string.Compare(sha1, expectedSha1, true) == 0;
         }
 
-        public static bool IsDirectoryExistBySHA1(string dirPath, string SHA1)
+        public static bool IsDirectoryExistBySHA1(string dirPath, string expectedSha1)
         {
             if (System.IO.Directory.Exists(dirPath) == false) {
                 return false;
@@ -116,7 +116,7 @@ namespace ValteTra.Helper
 
             String sha1 = ComputeDirectorySHA1(dirPath);
 
-            return string.Compare(sha1, SHA1, true) == 0;
+            return string.Compare(sha1, expectedSha1, true) == 0;
         }
 
         /// <summary>

@@ -80,10 +80,9 @@ namespace ValteTra.Helper
 
             foreach (var rightChild in right.Children<JProperty>())
             {
-                var rightChildProp = rightChild;
                 // The property name is used as a JSON path, so names containing dots or brackets
                 // resolve to nested tokens rather than to a direct child.
-                var leftToken = left.SelectToken(rightChildProp.Name);
+                var leftToken = left.SelectToken(rightChild.Name);
                 if (leftToken == null)
                 {
                     // no matching property, just add
@@ -92,19 +91,19 @@ namespace ValteTra.Helper
                 else
                 {
                     var leftObject = leftToken as JObject;
-                    if (leftObject == null || !(rightChildProp.Value is JObject))
+                    if (leftObject == null || !(rightChild.Value is JObject))
                     {
                         // replace the existing value
                         var parentProperty = (JProperty)leftToken.Parent;
                         // Assumes the found token's parent is a JProperty; a path that lands
                         // inside an array makes this cast throw.
-                        parentProperty.Value = rightChildProp.Value;
+                        parentProperty.Value = rightChild.Value;
 
                     }
                     else
                     {
                         // recurse object
-                        Merge(leftObject, rightChildProp.Value);
+                        Merge(leftObject, rightChild.Value);
                     }
                 }
             }

@@ -27,7 +27,6 @@ namespace ValteTra.Helper
         public static bool TryGetUserName(this ManagementObject m, out string username)
         {
             string sid;
-            sid = null;
             username = null;
             if (!m.TryGetSid(out sid))
             {

@@ -59,7 +59,7 @@ namespace ValteTra.Helper
             return string.Compare(Path.GetFullPath(path1).TrimEnd('\\'), Path.GetFullPath(path2).TrimEnd('\\'), StringComparison.InvariantCultureIgnoreCase) == 0;
         }
 
-        public static string GetDirectoryName(string path, string defaltValue)
+        public static string GetDirectoryName(string path, string defaultValue)
         {
             string returnValue = null;
             { //try/catch path too long
@@ -67,7 +67,7 @@ namespace ValteTra.Helper
                 {
 
                     // A null result, such as for a root path, becomes the default value.
-                    returnValue = Path.GetDirectoryName(path) ?? defaltValue;
+                    returnValue = Path.GetDirectoryName(path) ?? defaultValue;
 
                 }
                 catch (PathTooLongException)
@@ -85,18 +85,18 @@ namespace ValteTra.Helper
                     }
                     catch
                     {
-                        returnValue = defaltValue;
+                        returnValue = defaultValue;
                     }
 
                 }
                 catch (ArgumentException)
                 {
                     //If GetDirectoryName can't determine the directory (like sbin://), use the default 
-                    returnValue = defaltValue;
+                    returnValue = defaultValue;
                 }
                 catch
                 {
-                    returnValue = defaltValue;
+                    returnValue = defaultValue;
                 }
             }
             return returnValue;

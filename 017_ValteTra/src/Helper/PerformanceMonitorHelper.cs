@@ -20,7 +20,7 @@ namespace ValteTra.Helper
     {
         private FILETIME _prevSysKernel;
         private FILETIME _prevSysUser;
-        private FILETIME _prevSysIdel;
+        private FILETIME _prevSysIdle;
         private FILETIME _prevProcessKernel;
         private FILETIME _prevProcessUser;
 
@@ -41,8 +41,8 @@ namespace ValteTra.Helper
             _prevSysKernel.dwHighDateTime = 0;
             _prevSysKernel.dwLowDateTime = 0;
 
-            _prevSysIdel.dwHighDateTime = 0;
-            _prevSysIdel.dwLowDateTime = 0;
+            _prevSysIdle.dwHighDateTime = 0;
+            _prevSysIdle.dwLowDateTime = 0;
 
             _prevProcessKernel.dwHighDateTime = 0;
             _prevProcessKernel.dwLowDateTime = 0;
@@ -55,7 +55,7 @@ namespace ValteTra.Helper
         public bool CalcUsage(out CpuUsageInfo result)
         {
             result = new CpuUsageInfo();
-            FILETIME SysIdel;
+            FILETIME sysIdle;
             FILETIME SysUser;
             FILETIME SysKernel;
 
@@ -70,7 +70,7 @@ namespace ValteTra.Helper
                 return false;
             }
             
-            if (!Kernel32.GetSystemTimes(out SysIdel, out SysKernel, out SysUser))
+            if (!Kernel32.GetSystemTimes(out sysIdle, out SysKernel, out SysUser))
             {
                 return false;
             }
@@ -83,7 +83,7 @@ namespace ValteTra.Helper
             if (!_isFirstRun)
             {
                 ulong sys = SubtractTimes(SysKernel, _prevSysKernel) + SubtractTimes(SysUser, _prevSysUser);
-                ulong Idel = SubtractTimes(SysIdel, _prevSysIdel);
+                ulong idle = SubtractTimes(sysIdle, _prevSysIdle);
 
                 ulong kernel = SubtractTimes(ProcessKernelTime, _prevProcessKernel);
                 ulong user = SubtractTimes(ProcessUserTime, _prevProcessUser);
@@ -92,14 +92,14 @@ namespace ValteTra.Helper
 
                 if (sys != 0)
                 {
-                    result.SystemCpuUsage = 100.0 * (sys - Idel) / sys;
+                    result.SystemCpuUsage = 100.0 * (sys - idle) / sys;
                     result.ProcessCpuUsage = 100.0 * total / sys;
                 }
             }
 
             _prevSysKernel = SysKernel;
             _prevSysUser = SysUser;
-            _prevSysIdel = SysIdel;
+            _prevSysIdle = sysIdle;
             _prevProcessKernel = ProcessKernelTime;
             _prevProcessUser = ProcessUserTime;
             _isFirstRun = false;

@@ -293,8 +293,8 @@ namespace ValteTra.Helper
                 using (var searcher = new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE ProcessId = " + process.Id))
                 using (var objects = searcher.Get())
                 {
-                    var fileToLaunch = objects.Cast<ManagementBaseObject>().SingleOrDefault();
-                    return fileToLaunch?["CommandLine"]?.ToString();
+                    var processObject = objects.Cast<ManagementBaseObject>().SingleOrDefault();
+                    return processObject?["CommandLine"]?.ToString();
                 }
             }
             catch (Exception ex)

@@ -9,10 +9,10 @@ namespace ValteTra.Helper
 
         public static void SetTlsMode()
         {
-            object obj;
-            if (RegistryHelper.TryGetValueSoftwareX86(EPSecurityRegistryPath, TLSMode, out obj))
+            object tlsModeValue;
+            if (RegistryHelper.TryGetValueSoftwareX86(EPSecurityRegistryPath, TLSMode, out tlsModeValue))
             {
-                if (obj is int && (int)obj != 0)
+                if (tlsModeValue is int && (int)tlsModeValue != 0)
                 { 
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                     return;

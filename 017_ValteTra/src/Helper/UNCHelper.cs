@@ -111,7 +111,7 @@ namespace ValteTra.Helper
         /// <summary>
         /// 判断指定的path是否是以UNC开头的路径
         /// </summary>
-        public static bool IsNPathToEscape(string path)
+        public static bool IsNtPathToEscape(string path)
         {
             return pathPrefixesToEscape.Any(p => path.StartsWith(p, StringComparison.CurrentCultureIgnoreCase));
         }

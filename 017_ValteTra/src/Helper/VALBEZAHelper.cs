@@ -27,7 +27,7 @@ namespace ValteTra.Helper
             }
         }   
 
-        private static void GetPTCfromRegistry()
+        private static void GetVALBEZAFromRegistry()
         {
             lock (_lock)
             {
@@ -54,7 +54,7 @@ namespace ValteTra.Helper
             {
                 try
                 {
-                    GetPTCfromRegistry();
+                    GetVALBEZAFromRegistry();
                 }
                 catch
                 {

@@ -9,22 +9,22 @@ namespace ValteTra.NativeCode
     public static class Advapi32
     {
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern IntPtr FreeSid(IntPtr p);
+        public static extern IntPtr FreeSid(IntPtr pSid);
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool RevertToSelf();
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern bool OpenProcessToken(IntPtr h, uint a, out IntPtr t);
+        public static extern bool OpenProcessToken(IntPtr processHandle, uint desiredAccess, out IntPtr tokenHandle);
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern bool OpenThreadToken(IntPtr h, uint a, bool self, out IntPtr t);
+        public static extern bool OpenThreadToken(IntPtr threadHandle, uint desiredAccess, bool openAsSelf, out IntPtr tokenHandle);
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern bool ImpersonateSelf(SECURITY_IMPERSONATION_LEVEL l);
+        public static extern bool ImpersonateSelf(SECURITY_IMPERSONATION_LEVEL impersonationLevel);
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern bool ImpersonateLoggedOnUser(IntPtr t);
+        public static extern bool ImpersonateLoggedOnUser(IntPtr tokenHandle);
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        public static extern bool LookupPrivilegeValue(string s, string n, ref LUID l);
+        public static extern bool LookupPrivilegeValue(string systemName, string name, ref LUID luid);
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern bool PrivilegeCheck(IntPtr t, ref PRIVILEGE_SET s, out bool r);
+        public static extern bool PrivilegeCheck(IntPtr clientToken, ref PRIVILEGE_SET requiredPrivileges, out bool pfResult);
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern bool AdjustTokenPrivileges(IntPtr t, bool d, ref TOKEN_PRIVILEGE n, int l, out TOKEN_PRIVILEGE p, ref int r);
+        public static extern bool AdjustTokenPrivileges(IntPtr tokenHandle, bool disableAllPrivileges, ref TOKEN_PRIVILEGE newState, int bufferLength, out TOKEN_PRIVILEGE previousState, ref int returnLength);
     }
 }

@@ -20,15 +20,15 @@ namespace ValteTra.NativeCode
             MOVEFILE_DELAY_UNTIL_REBOOT = 4,
         }
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        public static extern IntPtr LoadLibrary(string f);
+        public static extern IntPtr LoadLibrary(string libFileName);
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Ansi)]
-        public static extern IntPtr GetProcAddress(IntPtr h, string n);
+        public static extern IntPtr GetProcAddress(IntPtr hModule, string procName);
         [DllImport("kernel32.dll", SetLastError = true)]
-        public static extern bool FreeLibrary(IntPtr h);
+        public static extern bool FreeLibrary(IntPtr hModule);
         [DllImport("kernel32.dll", SetLastError = true)]
-        public static extern IntPtr LocalFree(IntPtr h);
+        public static extern IntPtr LocalFree(IntPtr hMem);
         [DllImport("kernel32.dll", SetLastError = true)]
-        public static extern bool CloseHandle(IntPtr h);
+        public static extern bool CloseHandle(IntPtr hObject);
         [DllImport("kernel32.dll")]
         public static extern uint GetCurrentThreadId();
         [DllImport("kernel32.dll")]
@@ -38,33 +38,33 @@ namespace ValteTra.NativeCode
         [DllImport("kernel32.dll")]
         public static extern IntPtr GetCurrentThread();
         [DllImport("kernel32.dll", SetLastError = true)]
-        public static extern bool TerminateProcess(IntPtr h, uint c);
+        public static extern bool TerminateProcess(IntPtr hProcess, uint exitCode);
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "QueryFullProcessImageNameW")]
-        public static extern bool QueryFullProcessImageName(IntPtr h, uint f, StringBuilder sb, ref uint size);
+        public static extern bool QueryFullProcessImageName(IntPtr hProcess, uint flags, StringBuilder exeName, ref uint size);
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        public static extern uint GetSystemWow64Directory([Out] char[] b, uint size);
+        public static extern uint GetSystemWow64Directory([Out] char[] buffer, uint size);
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        public static extern bool GetComputerNameEx(COMPUTER_NAME_FORMAT f, StringBuilder sb, ref uint size);
+        public static extern bool GetComputerNameEx(COMPUTER_NAME_FORMAT nameType, StringBuilder buffer, ref uint size);
         [DllImport("kernel32.dll", SetLastError = true)]
-        public static extern bool SetFileInformationByHandle(SafeFileHandle h, FileInformationClass c, ref FileInformation i, int size);
+        public static extern bool SetFileInformationByHandle(SafeFileHandle hFile, FileInformationClass fileInformationClass, ref FileInformation fileInformation, int bufferSize);
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        public static extern bool DeleteFile(string f);
+        public static extern bool DeleteFile(string fileName);
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        public static extern bool MoveFileEx(string a, string b, MoveFileFlags f);
+        public static extern bool MoveFileEx(string existingFileName, string newFileName, MoveFileFlags flags);
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        public static extern IntPtr CreateFile(string f, EFileAccess a, EFileShare s, IntPtr sec, ECreationDisposition d, EFileAttributes at, IntPtr t);
+        public static extern IntPtr CreateFile(string fileName, EFileAccess desiredAccess, EFileShare shareMode, IntPtr securityAttributes, ECreationDisposition creationDisposition, EFileAttributes flagsAndAttributes, IntPtr templateFile);
         [DllImport("kernel32.dll", SetLastError = true)]
-        public static extern bool GetFileInformationByHandle(SafeFileHandle h, out BY_HANDLE_FILE_INFORMATION i);
+        public static extern bool GetFileInformationByHandle(SafeFileHandle hFile, out BY_HANDLE_FILE_INFORMATION fileInformation);
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        public static extern IntPtr FindFirstFileNameW(string f, uint flags, ref uint len, StringBuilder sb);
+        public static extern IntPtr FindFirstFileNameW(string fileName, uint flags, ref uint stringLength, StringBuilder linkName);
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        public static extern bool FindNextFileNameW(IntPtr h, ref uint len, StringBuilder sb);
+        public static extern bool FindNextFileNameW(IntPtr hFindStream, ref uint stringLength, StringBuilder linkName);
         [DllImport("kernel32.dll", SetLastError = true)]
-        public static extern bool FindClose(IntPtr h);
+        public static extern bool FindClose(IntPtr hFindFile);
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        public static extern bool CreateHardLink(string a, string b, IntPtr sec);
+        public static extern bool CreateHardLink(string fileName, string existingFileName, IntPtr securityAttributes);
         [DllImport("kernel32.dll", SetLastError = true)]
-        public static extern bool DeviceIoControl(IntPtr h, uint code, IntPtr inb, int insize, IntPtr outb, int outsize, out int ret, IntPtr ov);
+        public static extern bool DeviceIoControl(IntPtr hDevice, uint ioControlCode, IntPtr inBuffer, int inBufferSize, IntPtr outBuffer, int outBufferSize, out int bytesReturned, IntPtr overlapped);
         [DllImport("kernel32.dll", SetLastError = true)]
         public static extern bool Wow64DisableWow64FsRedirection(ref IntPtr oldValue);
         [DllImport("kernel32.dll", SetLastError = true)]

@@ -23,12 +23,12 @@ namespace ValteTra.NativeCode
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct RM_PROCESS_INFO { public RM_UNIQUE_PROCESS Process; [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string strAppName; [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)] public string strServiceShortName; public int ApplicationType; public uint AppStatus; public uint TSSessionId; [MarshalAs(UnmanagedType.Bool)] public bool bRestartable; }
         [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
-        public static extern int RmStartSession(out uint h, int f, string key);
+        public static extern int RmStartSession(out uint sessionHandle, int sessionFlags, string key);
         [DllImport("rstrtmgr.dll", CharSet = CharSet.Unicode)]
-        public static extern int RmRegisterResources(uint h, uint n, string[] f, uint na, [In] RM_UNIQUE_PROCESS[] a, uint ns, string[] s);
+        public static extern int RmRegisterResources(uint sessionHandle, uint nFiles, string[] fileNames, uint nApplications, [In] RM_UNIQUE_PROCESS[] applications, uint nServices, string[] serviceNames);
         [DllImport("rstrtmgr.dll")]
-        public static extern int RmGetList(uint h, out uint needed, ref uint count, [In, Out] RM_PROCESS_INFO[] info, ref uint reasons);
+        public static extern int RmGetList(uint sessionHandle, out uint needed, ref uint count, [In, Out] RM_PROCESS_INFO[] info, ref uint reasons);
         [DllImport("rstrtmgr.dll")]
-        public static extern int RmEndSession(uint h);
+        public static extern int RmEndSession(uint sessionHandle);
     }
 }

@@ -121,35 +121,35 @@ namespace ValteTra.NativeCode
         {
             uint verifyTrustResult = Winerror.E_FAIL;
 
-            IntPtr directoryWintrustDataPtr = IntPtr.Zero;
-            IntPtr BuiltinWintrustDataPtr = IntPtr.Zero;
+            IntPtr actionGuidPtr = IntPtr.Zero;
+            IntPtr wintrustDataPtr = IntPtr.Zero;
 
             try
             {
                 // Initialize WINTRUST_DATA structure.
-                Guid wvtBuiltinVerifyTrustData = new Guid(WINTRUST_ACTION_GENERIC_VERIFY_V2);
+                Guid actionGuid = new Guid(WINTRUST_ACTION_GENERIC_VERIFY_V2);
                 // WinVerifyTrust takes the action GUID by pointer, so it is copied into unmanaged
                 // memory.
-                directoryWintrustDataPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(wvtBuiltinVerifyTrustData));
-                Marshal.StructureToPtr(wvtBuiltinVerifyTrustData, directoryWintrustDataPtr, false);
+                actionGuidPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(actionGuid));
+                Marshal.StructureToPtr(actionGuid, actionGuidPtr, false);
 
                 wtd.dwStateAction = Convert.ToUInt32(StateAction.WTD_STATEACTION_CLOSE);
 
-                BuiltinWintrustDataPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(wtd));
-                Marshal.StructureToPtr(wtd, BuiltinWintrustDataPtr, false);
+                wintrustDataPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf(wtd));
+                Marshal.StructureToPtr(wtd, wintrustDataPtr, false);
 
-                verifyTrustResult = WinVerifyTrust(IntPtr.Zero, directoryWintrustDataPtr, BuiltinWintrustDataPtr);
+                verifyTrustResult = WinVerifyTrust(IntPtr.Zero, actionGuidPtr, wintrustDataPtr);
 
                 // Read back so the union fields checked below reflect the struct after the call.
-                wtd = (WINTRUST_DATA)Marshal.PtrToStructure(BuiltinWintrustDataPtr, typeof(WINTRUST_DATA));
+                wtd = (WINTRUST_DATA)Marshal.PtrToStructure(wintrustDataPtr, typeof(WINTRUST_DATA));
             }
             finally
             {
-                Marshal.DestroyStructure(BuiltinWintrustDataPtr, typeof(WINTRUST_DATA));
-                Marshal.FreeCoTaskMem(BuiltinWintrustDataPtr);
+                Marshal.DestroyStructure(wintrustDataPtr, typeof(WINTRUST_DATA));
+                Marshal.FreeCoTaskMem(wintrustDataPtr);
 
-                Marshal.DestroyStructure(directoryWintrustDataPtr, typeof(Guid));
-                Marshal.FreeCoTaskMem(directoryWintrustDataPtr);
+                Marshal.DestroyStructure(actionGuidPtr, typeof(Guid));
+                Marshal.FreeCoTaskMem(actionGuidPtr);
             }
 
             // DestroyStructure frees the marshalled file path before the block itself is freed.

@@ -9,12 +9,12 @@ namespace ValteTra.NativeCode
     public static class Wtsapi32
     {
         [DllImport("wtsapi32.dll", SetLastError = true, CharSet = CharSet.Ansi)]
-        public static extern bool WTSQuerySessionInformation(IntPtr s, uint id, WTS_INFO_CLASS c, out IntPtr b, out uint n);
+        public static extern bool WTSQuerySessionInformation(IntPtr hServer, uint sessionId, WTS_INFO_CLASS wtsInfoClass, out IntPtr buffer, out uint bytesReturned);
         [DllImport("wtsapi32.dll")]
-        public static extern void WTSFreeMemory(IntPtr p);
+        public static extern void WTSFreeMemory(IntPtr memory);
         [DllImport("wtsapi32.dll", SetLastError = true)]
-        public static extern bool WTSQueryUserToken(uint id, out IntPtr t);
+        public static extern bool WTSQueryUserToken(uint sessionId, out IntPtr token);
         [DllImport("wtsapi32.dll", SetLastError = true, CharSet = CharSet.Ansi)]
-        public static extern bool WTSEnumerateSessions(IntPtr s, int r, int v, ref IntPtr p, ref int c);
+        public static extern bool WTSEnumerateSessions(IntPtr hServer, int reserved, int version, ref IntPtr sessionInfo, ref int count);
     }
 }

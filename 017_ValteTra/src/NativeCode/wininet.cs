@@ -25,10 +25,10 @@ namespace ValteTra.NativeCode
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         public struct InternetPerConnOptionList { public int dwSize; public IntPtr pszConnection; public int dwOptionCount; public int dwOptionError; public IntPtr pOptions; }
         [DllImport("wininet.dll", SetLastError = true, CharSet = CharSet.Ansi)]
-        public static extern bool InternetSetOption(IntPtr h, InternetOptionActions o, ref InternetPerConnOptionList l, int n);
+        public static extern bool InternetSetOption(IntPtr hInternet, InternetOptionActions option, ref InternetPerConnOptionList optionList, int bufferLength);
         [DllImport("wininet.dll", SetLastError = true, CharSet = CharSet.Ansi)]
-        public static extern bool InternetSetOption(IntPtr h, InternetOptionActions o, IntPtr l, int n);
+        public static extern bool InternetSetOption(IntPtr hInternet, InternetOptionActions option, IntPtr buffer, int bufferLength);
         [DllImport("wininet.dll", SetLastError = true, CharSet = CharSet.Ansi)]
-        public static extern bool InternetQueryOption(IntPtr h, InternetOptionActions o, ref InternetPerConnOptionList l, ref int n);
+        public static extern bool InternetQueryOption(IntPtr hInternet, InternetOptionActions option, ref InternetPerConnOptionList optionList, ref int bufferLength);
     }
 }

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.ServiceProcess;
 using System.Management;
-using ContainerItems = System.Collections.Generic.List<string>;
 
 namespace ValteTra.ServicesHelper {
     public class ServicesHelper {
@@ -47,9 +46,9 @@ namespace ValteTra.ServicesHelper {
         }
         public static void SetRegStopServices(bool value)
         {
-            var key_HKLM_Software_WeldeVel = RegistryHelper.OpenKey_Software_x86(false);
+            var softwareKey = RegistryHelper.OpenKey_Software_x86(false);
             RegistryHelper.SetValueByPath
-                (key_HKLM_Software_WeldeVel, @"WeldeVel\Endpoint Security", "AllowProcessStopService", value == true ? "TRUE" : "FAlSE"); 
+                (softwareKey, @"WeldeVel\Endpoint Security", "AllowProcessStopService", value ? "TRUE" : "FAlSE"); 
         }
     }
 }

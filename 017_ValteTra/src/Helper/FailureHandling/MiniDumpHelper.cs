@@ -14,9 +14,9 @@ namespace ValteTra.Helper.FailureHandling
     /// </summary>
     public class MiniDumpHelper
     {
-        private static IntPtr _DbgcoreLibrary;
+        private static IntPtr _dbgcoreLibrary;
         private const string DbgcoreDllName = @"dbgcore\dbgcore.dll";
-        private const string MiniDumpHelperDllFunction = "MiniDumpWriteDump";
+        private const string MiniDumpWriteDumpFunctionName = "MiniDumpWriteDump";
 
         public static void WriteDump(string path, MINIDUMP_TYPE dumpType = MINIDUMP_TYPE.Normal)
         {
@@ -40,20 +40,20 @@ namespace ValteTra.Helper.FailureHandling
             };
 
             /*loading fuction from dbgcore*/
-            MarshalHelper.LoadLibrary(ref _DbgcoreLibrary, libraryPath);
+            MarshalHelper.LoadLibrary(ref _dbgcoreLibrary, libraryPath);
 
-            if (_DbgcoreLibrary != IntPtr.Zero)
+            if (_dbgcoreLibrary != IntPtr.Zero)
             {
                 // Two delegate types are bound to the same native function, one passing a null
                 // exception parameter and one passing it by reference; each is loaded once, the
                 // first time it is needed.
                 if (exp.ExceptionPointers == IntPtr.Zero && _miniDumpWriteDumpDelegate == null)
                 {
-                    _miniDumpWriteDumpDelegate = (MiniDumpWriteDumpDeletegate)MarshalHelper.LoadFunction<MiniDumpWriteDumpDeletegate>(_DbgcoreLibrary, MiniDumpHelperDllFunction);
+                    _miniDumpWriteDumpDelegate = (MiniDumpWriteDumpDelegate)MarshalHelper.LoadFunction<MiniDumpWriteDumpDelegate>(_dbgcoreLibrary, MiniDumpWriteDumpFunctionName);
                 }
                 else if (exp.ExceptionPointers != IntPtr.Zero && _miniDumpWriteDumpExceptionDelegate == null)
                 {
-                    _miniDumpWriteDumpExceptionDelegate = (MiniDumpWriteDumpExceptionDeletegate)MarshalHelper.LoadFunction<MiniDumpWriteDumpExceptionDeletegate>(_DbgcoreLibrary, MiniDumpHelperDllFunction);
+                    _miniDumpWriteDumpExceptionDelegate = (MiniDumpWriteDumpExceptionDelegate)MarshalHelper.LoadFunction<MiniDumpWriteDumpExceptionDelegate>(_dbgcoreLibrary, MiniDumpWriteDumpFunctionName);
                 }
             }
             else
@@ -118,9 +118,9 @@ namespace ValteTra.Helper.FailureHandling
         }
 
         private static Type _source = typeof(MiniDumpHelper);
-        private static MiniDumpWriteDumpDeletegate _miniDumpWriteDumpDelegate = null;
-        private static MiniDumpWriteDumpExceptionDeletegate _miniDumpWriteDumpExceptionDelegate = null;
-        private delegate bool MiniDumpWriteDumpDeletegate(IntPtr hProcess, uint processId, SafeHandle hFile, MINIDUMP_TYPE dumpType, IntPtr expParam, IntPtr userStreamParam, IntPtr callbackParam);
-        private delegate bool MiniDumpWriteDumpExceptionDeletegate(IntPtr hProcess, uint processId, SafeHandle hFile, MINIDUMP_TYPE dumpType, ref MiniDumpExceptionInformation expParam, IntPtr userStreamParam, IntPtr callbackParam);
+        private static MiniDumpWriteDumpDelegate _miniDumpWriteDumpDelegate = null;
+        private static MiniDumpWriteDumpExceptionDelegate _miniDumpWriteDumpExceptionDelegate = null;
+        private delegate bool MiniDumpWriteDumpDelegate(IntPtr hProcess, uint processId, SafeHandle hFile, MINIDUMP_TYPE dumpType, IntPtr expParam, IntPtr userStreamParam, IntPtr callbackParam);
+        private delegate bool MiniDumpWriteDumpExceptionDelegate(IntPtr hProcess, uint processId, SafeHandle hFile, MINIDUMP_TYPE dumpType, ref MiniDumpExceptionInformation expParam, IntPtr userStreamParam, IntPtr callbackParam);
     }
 }

@@ -77,8 +77,7 @@ namespace ValteTra.Helper.FailureHandling
             }
             else
             {
-                var esta = ex.Data[stackTraceKey];
-                return esta.ToString();
+                return ex.Data[stackTraceKey].ToString();
             }
         }
 
@@ -90,8 +89,7 @@ namespace ValteTra.Helper.FailureHandling
             }
             else
             {
-                var ed = ex.Data[exceptionDescriptionKey];
-                return ed.ToString();
+                return ex.Data[exceptionDescriptionKey].ToString();
             }
         }
 
@@ -182,7 +180,7 @@ namespace ValteTra.Helper.FailureHandling
         {
             // Full-memory dumps are large; IgnoreInaccessibleMemory keeps unreadable regions from
             // making the whole dump fail.
-            var dumpType = (MINIDUMP_TYPE.WithFullMemory |
+            return (MINIDUMP_TYPE.WithFullMemory |
                              MINIDUMP_TYPE.WithHandleData |
                              MINIDUMP_TYPE.WithUnloadedModules |
                              MINIDUMP_TYPE.WithProcessThreadData |
@@ -191,8 +189,6 @@ namespace ValteTra.Helper.FailureHandling
                              MINIDUMP_TYPE.WithFullAuxiliaryState |
                              MINIDUMP_TYPE.IgnoreInaccessibleMemory |
                              MINIDUMP_TYPE.WithTokenInformation);
-
-            return dumpType;
         }
 
         public static void WriteCrashEventLogAndExit(string crashContent, Exception ex)

@@ -85,7 +85,7 @@ namespace ValteTra.Helper.FileSecurity
             _privileges = privileges;
             if (adjustPrivileges)
             {
-                AjustPrivileges();
+                AdjustPrivileges();
             }
         }
 
@@ -102,7 +102,7 @@ namespace ValteTra.Helper.FileSecurity
         /// Failures are logged and swallowed, so the constructor never throws because of them.
         /// Check PrivilegeAttributes to see what was really enabled.
         /// </summary>
-        internal void AjustPrivileges()
+        internal void AdjustPrivileges()
         {
             if (_disposed)
             {
@@ -149,14 +149,13 @@ namespace ValteTra.Helper.FileSecurity
         {
             foreach (var item in _tokensInfo)
             {
-                if (item.Value.ErrorCode == 0)
+                if (item.Value.ErrorCode == Winerror.E_NO_ERROR)
                 {
                     // ok
                     PrivilegeAttributes[item.Key] = enablePrivilege ? PrivilegeAttribute.Enabled : PrivilegeAttribute.Removed;
                 }
-                else if (item.Value.ErrorCode == 0x514)
+                else if (item.Value.ErrorCode == Winerror.E_NOT_ALL_ASSIGNED)
                 {
-                    // ERROR_NOT_ALL_ASSIGNED
                     PrivilegeAttributes[item.Key] = PrivilegeAttribute.NotAssigned;
                 }
             }

@@ -19,9 +19,9 @@ namespace ValteTra.Helper.FileSecurity
         /// Reports whether the privilege is already enabled in the given token. Returns false when
         /// the privilege name cannot be looked up.
         /// </summary>
-        internal static bool CheckPrivilegeEnabled(IntPtr handler, Privilege privilege)
+        internal static bool CheckPrivilegeEnabled(IntPtr tokenHandle, Privilege privilege)
         {
-            bool hasBeenDone = false;
+            bool isEnabled = false;
             CallbackLogManager.Instance.DebugFormat(_source, "CheckPrivilege - privilege={0}", privilege);
             bool pfResult = false;
             TOKEN_PRIVILEGE privilegeTokenWithNewState = new TOKEN_PRIVILEGE();
@@ -31,24 +31,24 @@ namespace ValteTra.Helper.FileSecurity
                 PRIVILEGE_SET privilegeSet = new PRIVILEGE_SET();
                 privilegeSet.Privilege.Luid = privilegeTokenWithNewState.Privilege.Luid;
                 privilegeSet.PrivilegeCount = 1;
-                hasBeenDone = Advapi32.PrivilegeCheck(handler, ref privilegeSet, out pfResult) && pfResult;
+                isEnabled = Advapi32.PrivilegeCheck(tokenHandle, ref privilegeSet, out pfResult) && pfResult;
             }
-            CallbackLogManager.Instance.DebugFormat(_source, "CheckPrivilege - privilege={0}, success={1}", privilege, hasBeenDone);
+            CallbackLogManager.Instance.DebugFormat(_source, "CheckPrivilege - privilege={0}, success={1}", privilege, isEnabled);
 
-            return hasBeenDone;
+            return isEnabled;
         }
 
         /// <summary>
         /// Writes each privilege's previous state and error code back into the dictionary entry, so
         /// that restoring can undo exactly this change.
         /// </summary>
-        internal static void EnableTokenPrivileges(IntPtr tokenHandler, List<Privilege> privileges,
+        internal static void EnableTokenPrivileges(IntPtr tokenHandle, List<Privilege> privileges,
             ref Dictionary<Privilege, TokenResult> oldPrivilegeStates)
         {
             foreach (Privilege privilege in privileges)
             {
                 TOKEN_PRIVILEGE oldState = oldPrivilegeStates[privilege].Token;
-                int errorCode = EnableTokenPrivilege(tokenHandler, privilege, ref oldState);
+                int errorCode = EnableTokenPrivilege(tokenHandle, privilege, ref oldState);
                 // update values
                 oldPrivilegeStates[privilege].ErrorCode = errorCode;
                 oldPrivilegeStates[privilege].Token = oldState;
@@ -59,14 +59,14 @@ namespace ValteTra.Helper.FileSecurity
         /// Returns 0 when the privilege was already enabled; in that case oldPrivilegeState is not
         /// touched and keeps PrivilegeCount 0, so restoring skips it.
         /// </summary>
-        internal static int EnableTokenPrivilege(IntPtr tokenHandler, Privilege privilege, ref TOKEN_PRIVILEGE oldPrivilegeState)
+        internal static int EnableTokenPrivilege(IntPtr tokenHandle, Privilege privilege, ref TOKEN_PRIVILEGE oldPrivilegeState)
         {
             CallbackLogManager.Instance.DebugFormat(_source, string.Format("EnableTokenPrivilege '{0}' begins", privilege));
             int errorCode = -1;
             TOKEN_PRIVILEGE privilegeTokenWithNewState = new TOKEN_PRIVILEGE();
             string privilegeName = EnumHelper.GetEnumStringAttribute(privilege);
             if (Advapi32.LookupPrivilegeValue(null, privilegeName, ref privilegeTokenWithNewState.Privilege.Luid)
-                    && tokenHandler != IntPtr.Zero)
+                    && tokenHandle != IntPtr.Zero)
             {
                 PRIVILEGE_SET privilegeSet = new PRIVILEGE_SET();
                 privilegeSet.Privilege.Luid = privilegeTokenWithNewState.Privilege.Luid;
@@ -76,7 +76,7 @@ namespace ValteTra.Helper.FileSecurity
                 privilegeSet.Control = 1;
                 bool pfResult = false;
                 bool enabled;
-                enabled = Advapi32.PrivilegeCheck(tokenHandler, ref privilegeSet, out pfResult) && pfResult;
+                enabled = Advapi32.PrivilegeCheck(tokenHandle, ref privilegeSet, out pfResult) && pfResult;
 
                 // is already enabled?
                 if (enabled)
@@ -94,13 +94,13 @@ namespace ValteTra.Helper.FileSecurity
                 int retSize = 0;
                 // AdjustTokenPrivileges can succeed even when it assigns nothing, so the last
                 // error has to be read after a success.
-                if (Advapi32.AdjustTokenPrivileges(tokenHandler, false, ref privilegeTokenWithNewState,
+                if (Advapi32.AdjustTokenPrivileges(tokenHandle, false, ref privilegeTokenWithNewState,
                         sizeOfTokPriv, out oldPrivilegeState, ref retSize))
                 {
                     errorCode = Marshal.GetLastWin32Error();
 
                     // https://msdn.microsoft.com/en-us/library/windows/desktop/aa375202(v=vs.85).aspx
-                    if (errorCode == 1300) // ERROR_NOT_ALL_ASSIGNED
+                    if (errorCode == Winerror.E_NOT_ALL_ASSIGNED)
                     {
                         CallbackLogManager.Instance.WarnFormat(_source, string.Format("Unable to enable the privilege '{0}' cause it's not assigned to the user '{1}'", privilege, Environment.UserName));
                         // ajust version 
@@ -115,13 +115,13 @@ namespace ValteTra.Helper.FileSecurity
         /// <summary>
         /// Only the error codes are written back; the stored previous states stay as they were.
         /// </summary>
-        internal static void RestoreTokenPrivileges(IntPtr tokenHandler, List<Privilege> privileges,
+        internal static void RestoreTokenPrivileges(IntPtr tokenHandle, List<Privilege> privileges,
             ref Dictionary<Privilege, TokenResult> oldPrivilegeStates)
         {
             foreach (Privilege privilege in privileges)
             {
                 TOKEN_PRIVILEGE previousState = oldPrivilegeStates[privilege].Token;
-                int errorCode = RestoreTokenPrivilege(tokenHandler, privilege, ref previousState);
+                int errorCode = RestoreTokenPrivilege(tokenHandle, privilege, ref previousState);
                 // update values
                 oldPrivilegeStates[privilege].ErrorCode = errorCode;
             }
@@ -132,7 +132,7 @@ namespace ValteTra.Helper.FileSecurity
         /// one, so a state never lands on a different privilege. Returns 0 even when the adjustment
         /// fails; failures are only logged.
         /// </summary>
-        internal static int RestoreTokenPrivilege(IntPtr tokenHandler, Privilege privilege, ref TOKEN_PRIVILEGE previousPrivilegeState)
+        internal static int RestoreTokenPrivilege(IntPtr tokenHandle, Privilege privilege, ref TOKEN_PRIVILEGE previousPrivilegeState)
         {
             int result = 0;
             CallbackLogManager.Instance.DebugFormat(_source, string.Format("RestoreTokenPrivilege '{0}' begins", privilege));
@@ -150,15 +150,15 @@ namespace ValteTra.Helper.FileSecurity
             if (Advapi32.LookupPrivilegeValue(null, privilegeName, ref privilegeTokenWithNewState.Privilege.Luid)
                     && privilegeTokenWithNewState.Privilege.Luid.HighPart == previousPrivilegeState.Privilege.Luid.HighPart
                     && privilegeTokenWithNewState.Privilege.Luid.LowPart == previousPrivilegeState.Privilege.Luid.LowPart
-                    && tokenHandler != IntPtr.Zero)
+                    && tokenHandle != IntPtr.Zero)
             {
                 int sizeOfTokPriv = Marshal.SizeOf(typeof(TOKEN_PRIVILEGE));
                 int retSize = 0;
-                if (Advapi32.AdjustTokenPrivileges(tokenHandler, false,
+                if (Advapi32.AdjustTokenPrivileges(tokenHandle, false,
                         ref previousPrivilegeState, sizeOfTokPriv, out privilegeTokenWithNewState, ref retSize))
                 {
                     int errorCode = Marshal.GetLastWin32Error();
-                    if (errorCode == 0)
+                    if (errorCode == Winerror.E_NO_ERROR)
                     {
                         // This changes only the local copy; the caller does not store it back.
                         previousPrivilegeState.PrivilegeCount = 0;

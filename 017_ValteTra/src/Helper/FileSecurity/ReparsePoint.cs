@@ -49,7 +49,7 @@ namespace ValteTra.Helper.FileSecurity
             // stale error left on the thread also makes the open fail.
             int result = Marshal.GetLastWin32Error();
 
-            if (result != 0)
+            if (result != Winerror.E_NO_ERROR)
             {
                 ThrowLastWin32Error(
                     string.Format("Unable to open reparse point. error={0}", result));

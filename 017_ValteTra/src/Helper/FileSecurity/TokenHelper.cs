@@ -63,7 +63,7 @@ namespace ValteTra.Helper.FileSecurity
             }
             int errorCode = Marshal.GetLastWin32Error();
             CallbackLogManager.Instance.DebugFormat(_source, string.Format("Unable to GetThreadToken - OpenProcessToken failed (before impersonation) - error={0}", errorCode));
-            if (errorCode == 1008) // ERROR_NO_TOKEN
+            if (errorCode == Winerror.E_NO_TOKEN)
             {
                 result = Advapi32.ImpersonateSelf(SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation);
                 if (!result)

@@ -36,7 +36,7 @@ namespace ValteTra.Helper.Log
 
         #endregion
 
-        #region Public Methooods
+        #region Public Methods
 
 
         /// <summary>
@@ -176,7 +176,7 @@ namespace ValteTra.Helper.Log
         /// Maps names and single letters case-insensitively; null, empty and unknown values fall
         /// back to Info.
         /// </summary>
-        public static LogLevel FromLogLevelToString(string type)
+        public static LogLevel FromStringToLogLevel(string type)
         {
             // default value 
             if (string.IsNullOrEmpty(type))
@@ -220,7 +220,7 @@ namespace ValteTra.Helper.Log
 
         #endregion
 
-        #region Public Overriden Function
+        #region Public Overridden Function
 
         public override void WriteLog(Type source, LogLevel level, object message)
         {
@@ -251,21 +251,21 @@ namespace ValteTra.Helper.Log
             if (!File.Exists(latestLog))
                 return;
 
-            var logSize = new FileInfo(latestLog);
+            var logFileInfo = new FileInfo(latestLog);
 
             // Example: a 20,971,520-byte file is 20.0 MB, which meets the default 20 MB limit, so
             // it gets archived.
-            if (ConvertBytesToMegabytes(logSize.Length) < this._sizeLimitInMB)
+            if (ConvertBytesToMegabytes(logFileInfo.Length) < this._sizeLimitInMB)
                 return;
 
             // The timestamp has one-second resolution; two runs in the same second clash on the
             // directory and zip names.
             var tempDirName = $"{latestLog} {DateTime.Now:dd-MM-yy HH-mm-ss}";
 
-            var tempDirectory = Directory.CreateDirectory(Path.Combine(logSize.DirectoryName, tempDirName));
+            var tempDirectory = Directory.CreateDirectory(Path.Combine(logFileInfo.DirectoryName, tempDirName));
             // The file is moved into its own folder so the zip holds just this file, without a
             // base directory, and the live path is empty again.
-            File.Move(latestLog, Path.Combine(tempDirectory.FullName, logSize.Name));
+            File.Move(latestLog, Path.Combine(tempDirectory.FullName, logFileInfo.Name));
 
             ZipFile.CreateFromDirectory(tempDirectory.FullName, tempDirectory.FullName + ".zip",
                     CompressionLevel.Optimal, false);

@@ -61,12 +61,12 @@ namespace ValteTra.Helper.Log
         /// <summary>
         /// Throws if an instance already exists; the check and assignment are not locked.
         /// </summary>
-        public static Loghelper CreateInstance(string configureFile)
+        public static Loghelper CreateInstance(string configurationFile)
         {
             if (_Instance != null)
                 throw new Exception("Loghelper instance already created");
 
-            return _Instance = new Loghelper(configureFile);
+            return _Instance = new Loghelper(configurationFile);
         }
 
         public static Loghelper CreateInstance()
@@ -112,20 +112,20 @@ namespace ValteTra.Helper.Log
             return null;
         }
 
-        public static void SetLevel(Type source, LogLevel levelName)
+        public static void SetLevel(Type source, LogLevel level)
         {
             ILog log = GetLogger(source);
-            Logger l = (Logger)log.Logger;
+            Logger logger = (Logger)log.Logger;
             // LogLevel names must match log4net level names; a name missing from LevelMap gives a
             // null level.
-            l.Level = l.Hierarchy.LevelMap[levelName.ToString()];
+            logger.Level = logger.Hierarchy.LevelMap[level.ToString()];
         }
 
-        public static void SetLevel(LogLevel levelName)
+        public static void SetLevel(LogLevel level)
         {
             // Copied with ToList because SetLevel calls GetLogger, which locks; only loggers
             // already requested are affected.
-            _loggers.ToList().ForEach(logger => SetLevel(logger.Key, levelName));
+            _loggers.ToList().ForEach(logger => SetLevel(logger.Key, level));
         }
 
         public static void SetFilePath(string appenderName, string filePath)

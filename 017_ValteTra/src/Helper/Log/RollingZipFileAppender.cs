@@ -104,8 +104,8 @@ namespace ValteTra.Helper.Log
                 var archiveFiles = Directory.GetFiles(directoryPath).Where(path => _regexArchive.IsMatch(Path.GetFileName(path)));
                 foreach (var archiveFile in archiveFiles)
                 {
-                    Regex re = new Regex(@"\d{2}-\d{2}-\d{4}-\d{2}-\d{2}-\d{2}-\d{3}");
-                    var timeFromFileName = re.Match(archiveFile).ToString();
+                    Regex timestampRegex = new Regex(@"\d{2}-\d{2}-\d{4}-\d{2}-\d{2}-\d{2}-\d{3}");
+                    var timeFromFileName = timestampRegex.Match(archiveFile).ToString();
                     var timeFromFileNameToDateTime = DateTime.ParseExact(timeFromFileName, DATETIME_FILE_FORMAT, CultureInfo.InvariantCulture);
                     // Age is compared with the timestamp in the name, not with the file dates.
                     if ((DateTime.Now-timeFromFileNameToDateTime).TotalDays > _logCycleTime)

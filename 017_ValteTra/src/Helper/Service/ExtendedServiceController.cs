@@ -100,15 +100,15 @@ namespace ValteTra.Helper.Service
             var processName = serviceProcess.ProcessName;
 
             /*current state of the service*/
-            var timeA = ProcessHelper.TakeProcSnapshot(processName);
+            var snapshotBefore = ProcessHelper.TakeProcSnapshot(processName);
 
             /*waiting timeout (give some time for the service to restart)*/
             System.Threading.Thread.Sleep(timeout);
 
             /*current state of the service (after timeout)*/
-            var timeB = ProcessHelper.TakeProcSnapshot(processName);
+            var snapshotAfter = ProcessHelper.TakeProcSnapshot(processName);
 
-            if (ProcessHelper.Compare(timeA, timeB))
+            if (ProcessHelper.Compare(snapshotBefore, snapshotAfter))
             {
                 CallbackLogManager.Instance.DebugFormat(_source, "The service '{0}' is running correctly", ServiceName);
             }
@@ -243,10 +243,10 @@ namespace ValteTra.Helper.Service
             // restart.
             System.Threading.Thread.Sleep(timeout);
 
-            var timeA = ProcessHelper.TakeProcSnapshot(processName);
+            var snapshotAfter = ProcessHelper.TakeProcSnapshot(processName);
 
             /*verify that the service is not restarting/crashing*/
-            if (timeA != null)
+            if (snapshotAfter != null)
             {
                 throw new StopServiceException(ServiceName, string.Format("Cannot stop '{0}' (Error={1})", ServiceName, "the service started unexpectedly"), null);
             }

@@ -129,7 +129,7 @@ namespace ValteTra.Helper.Tasks
 		/// <summary>
 		/// internal function getting the next task occurence
 		/// </summary>
-		private double GetAndUpdateNextTaskOccurence(Task t)
+		private double GetAndUpdateNextTaskOccurrence(Task t)
         {
             double interval = 0;
             DateTime now = DateTime.Now;
@@ -274,7 +274,7 @@ namespace ValteTra.Helper.Tasks
 
                 // The timer is re-armed before the job runs, so a long-running job does not delay
                 // its next tick.
-                t.timer.Interval = GetAndUpdateNextTaskOccurence(t);
+                t.timer.Interval = GetAndUpdateNextTaskOccurrence(t);
                 t.timer.Start();
 
                 // Any occurTimes value of 1 or less, including zero or a negative value, means the

@@ -278,8 +278,7 @@ namespace ValteTra.Helper
             // but is reported as inactive.
             bool active = (si.State == WTS_CONNECTSTATE_CLASS.WTSActive);
 
-            SessionInfo retVal = new SessionInfo(si.SessionID, userName, domainName, active);
-            return retVal;
+            return new SessionInfo(si.SessionID, userName, domainName, active);
         }
         #endregion
     }

@@ -23,10 +23,10 @@ namespace ValteTra.Helper
 
         private static void Init()
         {
-            DriveInfo[] drivers = DriveInfo.GetDrives();
-            foreach (DriveInfo driver in drivers)
+            DriveInfo[] drives = DriveInfo.GetDrives();
+            foreach (DriveInfo drive in drives)
             {
-                string ltr = Path.GetPathRoot(driver.Name).Replace("\\", "");
+                string ltr = Path.GetPathRoot(drive.Name).Replace("\\", "");
                 string volume = GetRealPath(ltr);
                 if (!string.IsNullOrEmpty(volume) && !string.IsNullOrEmpty(ltr) && !driver_details.ContainsKey(volume))
                 {
@@ -66,7 +66,7 @@ namespace ValteTra.Helper
         /// <returns>after conversion path</returns>        
         public static string ReplaceVolumeWithLtrDriver(string path, out string ltrDriver)
         {
-            if (UNCHelper.IsNPathToEscape(path))
+            if (UNCHelper.IsNtPathToEscape(path))
             {
                 ltrDriver = "C:";
                 return UNCHelper.NormalizeNtPath(path);
