@@ -1,4 +1,4 @@
-# Stand-in for the telemetry collector that 010_Telemetry (EPTelemetryAPI) POSTs its XML reports to.
+# Stand-in for the telemetry collector that Telemetry (EPTelemetryAPI) POSTs its XML reports to.
 """Usage: telemetry-collector.py [port] [received-file]
 
 Listens on localhost only (default port 8733). Each POST, on any path, is appended to the

@@ -112,7 +112,7 @@ namespace Tests
         /// </summary>
         private Tuple<int, string> Run(string arguments)
         {
-            using (var updater = Process.Start(Program(Path.Combine(Repo, "012_EPNetUpdater", "bin", "Debug"), "EPNetUpdater.exe", arguments)))
+            using (var updater = Process.Start(Program(Path.Combine(Repo, "EPNetUpdater", "bin", "Debug"), "EPNetUpdater.exe", arguments)))
             {
                 string output = updater.StandardOutput.ReadToEnd();
                 Assert.True(updater.WaitForExit(120000), "the updater did not end");
@@ -296,13 +296,13 @@ namespace Tests
         public void SBASignatureUpdater_ReportsTheRunningUpdateInProgress()
         {
             string installed = Path.Combine(_root, "pf", "WeldeVel", "Endpoint Security", "TPCommon", "Updater", "Updater");
-            DirectoryHelper.CopyAll(Path.Combine(Repo, "012_EPNetUpdater", "bin", "Debug"), installed, false);
+            DirectoryHelper.CopyAll(Path.Combine(Repo, "EPNetUpdater", "bin", "Debug"), installed, false);
             Directory.CreateDirectory(Target("folder"));
             Publish(1, extraTasks: "<Dir SrcPath=\"folder\" DestPath=\"" + Target("folder") + "\" TaskAction=\"Replace\" />");
             _updater = Process.Start(Program(installed, "EPNetUpdater.exe", "-k KEY"));
             ServiceFixture.WaitFor(() => Log.Contains("Run upgrade - 1/3"), 60);
 
-            using (var sba = Process.Start(Program(Path.Combine(Repo, "014_SBASignatureUpdater", "bin", "Debug"), "SBASignatureUpdater.exe", "")))
+            using (var sba = Process.Start(Program(Path.Combine(Repo, "SBASignatureUpdater", "bin", "Debug"), "SBASignatureUpdater.exe", "")))
             {
                 string output = sba.StandardOutput.ReadToEnd();
                 Assert.True(sba.WaitForExit(60000));
