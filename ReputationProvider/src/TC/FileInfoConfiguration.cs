@@ -53,49 +53,49 @@ namespace ReputationProvider.TC
         /// <summary>
         /// Builds a body of the form {"request":[{resource, findings, summary, context}]}. The
         /// context is always sent, even when empty, because the lines after it write into
-        /// j["context"] and would throw if the key were missing.
+        /// requestEntry["context"] and would throw if the key were missing.
         /// </summary>
         public override void SetBodyContent(string resource, ReputationContext context = null)
         {
-            JObject j = new JObject();
-            j.Add("resource", resource);
-            j.Add("findings", RetrieveExtendedInformation);
-            j.Add("summary", RetrieveSummaryInformation);
-            JObject con = new JObject();
+            JObject requestEntry = new JObject();
+            requestEntry.Add("resource", resource);
+            requestEntry.Add("findings", RetrieveExtendedInformation);
+            requestEntry.Add("summary", RetrieveSummaryInformation);
+            JObject contextJson = new JObject();
             // The ssdeep object becomes the base of the context only when ssdeep is enabled.
             // Otherwise the path, type, ck and signature fields are added to an empty object.
             if ((context != null) && (context.Ssdeep != null) && context.FileRequestData?.SsdeepEnabled == true)
-                con = JObject.FromObject(context.Ssdeep);
-            j.Add("context", con);
+                contextJson = JObject.FromObject(context.Ssdeep);
+            requestEntry.Add("context", contextJson);
 
             if ((context != null) && context.FileRequestData?.FileInfo?.Path != null)
             {
-                j["context"]["file_path"] = context.FileRequestData.FileInfo.Path;
-                j["context"]["file_name"] = System.IO.Path.GetFileName(context.FileRequestData.FileInfo.Path);
+                requestEntry["context"]["file_path"] = context.FileRequestData.FileInfo.Path;
+                requestEntry["context"]["file_name"] = System.IO.Path.GetFileName(context.FileRequestData.FileInfo.Path);
             }
 
 			if ((context != null) && context.FileRequestData?.FileInfo?.Extension != null)
-			    j["context"]["file_type"] = context.FileRequestData.FileInfo.Extension;
+			    requestEntry["context"]["file_type"] = context.FileRequestData.FileInfo.Extension;
 
 			if ((context != null) && context.FileRequestData?.ck != null)
-               j["context"]["ck"] = context.FileRequestData.ck; 
+               requestEntry["context"]["ck"] = context.FileRequestData.ck; 
 			// Null members of the signature are left out rather than sent as JSON nulls.
 			if (context?.FileRequestData?.FileInfo?.Signature != null)
 			{
-                j["context"]["digital_signature"] = JToken.FromObject(
+                requestEntry["context"]["digital_signature"] = JToken.FromObject(
 		  		  context?.FileRequestData?.FileInfo?.Signature,
 		  		  new JsonSerializer { NullValueHandling = NullValueHandling.Ignore });
 			}
 
-            JArray arr = new JArray();
+            JArray requestArray = new JArray();
 			//-- Only send ssdeep and include tc verdict if Ssdeep flag is enabled -- //
             if ((context?.FileRequestData?.SsdeepEnabled == true) && (context?.FileRequestData?.IncludeTCVerdict == true))
             {
-                j["context"]["include_tc_verdict"] = true;
+                requestEntry["context"]["include_tc_verdict"] = true;
             }           
-            arr.Add(j);
+            requestArray.Add(requestEntry);
             JObject query = new JObject();
-            query.Add("request", arr);
+            query.Add("request", requestArray);
 
             _data = query.ToString();
         }

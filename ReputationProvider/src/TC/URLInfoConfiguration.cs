@@ -61,29 +61,29 @@ namespace ReputationProvider.TC
         public override void SetBodyContent(string resource, global::Entities.Context.ReputationContext context = null)
         {
             #region setting JSON request
-            JObject j = new JObject();
-            j.Add("resource", resource);
+            JObject requestEntry = new JObject();
+            requestEntry.Add("resource", resource);
             // Without a context, the "context" key is left out entirely, unlike the file body,
             // which always includes it.
             if (context != null)
             {
-                JObject con = new JObject();
+                JObject contextJson = new JObject();
                 string md5 = context.URLRequestData?.CommunicatingProcess?.MD5;
-                if (md5 != null) con.Add("communicating_process_md5", md5);
+                if (md5 != null) contextJson.Add("communicating_process_md5", md5);
                 string path = context.URLRequestData?.CommunicatingProcess?.Path;
                 // The process path is sent under the key communicating_process_name.
-                if (path != null) con.Add("communicating_process_name", path);
+                if (path != null) contextJson.Add("communicating_process_name", path);
                 string destIp = context.URLRequestData?.DestinationIP;
-                if (destIp != null) con.Add("destination_ip", destIp);
+                if (destIp != null) contextJson.Add("destination_ip", destIp);
 
-                j.Add("context", con);
+                requestEntry.Add("context", contextJson);
 
             }
             
-            JArray arr = new JArray();
-            arr.Add(j);
+            JArray requestArray = new JArray();
+            requestArray.Add(requestEntry);
             JObject query = new JObject();
-            query.Add("request", arr);
+            query.Add("request", requestArray);
 
             _data = query.ToString();
             #endregion
