@@ -23,10 +23,10 @@ namespace RemediationCommon.Helper
       CallbackLogManager.Instance.DebugFormat(_source, "CheckFalsePositiveDeletion(path={0}, hashes={1}, ignoreReputation={2})", path, String.Join(",", hashes.ToArray()), ignoreReputation);
 
       string subjectCommonName = string.Empty;
-      CertificateResultDTO cer = FileReputationHelper.GetCertificateInfo(path);
-      if (cer != null && !string.IsNullOrWhiteSpace(cer.SubjectCommonName))
+      CertificateResultDTO certificateInfo = FileReputationHelper.GetCertificateInfo(path);
+      if (certificateInfo != null && !string.IsNullOrWhiteSpace(certificateInfo.SubjectCommonName))
       {
-        subjectCommonName = cer.SubjectCommonName;
+        subjectCommonName = certificateInfo.SubjectCommonName;
         CallbackLogManager.Instance.DebugFormat(_source, "FileReputationHelper - File {0} has the following certificate '{1}'", path, subjectCommonName);
       }
 
@@ -36,7 +36,7 @@ namespace RemediationCommon.Helper
       // known-good hash or trusted certificate then also skips deletion.
       if (!isExcluded && !ignoreReputation)
       {
-        isExcluded = FileReputationHelper.IsWhite(md5) || (cer != null && cer.IsTrusted);
+        isExcluded = FileReputationHelper.IsWhite(md5) || (certificateInfo != null && certificateInfo.IsTrusted);
         CallbackLogManager.Instance.DebugFormat(_source, "CheckFalsePositiveDeletion - IsFileWhiteOrTrusted={0} ", isExcluded);
       }
       return isExcluded;
@@ -83,21 +83,21 @@ namespace RemediationCommon.Helper
         {
           hashes = hashDetails.ToIEnumerableString();
         }
-        CertificateResultDTO cer = FileReputationHelper.GetCertificateInfo(path);
-        if (cer != null && !string.IsNullOrWhiteSpace(cer.SubjectCommonName))
+        CertificateResultDTO certificateInfo = FileReputationHelper.GetCertificateInfo(path);
+        if (certificateInfo != null && !string.IsNullOrWhiteSpace(certificateInfo.SubjectCommonName))
         {
-          subjectCommonName = cer.SubjectCommonName;
+          subjectCommonName = certificateInfo.SubjectCommonName;
           CallbackLogManager.Instance.DebugFormat(_source, "FileReputationHelper - Process {0} has the following certificate '{1}'",path, subjectCommonName);
           // svchost hosting the dcomlaunch or RPCSS group with a known-good signer is refused;
           // other svchost instances fall through to the exclusion list.
           if (path.Contains("svchost", StringComparison.OrdinalIgnoreCase))
           {
             // GetProcessById throws if the process has already exited.
-            var p = Process.GetProcessById(pid);
+            var process = Process.GetProcessById(pid);
             CallbackLogManager.Instance.Debug(_source, "checking svchost process");
-            if (p != null)
+            if (process != null)
             {
-              string commandLine = p.GetProcessCommandLineArguments();
+              string commandLine = process.GetProcessCommandLineArguments();
               if (!string.IsNullOrEmpty(commandLine))
               {
                 // Arguments are split on single spaces, and each must equal a group name exactly,
