@@ -11,7 +11,7 @@ namespace RemediationManagerUI
   /// </summary>
   public class FileSelectorAction : Form
   {
-    public enum FSA_Actions
+    public enum FileActions
     {
       Quarantine,
       Delete,
@@ -26,7 +26,7 @@ namespace RemediationManagerUI
     private Button btnOK = new Button { Name = "btnOK", Location = new Point(297, 176), DialogResult = DialogResult.OK };
     private Button btnCancel = new Button { Name = "btnCancel", Text = "Cancel", Location = new Point(378, 176), DialogResult = DialogResult.Cancel };
 
-    public FileSelectorAction(FSA_Actions action)
+    public FileSelectorAction(FileActions action)
     {
       Text = action + " files";
       btnOK.Text = action.ToString();
@@ -35,7 +35,7 @@ namespace RemediationManagerUI
       MaximizeBox = MinimizeBox = false;
       StartPosition = FormStartPosition.CenterParent;
       Controls.AddRange(new Control[] { txtFiles, btnBrowse, btnOK, btnCancel });
-      if (action != FSA_Actions.Import)
+      if (action != FileActions.Import)
         Controls.AddRange(new Control[] { lblTag, txtTag, chkIgnoreReputation });
       CancelButton = btnCancel;
       btnBrowse.Click += (s, e) =>
@@ -61,7 +61,7 @@ namespace RemediationManagerUI
       }
     }
 
-    public string ActionTAG
+    public string ActionTag
     {
       get { return txtTag.Text; }
     }

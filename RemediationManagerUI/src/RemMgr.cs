@@ -255,7 +255,7 @@ namespace RemediationManagerUI
    {
      // ShowDialog returns even on cancel, so an empty Files array is how "nothing to do" is
      // detected.
-     using (FileSelectorAction remAction = new FileSelectorAction(FileSelectorAction.FSA_Actions.Quarantine))
+     using (FileSelectorAction remAction = new FileSelectorAction(FileSelectorAction.FileActions.Quarantine))
      {
        remAction.ShowDialog();
 
@@ -271,7 +271,7 @@ namespace RemediationManagerUI
              {
                // The key is the id returned by the proxy, which later callbacks report as
                // RequestId.
-               _requests.Add(_proxy.RemediateFile(req.Path, RemediationType.Quarantine, remAction.ActionTAG, remAction.IgnoreReputation, null, RemCallbackHandler), req);
+               _requests.Add(_proxy.RemediateFile(req.Path, RemediationType.Quarantine, remAction.ActionTag, remAction.IgnoreReputation, null, RemCallbackHandler), req);
              }
              catch (Exception ex)
              {
@@ -286,7 +286,7 @@ namespace RemediationManagerUI
 
    void btnDelete_Click(object sender, EventArgs e)
    {
-     using (FileSelectorAction remAction = new FileSelectorAction(FileSelectorAction.FSA_Actions.Delete))
+     using (FileSelectorAction remAction = new FileSelectorAction(FileSelectorAction.FileActions.Delete))
      {
        remAction.ShowDialog();
 
@@ -300,7 +300,7 @@ namespace RemediationManagerUI
 
              try
              {
-               _requests.Add(_proxy.RemediateFile(req.Path, RemediationType.Delete, remAction.ActionTAG, remAction.IgnoreReputation, null, RemCallbackHandler), req);
+               _requests.Add(_proxy.RemediateFile(req.Path, RemediationType.Delete, remAction.ActionTag, remAction.IgnoreReputation, null, RemCallbackHandler), req);
              }
              catch (Exception ex)
              {
@@ -426,7 +426,7 @@ namespace RemediationManagerUI
 
     void btnImport_Click(object sender, EventArgs e)
     {
-      using (FileSelectorAction remAction = new FileSelectorAction(FileSelectorAction.FSA_Actions.Import))
+      using (FileSelectorAction remAction = new FileSelectorAction(FileSelectorAction.FileActions.Import))
       {
         remAction.ShowDialog();
 
