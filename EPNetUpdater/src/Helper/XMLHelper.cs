@@ -121,7 +121,7 @@ namespace EPNetUpdater.Helper
                 case TaskActionXml.Delete:
                     if (taskXML.Exists())
                     {
-                        return Path.Combine("%BackupDirectory%", archiveHash, ut.HashHelper.ComputeSHA1(Path.GetDirectoryName(taskXML.DestPath), Encoding.UTF8), Path.GetFileName(taskXML.DestPath));
+                        goto case TaskActionXml.Update;
                     }
                     return null;
             }
